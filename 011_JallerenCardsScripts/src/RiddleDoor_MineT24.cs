@@ -1,0 +1,29 @@
+using Jalleren.Cards;
+using Jalleren.Core.Characters;
+
+namespace Jalleren.Cards.Scripts;
+
+/// <summary>Riddle Door mine tag 24.</summary>
+public sealed class RiddleDoor_MineT24 : DwarfRiddleDoor
+{
+    /// <summary>Card number.</summary>
+    public override int Number => 219;
+    /// <summary>
+    /// Same three values as doors 20 to 25.
+    /// </summary>
+    protected override (int, int, int) Beyond => (229, 231, 235);
+
+    protected override MenuLine[] Answers(CardContext c)
+    {
+        // The right answer sits at zero-based index 3, with one wrong answer after it.
+        return
+        [
+            Wrong(c, 1, Attribute.Wits),
+            Wrong(c, 1, Attribute.Wits),
+            Wrong(c, 1, Attribute.Wits),
+            Right(c, 2, true, true),
+            Wrong(c, 1, Attribute.Wits),
+            TurnAway(c, -2, "Success is assured."),
+        ];
+    }
+}

@@ -1,0 +1,29 @@
+using Jalleren.Cards;
+using Jalleren.Core.Characters;
+
+namespace Jalleren.Cards.Scripts;
+
+/// <summary>Riddle Door mine tag 29.</summary>
+public sealed class RiddleDoor_MineT29 : DwarfRiddleDoor
+{
+    /// <summary>Card number.</summary>
+    public override int Number => 224;
+    /// <summary>
+    /// Same three values as doors 26 to 31.
+    /// </summary>
+    protected override (int, int, int) Beyond => (230, 231, 235);
+
+    protected override MenuLine[] Answers(CardContext c)
+    {
+        // The right answer comes first.
+        return
+        [
+            Right(c, 2, true, true),
+            Wrong(c, 1, Attribute.Wits),
+            Wrong(c, 1, Attribute.Wits),
+            Wrong(c, 1, Attribute.Wits),
+            Wrong(c, 1, Attribute.Wits),
+            TurnAway(c, -2, "Success is assured."),
+        ];
+    }
+}

@@ -24,6 +24,17 @@ public enum PictureFilter
     CrtPlus,
 }
 
+/// <summary>How a menu picture is filled into its frame.</summary>
+public enum PictureSampling
+{
+    /// <summary>
+    /// Centre is zero, the default of an unset value.
+    /// </summary>
+    Centre,
+
+    SdlSoftware,
+}
+
 /// <summary>Names, labels and descriptions of the picture filters.</summary>
 public static class PictureFilters
 {

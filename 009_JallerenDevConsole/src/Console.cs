@@ -23,3 +23,6 @@ public sealed record ConsoleResult(IReadOnlyList<string> Lines, bool IsError = f
 
 /// <summary>A named command: how to type it and what it does with its arguments.</summary>
 public sealed record ConsoleCommand(string Name, string Usage, Func<string[], ConsoleResult> Run);
+
+/// <summary>One transcript line: its text and how it is displayed.</summary>
+public sealed record ConsoleLine(string Text, ConsoleLineKind Kind);

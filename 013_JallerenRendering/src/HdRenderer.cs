@@ -118,7 +118,7 @@ public sealed class HdRenderer
                     current = replacement == null ? null
                         : new Asset(ScreenOwners.NameOf(owner)!, ScreenOwners.SizeOf(owner).Width,
                                     ScreenOwners.SizeOf(owner).Height, replacement,
-                                    ScreenOwners.OwnColorsOf(owner) is { } c && c.Indices.Length
+                                    ScreenOwners.OwnColorsOf(owner) is { } c && c.Pixels.Length
                                         == ScreenOwners.SizeOf(owner).Width * ScreenOwners.SizeOf(owner).Height
                                         ? c : null);
                     owners[owner] = current;

@@ -447,13 +447,13 @@ namespace Jalleren.Rendering
  // Any filter not listed falls back to Nearest.
  var c = filter switch
  {
- PictureFilter.Nearest => pic.Nearest(px, py),
- PictureFilter.Linear => pic.Even(px, py),
+ PictureFilter.Sharp => pic.Nearest(px, py),
+ PictureFilter.Even => pic.Even(px, py),
  PictureFilter.Soft => pic.Soft(px, py),
  PictureFilter.SoftCrt => pic.Mask(pic.Soft(px, py), py, x),
  PictureFilter.Hq => pic.Hq(px, py),
  PictureFilter.Crt => pic.Mask(pic.Even(px, py), py, x),
- PictureFilter.Plus => pic.Plus(px, py, x),
+ PictureFilter.CrtPlus => pic.Plus(px, py, x),
  _ => pic.Nearest(px, py),
  };
 

@@ -24,8 +24,8 @@ public static class Mt32Roms
         }
 
         var folders = new List<string>();
-        // Lapc1 looks for CM-32L ROMs; every other module looks for MT-32 ones.
-        string[] moduleNames = module == RolandModule.Lapc1
+        // Cm32l looks for CM-32L ROMs; every other module looks for MT-32 ones.
+        string[] moduleNames = module == RolandModule.Cm32l
             ? ["CM32L", "CM-32L", "CM32L-D", "LAPC"]
             : ["MT32", "MT-32"];
         foreach (string name in moduleNames)
@@ -57,7 +57,7 @@ public static class Mt32Roms
             }
         }
 
-        message = "no " + (module == RolandModule.Lapc1 ? "CM-32L" : "MT-32") + " control and PCM ROM files under " + folder;
+        message = "no " + (module == RolandModule.Cm32l ? "CM-32L" : "MT-32") + " control and PCM ROM files under " + folder;
         return null;
     }
 
@@ -67,6 +67,6 @@ public static class Mt32Roms
         // "ctrl.rom" is MT-32.
         bool cm = name.Contains("cm32l", StringComparison.OrdinalIgnoreCase) ||
                   name.Contains("cm-32l", StringComparison.OrdinalIgnoreCase);
-        return module == RolandModule.Lapc1 ? cm : !cm;
+        return module == RolandModule.Cm32l ? cm : !cm;
     }
 }

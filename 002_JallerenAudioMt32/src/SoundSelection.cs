@@ -75,7 +75,7 @@ public static class SoundSelection
         }
 
         IMidiSynth? midi = null;
-        if (setup.Kind == DriverKind.Mt32)
+        if (setup.Kind == DriverKind.Roland)
         {
             // romFolder goes through RomFolder too, so a blank one falls back to the environment
             // and the defaults.
@@ -98,7 +98,7 @@ public static class SoundSelection
             }
         }
         // Any other driver kind is still described but yields no selection.
-        if (setup.Kind is not (DriverKind.Adlib or DriverKind.Mt32 or DriverKind.SoundBlaster))
+        if (setup.Kind is not (DriverKind.Fm or DriverKind.Roland))
         {
             report(setup.Describe() + ".");
             return null;
@@ -108,14 +108,14 @@ public static class SoundSelection
     }
 
     /// The FM setup to play when the picked driver has nothing to play with:
-    /// Fmtowns's FM path when its FM drivers are there, otherwise the
+    /// the OPL3 FM path when its FM drivers are there, otherwise the
     /// Sound Blaster's OPL2.
     private static SoundSetup? FmFallback(GameFiles files, SoundCardSettings card, Action<string> report)
     {
-        // An FM Towns card keeps its own settings; any other card becomes FM Towns with the rest
-        // of its settings.
-        SoundCardSettings fallback = card.Card is SoundCard.Fmtowns or SoundCard.FmtownsWithSfx
-            ? card with { } : card with { Card = SoundCard.Fmtowns };
+        // An OPL3 card keeps its own settings; any other card becomes a Sound Blaster Pro 2 with
+        // the rest of its settings.
+        SoundCardSettings fallback = card.Card is >= SoundCard.SoundBlasterPro and <= SoundCard.ProAudioSpectrum16
+            ? card with { } : card with { Card = SoundCard.SoundBlasterPro2 };
         try
         {
             return SoundSetup.ForFmCard(files, fallback);
@@ -126,7 +126,7 @@ public static class SoundSelection
         }
         try
         {
-            // The original card, not the FM Towns one, is switched to Sound Blaster.
+            // The original card, not the OPL3 one, is switched to Sound Blaster.
             return SoundSetup.ForFmCard(files, card with { Card = SoundCard.SoundBlaster });
         }
         catch (FileNotFoundException error)

@@ -25,14 +25,4 @@ public interface IMidiSynth : IDisposable
     void Render(Span<short> interleavedStereo);
 }
 
-public enum RolandModule { Mt32, Cm32l }
-
-public enum DriverKind
-{
-    Fm,
-    Roland,
-    Speaker,
-    None
-}
-
 public enum AudioEventKind { Tick, Request, MidiByte, SampleTransfer }

@@ -77,9 +77,9 @@ public sealed class PanDecoder
         var header = new PanHeader(
             (int)magic,
             observedFrameCount,
-            HeaderByteOffset: 4,
-            HeaderByteLength: headerByteLength,
-            PaletteOffset: paletteByteOffset,
+            RecordTableOffset: 4,
+            PaletteOffset: headerByteLength,
+            FirstRecordOffset: paletteByteOffset,
             LogicalStreamLength: logical.Length);
 
         var records = ReadFrameRecords(logical, observedFrameCount, paletteByteOffset);

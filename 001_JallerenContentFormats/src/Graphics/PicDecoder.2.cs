@@ -272,7 +272,7 @@ public sealed class PicDecoder
     /// string, 257 and up are dictionary entries; the dictionary starts over after
     /// 1 &lt;&lt; <paramref name="mode"/> entries.
     /// </summary>
-    private static (byte[] Output, int Count) LzwDecompress(ReadOnlySpan<byte> data, int mode)
+    internal static (byte[] Output, int Count) LzwDecompress(ReadOnlySpan<byte> data, int mode)
     {
         var codes = LzwBytesToIndexes(data, mode);
         // Every code after the first adds at most one dictionary entry, so the tables
@@ -372,7 +372,7 @@ public sealed class PicDecoder
     /// Reverses Jalleren' RLE variant. The escape byte 144 (0x90) means: literal
     /// if followed by 0, else the previous byte repeated until it appears that many times.
     /// </summary>
-    private static List<byte> RleDecode(byte[] codedData, int codedCount)
+    internal static List<byte> RleDecode(byte[] codedData, int codedCount)
     {
         if (codedCount == 0)
         {

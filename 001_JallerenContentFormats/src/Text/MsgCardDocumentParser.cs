@@ -1,18 +1,6 @@
 namespace Jalleren.Content.Formats.Text;
 
 /// <summary>
-/// Validated card rows from an MSG document. Raw text bytes are copied; <see cref="MsgCard.RawLowTextBytes" /> exposes
-/// single-byte values &lt; 0x20 as scanner reads them while preserving card-relative and whole-payload offsets.
-/// </summary>
-public sealed record MsgCardDocument(
-    byte SignedCardCount,
-    MsgDocumentScannerValues ScannerValues,
-    byte[] RawPayload,
-    IReadOnlyList<MsgCard> Cards,
-    byte[] RemainderPayload
-);
-
-/// <summary>
 /// Derived at the document start state, reading the card count byte as signed.
 /// </summary>
 public sealed record MsgDocumentScannerValues(
@@ -58,21 +46,6 @@ public readonly record struct MsgCardRawLowTextByte(
     byte Value,
     MsgCardRawLowTextByteKind Kind
 );
-
-/// <summary>
-/// Any byte below 0x20 without its own member maps to UnknownBelow20.
-/// </summary>
-public enum MsgCardRawLowTextByteKind
-{
-    Byte06,
-    Byte0A,
-    Byte10,
-    Byte14,
-    Byte15,
-    Byte16,
-    Byte1D,
-    UnknownBelow20,
-}
 
 public static class MsgCardDocumentParser
 {

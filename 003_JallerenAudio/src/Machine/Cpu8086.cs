@@ -32,6 +32,10 @@ internal sealed class Cpu8086
     public const int SI = 6;
     public const int DI = 7;
 
+    /// <summary>The byte registers Reg8 reads: AL is AX's low half, AH its high half.</summary>
+    public const int AL = 0;
+    public const int AH = 4;
+
     public const int ES = 0;
     public const int CS = 1;
     public const int SS = 2;

@@ -69,9 +69,9 @@ internal sealed class PcMachine : IPortBus
             Cpu.Write16(0, vector * 4 + 2, ReturnSegment);
         }
 
-        Cpu.SetSeg(Cpu8086.Ss, StackSegment);
+        Cpu.SetSeg(Cpu8086.SS, StackSegment);
         // The stack starts at the top of segment 9000h and grows down.
-        Cpu.SetReg(Cpu8086.Sp, 0xfffe);
+        Cpu.SetReg(Cpu8086.SP, 0xfffe);
     }
 
     public Cpu8086 Cpu { get; }
@@ -90,15 +90,15 @@ internal sealed class PcMachine : IPortBus
             Cpu.Push(arguments[i]);
         Cpu.Push(ReturnSegment);
         Cpu.Push(ReturnOffset);
-        Cpu.SetSeg(Cpu8086.Cs, segment);
+        Cpu.SetSeg(Cpu8086.CS, segment);
         Cpu.IP = offset;
         // Sets IF so the card's interrupt can be taken while the call runs.
         Cpu.Flags |= 0x0200;
         Run(waitsForCard);
         // The far return removes only the return address; the caller drops the arguments
         // afterwards.
-        Cpu.SetReg(Cpu8086.Sp, (ushort)(Cpu.Reg(Cpu8086.Sp) + 2 * arguments.Length));
-        return Cpu.Reg(Cpu8086.Ax);
+        Cpu.SetReg(Cpu8086.SP, (ushort)(Cpu.Reg(Cpu8086.SP) + 2 * arguments.Length));
+        return Cpu.Reg(Cpu8086.AX);
     }
 
     /// <summary>Takes a pending card interrupt while no call is running.</summary>
@@ -127,7 +127,7 @@ internal sealed class PcMachine : IPortBus
         // Clears IF and TF, as the processor does on entry to an interrupt.
         Cpu.Flags &= ~0x0300;
         Cpu.IP = Cpu.Read16(0, vector * 4);
-        Cpu.SetSeg(Cpu8086.Cs, Cpu.Read16(0, vector * 4 + 2));
+        Cpu.SetSeg(Cpu8086.CS, Cpu.Read16(0, vector * 4 + 2));
     }
 
     private void Run(bool waitsForCard)
@@ -140,7 +140,7 @@ internal sealed class PcMachine : IPortBus
         long budget = start + BusyWaitInstructions;
         try
         {
-        while (Cpu.Seg(Cpu8086.Cs) != ReturnSegment || Cpu.IP != ReturnOffset)
+        while (Cpu.Seg(Cpu8086.CS) != ReturnSegment || Cpu.IP != ReturnOffset)
         {
             // The pending flag is cleared only after the interrupt is entered. While interrupts
             // are off or the IRQ is masked, it stays pending.
@@ -164,7 +164,7 @@ internal sealed class PcMachine : IPortBus
                 budget += BusyWaitInstructions;
                 if (Cpu.Instructions - start > RunawayInstructions)
                     throw new InvalidOperationException("sound driver does not return " +
-                        $"({Cpu.Seg(Cpu8086.Cs):X4}:{Cpu.IP:X4})");
+                        $"({Cpu.Seg(Cpu8086.CS):X4}:{Cpu.IP:X4})");
             }
         }
         }
@@ -177,23 +177,23 @@ internal sealed class PcMachine : IPortBus
         // return with carry clear and no other effect. Any other vector returns false.
         if (vector is 0x1a or 0x21)
         {
-            if (vector == 0x21 && cpu.Reg8(Cpu8086.Ah) == 0x35)     // get vector
+            if (vector == 0x21 && cpu.Reg8(Cpu8086.AH) == 0x35)     // get vector
             {
-                byte number = cpu.Reg8(Cpu8086.Al);
-                cpu.SetReg(Cpu8086.Bx, cpu.Read16(0, number * 4));
-                cpu.SetSeg(Cpu8086.Es, cpu.Read16(0, number * 4 + 2));
+                byte number = cpu.Reg8(Cpu8086.AL);
+                cpu.SetReg(Cpu8086.BX, cpu.Read16(0, number * 4));
+                cpu.SetSeg(Cpu8086.ES, cpu.Read16(0, number * 4 + 2));
             }
-            else if (vector == 0x21 && cpu.Reg8(Cpu8086.Ah) == 0x25) // set vector
+            else if (vector == 0x21 && cpu.Reg8(Cpu8086.AH) == 0x25) // set vector
             {
-                byte number = cpu.Reg8(Cpu8086.Al);
-                cpu.Write16(0, number * 4, cpu.Reg(Cpu8086.Dx));
-                cpu.Write16(0, number * 4 + 2, cpu.Seg(Cpu8086.Ds));
+                byte number = cpu.Reg8(Cpu8086.AL);
+                cpu.Write16(0, number * 4, cpu.Reg(Cpu8086.DX));
+                cpu.Write16(0, number * 4 + 2, cpu.Seg(Cpu8086.DS));
             }
             else if (vector == 0x1a)                                 // timer ticks since midnight
             {
                 // Reports zero ticks since midnight.
-                cpu.SetReg(Cpu8086.Cx, 0);
-                cpu.SetReg(Cpu8086.Dx, 0);
+                cpu.SetReg(Cpu8086.CX, 0);
+                cpu.SetReg(Cpu8086.DX, 0);
             }
             cpu.SetFlag(Cpu8086.Carry, false);
             return true;

@@ -235,7 +235,7 @@ public sealed class AudioPack
             }
 
             // The first file for a cue wins; any later one is noted and dropped.
-            if (!replacements.TryAdd((cue.Kind, cue.Number), new(cue, file, cue.Loops)))
+            if (!replacements.TryAdd((cue.Kind, cue.Number), new(cue, file, cue.Loops, 1f)))
                 problems.Add($"Audio pack: {Path.GetRelativePath(folderFull, file)}: {cue.Name} has another file already; ignored");
         }
 

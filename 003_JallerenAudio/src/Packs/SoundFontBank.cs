@@ -58,7 +58,7 @@ public sealed class SoundFontBank
             throw new InvalidDataException($"longer than {SoundFontBank.LongestPiece.TotalMinutes:0} minutes");
         }
 
-        var synth = new MeltySynth.Synthesizer(this.font, new(sampleRate));
+        var synth = new MeltySynth.Synthesizer(this.font, sampleRate);
         var sequencer = new MeltySynth.MidiFileSequencer(synth);
         sequencer.Play(midi, loop: false);
 

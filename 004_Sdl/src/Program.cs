@@ -153,9 +153,9 @@ if (!SdlNative.CanLoad()) return MissingSdl.Tell();
 // first run (a settings file just made); otherwise the game starts at once.
 LauncherReason? launcher = noLauncher ? null
     : setupRequested || StartKeys.ShiftHeldBeforeWindow() ? LauncherReason.Setup
-    : folder == null ? LauncherReason.NoFolder
+    : folder == null ? LauncherReason.GameNotFound
     : settingsFilePending ? LauncherReason.FirstRun : (LauncherReason?)null;
-// With the launcher allowed, a missing folder always gives NoFolder, so this is reached only with
+// With the launcher allowed, a missing folder always gives GameNotFound, so this is reached only with
 // --no-launcher.
 if (folder == null && launcher == null)
 {
@@ -202,7 +202,7 @@ for (string? launchError = null; ; )
         if (folder == null)
         {
             // The launcher comes back asking for a folder, with no fault text.
-            launcher = LauncherReason.NoFolder;
+            launcher = LauncherReason.GameNotFound;
             launchError = null;
             continue;
         }

@@ -84,7 +84,7 @@ internal sealed partial class LauncherScreen
         // Prepare is called on every Render, before the check below, so it runs while the preview
         // is hidden too.
         previews?.Prepare(_model.GameFolderChecked, image.Width, image.Height,
-            _context.Settings.CrtCurvature ?? 0);
+            _context.Settings.CrtCurvature ?? false);
         // The Picture row is only on the general tab.
         if (_advanced || (_focus != Item.Picture && _hover != Item.Picture))
             return;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Jalleren.Launcher.Drawing;
 using Jalleren.Platform;
+using Jalleren.Rendering;
 
 namespace Jalleren.Launcher;
 
@@ -199,7 +200,7 @@ internal sealed partial class LauncherScreen
     /// These are white copies of each artwork, keyed by name, that keep only its alpha. They are
     /// static and shared, hence the lock.
     /// </summary>
-    private static readonly Dictionary<string, Image> Silhouettes = new();
+    private static readonly Dictionary<string, RgbaImage> Silhouettes = new();
 
     public LauncherScreen(LauncherModel model, LauncherContext context, ILauncherSurface surface)
     {
@@ -1150,7 +1151,7 @@ internal sealed partial class LauncherScreen
         {
             var said = _context.Reason switch
             {
-                LauncherReason.StartFailed => _context.Problem ?? "The game could not start.",
+                LauncherReason.GameStartFailed => _context.Problem ?? "The game could not start.",
                 LauncherReason.GameNotFound => !_model.CanPlay ? "Jalleren was not found: choose its folder to play." : null,
                 LauncherReason.FirstRun => "Welcome! Check the settings, then press Play.",
                 _ => null
@@ -1304,7 +1305,7 @@ internal sealed partial class LauncherScreen
             CardShadow(canvas, area, v);
             return;
         }
-        Image silhouette;
+        RgbaImage silhouette;
         lock (Silhouettes)
         {
             // Each silhouette is built once per artwork: white with the artwork's alpha, so drawn
@@ -1315,7 +1316,7 @@ internal sealed partial class LauncherScreen
                 for (var y = 0; y < image.Height; y++)
                     for (var x = 0; x < image.Width; x++)
                         rgba[(y * image.Width) + x] = (image.At(x, y) & 0xff00_0000) | 0x00ffffff;
-                Silhouettes[art] = silhouette = new Image(image.Width, image.Height, rgba);
+                Silhouettes[art] = silhouette = new RgbaImage(image.Width, image.Height, rgba);
             }
         }
         var radius = Math.Max(1, v.Len(9));
@@ -1536,7 +1537,7 @@ internal sealed partial class LauncherScreen
     }
 
     /// <summary>An artwork stretched to an area by its slices, if it has any, else whole.</summary>
-    private static void Sliced(Canvas canvas, View v, Image art, string name, Rect area)
+    private static void Sliced(Canvas canvas, View v, RgbaImage art, string name, Rect area)
     {
         if (Assets.Slice(name) is { } slice)
         {

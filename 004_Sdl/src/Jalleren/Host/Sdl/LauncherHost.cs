@@ -95,7 +95,7 @@ internal static class LauncherHost
         using (var surface = new SdlLauncherSurface(host))
         {
             result = new Launcher.Launcher().Run(context, surface);
-            if (result.Choice == LauncherChoice.Start) surface.ToGame();
+            if (result.Choice == LauncherChoice.Play) surface.ToGame();
             else surface.Leave();
         }
         // The game sets its own minimum once it knows what window it is sizing for.
@@ -105,7 +105,7 @@ internal static class LauncherHost
         Save(settingsPath, result);
         // Tells whether changes were made, whatever Save managed to write.
         saved = result.Changes.Count > 0;
-        return result.Choice == LauncherChoice.Start ? result.Settings : null;
+        return result.Choice == LauncherChoice.Play ? result.Settings : null;
     }
 
     /// <summary>Writes a problem report from the launcher and says in one line where it went.</summary>

@@ -60,7 +60,7 @@ public sealed class CardDispatcher
 
         state.PreviousCard = state.CurrentCard;
         state.CurrentCard = next;
-        TimePassage.Advance(state);
+        TimePassage.Advance(state, 0);
     }
 
     /// <summary>
@@ -89,7 +89,7 @@ public sealed class UnknownCard : Card
         }
 
         c.Screen.Show(entry.Name, PictureNames.Of(entry.Picture));
-        c.Screen.Text(0, TextFrame.Boxed);
+        c.Screen.Text(0, TextFrame.OnPicture);
         c.Screen.Tell($"{entry.Name} has no script.");
         return c.State.PreviousCard;
     }

@@ -1,7 +1,6 @@
 using System.Globalization;
 using Jalleren.Cards;
 using Jalleren.Content.Formats.Graphics;
-using Jalleren.Content.Text;
 using Jalleren.Core;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;

@@ -86,7 +86,7 @@ public sealed class CampScreen {
             state.Random.Below(48) + 12, 0, 0);
     }
 
-    private bool Wild => _stay.Place == CampPlace.Wild;
+    private bool Wild => _stay.Place == CampPlace.Wilderness;
 
     private void Redraw()
     {
@@ -422,8 +422,8 @@ public sealed class CampScreen {
 
     private bool SpendADay()
     {
-        // A day that ends as Stopped closes the screen the same way Leave does.
-        if (_stay.SpendDay() == StayEnd.Stopped)
+        // A day that ends as Over closes the screen the same way Leave does.
+        if (_stay.SpendDay() == StayEnd.Over)
             return true;
         Redraw();
         ui.WaitForButtonRelease();

@@ -180,13 +180,13 @@ public sealed class CardScreen : ICardScreen
 
     // Text(block), CARDDRAW.PAS: redisplay and show the one block, wait for
     // the player, then clear it.
-    public void Text(int block, TextFrame frame = TextFrame.Text)
+    public void Text(int block, TextFrame frame = TextFrame.OnPicture)
     {
         _ui.FlushKeys(); // buffered keys must not skip the text
         PrepareWindow(frame);
         _block = block;
         _mode = Mode.Text;
-        DrawBlock(block, frame == TextFrame.Options ? (byte)0 : _textColor, []);
+        DrawBlock(block, frame == TextFrame.BlankPage ? (byte)0 : _textColor, []);
         WaitToContinue();
         _ui.FlushKeys();
     }
@@ -249,7 +249,7 @@ public sealed class CardScreen : ICardScreen
     private List<OptionArea> DrawOptionLines(int block, IReadOnlyList<OptionState> options)
     {
         _ui.FlushKeys(); // a key from the walk map must not skip the text
-        PrepareWindow(TextFrame.Text);
+        PrepareWindow(TextFrame.OnPicture);
         _block = block;
         _options = options;
         _mode = Mode.Options;
@@ -282,7 +282,7 @@ public sealed class CardScreen : ICardScreen
         // OutText, centred in the column.
         new CardTextLayout(ui.Text).Draw(
             canvas, TextPainter.Encode(message),
-            x: 3, y: y + 4, maxWidth: WindowX - 5,
+            x: 3, y: y + 4, width: WindowX - 5,
             new CardTextLayout.Settings { Color = 15, Leading = 0, Alignment = TextAlignment.Center });
         PlayerAction input;
         do
@@ -311,7 +311,7 @@ public sealed class CardScreen : ICardScreen
         SavedScreen? picture = _picture ?? _ui.PicturePage;
         if (picture is not null)
             RestoreWindowFrom(picture);
-        if (frame == TextFrame.Options)
+        if (frame == TextFrame.BlankPage)
             _canvas.Fill(TextAreaX, TextAreaY, TextAreaWidth, TextAreaHeight, 255);
         DrawFrame();
     }
@@ -362,7 +362,7 @@ public sealed class CardScreen : ICardScreen
         var areas = new CardTextLayout(_ui.CardText).Draw(
             _canvas, expanded,
             x: WindowX + message.X + 5, y: message.Y + 5,
-            maxWidth: message.Width - 10,
+            width: message.Width - 10,
             new CardTextLayout.Settings
             {
                 Options = options,
@@ -531,11 +531,11 @@ public sealed class CardScreen : ICardScreen
         // Centred in 50 columns, indent 5, vertically in the window.
         var layout = new CardTextLayout(_ui.Text);
         var encoded = TextPainter.Encode(text);
-        var rows = layout.MeasureHeight(encoded, 50);
+        var rows = layout.MeasureHeight(encoded, 50, 0);
         // Centring is never negative. In a member's 38-row window, a one-row measure gives an
         // offset of 19.
         var top_offset = Math.Max(0, (height - (rows - 1)) / 2);
-        layout.Draw(_canvas, encoded, x: 5, y: y + top_offset, maxWidth: 50,
+        layout.Draw(_canvas, encoded, x: 5, y: y + top_offset, width: 50,
             new CardTextLayout.Settings
             {
                 Color = 15,
@@ -649,15 +649,15 @@ public sealed class CardScreen : ICardScreen
         {
             // In Text mode, -1 means no block is up, and only the picture is repainted.
             case Mode.Text when _block >= 0:
-                PrepareWindow(TextFrame.Text);
+                PrepareWindow(TextFrame.OnPicture);
                 DrawBlock(_block, _textColor, []);
                 break;
             case Mode.Options:
-                PrepareWindow(TextFrame.Text);
+                PrepareWindow(TextFrame.OnPicture);
                 DrawBlock(_block, _textColor, _options);
                 break;
             case Mode.OptionsFaded:
-                PrepareWindow(TextFrame.Text);
+                PrepareWindow(TextFrame.OnPicture);
                 GreyThePicture(DrawBlock(_block, _textColor, _options));
                 break;
         }
@@ -894,7 +894,7 @@ public sealed class CardScreen : ICardScreen
                 current.Highlight = over; entered = true;
                 Highlight(current, over, true);
                 // A character's or a saint's line opens its popup (OVERVIEW §3.2.b).
-                if (current.Lines[over].Kind is OptionKind.Character or OptionKind.Saints
+                if (current.Lines[over].Kind is OptionKind.Items or OptionKind.Saints
                     && box is null)
                 {
                     box = OpenBox(main, current.Lines[over]);
@@ -1089,7 +1089,7 @@ public sealed class CardScreen : ICardScreen
             });
         var box = new PopupBox(x, y, width, height, under,
             new OptionLayout(lines, x + 3, width - 3), main.Width,
-            line.Kind == OptionKind.Saints ? MenuBoxKind.Saints : MenuBoxKind.Character);
+            line.Kind == OptionKind.Saints ? MenuBoxKind.Saints : MenuBoxKind.Items);
         // Narrowing the main lines keeps At on them from reaching under the popup.
         main.Width = x - main.X;
         return box;

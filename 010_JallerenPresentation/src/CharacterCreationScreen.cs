@@ -154,12 +154,12 @@ public sealed class CharacterCreationScreen(
             if (key == 0) continue;
             if (key == Keys.Escape || Keys.IsLetter(key, 'r'))
                 return Leave<GameState?>(null);
-            if (key == Keys.QuitGame) throw new QuitGameException();
+            if (key == Keys.AltQ) throw new QuitGameException();
             char letter = char.ToLowerInvariant(Keys.CharacterOf(key));
-            if (key is Keys.UpArrow or Keys.LeftArrow or Keys.RightArrow or Keys.DownArrow)
+            if (key is Keys.Up or Keys.Left or Keys.Right or Keys.Down)
             {
                 // Only Down moves forward. Up, Left and Right all step back.
-                Select(Shared.Selected + (key == Keys.DownArrow ? 1 : -1), wrap: true);
+                Select(Shared.Selected + (key == Keys.Down ? 1 : -1), wrap: true);
                 continue;
             }
             switch (letter)
@@ -463,12 +463,12 @@ public sealed class CharacterCreationScreen(
     /// Creation has persistent roster entries, not the session's bounded Party.
     private Party PanelParty()
     {
-        // Empty slots get NoCharacter placeholders so member indices always equal slot numbers 0
+        // Empty slots get Empty placeholders so member indices always equal slot numbers 0
         // to 4.
         Party party = new() { LeaderIndex = _leader };
         for (int slot = 0; slot < 5; slot++)
             party.Members.Add(_roster.Member(slot) ?? new() { Status =
-                CharacterStatus.NoCharacter });
+                CharacterStatus.Empty });
         return party;
     }
 

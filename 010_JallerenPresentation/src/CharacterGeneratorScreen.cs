@@ -52,7 +52,7 @@ public sealed class CharacterGeneratorScreen
     private Canvas Screen => _ui.Canvas;
     private TextPainter Text => _ui.Text;
     /// <summary>Run until the character is finished or creation is abandoned.</summary>
-    /// <returns>The made character when Proceed;  otherwise none.</returns>
+    /// <returns>The made character when Finished;  otherwise none.</returns>
     public Character? Run()
     {
         _creation.Reset();
@@ -82,15 +82,15 @@ public sealed class CharacterGeneratorScreen
             {
                 // Escape bypasses Handle; unless it abandons creation, the whole screen is redrawn
                 // for the earlier stage.
-                if (_creation.Back() == CreationOutcome.Abandoned) return Leave(null);
+                if (_creation.Back() == CreationOutcome.Left) return Leave(null);
                 DrawAll();
                 continue;
             }
             // Zero means a click hit no active area.
             if (key == 0) continue;
             var outcome = Handle(key);
-            if (outcome == CreationOutcome.Proceed) break;
-            if (outcome == CreationOutcome.Abandoned) return Leave(null);
+            if (outcome == CreationOutcome.Finished) break;
+            if (outcome == CreationOutcome.Left) return Leave(null);
         }
         return Leave(_creation.Finished);
     }
@@ -112,15 +112,15 @@ public sealed class CharacterGeneratorScreen
             // 2.
             int row = (y - ListTop) / RowHeight + 1;
             // At the skills stage the first list row gives no key once Age is over 65.
-            return stage == CreationStage.Skills && row == 1 && _creation.Age > 65 ? 0 : row;
+            return stage == CreationStage.OccupationSkills && row == 1 && _creation.Age > 65 ? 0 : row;
         }
-        if (stage == CreationStage.Attributes && x > 196 && x < 236 && y > 18 && y < 77)
+        if (stage == CreationStage.ChildhoodAttributes && x > 196 && x < 236 && y > 18 && y < 77)
         {
             int row = (y - 18) / 8;
             // Rows 6 and 7 give no key, so the DF row can never be selected or changed by mouse.
             return row < 6 ? SelectRow(row, 197, 38) : 0;
         }
-        if (stage == CreationStage.Skills && x > 245 && x < 315 && y > 18 && y < 185)
+        if (stage == CreationStage.OccupationSkills && x > 245 && x < 315 && y > 18 && y < 185)
         {
             int row = (y - 18) / 8;
             // Rows 7 and 14 fall between the three skill blocks drawn in DrawPanel and give no
@@ -128,7 +128,7 @@ public sealed class CharacterGeneratorScreen
             return row is 7 or 14 ? 0 : SelectRow(row, 246, 68);
         }
         // A click in this area lowers the selected value.
-        if ((stage == CreationStage.Attributes || stage == CreationStage.Skills) && x > 195 && x < 235 && y > 95 && y < 165)
+        if ((stage == CreationStage.ChildhoodAttributes || stage == CreationStage.OccupationSkills) && x > 195 && x < 235 && y > 95 && y < 165)
             return Minus;
         // Relies on the stage order: the list buttons appear from Occupation onward.
         if (stage >= CreationStage.Occupation && x > 174 && x < 234 && y > 168 && y < 180) return FormulasButtonKey;
@@ -139,12 +139,12 @@ public sealed class CharacterGeneratorScreen
     private int RightClick(int x, int y)
     {
         var stage = _creation.Stage;
-        if (stage == CreationStage.Attributes && x > 196 && x < 236 && y > 18 && y < 77)
+        if (stage == CreationStage.ChildhoodAttributes && x > 196 && x < 236 && y > 18 && y < 77)
         {
             int row = (y - 18) / 8;
             return row < 6 ? SelectRow(row, 197, 38, Minus) : 0;
         }
-        if (stage == CreationStage.Skills && x > 245 && x < 315 && y > 18 && y < 185)
+        if (stage == CreationStage.OccupationSkills && x > 245 && x < 315 && y > 18 && y < 185)
         {
             int row = (y - 18) / 8;
             return row is 7 or 14 ? 0 : SelectRow(row, 246, 68, Minus);
@@ -178,7 +178,7 @@ public sealed class CharacterGeneratorScreen
         Screen.Recolor(65, row * RowHeight + 47, 108, RowHeight, Ink, Highlight);
         // In these stages DrawPanel previews the hovered choice through ShownEntry, but only for
         // rows that hold a choice.
-        if (_creation.Stage is CreationStage.Background or CreationStage.Occupation && row < _creation.Choices.Count)
+        if (_creation.Stage is CreationStage.FamilyBackground or CreationStage.Occupation && row < _creation.Choices.Count)
             DrawPanel();
     }
     /// <summary>Route one activation key through the current stage.</summary>
@@ -187,7 +187,7 @@ public sealed class CharacterGeneratorScreen
         char c = char.ToLowerInvariant(Keys.CharacterOf(key));
         // Only codes above 255 are remapped, so row numbers 1 to 15 coming from Click pass through
         // unchanged.
-        if (_creation.Stage == CreationStage.Skills && key > 255)
+        if (_creation.Stage == CreationStage.OccupationSkills && key > 255)
             key = c switch { 'b' => 2, 'k' => 3, 'n' => 1, _ => key };
         // Values 1 to 15 are list rows; otherwise letters pick a row, and both 'b' and 'g' pick
         // row 1.
@@ -198,39 +198,39 @@ public sealed class CharacterGeneratorScreen
         {
             case UpKey or LeftKey or RightKey or DownKey:
                 // Only Down moves forward; Up, Left and Right all move back one row.
-                MoveCursor(key == DownKey ? 1 : -1); return CreationOutcome.Continue;
+                MoveCursor(key == DownKey ? 1 : -1); return CreationOutcome.None;
         }
         if (key is Plus or EqualsKey or KeypadPlusKey || c == '+')
         {
             if (_creation.Raise()) DrawPanel();
-            return CreationOutcome.Continue;
+            return CreationOutcome.None;
         }
         if (key is Minus or KeypadMinusKey || c == '-')
         {
             if (_creation.Lower()) DrawPanel();
-            return CreationOutcome.Continue;
+            return CreationOutcome.None;
         }
         // '2' and '3' open the overlays without going through Choose.
-        if (c == '2') { ShowFormulas(); return CreationOutcome.Continue; }
-        if (c == '3') { ShowSaints(); return CreationOutcome.Continue; }
-        if (select == 0) return CreationOutcome.Continue;
+        if (c == '2') { ShowFormulas(); return CreationOutcome.None; }
+        if (c == '3') { ShowSaints(); return CreationOutcome.None; }
+        if (select == 0) return CreationOutcome.None;
         var outcome = _creation.Choose(select);
         switch (outcome)
         {
-            case CreationOutcome.AskName:
+            case CreationOutcome.EnterName:
                 _creation.SetName(new TextInputBox(_ui).Ask("Character Name:", 23, ""));
                 DrawNameLine();
                 break;
-            case CreationOutcome.AskNickname:
+            case CreationOutcome.EnterNickname:
                 _creation.SetNickname(new TextInputBox(_ui).Ask("Character Nickname:", 9, ""));
                 DrawNameLine();
                 break;
-            case CreationOutcome.StageChanged:
+            case CreationOutcome.NewStage:
                 DrawNameLine();
                 DrawList();
                 DrawPanel();
                 break;
-            case CreationOutcome.Redraw:
+            case CreationOutcome.Changed:
                 DrawAll();
                 break;
         }
@@ -238,12 +238,12 @@ public sealed class CharacterGeneratorScreen
     }
     private void MoveCursor(int step)
     {
-        int x = _creation.Stage == CreationStage.Attributes ? 198 : 247, width = x == 198 ? 37 : 67;
+        int x = _creation.Stage == CreationStage.ChildhoodAttributes ? 198 : 247, width = x == 198 ? 37 : 67;
         // Only the attribute and skill stages have a row cursor.
-        if (_creation.Stage is not (CreationStage.Attributes or CreationStage.Skills)) return;
+        if (_creation.Stage is not (CreationStage.ChildhoodAttributes or CreationStage.OccupationSkills)) return;
         Screen.Recolor(x, _creation.Cursor * 8 + 20, width, 8, Selected, Shadow);
         _creation.MoveCursor(step);
-        if (step < 0 && _creation.Stage == CreationStage.Skills) DrawPanel();
+        if (step < 0 && _creation.Stage == CreationStage.OccupationSkills) DrawPanel();
         Screen.Recolor(x, _creation.Cursor * 8 + 20, width, 8, Shadow, Selected);
     }
     /// <summary>Reset the list area and redraw the active stage.</summary>
@@ -283,17 +283,17 @@ public sealed class CharacterGeneratorScreen
         Shadowed(131, 4, _creation.Name);
         switch (_creation.Stage)
         {
-            case CreationStage.ChildhoodsAndDiseases:
+            case CreationStage.NameAndSex:
                 Help("Select character name", "and gender, then start", "childhood.");
                 Button(56, texts[_creation.IsFemale ? 8 : 7]);
                 Button(45, texts[6]); Button(67, texts[9]); Button(78, texts[10]); Button(89, texts[11]); Button(100, texts[12]);
                 break;
-            case CreationStage.Background:
+            case CreationStage.FamilyBackground:
                 Help(texts[13]);
                 for (int i = 0; i < 6; i++) Button(45 + i * 11, _creation.Tables.Backgrounds[i].Name);
                 Screen.Recolor(68, _creation.Cursor * 11 + 47, 108, 11, Ink, Highlight);
                 break;
-            case CreationStage.Attributes:
+            case CreationStage.ChildhoodAttributes:
                 Help("Use EPs to improve attr", "Select attribute and", "use + or - to change");
                 Button(45, texts[14]);
                 break;
@@ -306,7 +306,7 @@ public sealed class CharacterGeneratorScreen
                     Button(ListTop + i * RowHeight, _creation.Tables.Occupations[_creation.Choices[i]].Name);
                 Screen.Recolor(68, _creation.Cursor * RowHeight + 47, 108, RowHeight, Ink, Highlight);
                 break;
-            case CreationStage.Skills:
+            case CreationStage.OccupationSkills:
                 Help("Use EPs to improve skills", "Select skill and use + or", "- to change");
                 Button(45, texts[17]); Button(56, texts[18]); Button(67, texts[19]);
                 break;
@@ -340,13 +340,13 @@ public sealed class CharacterGeneratorScreen
         // DF is taken from the current attributes, while the six rows above show the previewed
         // values.
         Text.Draw(Screen, 201, 68, Two(creation.Attributes[6]), Shadow);
-        if (creation.Stage == CreationStage.Attributes)
+        if (creation.Stage == CreationStage.ChildhoodAttributes)
             Screen.Recolor(197, creation.Cursor * 8 + 20, 38, 8, Shadow, Selected);
         // The three blocks hold 7 + 6 + 6 = 19 skills, one per entry in SkillLabels.
         SkillBlock(shown, 0, 7, 15, 60, 63, 20, 40);
         SkillBlock(shown, 7, 6, 78, 52, 52, 84, 40);
         SkillBlock(shown, 13, 6, 134, 54, 52, 142, 52);
-        if (creation.Stage == CreationStage.Skills)
+        if (creation.Stage == CreationStage.OccupationSkills)
             Screen.Recolor(246, creation.Cursor * 8 + 20, 68, 8, Shadow, Selected);
     }
     private void SkillBlock(int entry, int first, int count, int top, int labelHeight, int valueHeight, int textTop, int labelWidth)

@@ -137,7 +137,7 @@ public sealed class Cinematics
         finally
         {
             fc.PointerVisible = pointer;
-            fc.Canvas.Clear();                                                 // snd_exit, state.c:37
+            fc.Canvas.Clear(0);                                                 // snd_exit, state.c:37
             fc.Present();
         }
     }

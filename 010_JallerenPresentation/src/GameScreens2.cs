@@ -73,11 +73,11 @@ public sealed class GameScreens2 : IGameScreens
         // this never starts cycles that were not running.
         if (!_state.Behaviour.FixPartyInfoBattleCycles || !_ui.Cycles.Running) { screen(); return; }
 
-        _ui.RunCycles(running: false);
+        _ui.RunCycles(run: false);
         _ui.PaletteSet();
         // The finally starts the cycles again even when the screen throws.
         try { screen(); }
-        finally { _ui.RunCycles(running: true); }
+        finally { _ui.RunCycles(run: true); }
     }
 
     public HotKeys? HotKeys { get; set; }
@@ -140,7 +140,7 @@ public sealed class GameScreens2 : IGameScreens
     /// while it runs.</summary>
     private void Up(Action screen)
     {
-        using GameUi.SelectionListScope _ = _ui.UseSelectionList();
+        using GameUi.SelectionListScope _ = _ui.UseSelectionList(null);
         // The finally decrement keeps ScreensUp balanced when the screen throws.
         if (HotKeys is { } keys) keys.ScreensUp++;
         try { screen(); }

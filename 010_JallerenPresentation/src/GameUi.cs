@@ -674,7 +674,7 @@ public sealed class GameUi
         int code = 0;
         bool down = false;
         // Drains every key up/down change into Directions, stamped with the current time.
-        while (_host.Input.TryReadKeyTransition(ref code, ref down))
+        while (_host.Input.TryReadKeyTransition(out code, out down))
             Directions.Feed(code, down, _host.Clock.Milliseconds);
 
         var mouse = _host.Input.Mouse;

@@ -239,7 +239,7 @@ public sealed class HotKeys(GameUi ui, Jalleren.Core.GameState state, GameOption
     private int? AbleMemberOf(int key)
     {
         int index = key - 24064 >> 8;
-        if (index >= _state.Party.Members.Count || _state.Party.Members[index].Status != Jalleren.Core.Characters.CharacterStatus.Ok)
+        if (index >= _state.Party.Members.Count || _state.Party.Members[index].Status != Jalleren.Core.Characters.CharacterStatus.Able)
         {
             return null;
         }

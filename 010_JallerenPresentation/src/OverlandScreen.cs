@@ -1,7 +1,6 @@
 using System;
 using Jalleren.Content;
 using Jalleren.Content.Formats.Graphics;
-using Jalleren.Content.Formats.Map;
 using Jalleren.Core;
 using Jalleren.Core.Rules;
 using Jalleren.Core.World;
@@ -105,7 +104,7 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
       MapMessage = ShowMapMessage,
       View = () => (_viewColumn, _viewRows),
       // The cell under the party marker, in the part of the map the screen is showing.
-      CellUnderMarker = (x, y) => { var m = CellBuffer.MarkerCell(x - _originX, y - _originY, _viewTop, _viewRows); return _map.Buffer[m.X, m.Y]; },
+      CellUnderMarker = (x, y) => { var m = CellBuffer.MarkerCell(x - _originX, y - _originY, _viewTop, _viewRows); return _map.Buffer[m.Row, m.Column]; },
     };
     travel.Begin();
     (int X, int Y)? target = null;
@@ -160,12 +159,12 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
           _direction = Memory.StepDirection;
           var replay = travel.Step(_x, _y);
           Trace?.Invoke($"step in place d={Memory.StepDirection} -> {replay.Outcome}");
-          if (replay.Outcome != StepOutcome.Walk)
+          if (replay.Outcome != StepOutcome.Walked)
           {
             Memory.StepDirection = 0;
             target = null;
             // A card ends the travel only when it is positive.
-            if (replay.Outcome is StepOutcome.FullStop or StepOutcome.Stopped && replay.Card > 0) return replay.Card;
+            if (replay.Outcome is StepOutcome.Arrived or StepOutcome.Encounter && replay.Card > 0) return replay.Card;
           }
           else if (key != 0) _frame = (_frame + 1) % 8;
           _ui.DelayClock(StepClock);
@@ -182,12 +181,12 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
       else
       {
         var step = MoveOnce(state, travel, dx, dy);
-        if (step.Outcome == StepOutcome.EventStarted)
+        if (step.Outcome == StepOutcome.Blocked)
         {
-          // An event ran; the mouse target is dropped.
+          // The step was blocked; the mouse target is dropped.
           target = null;
         }
-        else if (step.Outcome is StepOutcome.FullStop or StepOutcome.Stopped && step.Card > 0) return step.Card;
+        else if (step.Outcome is StepOutcome.Arrived or StepOutcome.Encounter && step.Card > 0) return step.Card;
         _ui.DelayClock(StepClock);
       }
     }
@@ -248,7 +247,7 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
       Trace?.Invoke($"rest step -> {step.Outcome}");
       state.MapLeaveMode = 3;
       // A step that is not a walk ends the rest. Its card is handed back only if it is positive.
-      if (step.Outcome != StepOutcome.Walk) return step.Card > 0 ? step.Card : null;
+      if (step.Outcome != StepOutcome.Walked) return step.Card > 0 ? step.Card : null;
       _direction = WaitingDirection;
       Draw(state);
       _frame = (_frame + 1) % 8;
@@ -319,9 +318,9 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
     // The rules see the candidate position. _x and _y are committed only on a walk.
     var result = travel.Step(x, y);
     // A step that is not a plain walk forgets the direction.
-    Memory.StepDirection = result.Outcome == StepOutcome.Walk ? _direction : 0;
+    Memory.StepDirection = result.Outcome == StepOutcome.Walked ? _direction : 0;
     Trace?.Invoke($"step d={dx},{dy} view {x - _originX},{y - _originY} col {_viewColumn} top {_viewTop} rows {_viewRows} cell {state.MapPosition.X},{state.MapPosition.Y} -> {result.Outcome}");
-    if (result.Outcome == StepOutcome.Walk)
+    if (result.Outcome == StepOutcome.Walked)
     {
       _x = x;
       _y = y;

@@ -4,6 +4,7 @@ using Jalleren.Content.Formats.Battles;
 using Jalleren.Content.Formats.Graphics;
 using Jalleren.Core.Characters;
 using Jalleren.Presentation.Graphics;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Presentation;
 

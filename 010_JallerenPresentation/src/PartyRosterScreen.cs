@@ -350,7 +350,7 @@ public sealed class PartyRosterScreen
         // back the names too. After that the whole buffer goes to the screen, and only then are
         // the panel rows for present members drawn over it.
         DrawList(_back, callerWord);
-        Screen.Draw(_back.Screen.Pixels, 320, 200);
+        Screen.Draw(_back.Screen.Pixels, 320, 200, 0, 0);
         for (var member = 0; member < 5; member++)
             if (_state.Party.Slot(member).IsPresent)
             {
@@ -434,14 +434,14 @@ public sealed class PartyRosterScreen
         Menu.Colours.Load(member.ImagePalette);
         ApplyFigureColours();
         var image = _ui.Assets.Picture(picture).Image;
-        Screen.Draw(image, 12, 164, paletted: true);
+        Screen.Draw(image, 12, 164, transparent: true);
         _preview = (image.Width, image.Height);
     }
     private void DrawFigure(string code, int x, int y)
     {
         var name = code + "small";
         if (_ui.Assets.PictureExists(name))
-            Screen.Draw(_ui.Assets.Picture(name).Image, x, y, paletted: true);
+            Screen.Draw(_ui.Assets.Picture(name).Image, x, y, transparent: true);
     }
 
     /// <summary>eight_text_colors: (235-j)*3 from the character's figure colours.</summary>

@@ -193,7 +193,7 @@ public sealed class SaintPrayerScreen(GameUi ui, PartyPanel panel)
                 _ui.WaitForButtonRelease();
                 clicked = true;
                 mouse = _ui.Mouse;
-                key = (mouse.Y - MenuY) / MenuStep switch
+                key = ((mouse.Y - MenuY) / MenuStep) switch
                 {
                     0 => 0x324D, 1 => 0x264C, 2 => 0x1950, 3 => 0x2044, _ => 0,
                 };

@@ -59,7 +59,7 @@ public sealed class StartScreen
     {
         Pic depressed = _ui.Assets.Picture("button" + ((int)choice + 1));
         _ui.Canvas.Draw(depressed.Image, ButtonX, PressedY[(int)choice]);
-        _ui.Wait(150, clickable: false); // the hold does not listen for clicks
+        _ui.Wait(150, skippable: false); // the hold does not listen for clicks
     }
 
     /// <summary>The y-to-button map for a left click.</summary>
@@ -68,7 +68,7 @@ public sealed class StartScreen
         // Clicks count only for y from 51 to 129, since 50 + 96 - 16 is 130. (y - 50) / 32 maps
         // 51-81 to 0, 82-113 to 1 and 114-129 to 2, so the third band is only 16 rows tall.
         if (y <= FirstButtonY || y >= FirstButtonY + ButtonPitch * 3 - ButtonPitch / 2) return null;
-        return (y - FirstButtonY) / ButtonPitch switch
+        return ((y - FirstButtonY) / ButtonPitch) switch
         {
             0 => StartChoice.Quickstart,
             1 => StartChoice.CreateCharacters,

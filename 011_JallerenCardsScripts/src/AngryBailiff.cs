@@ -1,6 +1,5 @@
 using System.Linq;
 using Jalleren.Cards;
-using Jalleren.Cards.Menu;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -27,7 +26,7 @@ public sealed class AngryBailiff : Card
         // Ten identical options are built, each leading to card 98.
         return menu.Run(Enumerable.Range(0, 10)
             .Select(_ => new MenuLine(__ => Leave(c), OptionHint.Saying("Success is assured.", -2),
-                speaker: null))
+                popup: null))
             .ToArray());
     }
 

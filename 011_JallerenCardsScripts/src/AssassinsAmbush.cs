@@ -1,5 +1,3 @@
-using Jalleren.Core.Engine.Cards;
-using Jalleren.Core.Engine.Cards.Texts;
 using Jalleren.Core.Time;
 
 namespace Jalleren.Cards.Scripts;

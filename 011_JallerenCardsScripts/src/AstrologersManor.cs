@@ -1,4 +1,3 @@
-using Jalleren.Core.State;
 
 namespace Jalleren.Cards.Scripts;
 /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Engine;
 
 namespace Jalleren.Cards.Scripts;
 

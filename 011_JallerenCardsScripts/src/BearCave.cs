@@ -1,5 +1,4 @@
 using System;
-using Jalleren.Cards.Engine;
 using Jalleren.Core.Characters;
 
 namespace Jalleren.Cards.Scripts;

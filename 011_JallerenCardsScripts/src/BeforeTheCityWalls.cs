@@ -1,5 +1,4 @@
 using Jalleren.Core.Rules;
-using Jalleren.Core.State;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -47,7 +47,7 @@ public sealed class BeforeTheMagistrate : Card
         menu.EachRound = () => { menu.Block = tortured > 0 ? 1 : 0; };
 
         return menu.Run([
-            new MenuLine(Action: () =>
+            new MenuLine(choose: () =>
             {
                 // Picks 1 to 3 each cost 6 hours of whipping and stay on this card. The fourth
                 // pick (tortured == 3) releases the party to the square.
@@ -72,14 +72,14 @@ public sealed class BeforeTheMagistrate : Card
                     c.Next = TownSquare(c);
                     tortured++;
                 }
-            }, Hint: OptionHint.Saying("You can always encounter the unknown")),
-            new MenuLine(Action: () => PleadInnocence(c, standing),
-                Hint: OptionHint.Saying("You can always encounter the unknown")),
-            new MenuLine(Action: () => InvokeASaint(c, picture),
-                Hint: OptionHint.Saying("Select a person and a saint."),
-                Popup: c.SaintPopupHint),
-            new MenuLine(Action: () => ConfessGuilt(c, standing),
-                Hint: OptionHint.Saying("Success is assured.")),
+            }, hint: OptionHint.Saying("You can always encounter the unknown")),
+            new MenuLine(choose: () => PleadInnocence(c, standing),
+                hint: OptionHint.Saying("You can always encounter the unknown")),
+            new MenuLine(choose: () => InvokeASaint(c, picture),
+                hint: OptionHint.Saying("Select a person and a saint."),
+                popup: c.SaintPopupHint),
+            new MenuLine(choose: () => ConfessGuilt(c, standing),
+                hint: OptionHint.Saying("Success is assured.")),
         ]);
     }
 

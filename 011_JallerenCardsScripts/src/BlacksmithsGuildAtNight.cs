@@ -1,9 +1,6 @@
 using System;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Events;
-using Jalleren.Core.Locations;
-using Jalleren.Core.Presentation;
-using Jalleren.Core.Scripting;
 using Jalleren.Core.Time;
 
 namespace Jalleren.Cards.Scripts;
@@ -45,9 +42,9 @@ public sealed class BlacksmithsGuildAtNight : Card
         if ((Fact(c, 5) & 2) != 0) { menu[3] = OptionState.Shown; }
         // Without the politics quest here, options 1-3 are disabled. With it, a streets fact of 2
         // disables 2 and 3 unless the suitor fact is 1.
-        if (!c.Events.QuestAt(PoliticsQuest, c.Here)) { menu[1] = menu[2] = menu[3] = OptionState.Disabled; }
+        if (!c.Events.QuestAt(PoliticsQuest, c.Here)) { menu[1] = menu[2] = menu[3] = OptionState.Hidden; }
         else if (c.Events.FactValue(PoliticsQuest, CityStreets, c.Here) == 2 && c.Events.FactValue(PoliticsQuest, 0, c.Here) != 1)
-            menu[2] = menu[3] = OptionState.Disabled;
+            menu[2] = menu[3] = OptionState.Hidden;
         // The lambdas capture this local, so a decrement also lowers the chance shown in later
         // hints.
         int standing = c.HereQuery(0);

@@ -1,6 +1,4 @@
 using System;
-using Jalleren.Content.Text;
-using Jalleren.Core.Battle;
 
 namespace Jalleren.Cards.Scripts;
 

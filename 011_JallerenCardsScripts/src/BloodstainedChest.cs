@@ -1,4 +1,3 @@
-using Jalleren.Core.Engine.Cards;
 
 namespace Jalleren.Cards.Scripts;
 

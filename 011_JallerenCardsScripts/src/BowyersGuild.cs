@@ -38,7 +38,7 @@ public sealed class BowyersGuild : Card
         menu.Enable(0, 1, 2, 4, 5, 6);
         if (!c.Events.QuestAt(PoliticsQuest, c.Here))
         {
-            menu[1] = menu[3] = menu[4] = menu[5] = OptionState.Disabled;
+            menu[1] = menu[3] = menu[4] = menu[5] = OptionState.Hidden;
         }
         else
         {
@@ -51,7 +51,7 @@ public sealed class BowyersGuild : Card
 
             if (c.Events.FactValue(PoliticsQuest, CityStreets, c.Here) == Guild)
             {
-                menu[4] = menu[5] = OptionState.Disabled;
+                menu[4] = menu[5] = OptionState.Hidden;
             }
         }
 
@@ -95,7 +95,7 @@ public sealed class BowyersGuild : Card
 
     private void VisitTheShop(CardContext c)
     {
-        c.OpenShop(5, null, shopImage: 48, pullDownImage: 2108);
+        c.OpenShop(5, null, low: 48, high: 2108);
         ShowPicture(c, MainPicture);
         c.PassHours(1);
         // Time passes before StreetCard is called, so the day or night card is chosen by the hour

@@ -37,12 +37,12 @@ public sealed class BowyersGuildAtNight : Card
         if (!c.Events.QuestAt(PoliticsQuest, c.Here))
         {
             // Without the quest here, only buying and leaving stay available.
-            menu[1] = menu[2] = menu[3] = OptionState.Disabled;
+            menu[1] = menu[2] = menu[3] = OptionState.Hidden;
         }
         else if (c.Events.FactValue(PoliticsQuest, CityStreets, c.Here) == Guild
                  && c.Events.FactValue(PoliticsQuest, 0, c.Here) != 1)
         {
-            menu[2] = menu[3] = OptionState.Disabled;
+            menu[2] = menu[3] = OptionState.Hidden;
         }
 
         // Written back to slot 0 by KnockToBuy, which lowers it on every attempt.
@@ -73,7 +73,7 @@ public sealed class BowyersGuildAtNight : Card
         if (c.Succeeds(chance))
         {
             c.Screen.Text(1, TextFrame.OnPicture);
-            c.OpenShop(5, null, shopImage: 255, pullDownImage: 1024);
+            c.OpenShop(5, null, low: 255, high: 1024);
             ShowPicture(c, Picture);
             c.PassHours(1);
             // On failure Next stays ThisCard, as set in Run.

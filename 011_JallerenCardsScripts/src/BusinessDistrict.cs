@@ -1,7 +1,5 @@
 using System;
-using Jalleren.Content.Cards;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Quests;
 using Jalleren.Core.World;
 
 namespace Jalleren.Cards.Scripts;

@@ -2,7 +2,6 @@ using System;
 using Jalleren.Content.Formats.World;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Navigation;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -32,8 +31,8 @@ public sealed class CaravanUnderAttack : Card
         menu.Popup = () => c.SaintPopupChanceHint();
 
         return menu.Run(
-            new(_ => ChargeIntoTheFray(c), () => OptionHint.Say("Enter Combat", -2), preview: null), // A
-            new(_ => PrayForTheMerchants(c), () => OptionHint.Say("XXX Saint % success msg XXX.", -2), preview: null), // P
+            new(_ => ChargeIntoTheFray(c), () => OptionHint.Say("Enter Combat", -2), popup: null), // A
+            new(_ => PrayForTheMerchants(c), () => OptionHint.Say("XXX Saint % success msg XXX.", -2), popup: null), // P
             new(
                 _ =>
                     {
@@ -44,14 +43,14 @@ public sealed class CaravanUnderAttack : Card
                         c.LeaveForTheMap();
                     },
                 () => OptionHint.Say("Success is assured.", c.Leader),
-                preview: null), // Continue
-            new(_ => c.PassHours(0), preview: null),
-            new(_ => c.PassHours(0), preview: null),
-            new(_ => c.PassHours(0), preview: null),
-            new(_ => c.PassHours(0), preview: null),
-            new(_ => c.PassHours(0), preview: null),
-            new(_ => c.PassHours(0), preview: null),
-            new(_ => c.PassHours(0), preview: null)); // Cancel
+                popup: null), // Continue
+            new(_ => c.PassHours(0), popup: null),
+            new(_ => c.PassHours(0), popup: null),
+            new(_ => c.PassHours(0), popup: null),
+            new(_ => c.PassHours(0), popup: null),
+            new(_ => c.PassHours(0), popup: null),
+            new(_ => c.PassHours(0), popup: null),
+            new(_ => c.PassHours(0), popup: null)); // Cancel
     }
 
     /// <summary>The merchants' reward: a purse of coins and a trade item.</summary>

@@ -1,6 +1,7 @@
 using System.Linq;
 using Jalleren.Core;
 using Jalleren.Core.Characters;
+using Attribute = Jalleren.Core.Characters.Attribute;
 using Jalleren.Core.Events;
 using Jalleren.Core.Time;
 using Jalleren.Core.World;

@@ -1,6 +1,4 @@
 using System;
-using Jalleren.Content.Cards;
-using Jalleren.Core.Cards;
 using Jalleren.Core.Economy;
 using Jalleren.Core.World;
 

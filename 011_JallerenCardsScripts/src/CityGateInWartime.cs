@@ -1,6 +1,5 @@
 using System;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Engine.Random;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,5 +1,4 @@
 using Jalleren.Cards;
-using Jalleren.Cards.Menu;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -33,16 +32,16 @@ public sealed class CityNews : Card
         }
 
         return menu.Run([
-            new MenuLine(_ => GoOn(c, ReadNotices, letTimePass: true), Assured, speaker: null),
-            new MenuLine(_ => GoOn(c, AskAboutTheEmpire, letTimePass: true), Assured, speaker: null),
-            new MenuLine(_ => GoOn(c, Politics, letTimePass: false), Assured, speaker: null),
-            new MenuLine(_ => GoOn(c, SpecialJobs, letTimePass: false), Assured, speaker: null),
-            new MenuLine(_ => GoOn(c, Politics, letTimePass: false), Assured, speaker: null),
-            new MenuLine(_ => { }, Assured, speaker: null),
-            new MenuLine(_ => { }, Assured, speaker: null),
-            new MenuLine(_ => { }, Assured, speaker: null),
-            new MenuLine(_ => { }, Assured, speaker: null),
-            new MenuLine(_ => { c.PassHours(0); c.Next = c.SavedCard; }, Assured, speaker: null),
+            new MenuLine(_ => GoOn(c, ReadNotices, letTimePass: true), Assured, popup: null),
+            new MenuLine(_ => GoOn(c, AskAboutTheEmpire, letTimePass: true), Assured, popup: null),
+            new MenuLine(_ => GoOn(c, Politics, letTimePass: false), Assured, popup: null),
+            new MenuLine(_ => GoOn(c, SpecialJobs, letTimePass: false), Assured, popup: null),
+            new MenuLine(_ => GoOn(c, Politics, letTimePass: false), Assured, popup: null),
+            new MenuLine(_ => { }, Assured, popup: null),
+            new MenuLine(_ => { }, Assured, popup: null),
+            new MenuLine(_ => { }, Assured, popup: null),
+            new MenuLine(_ => { }, Assured, popup: null),
+            new MenuLine(_ => { c.PassHours(0); c.Next = c.SavedCard; }, Assured, popup: null),
         ]);
     }
 

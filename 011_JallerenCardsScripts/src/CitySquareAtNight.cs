@@ -2,14 +2,9 @@ namespace Jalleren.Cards.Scripts;
 
 using System;
 
-using Jalleren.Core.Evolution;
-using Jalleren.Core.Combat;
 using Jalleren.Core.World;
-using Jalleren.Core.Spells;
-using Jalleren.Core.Sim;
 using Jalleren.Core.Events;
 using Jalleren.Core.Economy;
-using Jalleren.Content.Population;
 
 /// <summary>
 /// The City Square after dark, with the watch out.

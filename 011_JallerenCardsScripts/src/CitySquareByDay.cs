@@ -1,6 +1,4 @@
 using System;
-using Jalleren.Content.Definitions.Maps;
-using Jalleren.Core.Domain.Mechanics;
 
 namespace Jalleren.Cards.Scripts;
 

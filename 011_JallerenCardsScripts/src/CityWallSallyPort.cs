@@ -1,10 +1,5 @@
 using Jalleren.Core.Characters;
-using Jalleren.Core.Combat;
-using Jalleren.Core.Engine;
-using Jalleren.Core.Inventory;
-using Jalleren.Core.Random;
 using Jalleren.Core.Time;
-using static Jalleren.Core.Text.Messages;
 
 namespace Jalleren.Cards.Scripts;
 

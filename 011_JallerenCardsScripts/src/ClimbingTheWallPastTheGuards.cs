@@ -1,5 +1,4 @@
 using Jalleren.Cards;
-using Jalleren.Cards.Menu;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -70,17 +69,17 @@ public sealed class ClimbingTheWallPastTheGuards : Card
         }
 
         return menu.Run([
-            new MenuLine(chance => ClimbWithARope(c, chance), () => BestClimberHint(c), speaker: null),
-            new MenuLine(chance => ClimbAlone(c, chance), () => WeakestClimberHint(c), speaker: null),
+            new MenuLine(chance => ClimbWithARope(c, chance), () => BestClimberHint(c), popup: null),
+            new MenuLine(chance => ClimbAlone(c, chance), () => WeakestClimberHint(c), popup: null),
             new MenuLine(_ =>
             {
                 c.PassHours(0);
                 c.Next = Outside(c);
-            }, OptionHint.Saying("Success is assured.", -2), speaker: null),
-            new MenuLine(_ => LeaveForTheWilderness(c), OptionHint.Saying("Success is assured.", -2), speaker: null),
+            }, OptionHint.Saying("Success is assured.", -2), popup: null),
+            new MenuLine(_ => LeaveForTheWilderness(c), OptionHint.Saying("Success is assured.", -2), popup: null),
             new MenuLine(_ => LeaveForTheWilderness(c),
-                () => new OptionHint(-1, "Success is assured.", c.Leader), speaker: null),
-            new MenuLine(_ => LeaveForTheWilderness(c), OptionHint.Saying("Success is assured.", -2), speaker: null),
+                () => new OptionHint(-1, "Success is assured.", c.Leader), popup: null),
+            new MenuLine(_ => LeaveForTheWilderness(c), OptionHint.Saying("Success is assured.", -2), popup: null),
             GiveUp(c),
             GiveUp(c),
             GiveUp(c),
@@ -91,7 +90,7 @@ public sealed class ClimbingTheWallPastTheGuards : Card
     private static MenuLine GiveUp(CardContext c) => new(
         _ => LeaveForTheWilderness(c),
         () => new OptionHint(100, "Success is assured.", c.Leader),
-        speaker: null);
+        popup: null);
 
     /// <summary>
     /// Average of twice agility and stealth skill, with integer division. For example, agility 20

@@ -1,5 +1,4 @@
 using Jalleren.Core.Economy;
-using Jalleren.Core.Engine.Random;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -53,7 +53,7 @@ public sealed class ClothmakersStreet_Cloth00 : Card
             if (Flag(c, AskedMasters)) meet = OptionState.Shown;
             // Sneaking and the diversion both mark TriedToSneak, so one try at either disables
             // both for later visits.
-            if (Flag(c, TriedToSneak)) sneak = items = OptionState.Disabled;
+            if (Flag(c, TriedToSneak)) sneak = items = OptionState.Shown;
             if (Flag(c, HasProof)) reveal = OptionState.Enabled;
         }
         // The ask hint adds StandingSeen to its chance. RevealTheSecret lowers it and writes it
@@ -76,21 +76,21 @@ public sealed class ClothmakersStreet_Cloth00 : Card
         c.Next = Number;
         return menu.Run(
             // 0 — barter.
-            new MenuLine(run: () => { c.Barter(8, 67108864L, null); c.PassHours(1); c.Next = ThisStreet(c); }),
+            new MenuLine(choose: () => { c.Barter(8, 67108864L, null); c.PassHours(1); c.Next = ThisStreet(c); }),
             // 1 — ask about the guild.
-            new MenuLine(run: (i) => AskAboutTheGuild(c, menu, i), hint: () => AskChance(c)),
+            new MenuLine(choose: (i) => AskAboutTheGuild(c, menu, i), hint: () => AskChance(c)),
             // 2 — request a meeting with the masters.
-            new MenuLine(run: (i) => RequestMeeting(c, menu, i), hint: () => MeetingChance(c)),
+            new MenuLine(choose: (i) => RequestMeeting(c, menu, i), hint: () => MeetingChance(c)),
             // 3 — reveal whatever is held against the guild.
-            new MenuLine(run: (i) => RevealTheSecret(c, i), hint: () => RevealChance(c)),
+            new MenuLine(choose: (i) => RevealTheSecret(c, i), hint: () => RevealChance(c)),
             // 4 — sneak into the guild's home.
-            new MenuLine(run: (i) => SneakIn(c, i), hint: () => SneakChance(c)),
+            new MenuLine(choose: (i) => SneakIn(c, i), hint: () => SneakChance(c)),
             // 5 — create a diversion.
-            new MenuLine(run: (i) => CreateADiversion(c, i), chosen: OptionHint.Saying("Select a person and a potion.", -2), hint: () => DiversionChance(c, c.MenuSlot)),
+            new MenuLine(choose: (i) => CreateADiversion(c, i), hint: OptionHint.Saying("Select a person and a potion.", -2), popup: () => DiversionChance(c, c.MenuSlot)),
             // 6 — go away.
-            new MenuLine(run: () => { c.PassHours(0); c.Next = Back; }),
-            new MenuLine(run: () => c.PassHours(0)),
-            new MenuLine(run: () => { c.PassHours(0); c.Next = Back; }));
+            new MenuLine(choose: () => { c.PassHours(0); c.Next = Back; }),
+            new MenuLine(choose: () => c.PassHours(0)),
+            new MenuLine(choose: () => { c.PassHours(0); c.Next = Back; }));
     }
 
     private static int ThisStreet(CardContext c) => c.IsDaylight ? CardNumber : ClothmakersAtNight;

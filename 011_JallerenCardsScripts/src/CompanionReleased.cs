@@ -1,5 +1,4 @@
 using Jalleren.Core.Characters;
-using Jalleren.Core.Resolvers;
 
 namespace Jalleren.Cards.Scripts;
 /// <summary>

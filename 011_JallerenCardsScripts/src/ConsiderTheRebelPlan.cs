@@ -1,6 +1,5 @@
 using Jalleren.Core;
 using Jalleren.Core.Events;
-using Jalleren.Core.State;
 
 namespace Jalleren.Cards.Scripts;
 

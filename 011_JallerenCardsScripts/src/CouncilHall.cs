@@ -1,12 +1,6 @@
 using Jalleren.Core.Characters;
-using Jalleren.Core.Combat;
-using Jalleren.Core.Commerce;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Engine;
-using Jalleren.Core.Inventory;
 using Jalleren.Core.Time;
-using Jalleren.Core.Tuning;
-using static Jalleren.Core.Text.Messages;
 
 namespace Jalleren.Cards.Scripts;
 

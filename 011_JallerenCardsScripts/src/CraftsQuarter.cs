@@ -130,7 +130,7 @@ public sealed class CraftsQuarter : Card
 	/// stealth minus local price), clamped to 1..99. For example, 30 + (40 - 50) = 20.
 	/// </summary>
 	private static MenuLine Visit(CardContext c, Func<int> shop, bool roused) => new(
-		act: chance =>
+		choose: chance =>
 		{
 			// Rousing the proprietor at night takes an hour.
 			if (roused && !c.IsDaylight)

@@ -45,35 +45,35 @@ public sealed class CultAltarOnTheHill : Card
         menu[2] = c.SaintsUsable();
 
         return menu.Run([
-            new MenuLine(Action: () =>
+            new MenuLine(choose: () =>
             {
                 // A failed defacing leaves the option shown but not selectable for the rest of
                 // this visit.
                 if (!DefaceTheAltar(c, DefaceChance(c).Chance)) menu[0] = OptionState.Shown;
-            }, Hint: () => DefaceChance(c)),
-            new MenuLine(Action: (int chance) => BurnOutTheTaint(c, chance),
-                Hint: OptionHint.Saying("Select a person and a potion."),
-                Popup: () => PotionHint(c, c.MenuMember, c.MenuSlot)),
-            new MenuLine(Action: () => CallASaint(c), Hint: OptionHint.Saying("Select a person and a saint."),
-                Popup: c.SaintPopupHint),
-            new MenuLine(Action: () =>
+            }, hint: () => DefaceChance(c)),
+            new MenuLine(choose: (int chance) => BurnOutTheTaint(c, chance),
+                hint: OptionHint.Saying("Select a person and a potion."),
+                popup: () => PotionHint(c, c.MenuMember, c.MenuSlot)),
+            new MenuLine(choose: () => CallASaint(c), hint: OptionHint.Saying("Select a person and a saint."),
+                popup: c.SaintPopupHint),
+            new MenuLine(choose: () =>
             {
                 // Disabled before the roll, so the relic can be tried only once per visit,
                 // whatever the result.
                 menu[3] = OptionState.Shown;
                 LayARelic(c, RelicChance(c).Chance);
-            }, Hint: () => RelicChance(c)),
-            new MenuLine(Action: () =>
+            }, hint: () => RelicChance(c)),
+            new MenuLine(choose: () =>
             {
                 if (!CallForthTheDemon(c, DemonChance(c).Chance))
                 {
                     menu[4] = OptionState.Shown;
                 }
-            }, Hint: () => DemonChance(c)),
-            new MenuLine(Action: () =>
+            }, hint: () => DemonChance(c)),
+            new MenuLine(choose: () =>
             {
                 c.Next = 12;
-            }, Hint: OptionHint.Saying("Success is assured.")),
+            }, hint: OptionHint.Saying("Success is assured.")),
         ]);
     }
 

@@ -34,36 +34,36 @@ public sealed class CultistSacrifice : Card
         menu[6] = c.SaintsUsable();
 
         return menu.Run([
-            new MenuLine(Action: () => BearYourFate(c),
-                Hint: OptionHint.Saying("Success is assured.")),
-            new MenuLine(Action: (int chance) => BegForMercy(c, chance),
-                Hint: () => MercyChance(c)),
-            new MenuLine(Action: () =>
+            new MenuLine(choose: () => BearYourFate(c),
+                hint: OptionHint.Saying("Success is assured.")),
+            new MenuLine(choose: (int chance) => BegForMercy(c, chance),
+                hint: () => MercyChance(c)),
+            new MenuLine(choose: () =>
             {
                 if (!BribeACultist(c, BribeChance(c).Chance))
                 {
                     menu[2] = OptionState.Shown;
                 }
-            }, Hint: () => BribeChance(c)),
-            new MenuLine(Action: () =>
+            }, hint: () => BribeChance(c)),
+            new MenuLine(choose: () =>
             {
                 if (!BreakTheRopes(c, StrengthChance(c).Chance))
                 {
                     menu[3] = OptionState.Shown;
                 }
-            }, Hint: () => StrengthChance(c)),
-            new MenuLine(Action: () =>
+            }, hint: () => StrengthChance(c)),
+            new MenuLine(choose: () =>
             {
                 if (!CutTheRopes(c, NimblenessChance(c).Chance))
                 {
                     menu[4] = OptionState.Shown;
                 }
-            }, Hint: () => NimblenessChance(c)),
-            new MenuLine(Action: (int chance) => SlipOutAPotion(c, chance),
-                Hint: OptionHint.Saying("Select a person and a potion."),
-                Popup: () => PotionHint(c, c.MenuMember)),
-            new MenuLine(Action: () => CallOnASaint(c), Hint: OptionHint.Saying("Select a person and a saint."),
-                Popup: c.SaintPopupHint),
+            }, hint: () => NimblenessChance(c)),
+            new MenuLine(choose: (int chance) => SlipOutAPotion(c, chance),
+                hint: OptionHint.Saying("Select a person and a potion."),
+                popup: () => PotionHint(c, c.MenuMember)),
+            new MenuLine(choose: () => CallOnASaint(c), hint: OptionHint.Saying("Select a person and a saint."),
+                popup: c.SaintPopupHint),
         ]);
     }
 

@@ -1,6 +1,4 @@
 using System;
-using Jalleren.Core.Entities;
-using Jalleren.Core.Engine.Cards;
 using LocationType = Jalleren.Core.World.Location;
 
 namespace Jalleren.Cards.Scripts;

@@ -1,13 +1,8 @@
 // Card 31 — the docks: paid passage to the city's ports, a private passage
 // out of the city, or back into the streets.
-using Jalleren.Cards.Flow;
-using Jalleren.Cards.Text;
-using Jalleren.Cards.Text.Substitutions;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Random;
 using Jalleren.Core.Time;
-using Jalleren.Core.Travel;
 
 namespace Jalleren.Cards.Scripts;
 

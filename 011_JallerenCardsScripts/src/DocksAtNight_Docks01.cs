@@ -1,10 +1,7 @@
 // Card 32 — the docks at night: a reduced menu with picture 68, where the
 // party may try to swim away.
-using Jalleren.Cards.Flow;
-using Jalleren.Cards.Text;
-using Jalleren.Cards.Text.Substitutions;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Travel;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Cards.Scripts;
 

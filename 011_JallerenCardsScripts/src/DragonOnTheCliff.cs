@@ -1,6 +1,4 @@
-using Jalleren.Core.Badge;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Engine;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,7 +1,4 @@
 using Jalleren.Cards;
-using Jalleren.Cards.Integration;
-using Jalleren.Core.Engine.Screens;
-using Jalleren.Core.Engine.Triggers;
 
 namespace Jalleren.Cards.Scripts;
 

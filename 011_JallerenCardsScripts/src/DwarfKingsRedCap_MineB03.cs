@@ -1,8 +1,5 @@
 using System;
 using Jalleren.Cards;
-using Jalleren.Cards.Integration;
-using Jalleren.Core.Engine.Screens;
-using Jalleren.Core.Engine.Triggers;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,4 +1,5 @@
 using System;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Cards.Scripts
 {

@@ -1,7 +1,4 @@
-using Jalleren.Core.Combat;
-using Jalleren.Core.Data;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Relations;
 using Jalleren.Core.World;
 
 namespace Jalleren.Cards.Scripts;

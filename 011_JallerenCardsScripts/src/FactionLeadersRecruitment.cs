@@ -1,7 +1,6 @@
 using System;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Engine;
 using Jalleren.Core.Events;
 
 namespace Jalleren.Cards.Scripts;

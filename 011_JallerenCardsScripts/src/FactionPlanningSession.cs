@@ -1,6 +1,4 @@
 using System;
-using Jalleren.Core.Engine.Random;
-using Jalleren.Core.Engine.Vm;
 
 namespace Jalleren.Cards.Scripts;
 

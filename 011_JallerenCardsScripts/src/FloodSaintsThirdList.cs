@@ -1,5 +1,4 @@
 using Jalleren.Core.Characters;
-using Jalleren.Core.Content.Cards;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -79,19 +79,19 @@ public sealed class Footpads : Card
         c.Next = Number;
         int result = menu.Run(
             // 0 — hand over the goods.
-            new MenuLine(run: () => HandOverTheGoods(c), hint: () => OptionHint.Say("You can always encounter the unknown", c.Leader)),
+            new MenuLine(choose: () => HandOverTheGoods(c), hint: () => OptionHint.Say("You can always encounter the unknown", c.Leader)),
             // 1 — talk your way out.
-            new MenuLine(run: (i) => TalkYourWayOut(c, i, onTheRoad), hint: () => TalkChance(c, onTheRoad)),
+            new MenuLine(choose: (i) => TalkYourWayOut(c, i, onTheRoad), hint: () => TalkChance(c, onTheRoad)),
             // 2 — face down the blade.
-            new MenuLine(run: (i) => FaceThemDown(c, i, onTheRoad), hint: () => WeaponChance(c)),
+            new MenuLine(choose: (i) => FaceThemDown(c, i, onTheRoad), hint: () => WeaponChance(c)),
             // 3 — call upon a saint.
-            new MenuLine(run: (_) => CallUponASaint(c, onTheRoad), chosen: OptionHint.Saying("Select a person and a saint.", -2), hint: () => SaintChance(c)),
+            new MenuLine(choose: (_) => CallUponASaint(c, onTheRoad), hint: OptionHint.Saying("Select a person and a saint.", -2), popup: () => SaintChance(c)),
             // 4 — run away.
-            new MenuLine(run: (i) => RunAway(c, i, onTheRoad), hint: () => RunChance(c)),
+            new MenuLine(choose: (i) => RunAway(c, i, onTheRoad), hint: () => RunChance(c)),
             // 5 — use an item (off on the road).
-            new MenuLine(run: (_) => ThrowAPotion(c), chosen: OptionHint.Saying("Select a person and a potion.", -2), hint: () => PotionHint(c)),
+            new MenuLine(choose: (_) => ThrowAPotion(c), hint: OptionHint.Saying("Select a person and a potion.", -2), popup: () => PotionHint(c)),
             // 6 — enter combat.
-            new MenuLine(run: () => Fight(c, false), chosen: OptionHint.Saying("Enter Combat", -2)));
+            new MenuLine(choose: () => Fight(c, false), hint: OptionHint.Saying("Enter Combat", -2)));
 
         // On the road, whatever the chosen line set, the card always ends on the overland map.
         if (onTheRoad)

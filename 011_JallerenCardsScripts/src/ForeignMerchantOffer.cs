@@ -1,9 +1,5 @@
 using System.Linq;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Commerce;
-using Jalleren.Core.Engine;
-using Jalleren.Core.Inventory;
-using static Jalleren.Core.Text.Messages;
 
 namespace Jalleren.Cards.Scripts;
 

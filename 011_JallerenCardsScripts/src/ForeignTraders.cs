@@ -1,3 +1,5 @@
+using Attribute = Jalleren.Core.Characters.Attribute;
+
 namespace Jalleren.Cards.Scripts;
 
 /// <summary>
@@ -21,7 +23,7 @@ public sealed class ForeignTraders : Card
         c.SetCardSaints();
         c.SetCardItems();
 
-        var menu = Menu(c, helpText: 0);
+        var menu = Menu(c, 0);
         // Only these indices are enabled. The empty placeholder lines keep every other line at its
         // position.
         menu.Enable(0, 1, 3, 7, 8, 9);

@@ -1,8 +1,6 @@
 // Card 28 — the fortress at night: back to the streets or the city square.
 // Card wants: (nothing).
 // Card provides: (nothing).
-using Jalleren.Cards.Flow;
-using Jalleren.Cards.Text;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -91,7 +91,7 @@ public sealed class FortressByDay : Card
 			new MenuLine(
 				_ => this.CallUponASaint(c),
 				hint: OptionHint.Saying("Select a person and a saint."),
-				hint2: () => SaintChance(c)),
+				popup: () => SaintChance(c)),
 			Idle(c, () => OptionHint.Say("Success is assured.")),
 			Idle(c, () => OptionHint.Say("Success is assured.")),
 			Idle(c, () => OptionHint.Say("Success is assured.")),

@@ -1,6 +1,5 @@
 using System;
 
-using Jalleren.Cards.Runtime;
 using Jalleren.Core.Economy;
 
 namespace Jalleren.Cards.Scripts;

@@ -1,6 +1,4 @@
 using Jalleren.Core.Economy;
-using Jalleren.Core.Engine.Cards;
-using Jalleren.Core.Engine.Cards.Texts;
 using Jalleren.Core.Events;
 using Jalleren.Core.Time;
 

@@ -1,5 +1,4 @@
 using System;
-using Jalleren.Core.Engine.Cards;
 
 namespace Jalleren.Cards.Scripts;
 

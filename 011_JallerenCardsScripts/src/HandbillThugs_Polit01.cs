@@ -1,7 +1,5 @@
 using System;
 using Jalleren.Cards;
-using Jalleren.Content.Art;
-using Jalleren.Core.Script;
 using Jalleren.Core.World;
 
 namespace Jalleren.Cards.Scripts;

@@ -1,4 +1,3 @@
-using Jalleren.Cards.Runtime;
 using Jalleren.Core.Economy;
 using Jalleren.Core.Events;
 

@@ -1,5 +1,4 @@
 using System;
-using Jalleren.Content.Text;
 using Jalleren.Core.Events;
 
 namespace Jalleren.Cards.Scripts;

@@ -1,5 +1,5 @@
 using System;
-using Jalleren.Core.Resolvers;
+using Jalleren.Core.Characters;
 
 namespace Jalleren.Cards.Scripts;
 /// <summary>

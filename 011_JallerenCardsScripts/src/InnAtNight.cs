@@ -1,12 +1,9 @@
 // Card 30 — the inn at night; the night counterpart to card 29.
 // Card wants: (nothing).
 // Card provides: (nothing).
-using Jalleren.Cards.Flow;
-using Jalleren.Cards.Text;
-using Jalleren.Cards.Text.Substitutions;
 using Jalleren.Core.Characters;
+using Attribute = Jalleren.Core.Characters.Attribute;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Travel;
 
 namespace Jalleren.Cards.Scripts;
 

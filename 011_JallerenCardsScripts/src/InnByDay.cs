@@ -1,10 +1,7 @@
 // Card 29 — the inn by day; the day counterpart to card 30.
-using Jalleren.Cards.Flow;
-using Jalleren.Cards.Text;
-using Jalleren.Cards.Text.Substitutions;
 using Jalleren.Core.Characters;
+using Attribute = Jalleren.Core.Characters.Attribute;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Travel;
 
 namespace Jalleren.Cards.Scripts;
 

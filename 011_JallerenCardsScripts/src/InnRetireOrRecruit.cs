@@ -21,7 +21,7 @@ public sealed class InnRetireOrRecruit : Card
     {
         Show(c, Picture);
         c.Next = CardNumber;
-        CardMenu menu = Menu(c, magicSkillColumn: 0);
+        CardMenu menu = Menu(c, 0);
         menu.Enable(0, 9);
         // With four or more present, the find line is set Shown rather than Enabled.
         if (c.PresentCount() >= 4)

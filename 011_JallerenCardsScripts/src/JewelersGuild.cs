@@ -28,7 +28,7 @@ public sealed class JewelersGuild : Card
         if (!c.Events.QuestAt(PoliticsQuest, c.Here))
         {
             // Without the politics quest in this city, options 0 and 6 are the only enabled ones.
-            evening[1] = evening[2] = evening[3] = evening[4] = evening[5] = OptionState.NotShown;
+            evening[1] = evening[2] = evening[3] = evening[4] = evening[5] = OptionState.Hidden;
         }
         else
         {
@@ -40,7 +40,7 @@ public sealed class JewelersGuild : Card
             if ((Fact(c, 9) & -128) != 0) { evening[3] = OptionState.Enabled; }
             // This must come after the fact 5 check. When the streets fact names the guild, both
             // sneaking options stay hidden even if fact 5 is set.
-            if (c.Events.FactValue(PoliticsQuest, CityStreets, c.Here) == Guild) { evening[4] = evening[5] = OptionState.NotShown; }
+            if (c.Events.FactValue(PoliticsQuest, CityStreets, c.Here) == Guild) { evening[4] = evening[5] = OptionState.Hidden; }
         }
 
         // The hint lambdas capture this local. The accusation lowers it by ref, so later hints in

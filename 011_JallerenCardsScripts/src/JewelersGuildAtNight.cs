@@ -32,7 +32,7 @@ public sealed class JewelersGuildAtNight : Card
         if (!c.Events.QuestAt(PoliticsQuest, c.Here))
         {
             // Without the politics quest, option 9 is the only enabled one left.
-            menu[1] = menu[2] = menu[3] = menu[4] = menu[5] = menu[6] = OptionState.NotShown;
+            menu[1] = menu[2] = menu[3] = menu[4] = menu[5] = menu[6] = OptionState.Hidden;
         }
         else if ((Fact(c, 11) & -128) != 0) { menu[6] = OptionState.Shown; }
 

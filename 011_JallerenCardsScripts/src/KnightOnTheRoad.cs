@@ -1,3 +1,6 @@
+using Jalleren.Core.Characters;
+using Attribute = Jalleren.Core.Characters.Attribute;
+
 namespace Jalleren.Cards.Scripts;
 
 /// <summary>
@@ -19,7 +22,7 @@ public sealed class KnightOnTheRoad : Card
     {
         Show(c, Picture);
         c.Next = Number;
-        var menu = Menu(c, helpText: 0);
+        var menu = Menu(c, 0);
         menu.Enable(1, 2, 4);
         // Each PartyMax call leaves its pick in c.BestMember, so the result is copied before the
         // next call overwrites it.

@@ -1,10 +1,6 @@
 using System;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Cards;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Encounters;
-using Jalleren.Core.Engine;
-using Jalleren.Core.UI;
 using Jalleren.Core.Randomness;
 
 namespace Jalleren.Cards.Scripts;

@@ -1,4 +1,3 @@
-using Jalleren.Cards.Scripting;
 using Jalleren.Core.Characters;
 
 namespace Jalleren.Cards.Scripts;

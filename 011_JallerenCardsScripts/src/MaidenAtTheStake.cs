@@ -1,5 +1,3 @@
-using Jalleren.Core.Features.Cards.Context;
-using Jalleren.Core.Features.Game.World;
 
 namespace Jalleren.Cards.Scripts;
 

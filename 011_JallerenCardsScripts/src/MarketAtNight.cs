@@ -1,12 +1,9 @@
 using System;
-using Jalleren.Content.Cards;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
 using Jalleren.Core.Events;
-using Jalleren.Core.Geography;
 using Jalleren.Core.Items;
 using Jalleren.Core.Randomness;
-using Jalleren.Core.Tactics;
 using Jalleren.Core.World;
 
 namespace Jalleren.Cards.Scripts;

@@ -3,12 +3,8 @@ namespace Jalleren.Cards.Scripts;
 using System;
 
 using Jalleren.Core.Events;
-using Jalleren.Core.Sim;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Spells;
 using Jalleren.Core.World;
-using Jalleren.Core.Combat;
-using Jalleren.Core.Catalog;
 
 /// <summary>
 /// Card 21, the Marketplace: jobs from shops, foreign traders, a herbalist,

@@ -1,4 +1,3 @@
-using Jalleren.Cards.Engine;
 using Jalleren.Core.Characters;
 
 namespace Jalleren.Cards.Scripts;

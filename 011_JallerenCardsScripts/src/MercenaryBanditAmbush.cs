@@ -1,6 +1,5 @@
 using System;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Navigation;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -71,7 +70,7 @@ public sealed class MercenaryBanditAmbush : Card
             new(
                 p => TalkYourWayPast(c, p),
                 () => TalkHint(c),
-                preview: null), // T
+                popup: null), // T
             new(
                 p => FlushThemOut(c, p),
                 () => OptionHint.Say("Of course the potion will work!", -2),
@@ -79,19 +78,19 @@ public sealed class MercenaryBanditAmbush : Card
             new(
                 _ => PrayForPeacefulPassage(c),
                 () => OptionHint.Say("Select a person and a saint.", -2),
-                preview: null), // P
+                popup: null), // P
             new(
                 _ => Surrender(c),
                 () => OptionHint.Say("Success is assured.", -2),
-                preview: null), // S
+                popup: null), // S
             new(
                 p => SneakAway(c, menu, p),
                 () => OptionHint.ChanceOf(Math.Clamp(c.PartyAverageEffectiveAgility() + c.PartyAverageSkill(18) * 2, 1, 99), -2),
-                preview: null), // Sn
-            new(_ => Fight(c, warned: false), () => OptionHint.Say("Success is assured.", -2), preview: null), // Fi
-            new(_ => { }, preview: null),                                  // overflow
-            new(_ => { }, preview: null),                                  // overflow
-            new(_ => { }, preview: null));                                 // Cancel
+                popup: null), // Sn
+            new(_ => Fight(c, warned: false), () => OptionHint.Say("Success is assured.", -2), popup: null), // Fi
+            new(_ => { }, popup: null),                                  // overflow
+            new(_ => { }, popup: null),                                  // overflow
+            new(_ => { }, popup: null));                                 // Cancel
     }
 
     private static OptionHint Unknown() => OptionHint.Say("You can always encounter the unknown", -2);
@@ -127,7 +126,7 @@ public sealed class MercenaryBanditAmbush : Card
         {
             Card.ShowPicture(c, RoadPicture);
             c.Screen.Text(2, TextFrame.OnPicture);
-            c.PracticeSkill(c.Variables.Chosen[0], 10, 1, maxTries: 10, consolation: 0);
+            c.PracticeSkill(c.Variables.Chosen[0], 10, 1, percent: 10, level: 0);
             c.LeaveForTheMap();
         }
         else
@@ -218,13 +217,13 @@ public sealed class MercenaryBanditAmbush : Card
             c.PassHours(c.HoursUntil(18));
             Card.ShowPicture(c, CampPicture);
             c.Screen.Text(12, TextFrame.OnPicture);
-            c.PracticeSkill(-2, 18, 1, maxTries: 10, consolation: 0);
+            c.PracticeSkill(-2, 18, 1, percent: 10, level: 0);
             c.LeaveForTheMap();
         }
         else
         {
             Show(c, AmbushPicture);
-            c.PracticeSkill(-2, 18, 0, maxTries: 10, consolation: 0);
+            c.PracticeSkill(-2, 18, 0, percent: 10, level: 0);
             // After a failed sneak the menu is rebuilt as an ambush, but Talk is offered here
             // where the initial ambush hides it.
             menu[1] = OptionState.Enabled; // T

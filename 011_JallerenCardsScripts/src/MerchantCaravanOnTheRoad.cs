@@ -1,5 +1,4 @@
 using Jalleren.Core.Characters;
-using Jalleren.Core.Combat;
 
 namespace Jalleren.Cards.Scripts;
 

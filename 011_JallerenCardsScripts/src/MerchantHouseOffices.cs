@@ -1,6 +1,5 @@
 using System;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Navigation;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -58,17 +57,17 @@ public sealed class MerchantHouseOffices : Card
         menu.Popup = () => c.MemberPopupHint("Success is assured.");
 
         return menu.Run(
-            new(p => PickTheLock(c, menu, p), () => PickHint(c), preview: null),
-            new(p => UseEaterWater(c, menu, p), () => EaterWaterHint(c), preview: null),
+            new(p => PickTheLock(c, menu, p), () => PickHint(c), popup: null),
+            new(p => UseEaterWater(c, menu, p), () => EaterWaterHint(c), popup: null),
             new(p => UseAThunderbolt(c, menu, p), () => OptionHint.ChanceOf(
                     Math.Clamp(c.ItemQuality(-2, Thunderbolt) + c.PartyMaxSkill(14) * 2, 1, EaterWater), c.Variables.Chosen[0]),
-                preview: null),
-            new(_ => GoToTheOffice(c, menu, 0, changePicture: false), Unknown, preview: null),
-            new(_ => GoToTheOffice(c, menu, 2, changePicture: true), Unknown, preview: null),
-            new(_ => GoToTheOffice(c, menu, 1, changePicture: true), Unknown, preview: null),
-            new(_ => GoToTheOffice(c, menu, 3, changePicture: true), Unknown, preview: null),
-            new(_ => c.PassHours(0), Unknown, preview: null),
-            new(_ => Reconsider(c, menu), Unknown, preview: null),
+                popup: null),
+            new(_ => GoToTheOffice(c, menu, 0, changePicture: false), Unknown, popup: null),
+            new(_ => GoToTheOffice(c, menu, 2, changePicture: true), Unknown, popup: null),
+            new(_ => GoToTheOffice(c, menu, 1, changePicture: true), Unknown, popup: null),
+            new(_ => GoToTheOffice(c, menu, 3, changePicture: true), Unknown, popup: null),
+            new(_ => c.PassHours(0), Unknown, popup: null),
+            new(_ => Reconsider(c, menu), Unknown, popup: null),
             new(
                 _ =>
                     {
@@ -78,7 +77,7 @@ public sealed class MerchantHouseOffices : Card
                         c.Next = c.IsDaylight ? 9 : 10;
                     },
                 Unknown,
-                preview: null));
+                popup: null));
     }
 
     private static OptionHint Unknown() => OptionHint.Say("You can always encounter the unknown", -2);
@@ -357,7 +356,7 @@ public sealed class MerchantHouseOffices : Card
                     c.Screen.Text(7, TextFrame.OnPicture);
                 }
 
-                c.PracticeSkill(-2, 15, 0, 10, consolation: -1);
+                c.PracticeSkill(-2, 15, 0, 10, level: -1);
                 FightTheGuards(c);
                 return;
             }
@@ -375,7 +374,7 @@ public sealed class MerchantHouseOffices : Card
             c.Screen.Text(3, TextFrame.OnPicture);
         }
 
-        c.PracticeSkill(-2, 15, 1, 10, consolation: -1);
+        c.PracticeSkill(-2, 15, 1, 10, level: -1);
         c.Next = 22;
     }
 

@@ -1,4 +1,5 @@
 using Jalleren.Core.Economy;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -23,7 +24,7 @@ public sealed class MerchantsOfTheCity : Card
         c.SetCardSaints();
         c.SetCardItems();
 
-        var menu = Menu(c, helpText: 0);
+        var menu = Menu(c, 0);
         menu.Enable(0, 1, 3, 7, 8, 9);
 
         return menu.Run([

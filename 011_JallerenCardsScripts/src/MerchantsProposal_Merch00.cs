@@ -27,7 +27,7 @@ public sealed class MerchantsProposal_Merch00 : Card
     /// Each call builds its own line. All ten are the same, and each replaces the Next that Run set
     /// with card 98.
     /// </summary>
-    private static MenuLine Proposal(CardContext c) => new(run: () =>
+    private static MenuLine Proposal(CardContext c) => new(choose: () =>
     {
         c.Screen.Text(0, TextFrame.OnPicture);
         c.PassHours(0);

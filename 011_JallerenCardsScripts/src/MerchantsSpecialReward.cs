@@ -24,7 +24,7 @@ public sealed class MerchantsSpecialReward : Card
     {
         Show(c, Picture);
         c.Next = CardNumber;
-        CardMenu menu = Menu(c, magicSkillColumn: 0);
+        CardMenu menu = Menu(c, 0);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
         // The popup stores the hovered member in Chosen[0] so the hint text can name them.
         menu.Popup = () => ItemLineHint(c, c.MenuMember);

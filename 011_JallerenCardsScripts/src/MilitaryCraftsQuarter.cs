@@ -3,12 +3,8 @@ namespace Jalleren.Cards.Scripts;
 using System;
 
 using Jalleren.Core.Events;
-using Jalleren.Content.Population;
 using Jalleren.Core.World;
-using Jalleren.Core.Sim;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Spells;
-using Jalleren.Core.Combat;
 
 /// <summary>
 /// Card 23, the Military/Crafts Quarter: the soldiers' road, the quarter's

@@ -2,8 +2,6 @@ using System;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
 using Jalleren.Cards;
-using Jalleren.Content.Art;
-using Jalleren.Core.Script;
 using Jalleren.Core.World;
 
 namespace Jalleren.Cards.Scripts;

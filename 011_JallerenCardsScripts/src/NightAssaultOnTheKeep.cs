@@ -2,9 +2,7 @@ namespace Jalleren.Cards.Scripts;
 
 using System;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Combat;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Engine;
 
 /// <summary>
 /// Card #244 — night assault on a keep.  The party may bribe a guard,

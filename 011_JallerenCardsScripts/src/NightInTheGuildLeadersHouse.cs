@@ -2,7 +2,6 @@ using System;
 using Jalleren.Core;
 using Jalleren.Core.Events;
 using Jalleren.Core.Rules;
-using Jalleren.Core.State;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,5 +1,4 @@
 using Jalleren.Core.Events;
-using Jalleren.Core.State;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,5 +1,4 @@
 using Jalleren.Cards;
-using Jalleren.Cards.Menu;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -30,35 +29,35 @@ public sealed class OptionNotWorkingYet : Card
                 c.PassHours(0);
                 // Options 0 and 4 return to the previous card without passing time.
                 c.Next = c.PreviousCard;
-            }, () => new OptionHint(-1, "Success is assured.", c.Leader), speaker: null),
+            }, () => new OptionHint(-1, "Success is assured.", c.Leader), popup: null),
             new MenuLine(_ =>
             {
                 c.PassHours(0);
                 // Day and night variants: 6 or 8 here, and 9 or 10 in the next option.
                 c.Next = c.IsDaylight ? 6 : 8;
-            }, () => new OptionHint(-1, "Success is assured.", c.Leader), speaker: null),
+            }, () => new OptionHint(-1, "Success is assured.", c.Leader), popup: null),
             new MenuLine(_ =>
             {
                 c.PassHours(0);
                 c.Next = c.IsDaylight ? 9 : 10;
-            }, () => new OptionHint(100, "Success is assured.", c.Leader), speaker: null),
+            }, () => new OptionHint(100, "Success is assured.", c.Leader), popup: null),
             new MenuLine(_ =>
             {
                 c.PassHours(0);
                 // Option 3 goes to the city entry card no matter the time of day.
                 c.Next = CityEntry;
-            }, OptionHint.Saying("Success is assured.", -2), speaker: null),
+            }, OptionHint.Saying("Success is assured.", -2), popup: null),
             new MenuLine(_ => SorryAndBack(c),
-                () => new OptionHint(-1, "Success is assured.", c.Leader), speaker: null),
-            new MenuLine(_ => SorryAndBack(c), OptionHint.Saying("Success is assured.", -2), speaker: null),
+                () => new OptionHint(-1, "Success is assured.", c.Leader), popup: null),
+            new MenuLine(_ => SorryAndBack(c), OptionHint.Saying("Success is assured.", -2), popup: null),
             new MenuLine(_ => SorryAndBack(c),
-                () => new OptionHint(100, "Success is assured.", c.Leader), speaker: null),
+                () => new OptionHint(100, "Success is assured.", c.Leader), popup: null),
             new MenuLine(_ => SorryAndBack(c),
-                () => new OptionHint(100, "Success is assured.", c.Leader), speaker: null),
+                () => new OptionHint(100, "Success is assured.", c.Leader), popup: null),
             new MenuLine(_ => SorryAndBack(c),
-                () => new OptionHint(100, "Success is assured.", c.Leader), speaker: null),
+                () => new OptionHint(100, "Success is assured.", c.Leader), popup: null),
             new MenuLine(_ => SorryAndBack(c),
-                () => new OptionHint(100, "Success is assured.", c.Leader), speaker: null),
+                () => new OptionHint(100, "Success is assured.", c.Leader), popup: null),
         ]);
     }
 

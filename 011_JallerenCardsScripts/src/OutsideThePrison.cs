@@ -1,4 +1,3 @@
-using Jalleren.Core.Resolvers;
 
 namespace Jalleren.Cards.Scripts;
 /// <summary>

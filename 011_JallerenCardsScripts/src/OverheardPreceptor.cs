@@ -1,5 +1,3 @@
-using Jalleren.Core.Entities;
-using Jalleren.Core.Engine.Cards;
 
 namespace Jalleren.Cards.Scripts;
 

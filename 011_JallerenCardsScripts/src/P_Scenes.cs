@@ -1,8 +1,6 @@
-using Jalleren.Core.Cards;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
 using Jalleren.Core.Events;
-using Jalleren.Core.Geography;
 using Jalleren.Core.Items;
 
 namespace Jalleren.Cards.Scripts;

@@ -1,10 +1,7 @@
 using System;
 using Jalleren.Cards;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Characters.Parties;
-using Jalleren.Core.Domain;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Names;
 using Jalleren.Core.World;
 
 namespace Jalleren.Cards.Scripts;

@@ -23,7 +23,7 @@ public abstract class PlaceholderScene : Card
         {
             // Copied into per-iteration locals because a for-loop variable is shared by all the
             // lambdas that capture it.
-            var frame = i == 0 ? TextFrame.OnPicture : TextFrame.InText;
+            var frame = i == 0 ? TextFrame.OnPicture : TextFrame.BlankPage;
             // Options 0 and 7 show a certain chance tied to the leader; the rest only show the
             // saying.
             var leaderAssured = i == 0 || i == 7;

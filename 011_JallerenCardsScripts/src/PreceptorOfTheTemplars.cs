@@ -1,7 +1,5 @@
 using System;
-using Jalleren.Content.Text;
 using Jalleren.Core;
-using Jalleren.Core.Battle;
 using Jalleren.Core.Events;
 
 namespace Jalleren.Cards.Scripts;

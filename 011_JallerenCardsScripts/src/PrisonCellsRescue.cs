@@ -1,6 +1,5 @@
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Resolvers;
 
 namespace Jalleren.Cards.Scripts;
 /// <summary>

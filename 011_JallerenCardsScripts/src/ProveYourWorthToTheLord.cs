@@ -118,7 +118,7 @@ public sealed class ProveYourWorthToTheLord : Card
 
     // --- Line 1: Call on a Saint --------------------------------------------
 
-    private static void CallOnASaint(CardContext c)
+    private void CallOnASaint(CardContext c)
     {
         // -1 returns to the menu with no time passed; 0 is failure; any other value is success.
         int result = c.InvokeSaint(c.MenuMember, c.CardSaints[c.MenuEntrySlot]);
@@ -168,7 +168,7 @@ public sealed class ProveYourWorthToTheLord : Card
         return OptionHint.ChanceOf(Math.Clamp(best, 1, 99), c.Variables.Chosen[0]);
     }
 
-    private static bool ShowScholarship(CardContext c, int chance)
+    private bool ShowScholarship(CardContext c, int chance)
     {
         if (c.Random(100) <= chance)
         {

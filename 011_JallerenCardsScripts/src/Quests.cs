@@ -1,4 +1,3 @@
-using Jalleren.Content.Cards;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
 using Jalleren.Core.Events;

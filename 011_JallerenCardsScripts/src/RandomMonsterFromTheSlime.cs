@@ -22,7 +22,7 @@ public sealed class RandomMonsterFromTheSlime : Card
     {
         Show(c, Picture);
         c.Next = CardNumber;
-        CardMenu menu = Menu(c, magicSkillColumn: 0);
+        CardMenu menu = Menu(c, 0);
         menu.Enable(0, 1, 2);
         c.SetCardItems(Array.Empty<int>());
         c.SetCardSaints(Array.Empty<int>());

@@ -1,9 +1,5 @@
 using Jalleren.Core.Characters;
-using Jalleren.Core.Conversation;
-using Jalleren.Core.Display;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Engine.Cards;
-using Jalleren.Core.Engine.Combat;
 using Jalleren.Core.Randomness;
 
 namespace Jalleren.Cards.Scripts;

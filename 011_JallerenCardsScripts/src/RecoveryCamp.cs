@@ -1,6 +1,4 @@
 using System;
-using Jalleren.Content.Cards;
-using Jalleren.Core.Cards;
 using Jalleren.Core.Economy;
 
 namespace Jalleren.Cards.Scripts;
@@ -47,7 +45,7 @@ public sealed class RecoveryCamp : Card
     /// </summary>
     private static MenuLine BackOutside(CardContext c, Func<OptionHint> hint) =>
         new(
-            act: () =>
+            choose: () =>
             {
                 c.Screen.Text(0, TextFrame.OnPicture);
                 c.PassHours(0);

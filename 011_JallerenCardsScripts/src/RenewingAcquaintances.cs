@@ -1,7 +1,6 @@
 using System.Linq;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Engine;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,14 +1,8 @@
-using Jalleren.Content.Cards;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Saves;
 using Jalleren.Core.Events;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Geography;
 using Jalleren.Core.Items;
-using Jalleren.Core.Combat;
-using Jalleren.Core.Parties;
 using Jalleren.Core.Randomness;
-using Jalleren.Core.Quests;
 using Jalleren.Core.World;
 
 namespace Jalleren.Cards.Scripts;

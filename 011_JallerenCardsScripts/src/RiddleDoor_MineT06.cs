@@ -1,3 +1,5 @@
+using Attribute = Jalleren.Core.Characters.Attribute;
+
 namespace Jalleren.Cards.Scripts;
 /// <summary>
 /// Dwarf riddle door; the second answer is right.

@@ -1,4 +1,5 @@
 using Jalleren.Core.Characters;
+using Attribute = Jalleren.Core.Characters.Attribute;
 namespace Jalleren.Cards.Scripts;
 /// <summary>
 /// Dwarf riddle door; the first answer is right.

@@ -1,5 +1,6 @@
 using Jalleren.Cards;
 using Jalleren.Core.Characters;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,6 +1,5 @@
 using System;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Content.Cards;
 using Jalleren.Core.Economy;
 
 namespace Jalleren.Cards.Scripts;

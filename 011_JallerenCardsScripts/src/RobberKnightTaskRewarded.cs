@@ -1,7 +1,6 @@
 namespace Jalleren.Cards.Scripts;
 
 using System.Linq;
-using Jalleren.Core.Text;
 
 /// <summary>Robber Knight Task Rewarded</summary>
 public sealed class RobberKnightTaskRewarded : Card

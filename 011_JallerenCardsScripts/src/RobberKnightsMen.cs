@@ -1,6 +1,5 @@
 using Jalleren.Core.Characters;
 using Jalleren.Core.Events;
-using Jalleren.Core.GameText;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,5 +1,4 @@
 using Jalleren.Core.Events;
-using Jalleren.Core.GameText;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,4 +1,5 @@
-using Jalleren.Core.Features.Cards;
+using Jalleren.Core.Characters;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Cards.Scripts;
 

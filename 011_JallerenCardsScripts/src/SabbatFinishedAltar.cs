@@ -1,4 +1,4 @@
-using Jalleren.Core.Features.Cards;
+using Jalleren.Core.Characters;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,5 +1,5 @@
-using Jalleren.Core.Features.Cards;
-using Jalleren.Core.Features.Monsters.Model;
+using Jalleren.Core.Characters;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Cards.Scripts;
 

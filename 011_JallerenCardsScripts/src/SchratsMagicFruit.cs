@@ -28,7 +28,7 @@ public sealed class SchratsMagicFruit : Card
         c.Next = CardNumber;
         // Chosen[0] defaults to slot 0 until a member eats.
         c.Variables.Chosen[0] = 0;
-        CardMenu menu = Menu(c, magicSkillColumn: 0);
+        CardMenu menu = Menu(c, 0);
         menu.Enable(4);
         menu[0] = c.Status(0) == CharacterStatus.Empty ? OptionState.Hidden : OptionState.Enabled;
         menu[1] = c.Status(1) == CharacterStatus.Empty ? OptionState.Hidden : OptionState.Enabled;

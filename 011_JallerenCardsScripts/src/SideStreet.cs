@@ -1,6 +1,4 @@
 using System;
-using Jalleren.Content.Cards;
-using Jalleren.Core.Cards;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -76,7 +74,7 @@ public sealed class SideStreet : Card
 
     private MenuLine Walk(CardContext c, Func<int> place, int leastChance) =>
         new(
-            act: () =>
+            choose: () =>
             {
                 // The hint and the roll share Safety, so the odds shown are the odds used. A roll
                 // at or above the chance means trouble.

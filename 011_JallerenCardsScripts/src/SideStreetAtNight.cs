@@ -1,6 +1,4 @@
 using System;
-using Jalleren.Content.Cards;
-using Jalleren.Core.Cards;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -58,14 +56,14 @@ public sealed class SideStreetAtNight : Card
         c.Next = Number;
         var chosen = menu.Run(
             new MenuLine(
-                act: () =>
+                choose: () =>
                 {
                     if (TroubleOnTheWay(c)) MeetTrouble(c, MainStreetAtNight);
                     else c.Next = MainStreetAtNight;
                 },
                 hint: Safety),
             new MenuLine(
-                act: () =>
+                choose: () =>
                 {
                     if (TroubleOnTheWay(c)) MeetTrouble(c, c.IsDaylight ? Fortress : FortressAtNight);
                     else Arrive(c, () => c.IsDaylight ? Fortress : FortressAtNight);
@@ -77,7 +75,7 @@ public sealed class SideStreetAtNight : Card
             Slip(c, () => Business),
             Slip(c, () => c.IsDaylight ? Docks : DocksAtNight),
             new MenuLine(
-                act: () =>
+                choose: () =>
                 {
                     // Trouble is rolled before the hour passes, but the safe destination checks
                     // daylight after it. An ambush always saves the night gate.
@@ -128,7 +126,7 @@ public sealed class SideStreetAtNight : Card
 
     private MenuLine Slip(CardContext c, Func<int> place) =>
         new(
-            act: () =>
+            choose: () =>
             {
                 if (TroubleOnTheWay(c))
                     MeetTrouble(c, place());

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Engine;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,4 +1,3 @@
-using Jalleren.Core.Scripting;
 namespace Jalleren.Cards.Scripts;
 
 /// <summary>

@@ -1,7 +1,5 @@
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Presentation;
-using Jalleren.Core.Scripting;
 using Jalleren.Core.Time;
 
 namespace Jalleren.Cards.Scripts;

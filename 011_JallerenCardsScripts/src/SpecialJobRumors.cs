@@ -1,5 +1,4 @@
 using Jalleren.Cards;
-using Jalleren.Cards.Menu;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -44,22 +43,22 @@ public sealed class SpecialJobRumors : Card
         c.RandomName(c.City.Ordinal + 22, 2, 0);
 
         return menu.Run([
-            new MenuLine(_ => c.Next = JobCard, Assured, speaker: null),
-            new MenuLine(_ => RumourOfTheAristocrat(c), Assured, speaker: null),
-            new MenuLine(_ => RumourOfTheEnemy(c), Assured, speaker: null),
-            new MenuLine(_ => { }, Assured, speaker: null),
-            new MenuLine(_ => { }, Assured, speaker: null),
-            new MenuLine(_ => { }, Assured, speaker: null),
-            new MenuLine(_ => { }, Assured, speaker: null),
-            new MenuLine(_ => { }, Assured, speaker: null),
-            new MenuLine(_ => { }, Assured, speaker: null),
+            new MenuLine(_ => c.Next = JobCard, Assured, popup: null),
+            new MenuLine(_ => RumourOfTheAristocrat(c), Assured, popup: null),
+            new MenuLine(_ => RumourOfTheEnemy(c), Assured, popup: null),
+            new MenuLine(_ => { }, Assured, popup: null),
+            new MenuLine(_ => { }, Assured, popup: null),
+            new MenuLine(_ => { }, Assured, popup: null),
+            new MenuLine(_ => { }, Assured, popup: null),
+            new MenuLine(_ => { }, Assured, popup: null),
+            new MenuLine(_ => { }, Assured, popup: null),
             new MenuLine(_ =>
             {
                 c.PassHours(1);
                 // SavedCard2 was set by the card that opened this one, such as the notice board,
                 // so leaving goes back there.
                 c.Next = c.State.SavedCard2;
-            }, Assured, speaker: null),
+            }, Assured, popup: null),
         ]);
     }
 

@@ -1,4 +1,3 @@
-using Jalleren.Core.Presentation;
 
 namespace Jalleren.Cards.Scripts;
 

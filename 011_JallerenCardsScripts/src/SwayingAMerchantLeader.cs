@@ -1,3 +1,5 @@
+using Jalleren.Core.Characters;
+
 namespace Jalleren.Cards.Scripts;
 
 /// <summary>
@@ -12,7 +14,7 @@ public sealed class SwayingAMerchantLeader : Card
     public override int Run(CardContext c)
     {
         Show(c, Picture); c.Next = Number;
-        var menu = Menu(c, helpText: 0);
+        var menu = Menu(c, 0);
         menu.Enable(0, 1, 2, 3, 6);
         return menu.Run([
             new MenuLine(() => Charm(c, 100), () => OptionHint.ChanceOf(100, c.Leader)),

@@ -1,9 +1,6 @@
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
 using Jalleren.Core.Events;
-using Jalleren.Core.Locations;
-using Jalleren.Core.Presentation;
-using Jalleren.Core.Scripting;
 using System;
 
 namespace Jalleren.Cards.Scripts;
@@ -56,14 +53,14 @@ public sealed class SwordsmithsGuild : Card
         // enables it.
         menu.Enable(0, 1, 2, 4, 5, 6);
         // Option 2 stays enabled without the quest and then takes its no-quest branch.
-        if (!c.Events.QuestAt(PoliticsQuest, c.Here)) { menu[1] = menu[3] = menu[4] = menu[5] = OptionState.Disabled; }
+        if (!c.Events.QuestAt(PoliticsQuest, c.Here)) { menu[1] = menu[3] = menu[4] = menu[5] = OptionState.Hidden; }
         else
         {
             if ((Fact(c, 3) & 4) != 0) { menu[1] = OptionState.Shown; }
             if ((Fact(c, 4) & 4) != 0) { menu[2] = OptionState.Shown; }
             if ((Fact(c, 5) & 4) != 0) { menu[4] = menu[5] = OptionState.Shown; }
             if ((Fact(c, 9) & 4) != 0) { menu[3] = OptionState.Enabled; }
-            if (c.Events.FactValue(PoliticsQuest, CityStreets, c.Here) == 4) { menu[4] = menu[5] = OptionState.Disabled; }
+            if (c.Events.FactValue(PoliticsQuest, CityStreets, c.Here) == 4) { menu[4] = menu[5] = OptionState.Hidden; }
         }
         c.Support[0] = c.SideOf(4);
         int standing = c.LocationQuery(c.Here, 0);

@@ -1,6 +1,4 @@
 using System; // Math.Clamp
-using Jalleren.Core.Features;
-using Jalleren.Core.Presentation;
 
 namespace Jalleren.Cards.Scripts;
 

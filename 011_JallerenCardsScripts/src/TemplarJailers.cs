@@ -1,6 +1,4 @@
 using System;
-using Jalleren.Core.Entities;
-using Jalleren.Core.Engine.Cards;
 
 namespace Jalleren.Cards.Scripts;
 

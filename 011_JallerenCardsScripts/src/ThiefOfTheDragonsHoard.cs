@@ -1,6 +1,4 @@
 using System;
-using Jalleren.Core.Features.Cards.Context;
-using Jalleren.Core.Features.Game.World;
 
 namespace Jalleren.Cards.Scripts;
 

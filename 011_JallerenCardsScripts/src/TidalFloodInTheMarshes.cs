@@ -1,6 +1,5 @@
 using System;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Content.Cards;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,5 +1,3 @@
-using Jalleren.Core.Badge;
-using Jalleren.Core.Engine;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -16,7 +16,7 @@ public sealed class UnfinishedCityGate_CityG07 : Card
         c.SetCardItems();
         c.SetCardItems(Picture, 96, 101, 97);
         c.SetCardSaints(0, 89, 97, 128);
-        var menu = Menu(c, helpText: 0);
+        var menu = Menu(c, 0);
         // All ten lines are enabled. Each is the same leave line, so any choice ends the scene at
         // card 98.
         menu.Enable(Enumerable.Range(0, 10).ToArray());

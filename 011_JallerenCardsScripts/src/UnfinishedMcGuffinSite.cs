@@ -1,4 +1,3 @@
-using Jalleren.Core.Engine;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,6 +1,5 @@
 using System;
 using Jalleren.Cards;
-using Jalleren.Cards.Menu;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -48,5 +47,5 @@ public abstract class UnfinishedPauseScene : Card
         {
             c.PassHours(0);
             c.Next = NotWorkingYet;
-        }, hint, speaker: null);
+        }, hint, popup: null);
 }

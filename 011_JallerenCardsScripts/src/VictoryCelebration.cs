@@ -1,6 +1,5 @@
 using System;
 using Jalleren.Cards;
-using Jalleren.Cards.Menu;
 using Jalleren.Core.Economy;
 
 namespace Jalleren.Cards.Scripts;
@@ -63,7 +62,7 @@ public sealed class VictoryCelebration : Card
     }
 
     private static MenuLine GiftLine(CardContext c, Action<CardContext> action, string text) =>
-        new(_ => action(c), OptionHint.Saying(text, -2), speaker: null);
+        new(_ => action(c), OptionHint.Saying(text, -2), popup: null);
 
     private static void Thanks(CardContext c, int text)
     {

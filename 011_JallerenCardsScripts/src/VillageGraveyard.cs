@@ -1,8 +1,4 @@
 using Jalleren.Core.Characters;
-using Jalleren.Core.Commerce;
-using Jalleren.Core.Engine;
-using Jalleren.Core.Inventory;
-using static Jalleren.Core.Text.Messages;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -1,5 +1,3 @@
-using Jalleren.Core.Features;
-using Jalleren.Core.Presentation;
 
 namespace Jalleren.Cards.Scripts;
 

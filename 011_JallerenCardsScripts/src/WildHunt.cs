@@ -1,4 +1,3 @@
-using Jalleren.Cards.Runtime;
 using Jalleren.Core.Characters;
 
 namespace Jalleren.Cards.Scripts;

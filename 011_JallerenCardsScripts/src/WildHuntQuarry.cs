@@ -32,7 +32,7 @@ public sealed class WildHuntQuarry : Card
         Show(c, Picture);
         // Next is set first so that a change made during menu setup can be detected below.
         c.Next = CardNumber;
-        CardMenu menu = Menu(c, magicSkillColumn: 0);
+        CardMenu menu = Menu(c, 0);
         menu.Enable(0, 1, 2, 3);
         c.SetCardSaints(Array.Empty<int>());
         c.SetCardItems(Array.Empty<int>());

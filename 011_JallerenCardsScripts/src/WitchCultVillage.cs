@@ -34,15 +34,15 @@ public sealed class WitchCultVillage : Card
         menu.Enable(0, 1, 2);
 
         return menu.Run([
-            new MenuLine(Action: () => DefendYourselves(c),
-                Hint: OptionHint.Saying("Enter Combat")),
-            new MenuLine(Action: () => Surrender(c, 5),
-                Hint: OptionHint.Saying("Success is assured.")),
-            new MenuLine(Action: () =>
+            new MenuLine(choose: () => DefendYourselves(c),
+                hint: OptionHint.Saying("Enter Combat")),
+            new MenuLine(choose: () => Surrender(c, 5),
+                hint: OptionHint.Saying("Success is assured.")),
+            new MenuLine(choose: () =>
             {
                 c.PassHours(0);
                 c.Next = 12;
-            }, Hint: OptionHint.Saying("Success is assured.")),
+            }, hint: OptionHint.Saying("Success is assured.")),
         ]);
     }
 

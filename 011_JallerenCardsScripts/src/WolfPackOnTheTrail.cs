@@ -1,7 +1,5 @@
 using System;
-using Jalleren.Core.Badge;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Engine;
 
 namespace Jalleren.Cards.Scripts;
 

@@ -3,7 +3,6 @@ using Jalleren.Core;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Time;
 using Jalleren.Core.World;
-using Jalleren.Core.Display;
 using Jalleren.Core.Economy;
 using EventUpdate = Jalleren.Core.Events.EventUpdate;
 

@@ -1,4 +1,3 @@
-using Jalleren.Cards.Runtime;
 
 namespace Jalleren.Cards.Scripts
 {

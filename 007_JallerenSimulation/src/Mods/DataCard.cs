@@ -84,7 +84,7 @@ public sealed class DataCard : Card
                 {
                     if (page.Block >= 0)
                     {
-                        c.Screen.Text(page.Block, TextFrame.Page);
+                        c.Screen.Text(page.Block, TextFrame.BlankPage);
                     }
 
                     Apply(c, page.Effects);

@@ -1,5 +1,3 @@
-using Jalleren.Content.Formats.Mod;
-
 namespace Jalleren.Simulation.Mods;
 
 /// <summary>

@@ -327,7 +327,7 @@ public sealed class OverlandTravel
     {
         var events = _state.Events;
         // The update runs before the read, so the switch sees the value it leaves.
-        events.Update(-2, -1, 28, 5, 1, NightHuntQuest, EventUpdate.Inc);
+        events.Update(-2, -1, 28, 5, 1, NightHuntQuest, EventUpdate.Add);
         // Values not listed fall to the last arm: 12 gives 169 unless fact 2 is present, and 4
         // gives 65.
         return events.FactValueAnywhere(NightHuntQuest, 5) switch

@@ -95,7 +95,7 @@ public sealed class RowBuffer
                 // A byte's top three bits are the run length (0 to 7) and the low five the cell
                 // value: 0x65 is three cells of 5. Each row must encode in SlotSize bytes.
                 var val = _file.FileByte(position++);
-                _block[row * SlotSize + cell] = val;
+                _block[row * SlotSize + cell] = (byte)val;
                 column += val >> 5;
                 cell++;
             }

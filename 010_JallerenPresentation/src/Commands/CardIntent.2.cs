@@ -1,7 +1,7 @@
 namespace Jalleren.Presentation.Commands;
 
 /// <summary>Player intent resolved in the card table's own coordinates, which differ from tile coordinates.</summary>
-public abstract record CardIntent : PlayerCommand;
+public abstract partial record CardIntent : PlayerCommand;
 
 /// <summary>
 /// X and Y are card-table coordinates and cannot be used as a ClickAt tile pair.

@@ -6,7 +6,7 @@ using Jalleren.Platform;
 /// One user gesture on a card: what was pressed, leaving it to the card to answer with
 /// what became of it. A closed set of records.
 /// </summary>
-public abstract record CardIntent
+public abstract partial record CardIntent
 {
 	/// <summary>The gesture an action expresses, or <c>null</c> when it means nothing to a card.</summary>
 	public static CardIntent? Of(PlayerAction action, int windowX, bool numberKeys)
@@ -14,9 +14,9 @@ public abstract record CardIntent
 		if (action.IsLeftClick)
 			return action.X >= windowX ? new PressAt(action.X, action.Y) : new PressOnPortraits(action.Y);
 
-		if (action.Key is (int)Key.Enter or (int)Key.Space) { return new Confirm(); }
+		if (action.Key is Keys.Enter or Keys.Space) { return new Confirm(); }
 		// Down moves the highlight by +1 and up by -1.
-		if (action.Key is (int)Key.UpArrow or (int)Key.DownArrow) { return new MoveHighlight(action.Key == (int)Key.DownArrow ? 1 : -1); }
+		if (action.Key is Keys.Up or Keys.Down) { return new MoveHighlight(action.Key == Keys.Down ? 1 : -1); }
 
 		// Choices can be picked with the keys 1-9 when the card allows it.
 		var choice = (action.Key & 0xFF) - '1';

@@ -166,14 +166,14 @@ public sealed class CardTextLayout
 					curMode = settings.OptionColor.HasValue ? settings.OptionMode : curMode;
 
 					// Options past the list count as available.
-					var choice = option < settings.Options.Count ? settings.Options[option] : OptionState.Available;
-					if (choice == OptionState.Available)
+					var choice = option < settings.Options.Count ? settings.Options[option] : OptionState.Enabled;
+					if (choice == OptionState.Enabled)
 					{
 						// open an area; its height grows with the rows it takes
 						area = new OptionArea(option, KindOf(c), y, 0);
 						clicks.Add(area);
 					}
-					else if (choice == OptionState.Unavailable)
+					else if (choice == OptionState.Hidden)
 					{
 						// an unavailable option's text is dropped up to the line end
 						while (At(i) != 0x0A && At(i) != 0x00) { i++; }
@@ -314,7 +314,7 @@ public sealed class CardTextLayout
 				else if (c is 0x06 or 0x10 or 0x15 or 0x16)
 				{
 					// an unavailable option's text is skipped up to the line end
-					var open = (options is not null && option < options.Count ? options[option] : OptionState.Available) != OptionState.Unavailable;
+					var open = (options is not null && option < options.Count ? options[option] : OptionState.Enabled) != OptionState.Hidden;
 					if (!open)
 					{
 						while (At(i) != 0x0A && At(i) != 0x00) { i++; }
@@ -401,7 +401,7 @@ public sealed class CardTextLayout
 	/// <param name="OptionColor">The colour an option switches to; <c>null</c> keeps the current one.</param>
 	/// <param name="OptionMode">The <see cref="TextMode"/> an option is drawn in when it has a colour.</param>
 	/// <param name="Options">
-	/// Each option's state, in the order they are written; <see cref="OptionState.Available"/>
+	/// Each option's state, in the order they are written; <see cref="OptionState.Enabled"/>
 	/// wherever there is no state.
 	/// </param>
 	/// <param name="Conditions">Truth of each <see cref="ConditionStart"/>, in the order written.</param>

@@ -47,7 +47,7 @@ public static class SpriteDrawing
 					// The texel records the sprite's own column and row, counting the run's start,
 					// not the screen position.
 					canvas.Plot(at, line, remap is null ? pixels[column] : remap[pixels[column]], id,
-						ScreenTexel.Pack(start + column, row, flipH: false, flipV: false));
+						ScreenTexel.Pack(start + column, row, flipX: false, flipY: false));
 				}
 			}
 		}

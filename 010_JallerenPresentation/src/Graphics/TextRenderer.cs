@@ -5,4 +5,3 @@ namespace Jalleren.Presentation.Graphics;
 /// </summary>
 public enum OptionKind { Battle = -1, Plain = 0, Items = 1, Saints = 2 }
 public enum TextAlignment { Left = 0, Center = 1, Right = 2 }
-public enum TextMode { Copy = 0, And = 1, Or = 2, Xor = 3 }

@@ -6,6 +6,7 @@ using Jalleren.Content;
 using Jalleren.Core;
 using Jalleren.Core.Battles;
 using Jalleren.Core.Characters;
+using Attribute = Jalleren.Core.Characters.Attribute;
 using Jalleren.Core.Events;
 using Jalleren.Core.Rules;
 using Jalleren.Core.Time;
@@ -31,7 +32,7 @@ public sealed class CardContext
     public void LeaveForTheMap() { State.CurrentLocation = -1; Next = OverlandMapCard; }
 
     /// <summary>The battle under setup, read through the game state's battle orders.</summary>
-    public CardBattle CardBattle => new(State.BattleOrders);
+    public BattleWords CardBattle => new(State.BattleOrders);
 
     /// <summary>Joins a character from the roster into the party.</summary>
     public int CharacterJoins(int character) => PartyRules.AddFromRoster(State, character);
@@ -70,7 +71,7 @@ public sealed class CardContext
     public int Next { get; set; }
 
     /// <summary>Passes the hours, running a day's passage once they pass a day's end.</summary>
-    public void PassHours(int hours) => TimePassage.Advance(State, hours, Screen.PassTime);
+    public void PassHours(int hours = 0) => TimePassage.Advance(State, hours, Screen.PassTime);
 
     /// <summary>The game's own random scaler — a number below the argument.</summary>
     public int Random(int below) => State.Random.Below(below);
@@ -176,7 +177,7 @@ public sealed class CardContext
 
     public bool RatingTheChoice { get; internal set; }
 
-    public PopupBox? MenuBox { get; set; }
+    public PopupBox MenuBox { get; set; }
     public OptionState[] MenuBoxStates { get; }
 
     /// <summary>The box's states per member and slot.</summary>
@@ -253,7 +254,7 @@ public sealed class CardContext
     public static readonly string[] QualityWords = ["very poor", "poor", "fair", "good", "very good", "excellent", "superb"];
 
     /// <summary>Fills one name slot by kind; where a table has nothing, the slot keeps its text.</summary>
-    public void NameToSlot(int kind, int index, int slot)
+    public void NameToSlot(int kind, int index, int slot = 0)
     {
         string[] bellNames = TextVariables.BellNames;
         Variables.Named[slot] = kind switch
@@ -478,7 +479,7 @@ public sealed class CardContext
 
     /// <summary>Picks a random name of the given kind into a name slot, from a generator seeded
     /// by the party seed, and reseeds from the clock afterwards.</summary>
-    public void RandomName(int seed, int kind, int slot)
+    public void RandomName(int seed, int kind = 0, int slot = 0)
     {
         var rng = State.Random;
         // The sum is cut to 16 bits before seeding, so party seed 65530 plus 10 seeds as 4. The
@@ -539,7 +540,7 @@ public sealed class CardContext
     public int[] Support => Variables.Support;
 
     /// <summary>Opens a shop with its categories given as low and high words.</summary>
-    public void OpenShop(int shop, string? name, int low, int high)
+    public void OpenShop(int shop, string? name = null, int low = 0, int high = 0)
     {
         // Each word is cut to 16 bits, with high above low: low 5 and high 3 give 0x30005 =
         // 196613, and low -1 becomes 0xFFFF. A null name falls back to ShopNames, or to "" past
@@ -625,15 +626,23 @@ public sealed class CardContext
     public bool IsFemale(int who) => State.Party.Slot(who).IsFemale;
 
     public int Skill(int who, int skill) => MemberRules.Skill(State, who, skill);
+    /// <summary>The enum overloads let scripts name a skill or attribute instead of its number.</summary>
+    public int Skill(int who, Skill skill) => Skill(who, (int)skill);
 
     public void SetSkill(int who, int skill, int value) => MemberRules.SetSkill(State, who, skill, value);
     public void AddSkill(int who, int skill, int change) => MemberRules.AddSkill(State, who, skill, change);
+    public void AddSkill(int who, Skill skill, int change) => AddSkill(who, (int)skill, change);
     public int Attribute(int who, int attribute) => MemberRules.Attribute(State, who, attribute);
+    public int Attribute(int who, Attribute attribute) => Attribute(who, (int)attribute);
     public void SetAttribute(int who, int attribute, int value) => MemberRules.SetAttribute(State, who, attribute, value);
+    public void SetAttribute(int who, Attribute attribute, int value) => SetAttribute(who, (int)attribute, value);
     public void AddAttribute(int who, int attribute, int change) => MemberRules.AddAttribute(State, who, attribute, change);
+    public void AddAttribute(int who, Attribute attribute, int change) => AddAttribute(who, (int)attribute, change);
     public int AttributeMaximum(int who, int attribute) => MemberRules.AttributeMaximum(State, who, attribute);
+    public int AttributeMaximum(int who, Attribute attribute) => AttributeMaximum(who, (int)attribute);
     public void SetAttributeMaximum(int who, int attribute, int value) => MemberRules.SetAttributeMaximum(State, who, attribute, value);
     public void AddAttributeMaximum(int who, int attribute, int change) => MemberRules.AddAttributeMaximum(State, who, attribute, change);
+    public void AddAttributeMaximum(int who, Attribute attribute, int change) => AddAttributeMaximum(who, (int)attribute, change);
     public void HealAttribute(int who, int attribute, int percent) => MemberRules.HealAttribute(State, who, attribute, percent);
     public int BestWeaponSkill(int who) => MemberRules.BestWeaponSkill(State, who);
     public int Encumbrance(int who) => MemberRules.Encumbrance(State, who);
@@ -649,8 +658,10 @@ public sealed class CardContext
     public void Injure(int who, int minStrength, int minEndurance, int multiplier)
         => MemberRules.Injure(State, who, minStrength, minEndurance, multiplier);
 
-    public void PracticeSkill(int who, int skill, int mode, int percent, int level)
+    public void PracticeSkill(int who, int skill, int mode, int percent = 10, int level = 0)
         => Practice.PracticeSkill(State, who, skill, mode, percent, level);
+    public void PracticeSkill(int who, Skill skill, int mode, int percent = 10, int level = 0)
+        => PracticeSkill(who, (int)skill, mode, percent, level);
     public int ImproveRoll(int value, int low, int high) => Practice.ImproveRoll(State, value, low, high);
 
     public int GiveReward(int size) => Practice.GiveReward(State, size);
@@ -668,18 +679,22 @@ public sealed class CardContext
     public int PartyMinSkill(int a, int b) => PartyQueries.MinSkill(State, a, b);
     public int PartyMinSkillSum(int a, int b) => PartyQueries.MinSkillSum(State, a, b);
     public int PartyMaxSkill(int skill) => PartyQueries.MaxSkill(State, skill);
+    public int PartyMaxSkill(Skill skill) => PartyMaxSkill((int)skill);
     public int PartyMaxSkill(int a, int b) => PartyQueries.MaxSkill(State, a, b);
     public int PartyMaxSkillSum(int a, int b) => PartyQueries.MaxSkillSum(State, a, b);
     public int PartyAverageSkill(int skill) => PartyQueries.AverageSkill(State, skill);
+    public int PartyAverageSkill(Skill skill) => PartyAverageSkill((int)skill);
     public int PartyMaxSkillOfWomen(int skill) => PartyQueries.MaxSkillOfWomen(State, skill);
     public int PartyBestHandWeaponSkill() => PartyQueries.BestHandWeaponSkill(State);
     public int PartyBestMissileSkill() => PartyQueries.BestMissileSkill(State);
     public int PartyMinAttribute(int attribute) => PartyQueries.MinAttribute(State, attribute);
     public int PartyMinAttributeSum(int a, int b) => PartyQueries.MinAttributeSum(State, a, b);
     public int PartyMaxAttribute(int attribute) => PartyQueries.MaxAttribute(State, attribute);
+    public int PartyMaxAttribute(Attribute attribute) => PartyMaxAttribute((int)attribute);
     public int PartyMaxAttributeAtSkillOne() => PartyQueries.MaxAttributeAtSkillOne(State);
     public int PartyMaxAttributeSum(int a, int b) => PartyQueries.MaxAttributeSum(State, a, b);
     public int PartyAverageAttribute(int attribute) => PartyQueries.AverageAttribute(State, attribute);
+    public int PartyAverageAttribute(Attribute attribute) => PartyAverageAttribute((int)attribute);
     public int PartyMaxAttributeOfWomen(int attribute) => PartyQueries.MaxAttributeOfWomen(State, attribute);
     public int PartyMaxAttributePlusSkill(int attribute, int skill)
         => PartyQueries.MaxAttributePlusSkill(State, attribute, skill);
@@ -865,6 +880,8 @@ public sealed class CardContext
     public int ReputationHere => LocationRules.Reputation(State, Here);
 
     public int AdjustReputation(int loc, int a, int b) => LocationRules.AdjustReputation(State, loc, a, b);
+    /// <summary>Moves a location's standing by one amount rather than a range.</summary>
+    public int AdjustReputation(int loc, int change) => AdjustReputation(loc, change, change);
 
     public bool Hostile() => LocationRules.Hostile(State);
 
@@ -892,7 +909,7 @@ public sealed class CardContext
 
     public void ResolveQuest(int tag, int loc) => Quests.Resolve(State, tag, loc);
 
-    public int StartQuest3(int owner, int target, int type, int value, int level, int detail)
+    public int StartQuest3(int owner, int target, int type, int value, int level, int detail = 0)
         => Quests.StartQuest3(State, owner, target, type, value, level, detail, Variables.Location);
     public void StartQuest7() => Quests.StartQuest7(State);
     public int StartQuest10(int region)

@@ -42,4 +42,10 @@ public sealed class BattleWords(Jalleren.Core.Battles.BattleOrders orders)
 
     /// <c>word_770</c>.
     public int Word770 { get => _orders.EnemyTypes[2]; set => _orders.EnemyTypes[2] = value; }
+
+    /// <summary>The battle's flag bits, ORed in by the cards.</summary>
+    public int Flags { get => _orders.Flags; set => _orders.Flags = value; }
+
+    /// <summary>The three enemy-type cells by index, as the cards fill them.</summary>
+    public int[] Parameters => _orders.EnemyTypes;
 }

@@ -4,7 +4,7 @@ namespace Jalleren.Cards;
 /// A hint shown with an option: a chance, a message and the member it
 /// names.
 /// </summary>
-public readonly record struct OptionHint(int Chance, string Message, int Member)
+public readonly record struct OptionHint(int Chance, string Message, int Member = OptionHint.WholeParty)
 {
     /// <summary>
     /// This is the same -2 that ICardScreen.Tell takes as its default narrator.
@@ -18,8 +18,8 @@ public readonly record struct OptionHint(int Chance, string Message, int Member)
     public static OptionHint Say(string message, int member = WholeParty)
         => new OptionHint(-1, message, member);
 
-    public static OptionHint ChanceOf(int percent, int member)
-        => new OptionHint(percent, "", member);
+    public static OptionHint ChanceOf(int chance, int member = WholeParty)
+        => new OptionHint(chance, "", member);
 
     public bool ChanceUnset { get; init; }
 

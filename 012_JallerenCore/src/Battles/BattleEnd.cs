@@ -1,5 +1,4 @@
 using Jalleren.Core.Characters;
-using Jalleren.Core.Mechanics;
 
 namespace Jalleren.Core.Battles;
 
@@ -218,9 +217,9 @@ public static class BattleEnd
 		if ((b.Result is BattleResult.Lost or BattleResult.AllDown) && b.Clock > b.EndTime)
 			return true;
 
-		if (b.Result == BattleResult.Running && b.EndTime < b.Clock)
+		if (b.Result == BattleResult.Won && b.EndTime < b.Clock)
 		{
-			// END testing
+			// END testing: the victory, once its delay has passed
 			for (r5 = 5; r5 < 13; r5++)
 				b[r5].Status = CharacterStatus.Empty;
 
@@ -366,7 +365,7 @@ public static class BattleEnd
 
 			if (r2.HasFlag(SkillUse.Thrown))
 			{
-				TryImprove(b, i, (int)Skill.Awareness, 1, changed);
+				TryImprove(b, i, (int)Skill.ThrownWeapons, 1, changed);
 				r2 &= (SkillUse)251;
 			}
 

@@ -154,7 +154,7 @@ public sealed class BattlefieldForces
         }
         k.ShieldType = tpl.ShieldType; k.ShieldQuality = tpl.ShieldQuality;
         // A shield drop needs both a drop type and a quality other than -1.
-        if (tpl.ShieldDrop.ItemType != -1 && tpl.ShieldQuality != -1) AddDrop(k, tpl.ShieldDrop, k.ShieldType, tpl.ShieldItem, tpl.ShieldQuality);
+        if (tpl.ShieldDrop.Item1 != -1 && tpl.ShieldQuality != -1) AddDrop(k, tpl.ShieldDrop, k.ShieldType, tpl.ShieldItem, tpl.ShieldQuality);
         for (int i = 0; i < 7; i++) { k.Maximums[i] = tpl.Attributes[i]; k.Attributes[i] = tpl.Attributes[i]; }
         tpl.Skills.CopyTo(k.Skills, 0); k.Byte57 = tpl.ByteB9;
         for (int i = 0; i < 2; i++) { k.StrengthBonusDice[i] = tpl.StrengthBonusDice[i];

@@ -109,7 +109,7 @@ public sealed class BattlefieldLevel
 
     /// <summary>The rectangle records, ten bytes each; the first four words are returned.</summary>
     public int RectangleCount => Image[RectangleCountAt];
-    public (int X, int Y, int Size, int Size2) Rectangle(int index)
+    public (int X, int Y, int Width, int Height) Rectangle(int index)
     {
         int at = RectanglesAt + 10 * index;
         // Only the first eight of the ten record bytes are read. Index 2 starts at 13116.

@@ -29,3 +29,28 @@ public sealed class BattleOrders
     /// <summary>The battle's result: 1 victory, 2 defeat, 3 retreat, 4 surrender.</summary>
     public int Result { get; set; }
 }
+
+/// <summary>
+/// A battle in progress as the save keeps it: the battle variables, the levels' bytestreams, the
+/// terrain and loot work files, and the header of packed sizes the last write left.
+/// </summary>
+public sealed class BattleFile
+{
+    /// <summary>The battle variables (6520 bytes); byte 0 is 1 while a battle is running.</summary>
+    public byte[] Variables { get; set; } = new byte[6520];
+
+    /// <summary>The levels' floor, activations and enemies.</summary>
+    public List<LevelFiles> Levels { get; } = [];
+
+    /// <summary>The terrain work file; null when there is none.</summary>
+    public byte[]? Terrain { get; set; }
+
+    /// <summary>The loot work file; null when there is none.</summary>
+    public byte[]? Loot { get; set; }
+
+    /// <summary>The 21 header words: the packed and unpacked sizes of the blocks.</summary>
+    public ushort[] Header { get; } = new ushort[21];
+
+    /// <summary>The compressor the save writer keeps here, so later writes reuse it.</summary>
+    public object? Compressor { get; set; }
+}

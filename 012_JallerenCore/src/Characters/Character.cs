@@ -33,7 +33,7 @@ public sealed class Character
     public string Name { get; set; } = "";
     public string ShortName { get; set; } = "";
     public CharacterStatus Status { get; set; } = CharacterStatus.Able;
-    public bool IsPresent => Status != CharacterStatus.Absent;
+    public bool IsPresent => Status != CharacterStatus.Empty;
     public char ShieldLetter { get; set; } = 'A';
     public string Image { get; set; } = "F01";
     public byte[] ImagePalette { get; set; } = new byte[24];

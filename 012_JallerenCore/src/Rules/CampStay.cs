@@ -427,7 +427,7 @@ public sealed class CampStay
                         _s.Party.Purse = _s.Party.Purse.Subtract(0, 0, teacher.Value);
                     }
                     // Example: a teacher Extra of 60 gives 60 * 20 / 100 = 12.
-                    _ = Practice.PracticeSkill(_s, i, teacher.Type, 1, teacher.Extra * 20 / 100, -1);
+                    Practice.PracticeSkill(_s, i, teacher.Type, 1, teacher.Extra * 20 / 100, -1);
                 }
                 break;
             case CampActivity.GuardCamp:

@@ -21,13 +21,13 @@ public static class LootSharing
     public static void ReplaceFallenLeader(GameState s)
     {
         Party p = s.Party;
-        // Missing and dead both count as fallen.
-        bool fallen = p.Slot(p.LeaderIndex).Status == CharacterStatus.Missing || p.Slot(p.LeaderIndex).Status == CharacterStatus.Dead;
+        // Unconscious and dead both count as fallen.
+        bool fallen = p.Slot(p.LeaderIndex).Status == CharacterStatus.Unconscious || p.Slot(p.LeaderIndex).Status == CharacterStatus.Dead;
         if (!fallen) return;
         // The first standing man in slot order 0–4 becomes leader; if none stands, the leader is
         // unchanged.
         for (int i = 0; i < 5; i++)
-            if (p.Slot(i).Status != CharacterStatus.Dead && p.Slot(i).Status != CharacterStatus.Missing) { p.LeaderIndex = i; return; }
+            if (p.Slot(i).Status != CharacterStatus.Dead && p.Slot(i).Status != CharacterStatus.Unconscious) { p.LeaderIndex = i; return; }
     }
 
     /// <summary>
@@ -65,7 +65,7 @@ public static class LootSharing
     {
         // Florins are never taken, and each of the other coins is capped at 10. A pile of 3
         // florins, 25 groschen and 4 pfennigs yields 0, 10 and 4.
-        Money take = new(0, (short)Math.Clamp(found.Groschen, 0, 10), (short)Math.Clamp(found.Pfennigs, 0, 10));
+        Money take = new(0, (short)Math.Clamp((int)found.Groschen, 0, 10), (short)Math.Clamp((int)found.Pfennigs, 0, 10));
         found = take;
         s.Party.Purse = s.Party.Purse.Add(take.Florins, take.Groschen, take.Pfennigs);
         return take;

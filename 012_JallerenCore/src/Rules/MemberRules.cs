@@ -43,7 +43,7 @@ public static class MemberRules
         if (s.Party.PresentMember(who) is not null) { ChangeSkill(s, who, skill, change); return; }
         // Indices outside the party are adjusted through the overrun records unless that man is
         // missing.
-        if (RecordOverrun.Outside(who) && RecordOverrun.Status(s, who) != CharacterStatus.Missing)
+        if (RecordOverrun.Outside(who) && (CharacterStatus)RecordOverrun.Status(s, who) != CharacterStatus.Unconscious)
         {
             int value = RecordOverrun.Skill(s, who, skill), raised = Math.Clamp(value + change, 0, 99);
             RecordOverrun.SetSkill(s, who, skill, raised);

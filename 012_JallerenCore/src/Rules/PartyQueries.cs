@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Combat;
 using Jalleren.Core.Events;
 using Jalleren.Core.World;
 
@@ -14,10 +13,10 @@ public static class PartyQueries
     /// Able and Present differ: wounded or passed-out members are present but not able.
     /// </summary>
     private static IEnumerable<(int Index, Character Member)> Able(GameState s) =>
-        s.Party.Members.Select((m, i) => (i, m)).Where(x => x.Member.Status == CharacterStatus.Able);
+        s.Party.Members.Select((m, i) => (Index: i, Member: m)).Where(x => x.Member.Status == CharacterStatus.Able);
 
     private static IEnumerable<(int Index, Character Member)> Present(GameState s) =>
-        s.Party.Members.Select((m, i) => (i, m)).Where(x => x.Member.IsPresent);
+        s.Party.Members.Select((m, i) => (Index: i, Member: m)).Where(x => x.Member.IsPresent);
 
     // Skill queries (10096:1425..15B7). These look only at Able members.
 
@@ -224,7 +223,7 @@ public static class PartyQueries
 
     /// <summary>AllWell: no member is wounded or passed out.</summary>
     public static bool AllWell(GameState s) =>
-        !s.Party.Members.Any(m => m.Status is CharacterStatus.Wounded or CharacterStatus.PassedOut);
+        !s.Party.Members.Any(m => m.Status is CharacterStatus.Unconscious);
 
     /// <summary>Party value: 4 fame, 5 every present member able and with
     /// a horse, 6 philosopher's stone count, else 0.</summary>

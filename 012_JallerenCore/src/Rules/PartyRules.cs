@@ -1,5 +1,4 @@
 using Jalleren.Core.Characters;
-using Jalleren.Core.Combat;
 using Jalleren.Core.Events;
 using Jalleren.Core.World;
 

@@ -1,6 +1,7 @@
 using Jalleren.Core.Characters;
 using Jalleren.Core.Events;
 using Jalleren.Core.Randomness;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Core.Rules;
 
@@ -105,7 +106,7 @@ public static class PotionEffects
             case Strongedge:
                 // 106 Strongedge.
                 quality2 = ThreeBands(3, 4, 5);
-                MemberRules.RecordPotionBonus(state, member, index, quality2, 24);
+                MemberRules.RecordPotionBonus(state, member, Strongedge, quality2, 24);
                 // The new dose is added to the old low nibble, so a sum over 15 carries into the
                 // high nibble.
                 who.WeaponPotions = (byte)((deadly << 4) + quality2 + sideways);
@@ -114,7 +115,7 @@ public static class PotionEffects
             case GreatPower:
                 // 107 Great Power.
                 quality2 = ThreeBands(14, 22, 30);
-                MemberRules.RecordPotionBonus(state, member, index, quality2, 24);
+                MemberRules.RecordPotionBonus(state, member, GreatPower, quality2, 24);
                 // The whole byte is raised, not one nibble: 0x12 plus 14 gives 0x20.
                 who.WeaponPotions = (byte)(who.WeaponPotions + quality2);
                 return;
@@ -124,9 +125,9 @@ public static class PotionEffects
                 quality2 = Band(14, 22, 30, 5);
                 // The same amount goes to all three skills, and all three expire together after 24
                 // hours.
-                MemberRules.RaiseSkillTemporarily(state, member, Skill.Perception, quality2, 24);
-                MemberRules.RaiseSkillTemporarily(state, member, Skill.Marksmanship, quality2, 24);
-                MemberRules.RaiseSkillTemporarily(state, member, Skill.Dodging, quality2, 24);
+                MemberRules.RaiseSkillTemporarily(state, member, (int)Skill.ThrownWeapons, quality2, 24);
+                MemberRules.RaiseSkillTemporarily(state, member, (int)Skill.Bows, quality2, 24);
+                MemberRules.RaiseSkillTemporarily(state, member, (int)Skill.MissileDevices, quality2, 24);
                 return;
 
             case Hardarmor:
@@ -142,7 +143,7 @@ public static class PotionEffects
                 var party = state.Party;
                 var purse = state.Party.Purse;
                 // Florins is a short, so the sum is cast back.
-                purse.Florins = (short)(state.Party.Purse.Florins + 1);
+                purse = purse with { Florins = (short)(state.Party.Purse.Florins + 1) };
                 party.Purse = purse;
                 return;
             }
@@ -150,33 +151,33 @@ public static class PotionEffects
             case Truesight:
                 // 111 Truesight.
                 MemberRules.RaiseAttributeTemporarily(
-                    state, member, Attribute.Wisdom, Raise(9, 6, 15, 7, 22, 8), 24);
+                    state, member, (int)Attribute.Perception, Raise(9, 6, 15, 7, 22, 8), 24);
                 return;
 
             case NewWind:
                 // 112 New-Windness.
                 MemberRules.RaiseAttributeTemporarily(
-                    state, member, Attribute.Endurance, Raise(6, 6, 8, 6, 10, 6), 24);
+                    state, member, (int)Attribute.Endurance, Raise(6, 6, 8, 6, 10, 6), 24);
                 return;
 
             case Ironarm:
                 // 113 Ironarm.
                 MemberRules.RaiseAttributeTemporarily(
-                    state, member, Attribute.Strength, Raise(6, 6, 8, 6, 10, 6), 24);
+                    state, member, (int)Attribute.Strength, Raise(6, 6, 8, 6, 10, 6), 24);
                 return;
 
             case Quickmove:
                 // 114 Quickness.
                 MemberRules.RaiseAttributeTemporarily(
-                    state, member, Attribute.Agility, Raise(6, 6, 8, 8, 10, 8), 24);
+                    state, member, (int)Attribute.Agility, Raise(6, 6, 8, 8, 10, 8), 24);
                 return;
 
             case EssenceOfGrace:
                 // 115 Essence of Grace: the effect has the longer timer.
                 quality2 = Raise(9, 6, 15, 7, 22, 8);
                 // The heal uses the raw quality, not a band: quality 30 heals 60.
-                MemberRules.HealAttribute(state, member, Attribute.Strength, quality * 2);
-                MemberRules.RaiseAttributeTemporarily(state, member, Attribute.Endurance, quality2, 34);
+                MemberRules.HealAttribute(state, member, (int)Attribute.Strength, quality * 2);
+                MemberRules.RaiseAttributeTemporarily(state, member, (int)Attribute.Endurance, quality2, 34);
                 return;
 
             case Firewall:

@@ -1,5 +1,6 @@
 using Jalleren.Core.Characters;
 using Jalleren.Core.Randomness;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Core.Rules;
 

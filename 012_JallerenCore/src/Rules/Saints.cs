@@ -1,6 +1,7 @@
 using Jalleren.Core.Characters;
 using Jalleren.Core.Items;
 using Jalleren.Core.World;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Core.Rules;
 

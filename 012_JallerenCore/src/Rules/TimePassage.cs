@@ -3,6 +3,7 @@ using Jalleren.Core.Events;
 using Jalleren.Core.Items;
 using Jalleren.Core.Randomness;
 using Jalleren.Core.Time;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Core.Rules;
 
@@ -189,7 +190,7 @@ public static class TimePassage
 
         // The gate is the party's best battle prowess, not this member's. The draws run in fixed
         // order so a seed gives the same results.
-        if (random.Scaled(150) <= PartyQueries.MaxSkill(state, (int)Skill.BattleProwess))
+        if (random.Scaled(150) <= PartyQueries.MaxSkill(state, (int)Skill.Healing))
         {
             member[Attribute.Strength]++;
         }

@@ -3,6 +3,7 @@ using Jalleren.Core.Economy;
 using Jalleren.Core.Items;
 using Jalleren.Core.Randomness;
 using Jalleren.Core.World;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Core.Rules;
 

@@ -1,5 +1,3 @@
-using Jalleren.Core.Features.Geometry;
-
 namespace Jalleren.Core.Battles.Generation;
 
 // Castle-level work state. Room tables and castle tables are words;

@@ -1,5 +1,4 @@
 using System;
-using Jalleren.Core.Battles.Maps;
 
 namespace Jalleren.Core.Battles.Generation;
 
@@ -58,7 +57,7 @@ public static class CityBattlefield
         }
     }
 
-    private static void WriteTileDescription(GenerationState g, int type)
+    internal static void WriteTileDescription(GenerationState g, int type)
     {
         TerrainDescription d = g.Terrain;
 
@@ -216,7 +215,7 @@ public static class CityBattlefield
         // Type 6 maps are never turned. The others take one of eight orientations from Roll(8) -
         // 1.
         int turn = type == 6 ? 0 : g.Roll(8) - 1;
-        MapTurn.Apply(level, turn, allowSecondMirror: true);
+        MapTurn.Apply(level, turn, turnExitTargets: true);
         level.LevelNumber = 0;
         VaryStreetCells(g, level, type);
 
@@ -517,7 +516,7 @@ public static class CityBattlefield
         (int, int, int)[] s)
     {
         BattlefieldLevel level = g.Context.Maps.Load("icity.600");
-        MapTurn.Apply(level, g.Roll(8) - 1, allowSecondMirror: true);
+        MapTurn.Apply(level, g.Roll(8) - 1, turnExitTargets: true);
         level.LevelNumber = 0;
         VaryOutdoorCells(g, level);
         bool preferA = g.Roll(2) == 1;

@@ -41,7 +41,7 @@ public static class DragonCaveBattlefield
     /// <c>Clear_Level()</c>: a blank image - counts zeroed, exits reset to
     /// <c>-2</c>, every cell void with floor byte 0.
     /// </summary>
-    private static void ClearLevel(BattlefieldLevel level)
+    internal static void ClearLevel(BattlefieldLevel level)
     {
         level.LevelNumber = 0;
         level.DoorCount = 0;
@@ -67,7 +67,7 @@ public static class DragonCaveBattlefield
     /// sets in order. Furniture slots 7..10 take tiles 10, 12, 11, 13 for the
     /// dragon and 30, 32, 31, 33 otherwise.
     /// </summary>
-    private static void WriteTileDescription(GenerationState g, int kind)
+    internal static void WriteTileDescription(GenerationState g, int kind)
     {
         var d = g.Terrain;
         d.BackgroundPalette = 5;

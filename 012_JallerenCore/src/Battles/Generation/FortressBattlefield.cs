@@ -1,5 +1,3 @@
-using Jalleren.Core.Logging;
-
 namespace Jalleren.Core.Battles.Generation;
 
 public static class FortressBattlefield

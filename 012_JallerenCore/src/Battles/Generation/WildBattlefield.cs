@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Features.Settlements;
-using Jalleren.Core.World.Terrain;
 
 namespace Jalleren.Core.Battles.Generation;
 

@@ -1,5 +1,3 @@
-using Jalleren.Core.Battles.Anatomy;
-
 namespace Jalleren.Core.Battles.Tactics;
 
 /// <summary>

@@ -800,7 +800,7 @@ public sealed class EffectField : IEffectClouds
     {
         for (int i = 0; i < 5; i++)
         {
-            if (presentOnly && Battle[i].Status == CharacterStatus.Nonexistent) continue;
+            if (presentOnly && Battle[i].Status == CharacterStatus.Empty) continue;
             var m = Battle[i].Modifiers;
             if (m.AttributesUntil != 65000) EndAttributeModifier(i);
             if (m.SkillsUntil != 65000) EndSkillModifier(i);
@@ -889,7 +889,7 @@ public sealed class EffectField : IEffectClouds
             var combatant = Battle[i];
             _flashSprite[i] = -1;
             _bodyQueued[i] = _numberQueued[i] = false;
-            if (combatant.Status is not (CharacterStatus.Able or CharacterStatus.Missing or CharacterStatus.Dying)) continue;
+            if (combatant.Status is not (CharacterStatus.Able or CharacterStatus.Unconscious or CharacterStatus.Dead)) continue;
             if (combatant.Floor != Battle.FloorShown || !viewport.CombatantInView(i)) continue;
 
             if (combatant.Status == CharacterStatus.Able && count < DrawListLimit)

@@ -1,5 +1,3 @@
-using Jalleren.Core.World.Sprites;
-
 namespace Jalleren.Core.Battles.Tactics;
 
 public interface IBattleViewport

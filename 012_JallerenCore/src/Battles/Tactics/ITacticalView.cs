@@ -1,7 +1,5 @@
-using Jalleren.Core.Battles.World;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
-using Jalleren.Core.World.Sprites;
 
 namespace Jalleren.Core.Battles.Tactics;
 

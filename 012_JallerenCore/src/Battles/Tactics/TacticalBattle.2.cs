@@ -72,7 +72,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
                 me.Moving = true;
                 me.PathIndex = 0;
                 me.ClearOrders();
-                me.QueueOrder(Stance(i, t, followed: false));
+                me.QueueOrder(Stance(i, t, force: false));
                 me.Action = CombatAction.Walk;
                 ClockAfterPathSearch();
                 // Holds off another path search for 30 ticks.
@@ -118,7 +118,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
             {
                 me.Target = (sbyte)j;
                 me.State = ActionState.Ready;
-                me.Action = Stance(i, j, followed: false);
+                me.Action = Stance(i, j, force: false);
                 return;
             }
         }
@@ -711,7 +711,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
             // Horizontal distance counts half here. A short move faces straight at the spot, and a
             // longer one uses the last two steps of the lead's path.
             if (Distance((to.X - me.Position.X) / 2, (to.Y - me.Position.Y)) < 49)
-                second = DirectionToward(me.Position, to, traveling: true);
+                second = DirectionToward(me.Position, to, formation: true);
             else
             {
                 GivePath(lead);

@@ -19,7 +19,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
 {
     readonly bool[] _inReach = new bool[16];
     readonly byte[] _preference = new byte[13];
-    readonly (int, int)[] _best = new (int, int)[13];
+    readonly (int Distance, int Slot)[] _best = new (int Distance, int Slot)[13];
     /// <summary>
     /// Entry i has 8 - i bits set (255 has eight, 170 has four, 128 has one). RotateSpeedMasks
     /// turns the first eight one bit per tick, so each pattern repeats every 8 ticks. The two zero
@@ -54,7 +54,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
     readonly int[] _slotFollows = new int[7];
 
     public TacticalBattle(Battle battle, GeneratedBattlefield field,
-        IReadOnlyList<FurnitureShape> furniture, Wad.IAnimationLibrary library,
+        IReadOnlyList<FurnitureShape> furniture, IAnimationLibrary library,
         ITacticalView view)
     {
         Battle = battle;
@@ -201,12 +201,12 @@ public sealed partial class TacticalBattle : IBattleEndActions
         // one in use lacks one, the whole party is placed by level instead
         bool placeFresh = false;
         for (int i = 0; i < 5; i++)
-            placeFresh |= Battle[i].Status != CharacterStatus.None && (i >= kept.Count || kept[i] == null);
+            placeFresh |= Battle[i].Status != CharacterStatus.Empty && (i >= kept.Count || kept[i] == null);
         if (placeFresh)
             PlaceParty(Level.PartyStart.X, Level.PartyStart.Y, Level.PartyFacing);
         for (int i = 0; i < 5 && i < kept.Count; i++)
         {
-            if (kept[i] is not { } k || Battle[i].Status == CharacterStatus.None)
+            if (kept[i] is not { } k || Battle[i].Status == CharacterStatus.Empty)
                 continue;
             Battle[i].Position = k.Position; Battle[i].Facing = k.Facing;
             Battle[i].SpriteFacing = k.Sprite;
@@ -337,7 +337,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         {
             var c = Battle[i];
             c.ClearOrders();
-            if (c.Status == CharacterStatus.None || (i >= 5 && c.EnemyClass != 0))
+            if (c.Status == CharacterStatus.Empty || (i >= 5 && c.EnemyClass != 0))
                 continue;
             ReadyWeapon(i, c.DefaultWeapon, 0);
         }
@@ -348,7 +348,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
             var size = ProgramMemory.PartySlotSizes?[i] ?? (Slots[i].HalfWidth, Slots[i].HalfHeight);
             Battle[i].HalfWidth = size.Item1;
             Battle[i].HalfHeight = size.Item2;
-            if (Battle[i].Status != CharacterStatus.None)
+            if (Battle[i].Status != CharacterStatus.Empty)
                 SetPose(i, Pose.Walking);
         }
         _view.SetUpTime(1);
@@ -380,7 +380,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
     /// rules text is not given and the map has no save icon.
     /// </summary>
     public bool IsKeep => string.Equals(
-        Field.Terrain.SetName(Tiles.TileKind.Floor), "keep", StringComparison.OrdinalIgnoreCase);
+        Field.Terrain.SetName(TileKind.Floor), "keep", StringComparison.OrdinalIgnoreCase);
 
     void SaveRulesMessage(bool shown)
     {
@@ -579,7 +579,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         for (int i = 0; i < 5; i++)
         {
             var c = Battle[i];
-            if (c.Status is not (CharacterStatus.Healthy or CharacterStatus.Wounded)) continue;
+            if (c.Status is not (CharacterStatus.Able or CharacterStatus.Unconscious)) continue;
             // This hook runs for every able member on every iteration, before the timer check.
             RegainRead?.Invoke(i);
             if (c.RecoverAt >= Clock) continue;

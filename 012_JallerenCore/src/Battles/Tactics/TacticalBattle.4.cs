@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Jalleren.Core.Battles.Generation;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Platform;
 using static Jalleren.Core.Battles.Battle;
 
 namespace Jalleren.Core.Battles.Tactics;

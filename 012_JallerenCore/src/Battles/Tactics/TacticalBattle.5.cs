@@ -24,14 +24,14 @@ public sealed partial class TacticalBattle : IBattleEndActions
             }
 
             // Attack actions need a target. Only a plain UseItem may act with Target -1, facing
-            // its Destination. Surrendered or fled combatants are never turned.
+            // its Destination. Combatants gone away (fled or surrendered) are never turned.
             var acting =
                 (character.Action & (CombatAction.Melee | CombatAction.Berserk |
                                      CombatAction.Vulnerable | CombatAction.Standard |
                                      CombatAction.Parry | CombatAction.Missile |
                                      CombatAction.UseItem)) != 0 &&
                 (character.Target != -1 || character.Action == CombatAction.UseItem) &&
-                character.Status is not (CharacterStatus.Surrendered or CharacterStatus.Fled);
+                character.Status is not CharacterStatus.Away;
             if (!acting)
             {
                 continue;
@@ -589,6 +589,13 @@ public sealed partial class TacticalBattle : IBattleEndActions
             FindSpot(enemy, list);
         }
     }
+
+    /// <summary>
+    /// An enemy that shoots or casts (class 1 or 2) fights hand to hand from now on: its class
+    /// becomes 0, the one that always closes in, as UseAmmunition also sets when the ammunition
+    /// runs out. Callers ready the default weapon themselves.
+    /// </summary>
+    private void BackToMelee(int enemy) => Battle[enemy].EnemyClass = 0;
 
     private void StopCasting(int enemy, (int Distance, int Occupants, int Target)[] list, bool[] seen)
     {

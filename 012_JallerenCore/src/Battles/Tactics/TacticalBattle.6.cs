@@ -1,8 +1,6 @@
 using Jalleren.Core.Battles.Generation;
 using Jalleren.Core.Characters;
-using Jalleren.Core.Content;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Random;
 using Jalleren.Core.World;
 
 namespace Jalleren.Core.Battles.Tactics;
@@ -515,9 +513,9 @@ public sealed partial class TacticalBattle : IBattleEndActions
                     Combatant t = Battle[target];
                     t.WasHit = true;
                     ApplyDamage(target);
-                    // A hit that leaves the target injured or shocked breaks off both the
+                    // A hit that leaves the target unconscious or dead breaks off both the
                     // shooter's and the target's exchange.
-                    if (t.Status is CharacterStatus.Injured or CharacterStatus.Shocked)
+                    if (t.Status is CharacterStatus.Unconscious or CharacterStatus.Dead)
                     {
                         if (shooter < 13)
                         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Jalleren.Core.Battles.Generation;
-using Jalleren.Core.Assets.Formats;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
 
@@ -254,7 +253,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
     public void CancelOrder()
     {
         OrderAction = -1;
-        MapPoint spot = OrderSpot; spot.X = 0; OrderSpot = spot;
+        MapPoint spot = OrderSpot with { X = 0 }; OrderSpot = spot;
         if (Selected != -1)
         {
             Combatant s = Battle[Selected];
@@ -337,9 +336,9 @@ public sealed partial class TacticalBattle : IBattleEndActions
             for (int i = 0; i < 5; i++)
             {
                 Combatant c = Battle[i];
-                // Members who already left keep their status. Alive or wounded members still on
+                // Members who already left keep their status. Able or unconscious members still on
                 // the field become Away.
-                if (c.Floor == -99 || c.Status is not (CharacterStatus.Alive or CharacterStatus.Wounded)) continue;
+                if (c.Floor == -99 || c.Status is not (CharacterStatus.Able or CharacterStatus.Unconscious)) continue;
                 c.Status = CharacterStatus.Away;
             }
             return;
@@ -352,7 +351,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
             for (int i = 0; i < 5; i++)
             {
                 Combatant c = Battle[i];
-                if (c.Floor != enemyFloor || c.Status is not (CharacterStatus.Alive or CharacterStatus.Wounded)) continue;
+                if (c.Floor != enemyFloor || c.Status is not (CharacterStatus.Able or CharacterStatus.Unconscious)) continue;
                 c.Status = CharacterStatus.Away;
             }
         }
@@ -388,7 +387,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         MarchingOrder.Clear();
         MarchingOrder.AddRange(order);
         StoreMarchingOrderBytes();
-        if (MoveMode == MoveMode.SingleFile) SingleFile();
+        if (MoveMode == 2) SingleFile();
     }
 
     /// <summary>Stops everybody getting on with it: no actions, no moving,
@@ -427,8 +426,8 @@ public sealed partial class TacticalBattle : IBattleEndActions
     /// the party is in a circle.</summary>
     public void GroupCursorTimeout()
     {
-        // In circle mode the target stays regardless of time.
-        if (MoveMode != MoveMode.Circle && _groupCursorUntil < Clock) CursorTarget = -1;
+        // In group travel (1) the target stays regardless of time.
+        if (MoveMode != 1 && _groupCursorUntil < Clock) CursorTarget = -1;
     }
     /// <summary>Copies each party combatant back to its member.</summary>
     public void MembersFromCombat()
@@ -751,7 +750,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
             spread = encounter.Spread;
             kinds = encounter.Kinds;
             counts = encounter.Counts;
-            dir = DirectionToward(spot, Battle[who].Position);
+            dir = DirectionToward(spot, Battle[who].Position, false);
         }
         else if (WaveGroup is { } wave)
         {

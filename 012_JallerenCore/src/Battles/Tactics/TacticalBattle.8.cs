@@ -1,17 +1,9 @@
 using System.Diagnostics;
-using Jalleren.Core.Battles.Combat;
-using Jalleren.Core.Battles.Combat.Layout;
-using Jalleren.Core.Battles.Combat.Rules.Conditions;
-using Jalleren.Core.Battles.Combat.Rules.Durations;
 using Jalleren.Core.Battles.Generation;
-using Jalleren.Core.Battles.World;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Encounters;
-using Jalleren.Core.Gameplay.Objects;
 using Jalleren.Core.Items;
 using Jalleren.Core.World;
-using Jalleren.Core.World.SaveFiles;
 
 namespace Jalleren.Core.Battles.Tactics;
 

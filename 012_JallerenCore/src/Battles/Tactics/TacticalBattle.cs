@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Items;
-using Jalleren.Core.Magic;
-using Jalleren.Core.Map;
 
 namespace Jalleren.Core.Battles.Tactics;
 
@@ -94,7 +92,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
                     PushBackStep(i, set, again);
                 if (c.Exchange == Exchange.PusherFollowing)
                     PusherFollowStep(i, set);
-                if (c.Status is CharacterStatus.Incapacitated or CharacterStatus.Dying)
+                if (c.Status is CharacterStatus.Unconscious or CharacterStatus.Dead)
                     Dying(i, set);
             }
         }
@@ -103,7 +101,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
             if (c.IsAble && c.WasHit)
             {
                 // The shown damage is capped at 42 and displayed for 150 ticks.
-                c.DamageNumber = Math.Min(c.DamageShown, 42);
+                c.DamageNumber = Math.Min((int)c.DamageShown, 42);
                 c.DamageNumberUntil = (ushort)(Clock + 150);
                 c.DamageShown = 0;
                 c.WasHit = false;
@@ -283,7 +281,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         if (o.QueuedEndurance > 0)
             o.WasHit = true;
         ApplyDamage(target);
-        if (o.Status is CharacterStatus.Incapacitated or CharacterStatus.Dying)
+        if (o.Status is CharacterStatus.Unconscious or CharacterStatus.Dead)
         {
             c.Exchange = Exchange.None;
             o.Exchange = Exchange.None;
@@ -330,7 +328,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
                 // shot sequence ends here.
                 if (Attacks.UseAmmunition(Battle, i, RanOutOfAmmunition) == -1)
                 {
-                    ReadyWeapon(i, c.DefaultWeapon);
+                    ReadyWeapon(i, c.DefaultWeapon, 0);
                     c.State = ActionState.Finished;
                     return;
                 }
@@ -655,7 +653,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
                     // 3 and batch 5, the pool becomes -2 and the batch becomes 3.
                     if (reinforced.ReinforcementPool < 0)
                         reinforced.ReinforcementBatch += reinforced.ReinforcementPool;
-                    PlaceEnemies(1);
+                    PlaceEnemies(1, null, i);
                 }
             }
         }
@@ -872,7 +870,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
             c.ClearOrders();
             c.EngagedByAi = true;
         }
-        ReadyWeapon(i, c.DefaultWeapon);
+        ReadyWeapon(i, c.DefaultWeapon, 0);
         c.Pose = Pose.Reload;
         SetPose(i, Pose.Fighting);
         c.Target = (sbyte)j;

@@ -1,7 +1,6 @@
 using Jalleren.Core.Battles.Generation;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
-using Jalleren.Core.Entities;
 
 namespace Jalleren.Core.Battles.Tactics;
 

@@ -1,0 +1,23 @@
+namespace Jalleren.Core.Events;
+
+/// <summary>
+/// What runs when a timed event expires (<c>DEhnd</c>), numbered as the rules create them.
+/// Numbers not named here (the cards' 4) only free the event.
+/// </summary>
+public enum ExpiryHandler
+{
+    /// <summary>Nothing beyond freeing the event.</summary>
+    None = 0,
+    /// <summary>A city's daily politics round (<see cref="Rules.CityPolitics.DailyPolitics"/>).</summary>
+    DailyPolitics = 2,
+    /// <summary>A hireling's term (event 67) is over: an event 71 tells that the member left.</summary>
+    HirelingTerm = 5,
+    /// <summary>A temporary boost (events 72, 73, 74) is taken back.</summary>
+    Boost = 6,
+    /// <summary>The Sabbat is over (<see cref="Rules.Quests.SabbatEnds"/>).</summary>
+    SabbatEnds = 7,
+    /// <summary>The Sabbat's day has come (<see cref="Rules.Quests.SabbatBegins"/>).</summary>
+    SabbatBegins = 8,
+    /// <summary>The travel blessing (event 75) ends.</summary>
+    TravelBlessing = 9,
+}

@@ -1,6 +1,9 @@
 using Jalleren.Core;
 using Jalleren.Core.Battles;
 using Jalleren.Core.Characters;
+using Jalleren.Core.Randomness;
+using Jalleren.Core.Time;
+using Jalleren.Core.World;
 using System;
 using System.Collections.Generic;
 
@@ -157,7 +160,7 @@ public static class OriginalSaves
 
         // Party members fighting in the battle are written with their battle state.
         var stored = 0;
-        // A record in a party slot is added only when its status is not Normal or when
+        // A record in a party slot is added only when its status is not Empty or when
         // FixSaveWriterSkipsEmptySlots is set. A record outside the party is always added. stored
         // counts the records added so far and indexes StoredRecord.
         for (var record = 0; record < state.Roster.Characters.Count; record++)
@@ -168,7 +171,7 @@ public static class OriginalSaves
                 var member = state.Party.Members[onDuty];
                 // Only slots 0 to 4 whose combatant is this same member take the battle's state.
                 var live = inBattle is not null && onDuty < 5 && inBattle[onDuty].Member == member;
-                if ((live ? inBattle![onDuty].Status : member.Status) != CharacterStatus.Normal
+                if ((live ? inBattle![onDuty].Status : member.Status) != CharacterStatus.Empty
                     || state.Behaviour.FixSaveWriterSkipsEmptySlots)
                 { file.Characters.Add(live ? PartyRecordInBattle(member, inBattle![onDuty]) : CharacterRecords.Write(member)); stored++; }
             }
@@ -187,6 +190,77 @@ public static class OriginalSaves
         // With no battle file, an empty BattleFile is written, so every save comes with a battle
         // file.
         return (file.ToBytes(), BattleSaveFile.Write(state.BattleFile ?? new BattleFile()));
+    }
+
+    /// <summary>
+    /// Reads a game back from the original's save format and the battle file kept with it (empty
+    /// when there is none): the mirror of <see cref="Write"/>, field by field. The new state draws
+    /// from the running game's random source; a card the loaded mods lack, when
+    /// <paramref name="mods"/> is given, reads as the world map.
+    /// </summary>
+    public static LoadedGame Read(byte[] sav, byte[] battle, string fileName, IGameData data, GameState? running,
+        SaveMods? mods)
+    {
+        int Card(int number) => mods is null || mods.HasCard(number) ? number : MapCard;
+        // A section running past the end is refused here, before anything is built.
+        var file = SaveFile.Parse(sav);
+        var h = file.Header;
+        var state = new GameState(running?.Random ?? new MscRandom())
+        {
+            Data = data,
+            Date = new GameDate((short)RecordBytes.Word(h, DateAt + 6), (short)RecordBytes.Word(h, DateAt + 4),
+                (short)RecordBytes.Word(h, DateAt + 2), (short)RecordBytes.Word(h, DateAt)),
+            CurrentLocation = RecordBytes.Word(h, LocationAt),
+            MapPosition = new(RecordBytes.Word(h, MapXAt), RecordBytes.Word(h, MapYAt)),
+            CurrentCard = Card(RecordBytes.Word(h, CardAt)),
+            SavedCard = Card(RecordBytes.Word(h, SavedCardAt)),
+            SavedCard2 = Card(RecordBytes.Word(h, SavedCard2At)),
+            PreviousCard = Card(RecordBytes.Word(h, PreviousCardAt)),
+            HirelingCount = RecordBytes.Word(h, HirelingsAt),
+            // The in-battle bit is not part of the difficulty; it asks for the battle to go on.
+            Difficulty = (Difficulty)(h[DifficultyAt] & ~InBattleBit),
+            ResumeBattle = WrittenInBattle(sav),
+            MapLeaveMode = RecordBytes.Word(h, MapLeaveModeAt),
+            BattleFile = battle.Length == 0 ? null : BattleSaveFile.Parse(battle).ToBattleFile(),
+        };
+        state.Party.Seed = RecordBytes.UWord(h, SeedAt);
+        state.Party.Purse = ReadMoney(h, PurseAt);
+        state.Party.Fame = RecordBytes.Word(h, FameAt);
+        state.Party.BankNotes = ReadMoney(h, BankNotesAt);
+        state.Party.PhilosophersStone = RecordBytes.Word(h, PhilosophersStoneAt);
+        state.Party.LeaderIndex = h[LeaderAt];
+        state.Battlefield.LastLocation = RecordBytes.Word(h, BattleLocationAt);
+        state.Battlefield.ClearedLevels = RecordBytes.Word(h, ClearedLevelsAt);
+        h.AsSpan(MarchingOrderAt, state.MarchingOrder.Length).CopyTo(state.MarchingOrder);
+
+        // The roster is the records in file order, and each party slot names its record there. A
+        // slot naming none (an empty one, -1, too) is kept as an empty member, and a second slot on
+        // one record, as a character taken into the party twice leaves, gets a copy of it, as it had
+        // then. Slots naming a record the file lacks, and second slots, are reported.
+        state.Roster.Characters.AddRange(file.Characters.Select(r => CharacterRecords.Read(r)));
+        file.PartyIds.CopyTo(state.Roster.PartySlots, 0);
+        var withoutRecord = new List<int>();
+        for (var slot = 0; slot < Math.Min(file.PartySize, SaveFile.PartySlots); slot++)
+        {
+            var id = file.PartyIds[slot];
+            var named = id >= 0 && id < state.Roster.Characters.Count;
+            var second = named && Array.IndexOf(file.PartyIds, id) < slot;
+            if (id < -1 || id >= state.Roster.Characters.Count || second) withoutRecord.Add(slot);
+            var member = !named ? new Jalleren.Core.Characters.Character { Status = CharacterStatus.Empty }
+                : second ? state.Roster.Characters[id].Copy() : state.Roster.Characters[id];
+            if (second) state.Roster.KeepSecondSlot(member, id);
+            member.Image = RecordBytes.Text(file.Images, slot * SaveFile.ImageSize, SaveFile.ImageSize);
+            member.ImagePalette = file.Palettes.AsSpan(slot * SaveFile.PaletteSize, SaveFile.PaletteSize).ToArray();
+            state.Party.Members.Add(member);
+        }
+
+        for (var e = 0; e < file.Events.Count; e++) state.Events.Put(e, EventRecords.Read(file.Events[e]));
+        state.Locations.AddRange(file.Locations.Select((r, index) => LocationRecords.Read(index, r)));
+        LoadCityRecord(state, running);
+        state.ItemStores = CacheFile.Read(file.Cache);
+        // The header, images and palettes are kept, so a later save starts from them.
+        Saved(state, fileName, sav);
+        return new LoadedGame(state, ModdedLoad.None, h[MusicAt] == 1, h[SoundAt] == 1, withoutRecord);
     }
 
     /// A party member's save record during a battle: the character's own record with the battle's status,

@@ -29,7 +29,7 @@ public sealed class SaveFolder
     public required SaveMods? Mods { get; init; }
 
     /// <summary>Told the name of a saved game as it begins to load (true) and once it has been saved (false).</summary>
-    public required Action<string, bool>? Used { get; init; }
+    public Action<string, bool>? Used { get; set; }
 
     /// <summary>The names the saved games are kept under, in order.</summary>
     /// <remarks>

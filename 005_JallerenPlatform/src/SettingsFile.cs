@@ -92,7 +92,7 @@ public static class SettingsFile
             "commandLine": []
           },
 
-          // The 8x16 text-screen font: a 4096-byte VGA BIOS font dump or its base64. "": a built-in font.
+          // The 8x16 text-screen font: a 4096-byte VGA BIOS font dump or its base64. "": the system console font (Debian's console-data package).
           // Command line: --text-font <file>; environment: JALLEREN_TEXT_FONT.
           "textFont": "",
 

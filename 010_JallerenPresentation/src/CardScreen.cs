@@ -495,7 +495,7 @@ public sealed class CardScreen : ICardScreen
     private void ShowHint(OptionHint hint)
     {
         var state = _context().State;
-        if (state.Difficulty == Difficulty.High) return;
+        if (state.Difficulty == Difficulty.Expert) return;
 
         string text;
         int y, height;
@@ -504,7 +504,7 @@ public sealed class CardScreen : ICardScreen
             // Chances are clamped to 0..100. With words, 1-19 maps to QualityWords[0] and 100 maps
             // to QualityWords[5], so the list needs six entries. 45 maps to index 2.
             var chance = Math.Clamp(hint.Chance, 0, 100);
-            text = "The chance of success is " + (state.Difficulty == Difficulty.Low
+            text = "The chance of success is " + (state.Difficulty == Difficulty.Basic
                 ? chance.ToString(CultureInfo.InvariantCulture) + "%"
                 : chance == 0
                     ? "hopeless"
@@ -566,7 +566,7 @@ public sealed class CardScreen : ICardScreen
     {
         // A second DrawSplay of the party panel, so its bars carry the
         // freshly drawn numbers — CreateMessage's closing SeeAfterPartyPict.
-        if (_context().State.Difficulty != Difficulty.High)
+        if (_context().State.Difficulty != Difficulty.Expert)
             _panel.Draw(_canvas, _context().State.Party);
     }
 

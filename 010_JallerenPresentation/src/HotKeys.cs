@@ -260,8 +260,8 @@ public sealed class HotKeys(GameUi ui, Jalleren.Core.GameState state, GameOption
     }
     public void NextDifficulty()
     {
-        // Cycles VeryEasy to Hard, Hard to VeryHard, and any other value to VeryEasy.
-        SetDifficulty((_state.Difficulty != Jalleren.Core.Difficulty.VeryEasy) ? ((_state.Difficulty != Jalleren.Core.Difficulty.Hard) ? Jalleren.Core.Difficulty.VeryEasy : Jalleren.Core.Difficulty.VeryHard) : Jalleren.Core.Difficulty.Hard);
+        // Cycles Basic to Standard, Standard to Expert, and any other value to Basic.
+        SetDifficulty((_state.Difficulty != Jalleren.Core.Difficulty.Basic) ? ((_state.Difficulty != Jalleren.Core.Difficulty.Standard) ? Jalleren.Core.Difficulty.Basic : Jalleren.Core.Difficulty.Expert) : Jalleren.Core.Difficulty.Standard);
     }
     public void SetDifficulty(Jalleren.Core.Difficulty difficulty)
     {

@@ -208,12 +208,12 @@ public sealed class JallerenGame
             return;
         if (inBattle)
             TimePassage.Reseed(state);
-        // Without the fix, the party is marked Down and its events are cleared before the screen
+        // Without the fix, the party is marked dead and its events are cleared before the screen
         // opens. Leaving it without choosing hands that altered state back to the loop.
         if (!state.Behaviour.FixLoadScreenEscape)
         {
             foreach (var member in state.Party.Members)
-                member.Status = CharacterStatus.Down;
+                member.Status = CharacterStatus.Dead;
             state.Events.Clear();
         }
         var chosen = new LoadGameScreen(_ui, Saves, LoadScreenTexts)
@@ -744,7 +744,7 @@ public sealed class JallerenGame
                     (-1, order.EnemyTypes[1], 0),
                     (-1, order.EnemyTypes[2], 0),
                 },
-                order.Mode, Share: true, Flags: order.Flags, ResumeBattle: state.ResumeBattle));
+                order.Mode, Persistent: true, CombatFlags: order.Flags, Resume: state.ResumeBattle));
         }
         finally
         {
@@ -754,19 +754,19 @@ public sealed class JallerenGame
             // which goes back to 0x0210.
             order.Flags &= 0xFE10;          // The flags last one battle
         }
-        // A member who is gone is taken away; every other member who is neither down nor worn out
+        // A member who is gone is taken away; every other member who is neither dead nor away
         // is with the party again.
         var members = state.Party.Members;
         // Walks the members from the end, because DeleteMember shifts the later members down and a
         // forward walk would skip one.
         for (int m = members.Count - 1; m >= 0; m--)
-            if (members[m].Status == CharacterStatus.None)
+            if (members[m].Status == CharacterStatus.Empty)
                 context.DeleteMember(m);
-            else if (members[m].Status is not (CharacterStatus.Down or CharacterStatus.WornOut))
-                members[m].Status = CharacterStatus.WithParty;
-        // All members Down, or a result of 5, plays the death cinematic and returns 98 instead of
+            else if (members[m].Status is not (CharacterStatus.Dead or CharacterStatus.Away))
+                members[m].Status = CharacterStatus.Able;
+        // All members dead, or a result of 5, plays the death cinematic and returns 98 instead of
         // the battle's card.
-        if (state.Party.Members.All(m => m.Status == CharacterStatus.Down)
+        if (state.Party.Members.All(m => m.Status == CharacterStatus.Dead)
             || order.Result == 5)       // a battle lost entirely
         {
             Cinematics.Death();

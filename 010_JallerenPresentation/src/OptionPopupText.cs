@@ -1,4 +1,6 @@
 using Jalleren.Cards;
+using Jalleren.Core.Rules;
+using Jalleren.Presentation.Graphics;
 
 namespace Jalleren.Presentation;
 
@@ -28,6 +30,56 @@ public sealed record OptionPopupText(byte[] Text, OptionState[] States, int Widt
 
     /// <summary>The text, a zero terminator, and the tail behind it.</summary>
     public byte[] Buffer => [.. Text, 0, .. Tail];
+
+    /// <summary>
+    /// Builds the popup for an item or saint line: for each member who has a listed entry, the
+    /// member's name, then one option per card slot (four a member, member-major, so option
+    /// <c>member * 4 + slot</c> is the one <see cref="CardContext.PopupStates"/> rates; a hidden
+    /// option's line is dropped by the layout). An entry the member only knows the formula of,
+    /// one only the leader is shown at Basic, and one of a member who cannot act take their own
+    /// colours. The width is the widest line's with three pixels of margin each side, where the
+    /// popup draws its text. The card's picture being a dark one changes nothing here; the caller
+    /// draws in its own text colour.
+    /// </summary>
+    public static OptionPopupText Build(CardContext c, bool saints, TextPainter painter, bool darkPicture)
+    {
+        var states = c.PopupStates(saints);
+        int[] list = saints ? c.CardSaints : c.CardItems;
+        var party = c.State.Party.Members;
+        var text = new List<byte>();
+        var width = 0;
+        void Line(List<byte> line, bool shown)
+        {
+            if (text.Count > 0) text.Add(10);
+            text.AddRange(line);
+            // Markers and colour codes take no room.
+            if (shown) width = Math.Max(width, painter.Measure([.. line.Where(b => b >= 32)]));
+        }
+        for (int member = 0; member < party.Count && member < 5; member++)
+        {
+            bool any = states.Skip(member * 4).Take(4).Any(s => s != OptionState.Hidden);
+            if (any)
+            {
+                var name = Append(text.Count == 0 ? [] : [Paragraph], NameColor);
+                name.AddRange(TextPainter.Encode(party[member].ShortName));
+                Line(Append(name, DefaultColor), true);
+            }
+            for (int slot = 0; slot < 4; slot++)
+            {
+                // Every slot keeps its marker, even a hidden one, so the options after keep their numbers.
+                int entry = list[slot];
+                var state = states[member * 4 + slot];
+                byte color = state == OptionState.Shown && !saints && Inventory.Has(c.State, member, entry) == 2 ? KnownFormulaColor
+                    : state == OptionState.Shown ? LeaderOnlyColor
+                    : !party[member].IsAble ? NotUsableColor
+                    : DefaultColor;
+                var line = Append([Option], color);
+                if (entry != -1) line.AddRange(TextPainter.Encode(saints ? SaintName(c, entry) : c.World.ItemName(entry)));
+                Line(Append(line, DefaultColor), state != OptionState.Hidden);
+            }
+        }
+        return new([.. text], states, width + 6, []);
+    }
 
     /// <summary>
     /// Returns the same list, so calls can be chained.

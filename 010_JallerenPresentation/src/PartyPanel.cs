@@ -109,7 +109,7 @@ public sealed class PartyPanel
         DrawShield(canvas, member, top, i);
 
         var outOfOrder = _ui?.CurrentOrderMode is (true, var orderRow) && orderRow != i;
-        var dimmed = outOfOrder || member.Status is CharacterStatus.Dead or CharacterStatus.Unknown;
+        var dimmed = outOfOrder || member.Status is CharacterStatus.Dead or CharacterStatus.Away;
         // Grey 7 is used when another row holds order mode or the member is dead or unknown.
         // Otherwise the leader gets 14 and everyone else 15.
         var color = dimmed
@@ -118,7 +118,7 @@ public sealed class PartyPanel
 
         _text.Draw(canvas, 4, top + 1, member.ShortName, color);
 
-        if (member.Status == CharacterStatus.Unknown)
+        if (member.Status == CharacterStatus.Away)
         {
             DrawUnknownBars(canvas, i);
         }
@@ -130,7 +130,7 @@ public sealed class PartyPanel
         }
 
         // Kampfstatusbuchstabe auf eigenem Untergrund.
-        if (member.Status != CharacterStatus.Unknown && _ui?.BattleStatusLetter?.Invoke(i) is { } letter)
+        if (member.Status != CharacterStatus.Away && _ui?.BattleStatusLetter?.Invoke(i) is { } letter)
         {
             DrawLetterPatch(canvas, _assets.CommonSprites, i);
             _text.Draw(canvas, 6, i * RowHeight + 31, letter.ToString(), color);

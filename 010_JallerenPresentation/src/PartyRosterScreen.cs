@@ -248,7 +248,7 @@ public sealed class PartyRosterScreen
                 break;
             case InnRosterChange.Added:
                 var added = _state.Party.Slot(slot);
-                _panel.SetShieldPicture(slot, added);
+                _panel.SetShieldPicture(slot, added, added.ShieldLetter);
                 if (FixedPreview) ShowPreview();
                 else // the selected record's figure; the preview keeps its own (seg040:36BD)
                 {

@@ -25,7 +25,7 @@ public sealed class AbandonedHamlet : Card
         c.SetCardSaints(System.Array.Empty<int>());
         c.SetCardItems(System.Array.Empty<int>());
 
-        var menu = this.Menu(c, startLine: 0, includeBackToTownWhenNotInTown: true);
+        var menu = this.Menu(c, 0, true);
         menu.Enable(0, 1);
 
         return menu.Run(

@@ -117,16 +117,16 @@ public sealed class AlchemistsRobberPavilion : Card
         int landMask = ((c.PartyLoreLevel() / 5 != 0) ? 1 : 2);
         switch (c.RunBattle(47, -1, 3, strength, victorMessage, 24, landMask, 1, -1, 0, 0))
         {
-            case BattleOutcomes.VICTORY:
+            case (int)Core.Battles.BattleResult.Won:
                 ShowPicture(c, 103);
                 c.Screen.Text(4, TextFrame.OnPicture);
                 break;
-            case BattleOutcomes.FLEED_BEFORE_COMBAT:
-            case BattleOutcomes.FLEED_AFTER_COMBAT:
+            case (int)Core.Battles.BattleResult.LeftBeforeFight:
+            case (int)Core.Battles.BattleResult.Fled:
                 c.RejoinAway();
                 break;
-            case BattleOutcomes.DEFEAT_IN_COMBAT:
-            case BattleOutcomes.DIED_IN_COMBAT:
+            case (int)Core.Battles.BattleResult.Lost:
+            case (int)Core.Battles.BattleResult.AllDown:
                 {
                     c.RejoinAway();
                     ShowPicture(c, 104);

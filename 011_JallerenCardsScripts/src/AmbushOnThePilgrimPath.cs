@@ -14,7 +14,7 @@ public sealed class AmbushOnThePilgrimPath : Card
         Show(c, HiddenPicture);
 
         c.Next = Number;
-        CardMenu menu = Menu(c, 0, allowRoom: true);
+        CardMenu menu = Menu(c, 0, true);
         menu.Enable(0, 1);
         c.SetCardItems();
         c.SetCardSaints();
@@ -32,11 +32,11 @@ public sealed class AmbushOnThePilgrimPath : Card
 
     private static OptionHint ConcealmentChance(CardContext c)
     {
-        int maxConcealment = c.PartyMaxSkill(SkillId.Concealment);
+        int maxConcealment = c.PartyMaxSkill((int)Core.Characters.Skill.Woodwise);
         // The concealment member is kept before PartyMinSkill runs, so it is used when concealment
         // wins.
         int maxConcealmentMember = c.BestMember;
-        int minStealth = c.PartyMinSkill(SkillId.Stealth);
+        int minStealth = c.PartyMinSkill((int)Core.Characters.Skill.Stealth);
         // The hint uses the higher value: concealment 30 and stealth 35 gives 35.
         if (minStealth >= maxConcealment)
             return OptionHint.ChanceOf(minStealth, c.BestMember);
@@ -61,15 +61,15 @@ public sealed class AmbushOnThePilgrimPath : Card
     private static void LetThemGo(CardContext c)
     {
         // Letting them go trains both skills by 1; attacking after listening trains them by 7.
-        c.PracticeSkill(CardMem.CurrentCharacter, SkillId.Concealment, 1, 10, 0);
-        c.PracticeSkill(CardMem.CurrentCharacter, SkillId.Stealth, 1, 10, 0);
+        c.PracticeSkill(c.Leader, (int)Core.Characters.Skill.Woodwise, 1, 10, 0);
+        c.PracticeSkill(c.Leader, (int)Core.Characters.Skill.Stealth, 1, 10, 0);
         c.Next = 318;
     }
 
     private static void AttackAfterListening(CardContext c)
     {
-        c.PracticeSkill(CardMem.CurrentCharacter, SkillId.Concealment, 7, 10, 0);
-        c.PracticeSkill(CardMem.CurrentCharacter, SkillId.Stealth, 7, 10, 0);
+        c.PracticeSkill(c.Leader, (int)Core.Characters.Skill.Woodwise, 7, 10, 0);
+        c.PracticeSkill(c.Leader, (int)Core.Characters.Skill.Stealth, 7, 10, 0);
         Fight(c, false);
     }
 
@@ -79,21 +79,21 @@ public sealed class AmbushOnThePilgrimPath : Card
         // Any outcome not listed leaves Next as this card.
         switch (combat)
         {
-            case CombatOutcome.Won:
-            case CombatOutcome.WonAllDead:
+            case (int)Core.Battles.BattleResult.Won:
+            case (int)Core.Battles.BattleResult.Running:
                 c.DropAway();
                 c.Screen.Text(3, TextFrame.OnPicture);
                 c.PassHours(1);
                 // A win also creates an event that lasts 72 hours.
-                c.Events.Create(0, 0, 95, 28, 6, hours: 72);
+                c.Events.Create(0, 0, 95, 28, 6, 0, 0, 72);
                 c.Next = 318;
                 break;
-            case CombatOutcome.Lost:
-            case CombatOutcome.LostAllDead:
-            case CombatOutcome.Fled:
+            case (int)Core.Battles.BattleResult.Lost:
+            case (int)Core.Battles.BattleResult.AllDown:
+            case (int)Core.Battles.BattleResult.Fled:
                 c.DropAway();
                 c.Screen.Text(4, TextFrame.OnPicture);
-                c.Events.Update(-1, -1, 28, 7, 3, 1, EventUpdate.Until);
+                c.Events.Update(-1, -1, 28, 7, 3, 1, EventUpdate.Add);
                 // Win or loss, the card continues at 318, as letting them go does.
                 c.Next = 318;
                 break;

@@ -17,7 +17,7 @@ public sealed class ApocalypseDragon : Card
     {
         Show(c, 315);
         c.Next = Number;
-        CardMenu menu = Menu(c, 0, animated: true);
+        CardMenu menu = Menu(c, 0, true);
         menu.Enable(0, 1);
         c.SetCardItems();
         c.SetCardSaints();
@@ -77,7 +77,7 @@ public sealed class ApocalypseDragon : Card
     private void GiveUpTheChosen(CardContext c)
     {
         int chosen = c.Variables.Chosen[0];
-        c.SetStatus(chosen, CharacterStatus.Left);
+        c.SetStatus(chosen, CharacterStatus.Empty);
         c.DeleteMember(chosen);
         c.PassHours(0);
         c.AddSkill(-2, Virtue, -99);

@@ -1,6 +1,7 @@
 using Jalleren.Core.Characters;
 using Jalleren.Core.Events;
 using Jalleren.Core.Time;
+using Jalleren.Core.Economy;
 
 namespace Jalleren.Cards.Scripts;
 
@@ -109,7 +110,7 @@ public sealed class ArmorersGuild : Card
 
     private static void NoteFact(CardContext c, int type) =>
         c.Events.Update(Noplace, c.Here,
-            FactKind, type, Guild, PoliticsQuest, EventUpdate.SetAbsolute);
+            FactKind, type, Guild, PoliticsQuest, EventUpdate.Or);
 
     /// <summary>The guild by day in daylight, the guild at night otherwise.</summary>
     private static int StreetCard(CardContext c) => c.IsDaylight ? GuildByDay : GuildAtNight;
@@ -310,9 +311,9 @@ public sealed class ArmorersGuild : Card
     {
         // -17 is every bit but 16, this guild's, and it is applied to both evidence facts.
         c.Events.Update(Noplace, c.Here, FactKind, FactEvidence, -17,
-            PoliticsQuest, EventUpdate.Mask);
+            PoliticsQuest, EventUpdate.And);
         c.Events.Update(Noplace, c.Here, FactKind, FactStreetEvidence, -17,
-            PoliticsQuest, EventUpdate.Mask);
+            PoliticsQuest, EventUpdate.And);
         // the carried evidence is spent either way
         var guild = (c.LocationQuery(c.Here, SecretForGuildQuery) + Guild) % 7;
         if (guild is >= 0 and <= 6) c.TakeItem(Party, EvidenceForSecret[guild]);
@@ -364,7 +365,7 @@ public sealed class ArmorersGuild : Card
             for (var i = 0; i < c.PartySize; i++)
             {
                 // Only members in normal status practise.
-                if (c.Status(i) != CharacterStatus.Normal) continue;
+                if (c.Status(i) != CharacterStatus.Able) continue;
                 c.PracticeSkill(Party, SneakingSkill(c, i), 1, 10);
             }
             c.Screen.Text(5, TextFrame.BlankPage);
@@ -375,7 +376,7 @@ public sealed class ArmorersGuild : Card
         {
             for (var i = 0; i < c.PartySize; i++)
             {
-                if (c.Status(i) != CharacterStatus.Normal) continue;
+                if (c.Status(i) != CharacterStatus.Able) continue;
                 c.PracticeSkill(Party, SneakingSkill(c, i), 0, 10);
             }
             // Here the roll is at most the chance. A roll at or below half of it shows text 4, and
@@ -448,7 +449,7 @@ public sealed class ArmorersGuild : Card
     {
         for (var i = 0; i < c.PartySize; i++)
         {
-            if (c.Status(i) != CharacterStatus.Normal) continue;
+            if (c.Status(i) != CharacterStatus.Able) continue;
             var skill = SneakingSkill(c, i);
             // Each able member rolls separately, and only the skill SneakingSkill picks is raised,
             // by at most most.

@@ -106,7 +106,7 @@ public sealed class ArmorersGuildAtNight : Card
         }
         // Noted and the standing lowered whatever the roll.
         c.Events.Update(Noplace, c.Here, FactKind, FactKnockOnDoor, Guild,
-            PoliticsQuest, EventUpdate.SetAbsolute);
+            PoliticsQuest, EventUpdate.Or);
         standing--;
         c.LocationSet(c.Here, StandingQuery, standing);
     }
@@ -192,7 +192,7 @@ public sealed class ArmorersGuildAtNight : Card
 
     private static void NoteWitnessed(CardContext c) =>
         c.Events.Update(Noplace, c.Here, FactKind, FactWatchedGuildhouse, Guild,
-            PoliticsQuest, EventUpdate.Mask);
+            PoliticsQuest, EventUpdate.Or);
 
     /// <summary>
     /// The lower of the party's average stealth and best lockpicking, the latter
@@ -217,7 +217,7 @@ public sealed class ArmorersGuildAtNight : Card
     {
         var roll = c.Random(100);
         c.Events.Update(Noplace, c.Here, FactKind, FactAttemptedBreakIn, Guild,
-            PoliticsQuest, EventUpdate.SetAbsolute);
+            PoliticsQuest, EventUpdate.Or);
         menu[3] = OptionState.Shown;
         // Succeeds on a roll at or below the chance.
         if (roll <= chance)
@@ -281,14 +281,14 @@ public sealed class ArmorersGuildAtNight : Card
         if (answer == 0)
         {
             c.Events.Update(Noplace, c.Here, FactKind, FactKnockOnDoor, Guild,
-                PoliticsQuest, EventUpdate.SetAbsolute);
+                PoliticsQuest, EventUpdate.Or);
             c.GuildCode = 0;
             c.SavedCard = CityStreets;
             c.Next = MasterAllows;
             return;
         }
         c.Events.Update(Noplace, c.Here, FactKind, FactKnockOnDoor, Guild,
-            PoliticsQuest, EventUpdate.SetAbsolute);
+            PoliticsQuest, EventUpdate.Or);
         // For any other value the knock is noted and reputation lowered before the roll decides.
         c.AdjustReputation(c.Here, -1, -3);
         if (c.Succeeds(chance))

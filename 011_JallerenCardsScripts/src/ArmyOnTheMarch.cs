@@ -14,7 +14,7 @@ public sealed class ArmyOnTheMarch : Card
         Show(c, 286);
         c.Next = Number;
 
-        var menu = Menu(c, cursor: 0, allowCancel: true);
+        var menu = Menu(c, 0, true);
         menu.Set(OptionState.Enabled, 0, 1, 2, 3);
         // The leader is the default member for text until a prayer replaces it.
         c.Variables.Chosen[0] = c.Leader;

@@ -15,7 +15,7 @@ public sealed class BanditsNearTheCamp : Card
     {
         Show(c, Picture);
         c.Next = Number;
-        var menu = Menu(c, 0, back: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3);
         // SavedCard -1 means the bandits surprise the party, so a fight starts before the menu is
         // built.

@@ -45,7 +45,7 @@ public sealed class BaphometsPlagues : Card
         }
 
         c.Next = Number;
-        CardMenu menu = Menu(c, 8, animated: true);
+        CardMenu menu = Menu(c, 8, true);
         menu.Enable(0, 1);
         c.SetCardItems();
         c.SetCardSaints();

@@ -39,7 +39,7 @@ public sealed class BeforeTheMagistrate : Card
 
         c.SetCardItems(Array.Empty<int>());
         c.SetCardSaints([34, 84]);
-        var menu = Menu(c, defaultSlot: 0, hideQuit: true);
+        var menu = Menu(c, 0, true);
 
         menu.Enable(0, 1, 3);
         menu[2] = c.SaintsUsable();

@@ -270,9 +270,9 @@ public sealed class BishopsRoadTithe : Card
                 // Only mounted members are dismounted and lose their items. Everyone else keeps
                 // theirs.
                 for (int i = 0; i < c.PartySize; i++)
-                    if (c.Status(i) == CharacterStatus.Mounted)
+                    if (c.Status(i) == CharacterStatus.Unconscious)
                     {
-                        c.SetStatus(i, CharacterStatus.Dismounted);
+                        c.SetStatus(i, CharacterStatus.Able);
                         c.LoseItems(i);
                     }
 

@@ -17,7 +17,7 @@ public sealed class BlightedWitchRitualSite : Card
         Show(c, BlightedWoodPicture);
         // Options that set no other card leave Next at this card's number, so the menu comes back.
         c.Next = Number;
-        var menu = Menu(c, block: 0, additive: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2);
         c.SetCardItems();
         c.SetCardSaints(3, 15, 43, 68);

@@ -105,7 +105,7 @@ public sealed class BowyersGuild : Card
 
     private static OptionHint GossipChance(CardContext c, int standing)
     {
-        int value = c.Skill(c.Leader, ScriptSkill.Local) + standing;
+        int value = c.Skill(c.Leader, (int)Core.Characters.Skill.SpeakCommon) + standing;
         // The chance is the lower of attribute 4 plus attribute 3 and local skill plus standing,
         // clamped to 0..99. Example: 20 + 25 = 45 against 30 + 5 = 35 gives 35.
         return new OptionHint(Math.Clamp(Math.Min(c.Attribute(c.Leader, 4) + c.Attribute(c.Leader, 3), value), 0, 99), "", c.Leader);
@@ -139,12 +139,12 @@ public sealed class BowyersGuild : Card
                 int secret = (c.LocationQuery(c.Here, 33) + 8) % 7;
                 if (secret >= 0 && secret <= 6) c.Screen.Text(13 + secret, TextFrame.BlankPage);
                 NoteFact(c, 9);
-                c.PracticeSkill(c.Leader, ScriptSkill.Local, 7, 10, 0);
+                c.PracticeSkill(c.Leader, (int)Core.Characters.Skill.SpeakCommon, 7, 10, 0);
             }
         }
         else
         {
-            c.PracticeSkill(c.Leader, ScriptSkill.Local, 0, 10, 0);
+            c.PracticeSkill(c.Leader, (int)Core.Characters.Skill.SpeakCommon, 0, 10, 0);
             c.PassHours(2);
             c.Screen.Text(1, TextFrame.BlankPage);
         }
@@ -158,7 +158,7 @@ public sealed class BowyersGuild : Card
     {
         if (c.Events.FactValue(PoliticsQuest, CityStreets, c.Here) == Guild
             && c.Events.FactValue(PoliticsQuest, 0, c.Here) == -1) return OptionHint.Say("Success is assured.", -2);
-        int chance = c.HereQuery(0) + (c.Skill(c.Leader, ScriptSkill.Local) + c.Attribute(c.Leader, 5));
+        int chance = c.HereQuery(0) + (c.Skill(c.Leader, (int)Core.Characters.Skill.SpeakCommon) + c.Attribute(c.Leader, 5));
         // Clamped to 1..99, so the hint never reads as certain failure or certain success.
         return new OptionHint(Math.Clamp(chance, 1, 99), "", c.Leader);
     }
@@ -186,7 +186,7 @@ public sealed class BowyersGuild : Card
 
             if (c.Succeeds(chance) && c.Events.FactValue(PoliticsQuest, 0, c.Here) != 0)
             {
-                c.PracticeSkill(c.Leader, ScriptSkill.Local, 1, 6, 0);
+                c.PracticeSkill(c.Leader, (int)Core.Characters.Skill.SpeakCommon, 1, 6, 0);
                 c.PassHours(2);
                 c.GuildCode = Guild;
                 c.SavedCard = StreetCard(c);
@@ -194,7 +194,7 @@ public sealed class BowyersGuild : Card
             }
             else
             {
-                c.PracticeSkill(c.Leader, ScriptSkill.Local, 0, 6, 0);
+                c.PracticeSkill(c.Leader, (int)Core.Characters.Skill.SpeakCommon, 0, 6, 0);
                 c.Screen.Text(3, TextFrame.BlankPage);
                 // Half the hours left until 19, capped at 3. Example: at hour 13 that is 6 / 2 =
                 // 3; at hour 17 it is 1.
@@ -232,7 +232,7 @@ public sealed class BowyersGuild : Card
         // Attribute 5 plus twice the local skill plus location value 0, doubled again when the
         // party holds this secret's evidence. Example: 20 + 30 + 5 = 55 doubles to 110, which is
         // clamped to 99.
-        int chance = c.Attribute(c.Leader, 5) + (c.Skill(c.Leader, ScriptSkill.Local) << 1) + c.HereQuery(0);
+        int chance = c.Attribute(c.Leader, 5) + (c.Skill(c.Leader, (int)Core.Characters.Skill.SpeakCommon) << 1) + c.HereQuery(0);
         if ((Fact(c, 8) & 8) != 0)
         {
             int secret = (c.LocationQuery(c.Here, 33) + 8) % 7;
@@ -252,7 +252,7 @@ public sealed class BowyersGuild : Card
 
         if (c.Succeeds(chance))
         {
-            c.PracticeSkill(c.Leader, ScriptSkill.Local, 7, 10, 0);
+            c.PracticeSkill(c.Leader, (int)Core.Characters.Skill.SpeakCommon, 7, 10, 0);
             // Random(3) shifted down by one gives the new side.
             c.Support[0] = c.Random(3) - 1;
             c.SetSide(Guild, c.Support[0]);
@@ -267,7 +267,7 @@ public sealed class BowyersGuild : Card
         }
         else
         {
-            c.PracticeSkill(c.Leader, ScriptSkill.Local, 0, 10, 0);
+            c.PracticeSkill(c.Leader, (int)Core.Characters.Skill.SpeakCommon, 0, 10, 0);
             c.Screen.Text(12, TextFrame.OnPicture);
             c.PassHours(3);
             c.Next = CityStreets;
@@ -299,7 +299,7 @@ public sealed class BowyersGuild : Card
         if (chance < roll)
         {
             for (int m = 0; m < c.PartySize; m++)
-                if (c.Status(m) == CharacterStatus.Alive) c.PracticeSkill(-2, SneakingSkill(c, m), 1, 10, 0);
+                if (c.Status(m) == CharacterStatus.Able) c.PracticeSkill(-2, SneakingSkill(c, m), 1, 10, 0);
             c.Screen.Text(5, TextFrame.BlankPage);
             c.PassHours(1);
             IntoTheGuildHall(c, setGuildForBoth: false);
@@ -307,7 +307,7 @@ public sealed class BowyersGuild : Card
         else
         {
             for (int m = 0; m < c.PartySize; m++)
-                if (c.Status(m) == CharacterStatus.Alive) c.PracticeSkill(-2, SneakingSkill(c, m), 0, 10, 0);
+                if (c.Status(m) == CharacterStatus.Able) c.PracticeSkill(-2, SneakingSkill(c, m), 0, 10, 0);
             // Rolls at or below half the chance show text 4, others text 20.
             c.Screen.Text(roll * 2 <= chance ? 4 : 20, TextFrame.BlankPage);
             c.PassHours(2);
@@ -365,7 +365,7 @@ public sealed class BowyersGuild : Card
         // Each living member rolls on their own, and raises the higher of their own two sneaking
         // skills by up to most.
         for (int m = 0; m < c.PartySize; m++)
-            if (c.Status(m) == CharacterStatus.Alive && c.Random(100) <= percent)
+            if (c.Status(m) == CharacterStatus.Able && c.Random(100) <= percent)
             {
                 int skill = SneakingSkill(c, m); // each member's own
                 c.AddSkill(m, skill, c.ImproveRoll(c.Skill(m, skill), 1, most));

@@ -64,7 +64,7 @@ public sealed class BowyersGuildAtNight : Card
     private static int Fact(CardContext c, int type) => (sbyte)c.Events.FactValue(PoliticsQuest, type, c.Here);
 
     private static int Persuasion(CardContext c, int standing)
-        => Math.Clamp(c.Attribute(c.Leader, 5) + c.Skill(c.Leader, ScriptSkill.Local) / 2 + standing, 0, 90);
+        => Math.Clamp(c.Attribute(c.Leader, 5) + c.Skill(c.Leader, (int)Core.Characters.Skill.SpeakCommon) / 2 + standing, 0, 90);
 
     private static OptionHint KnockChance(CardContext c, int standing) => new(Persuasion(c, standing), "", c.Leader);
 
@@ -126,7 +126,7 @@ public sealed class BowyersGuildAtNight : Card
     {
         // Succeeds when the roll is at or below the party's average skill 16 plus average
         // HiddenObjects.
-        if (c.Random(100) <= c.PartyAverageSkill(16) + c.PartyAverageSkill(ScriptSkill.HiddenObjects))
+        if (c.Random(100) <= c.PartyAverageSkill(16) + c.PartyAverageSkill((int)Core.Characters.Skill.Stealth))
         {
             int secret = (c.LocationQuery(c.Here, 33) + 8) % 7;
             // Each secret has its own odds: about one in two here, one in five, one in ten, one in
@@ -171,8 +171,8 @@ public sealed class BowyersGuildAtNight : Card
 
     private static OptionHint BreakInChance(CardContext c)
     {
-        int force = c.PartyAverageSkill(ScriptSkill.HiddenObjects);
-        int locks = c.PartyMaxSkill(ScriptSkill.LockPicking);
+        int force = c.PartyAverageSkill((int)Core.Characters.Skill.Stealth);
+        int locks = c.PartyMaxSkill((int)Core.Characters.Skill.Artifice);
         // Without item 64 the best lock picking is quartered. Example: 60 becomes 15, and the
         // chance is the lower of that and the average.
         if (c.CountItems(-2, 64) == 0) locks /= 4;
@@ -188,7 +188,7 @@ public sealed class BowyersGuildAtNight : Card
 
         if (roll <= chance)
         {
-            c.PracticeSkill(-2, ScriptSkill.HiddenObjects, 7, 10, 0);
+            c.PracticeSkill(-2, (int)Core.Characters.Skill.Stealth, 7, 10, 0);
             c.PassHours(1);
             c.SavedCard = c.IsDaylight ? GuildByDay : ThisCard;
             c.Screen.Text(6, TextFrame.BlankPage);
@@ -206,21 +206,21 @@ public sealed class BowyersGuildAtNight : Card
         }
         else
         {
-            int average = c.PartyAverageSkill(ScriptSkill.HiddenObjects);
-            int best = c.PartyMaxSkill(ScriptSkill.LockPicking);
+            int average = c.PartyAverageSkill((int)Core.Characters.Skill.Stealth);
+            int best = c.PartyMaxSkill((int)Core.Characters.Skill.Artifice);
             // Compared without the quartering, this picks which skill the best member practices
             // and which failure text is shown.
             if (best < average)
             {
                 c.Variables.Chosen[0] = c.BestMember;
-                c.PracticeSkill(c.BestMember, ScriptSkill.LockPicking, 0, 10, 0);
+                c.PracticeSkill(c.BestMember, (int)Core.Characters.Skill.Artifice, 0, 10, 0);
                 c.Screen.Text(5, TextFrame.OnPicture);
             }
             else
             {
-                c.PartyMinSkill(ScriptSkill.HiddenObjects);
+                c.PartyMinSkill((int)Core.Characters.Skill.Stealth);
                 c.Variables.Chosen[0] = c.BestMember;
-                c.PracticeSkill(c.BestMember, ScriptSkill.HiddenObjects, 0, 10, 0);
+                c.PracticeSkill(c.BestMember, (int)Core.Characters.Skill.Stealth, 0, 10, 0);
                 c.Screen.Text(4, TextFrame.BlankPage);
             }
 

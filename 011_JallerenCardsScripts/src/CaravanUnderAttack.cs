@@ -150,14 +150,14 @@ public sealed class CaravanUnderAttack : Card
                 // Covers member slots 0 to 4 regardless of PartySize. Absent slots are skipped.
                 for (int m = 0; m < 5; m++)
                 {
-                    if (c.Status(m) != CharacterStatus.Absent)
+                    if (c.Status(m) != CharacterStatus.Empty)
                     {
                         // Attribute 1 loses half plus 5: 30 falls to 10, while 8 falls to −1 and
                         // the member is removed.
                         c.AddAttribute(m, 1, -(c.Attribute(m, 1) / 2 + 5));
                         if (c.Attribute(m, 1) <= 0)
                         {
-                            c.SetStatus(m, CharacterStatus.Absent);
+                            c.SetStatus(m, CharacterStatus.Empty);
                             c.DeleteMember(m);
                             // The first member removed goes to Chosen[0] and any later one to
                             // Chosen[1]. Text 12 is for one removed, 13 for more, 6 for none.

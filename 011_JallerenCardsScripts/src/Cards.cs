@@ -368,7 +368,7 @@ namespace Jalleren.Cards.Scripts
         protected override int LeaveLine => 6;
         protected override int OpenedBlock => 1;
         protected override int CurseBlock => 2;
-        protected override Attribute Cursed => Attribute.CarryCapacity;
+        protected override Attribute Cursed => Attribute.Strength;
     }
 
     /// <summary>Card 341: realm-that-belongs-not riddle door.</summary>
@@ -379,7 +379,7 @@ namespace Jalleren.Cards.Scripts
         protected override int LeaveLine => 6;
         protected override int OpenedBlock => 2;
         protected override int CurseBlock => 1;
-        protected override Attribute Cursed => Attribute.Constitution;
+        protected override Attribute Cursed => Attribute.Endurance;
     }
 
     /// <summary>Card 342: hocus-pocus door.</summary>

@@ -275,7 +275,7 @@ public sealed class CityChurchByDay : Card
                 if (c.PresentCount() < slot)
                     slot = 0;
 
-                if (c.Status(slot) != CharacterStatus.Present)
+                if (c.Status(slot) != CharacterStatus.Able)
                     continue;
 
                 var gain = c.AttributeMaximum(slot, 6) - c.Attribute(slot, 6);
@@ -288,7 +288,7 @@ public sealed class CityChurchByDay : Card
         if (alms > 600)
         {
             for (var i = 0; i < 5; i++)
-                if (c.Status(i) != CharacterStatus.Absent)
+                if (c.Status(i) != CharacterStatus.Empty)
                     c.AddSkill(i, 9, c.Skill(i, 8) / 30);
         }
 

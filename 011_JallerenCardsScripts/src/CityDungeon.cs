@@ -127,7 +127,7 @@ public sealed class CityDungeon : Card
                 break;
         }
 
-        var menu = Menu(c, firstEntry: _state, rumors: true);
+        var menu = Menu(c, _state, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8);
         for (var i = 0; i < _flags.Length; i++) menu[i] = _flags[i];
         // Actions that set no other card leave this value, which Stay turns into Redraw. These are

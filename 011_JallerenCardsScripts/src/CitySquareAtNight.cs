@@ -33,7 +33,7 @@ public sealed class CitySquareAtNight : Card
         // This is called for its effect. The returned value is not kept.
         c.LocalPrice(SquareAlert, 3);
         // An alert already on the square picks the other menu header.
-        var menu = Menu(c, c.EventAtHere(SquareAlert) ? 1 : 0, scrolling: true);
+        var menu = Menu(c, c.EventAtHere(SquareAlert) ? 1 : 0, true);
         // Entry 3 is never enabled. Entries 1, 2 and 4 then show only when their checks pass.
         menu.Enable(0, 1, 2, 4, 5, 6);
         menu[1] = watchtower; menu[2] = signal; menu[4] = town;

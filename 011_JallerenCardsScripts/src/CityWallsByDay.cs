@@ -74,7 +74,7 @@ public sealed class CityWallsByDay : Card
         c.HereQuery(2);
         for (int member = 0; member < c.PartySize; member += 1)
         {
-            if (c.Status(member) == CharacterStatus.OK)
+            if (c.Status(member) == CharacterStatus.Able)
             {
                 // ClimbingValue is agility plus half the skill, rounded down, and the climb hint
                 // uses it directly as a percent chance.
@@ -257,7 +257,7 @@ public sealed class CityWallsByDay : Card
 
         for (int member = 0; member < c.PartySize; member += 1)
         {
-            if (c.Status(member) == CharacterStatus.OK)
+            if (c.Status(member) == CharacterStatus.Able)
             {
                 int eff = ClimbingValue(c, member);
                 if (eff < climbing)
@@ -294,7 +294,7 @@ public sealed class CityWallsByDay : Card
         for (int member = 0; member < c.PartySize; member += 1)
         {
             // Any status except None takes part here, not only OK as in the odds shown.
-            if (c.Status(member) != CharacterStatus.None)
+            if (c.Status(member) != CharacterStatus.Empty)
             {
                 if (ClimbingValue(c, member) <= roll)
                 {

@@ -57,7 +57,7 @@ public sealed class CityWallsByNight : Card
         _climbing = 0;
         for (int member = 0; member < c.PartySize; member += 1)
         {
-            if (c.Status(member) == CharacterStatus.OK)
+            if (c.Status(member) == CharacterStatus.Able)
             {
                 int eff = ClimbingValue(c, member);
                 if (eff > _climbing)
@@ -194,7 +194,7 @@ public sealed class CityWallsByNight : Card
 
         for (int member = 0; member < c.PartySize; member += 1)
         {
-            if (c.Status(member) == CharacterStatus.OK)
+            if (c.Status(member) == CharacterStatus.Able)
             {
                 // The shift by one is agility times two, the same formula as ClimbingValue.
                 int eff = (c.Skill(member, CardNumber) + (c.EffectiveAgility(member) << 1)) / 2;
@@ -232,7 +232,7 @@ public sealed class CityWallsByNight : Card
 
         for (int member = 0; member < c.PartySize; member += 1)
         {
-            if (c.Status(member) != CharacterStatus.None)
+            if (c.Status(member) != CharacterStatus.Empty)
             {
                 // _climbing is overwritten for each member, so after a failed group climb the
                 // single-climber hint shows the last member's value until the next run.

@@ -56,7 +56,7 @@ public sealed class ClimbingTheWallPastTheGuards : Card
         // best climber only with a strictly higher score. On a tie the earlier holder stays.
         for (int i = 0; i < c.PartySize; i++)
         {
-            if (c.Status(i) == Jalleren.Core.Characters.CharacterStatus.Here)
+            if (c.Status(i) == Jalleren.Core.Characters.CharacterStatus.Able)
             {
                 int score = ClimbingScore(c, i);
                 if (c.DataWord(BestScoreWord) < score)
@@ -149,7 +149,7 @@ public sealed class ClimbingTheWallPastTheGuards : Card
             int chosenId = c.Variables.Chosen[0];
             for (int i = 0; i < c.PartySize; i++)
             {
-                if (c.Status(i) == Jalleren.Core.Characters.CharacterStatus.Here)
+                if (c.Status(i) == Jalleren.Core.Characters.CharacterStatus.Able)
                 {
                     c.Variables.Chosen[0] = i;
                     // The same failed roll is checked against each present member's own score. A
@@ -195,7 +195,7 @@ public sealed class ClimbingTheWallPastTheGuards : Card
         int result = 999;
         for (int i = 0; i < c.PartySize; i++)
         {
-            if (c.Status(i) == Jalleren.Core.Characters.CharacterStatus.Here)
+            if (c.Status(i) == Jalleren.Core.Characters.CharacterStatus.Able)
             {
                 int score = ClimbingScore(c, i);
                 if (score < result)

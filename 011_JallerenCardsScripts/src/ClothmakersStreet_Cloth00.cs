@@ -63,7 +63,7 @@ public sealed class ClothmakersStreet_Cloth00 : Card
         // Usability is only asked while the option is still Enabled, so a Hidden or Disabled state
         // set above is kept.
         if (items == OptionState.Enabled) items = c.ItemsUsable();
-        CardMenu menu = Menu(c, 0, compute: true);
+        CardMenu menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 8);
         menu[0] = OptionState.Hidden;
         menu[1] = ask;
@@ -353,7 +353,7 @@ public sealed class ClothmakersStreet_Cloth00 : Card
             for (int i = 0; i < c.PartySize; i++)
             {
                 // Only members who are present practise.
-                if (c.Status(i) == CharacterStatus.Present) c.PracticeSkill(-2, SneakSkill(c, i), 1, 10, 0);
+                if (c.Status(i) == CharacterStatus.Able) c.PracticeSkill(-2, SneakSkill(c, i), 1, 10, 0);
             }
             c.Screen.Text(5, TextFrame.BlankPage);
             c.PassHours(1);
@@ -373,7 +373,7 @@ public sealed class ClothmakersStreet_Cloth00 : Card
         {
             for (int i = 0; i < c.PartySize; i++)
             {
-                if (c.Status(i) == CharacterStatus.Present) c.PracticeSkill(-2, SneakSkill(c, i), 0, 10, 0);
+                if (c.Status(i) == CharacterStatus.Able) c.PracticeSkill(-2, SneakSkill(c, i), 0, 10, 0);
             }
             // Text 4 when the roll is at most half the chance, otherwise text 20.
             c.Screen.Text(roll * 2 <= chance ? 4 : 20, TextFrame.BlankPage);
@@ -399,7 +399,7 @@ public sealed class ClothmakersStreet_Cloth00 : Card
         {
             for (int i = 0; i < c.PartySize; i++)
             {
-                if (c.Status(i) != CharacterStatus.Present) continue;
+                if (c.Status(i) != CharacterStatus.Able) continue;
                 // Same choice as SneakSkill: the higher skill, with 15 on a tie.
                 int skill = c.Skill(i, 15) < c.Skill(i, 16) ? 16 : 15;
                 if (c.Random(100) <= 16) c.AddSkill(i, skill, c.ImproveRoll(c.Skill(i, skill), 1, 4));
@@ -423,7 +423,7 @@ public sealed class ClothmakersStreet_Cloth00 : Card
         {
             for (int i = 0; i < c.PartySize; i++)
             {
-                if (c.Status(i) != CharacterStatus.Present) continue;
+                if (c.Status(i) != CharacterStatus.Able) continue;
                 int skill = c.Skill(i, 15) < c.Skill(i, 16) ? 16 : 15;
                 if (c.Random(100) <= 8) c.AddSkill(i, skill, c.ImproveRoll(c.Skill(i, skill), 1, 2));
             }

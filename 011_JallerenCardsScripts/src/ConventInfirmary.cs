@@ -36,7 +36,7 @@ public sealed class ConventInfirmary : Card
         var request = c.Random(3) switch { 1 => 7, 2 => 8, _ => 2 };
         c.SetCardSaints();
         c.SetCardItems();
-        var menu = Menu(c, 0, ring: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(1, 2);
         menu.EachRound = () =>
         {
@@ -75,7 +75,7 @@ public sealed class ConventInfirmary : Card
         for (var member = 0; member < c.PartySize; member++)
         {
             // Absent members are skipped. Each present member gains Random(3) on attribute 1.
-            if (c.Status(member) != CharacterStatus.Absent)
+            if (c.Status(member) != CharacterStatus.Empty)
             {
                 c.AddAttribute(member, 1, c.Random(3));
             }
@@ -103,7 +103,7 @@ public sealed class ConventInfirmary : Card
         c.State.Party.Purse = c.State.Party.Purse.Subtract(contribution);
         NurseEverybody(c);
         // The party stays until the morning service and then two hours more.
-        c.PassHours(c.HoursUntil(ServiceTime.Morning) + 2);
+        c.PassHours(c.HoursUntil(5) + 2);
         // The card reruns, so the recovery check repeats on the next round.
         c.Next = Number;
     }

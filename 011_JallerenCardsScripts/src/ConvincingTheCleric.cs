@@ -50,11 +50,11 @@ public sealed class ConvincingTheCleric : Card
             // +1; otherwise it moves by -1.
             if (c.Events.FactValue(PoliticsQuest, 0, c.Here) == 1)
             {
-                c.Events.Update(-2, c.Here, FactKind, c.GuildCode, 1, PoliticsQuest, EventUpdate.Proportional);
+                c.Events.Update(-2, c.Here, FactKind, c.GuildCode, 1, PoliticsQuest, EventUpdate.Add);
             }
             else
             {
-                c.Events.Update(-2, c.Here, FactKind, c.GuildCode, -1, PoliticsQuest, EventUpdate.Proportional);
+                c.Events.Update(-2, c.Here, FactKind, c.GuildCode, -1, PoliticsQuest, EventUpdate.Add);
             }
             c.Screen.Text(1, TextFrame.OnPicture);
             // Success and failure both practise skill 10 for the leader, with modes 7 and 0.

@@ -31,7 +31,7 @@ public sealed class CultAltarOnTheHill : Card
         Show(c, Picture);
         c.Next = CardNumber;
 
-        var menu = Menu(c, defaultSlot: 0, hideQuit: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(4, 5);
         menu[0] = c.EventAtHere(88) ? OptionState.Shown : OptionState.Enabled; // already defaced — can't try again
         // Counts across the whole party (-2). One item carrying DryTaint is enough to enable the

@@ -20,7 +20,7 @@ public sealed class CultistSacrifice : Card
         Show(c, 0);
         c.Next = CardNumber;
 
-        var menu = Menu(c, defaultSlot: 0, hideQuit: true);
+        var menu = Menu(c, 0, true);
         // The bribe option is selectable only while the purse holds at least one pfennig.
         menu[2] = c.State.Party.Purse.TotalPfennigs <= 0 ? OptionState.Shown :
             OptionState.Enabled;

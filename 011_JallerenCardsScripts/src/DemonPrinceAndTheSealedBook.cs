@@ -22,7 +22,7 @@ public sealed class DemonPrinceAndTheSealedBook : Card
         Show(c, DemonPicture);
 
         c.Next = Number;
-        CardMenu menu = Menu(c, 0, allowRoom: true);
+        CardMenu menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3);
         c.SetCardItems(95, 103, 100, 98);
         // Only three saints are listed here.
@@ -54,7 +54,7 @@ public sealed class DemonPrinceAndTheSealedBook : Card
     /// </summary>
     private int BreakTheSeal(CardContext c)
     {
-        c.Events.Create(CardEventClear.DoNothing, c.Here, 0, 28, FactTag);
+        c.Events.Create(CardEventClear.DoNothing, c.Here, 0, 28, FactTag, 0, 0, 9999, 0, FactTag);
         c.GiveReward(4);
 
         LocationType? current = c.HerePlace;
@@ -125,7 +125,7 @@ public sealed class DemonPrinceAndTheSealedBook : Card
     {
         // The fact is created before the battle is set up, so a later visit takes the BreakTheSeal
         // path.
-        c.Events.Create(CardEventClear.DoNothing, c.Here, 0, 28, DemonFoughtFact, hours: hours);
+        c.Events.Create(CardEventClear.DoNothing, c.Here, 0, 28, DemonFoughtFact, 0, 0, hours, 0, FactTag);
         c.PassHours(1);
         c.CombatFlags |= CombatFlags.NoMessage;
         c.BattleMode = BattleMode.Retreat;

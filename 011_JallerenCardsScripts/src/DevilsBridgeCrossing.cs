@@ -59,7 +59,7 @@ public sealed class DevilsBridgeCrossing : Card
     private static int OccupiedSlotFrom(CardContext c, int start)
     {
         int slot = start;
-        while (c.Status(slot) == CharacterStatus.Unused)
+        while (c.Status(slot) == CharacterStatus.Empty)
             slot = (slot + 1) % 5;
         return slot;
     }
@@ -78,7 +78,7 @@ public sealed class DevilsBridgeCrossing : Card
         // text.
         int member = OccupiedSlotFrom(c, c.Random(c.PartySize));
         c.Variables.Chosen[0] = member;
-        c.SetStatus(member, CharacterStatus.Unused);   // the fee does not return
+        c.SetStatus(member, CharacterStatus.Empty);   // the fee does not return
         c.DeleteMember(member);
 
         ShowPicture(c, FightPicture);
@@ -117,7 +117,7 @@ public sealed class DevilsBridgeCrossing : Card
             c.Variables.Chosen[1] = victim;
             // The victim is only set Unused here, not deleted; winning the fight below makes them
             // Able again.
-            c.SetStatus(victim, CharacterStatus.Unused); // the fee does not return
+            c.SetStatus(victim, CharacterStatus.Empty); // the fee does not return
             c.Screen.Text(3);
             c.Screen.Text(4);
         }
@@ -165,7 +165,7 @@ public sealed class DevilsBridgeCrossing : Card
                 if (wonTheArgument)
                 {
                     c.Variables.Chosen[0] = OccupiedSlotFrom(c, c.Random(c.PartySize));
-                    c.SetStatus(c.Variables.Chosen[0], CharacterStatus.Unused);
+                    c.SetStatus(c.Variables.Chosen[0], CharacterStatus.Empty);
                     c.DeleteMember(c.Variables.Chosen[0]);
                     ShowPicture(c, VictoryPicture);
                     c.Screen.Text(9);
@@ -173,7 +173,7 @@ public sealed class DevilsBridgeCrossing : Card
                 else
                 {
                     c.Variables.Chosen[1] = OccupiedSlotFrom(c, c.Random(c.PartySize));
-                    c.SetStatus(c.Variables.Chosen[1], CharacterStatus.Unused);
+                    c.SetStatus(c.Variables.Chosen[1], CharacterStatus.Empty);
                     c.DeleteMember(c.Variables.Chosen[1]);
                     ShowPicture(c, Picture);
                     c.Screen.Text(10);

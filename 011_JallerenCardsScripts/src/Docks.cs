@@ -128,7 +128,7 @@ public sealed class Docks : Card
             {
                 mHost = 0;
             }
-            menu = Menu(c, defaultOption: mHost, preDefOthers: true);
+            menu = Menu(c, mHost, true);
             menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
 
             for (int i = 0; i <= 9; i++)

@@ -44,7 +44,7 @@ public sealed class DocksAtNight_Docks01 : Card
         {
             sideState = OptionState.Hidden;
         }
-        var menu = Menu(c, defaultOption: winter ? 1 : 0, preDefOthers: true);
+        var menu = Menu(c, winter ? 1 : 0, true);
         menu.Enable(0, 1, 2, 3, 4);
         menu[1] = mainState;
         menu[2] = sideState;
@@ -75,7 +75,7 @@ public sealed class DocksAtNight_Docks01 : Card
     {
         // Uses the lowest Back in the party. At 10 or less it is ten percent per point, e.g. 7
         // gives 70. Above 10 it is 99.
-        int bestSwim = c.PartyMinAttribute(Attribute.Back);
+        int bestSwim = c.PartyMinAttribute((int)Attribute.Strength);
         if (bestSwim <= 10)
         {
             return OptionHint.ChanceOf(bestSwim * 10, c.BestMember);
@@ -106,14 +106,14 @@ public sealed class DocksAtNight_Docks01 : Card
             for (int i = 0; i < c.PartySize; i++)
             {
                 CharacterStatus status = c.Status(i);
-                if (status != CharacterStatus.Absent)
+                if (status != CharacterStatus.Empty)
                 {
-                    int swim = c.Attribute(i, Attribute.Back);
+                    int swim = c.Attribute(i, Attribute.Strength);
                     // Back of 10 or more always passes; otherwise the roll must be at or under
                     // Back. A survivor who is not Healthy is removed all the same.
                     if (swim >= 10 || c.Random(100) <= swim)
                     {
-                        if (status == CharacterStatus.Healthy)
+                        if (status == CharacterStatus.Able)
                         {
                             if (c.Variables.Chosen[0] == -1) { c.Variables.Chosen[0] = i; }
                             c.Variables.Chosen[1] = i;

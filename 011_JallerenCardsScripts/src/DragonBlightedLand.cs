@@ -36,7 +36,7 @@ public sealed class DragonBlightedLand : Card
 
         var dragonQuestState = c.Events.FactValueAnywhere(DragonQuest, 1);
         var flag = c.Random(2);
-        c.Events.Update(-1, -1, 28, 1, flag, 4 /*DragonQuest*/, EventUpdate.AddToData);
+        c.Events.Update(-1, -1, 28, 1, flag, 4 /*DragonQuest*/, EventUpdate.Set);
 
         // Higher quest states shift the roll upward. From state 4 on it starts at 3, so texts 0–2
         // no longer occur, and rolls above 11 fall to the default branch.
@@ -176,7 +176,7 @@ public sealed class DragonBlightedLand : Card
     {
         for (var member = 0; member < 5; member++)
         {
-            if (c.Status(member) == CharacterStatus.Deleted)
+            if (c.Status(member) == CharacterStatus.Empty)
             {
                 continue;
             }
@@ -203,7 +203,7 @@ public sealed class DragonBlightedLand : Card
         var spoiled = false;
         for (var member = 0; member < 5; member++)
         {
-            if (c.Status(member) == CharacterStatus.Deleted)
+            if (c.Status(member) == CharacterStatus.Empty)
             {
                 continue;
             }
@@ -238,7 +238,7 @@ public sealed class DragonBlightedLand : Card
     {
         for (var member = 0; member < c.PartySize; member++)
         {
-            if (c.Status(member) == CharacterStatus.Deleted)
+            if (c.Status(member) == CharacterStatus.Empty)
             {
                 continue;
             }
@@ -292,7 +292,7 @@ public sealed class DragonBlightedLand : Card
         var riders = 0;
         for (var member = 0; member < 5; member++)
         {
-            if (c.Status(member) != CharacterStatus.Deleted)
+            if (c.Status(member) != CharacterStatus.Empty)
             {
                 riders++;
                 total += c.Skill(member, 17) + c.BestQualityWithFlags(member, 8192u);
@@ -317,7 +317,7 @@ public sealed class DragonBlightedLand : Card
             c.PassHours(3);
             for (var member = 0; member < 5; member++)
             {
-                if (c.Status(member) == CharacterStatus.Deleted)
+                if (c.Status(member) == CharacterStatus.Empty)
                 {
                     continue;
                 }
@@ -344,7 +344,7 @@ public sealed class DragonBlightedLand : Card
         var lowest = 1000;
         for (var member = 0; member < c.PartySize; member++)
         {
-            if (c.Status(member) == CharacterStatus.Deleted)
+            if (c.Status(member) == CharacterStatus.Empty)
             {
                 continue;
             }

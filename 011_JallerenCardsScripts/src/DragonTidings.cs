@@ -134,7 +134,7 @@ public sealed class DragonTidings : Card
                     // Slots at or beyond the party size remove nobody and just return.
                     if (slot < c.PartySize)
                     {
-                        c.SetStatus(slot, CharacterStatus.Deleted);
+                        c.SetStatus(slot, CharacterStatus.Empty);
                     }
                     c.Next = previous;
                 },
@@ -146,8 +146,8 @@ public sealed class DragonTidings : Card
         var chosen = c.Variables.Chosen;
         chosen[0] = 0;
         // Inactive members fall back to member 0, so several slots can name the same person.
-        chosen[1] = c.Status(1) == CharacterStatus.Active ? 1 : 0;
-        chosen[2] = c.Status(2) == CharacterStatus.Active ? 2 : 0;
-        chosen[3] = c.Status(3) == CharacterStatus.Active ? 3 : 0;
+        chosen[1] = c.Status(1) == CharacterStatus.Able ? 1 : 0;
+        chosen[2] = c.Status(2) == CharacterStatus.Able ? 2 : 0;
+        chosen[3] = c.Status(3) == CharacterStatus.Able ? 3 : 0;
     }
 }

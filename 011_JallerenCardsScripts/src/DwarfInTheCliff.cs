@@ -35,7 +35,7 @@ public sealed class DwarfInTheCliff : Card
         // Without the dwarf's quest there is nothing more for us to learn.
         if (!c.Events.QuestAt(PriceBestItem, c.Here)) { c.Screen.Text(21, TextFrame.OnPicture); return 12; }
 
-        var menu = Menu(c, 0, back: true);
+        var menu = Menu(c, 0, true);
         menu.Set(OptionState.Enabled, 0, 1, 2, 3, 9);
 
         // The most agile member becomes the default climber in Chosen[0]. The rope option's chance

@@ -25,7 +25,7 @@ public abstract class DwarfRiddleDoor : Card
         c.SetCardItems(); // no main-screen Show follows to reset it
         c.SetCardSaints();
         var answers = Answers(c);
-        var menu = Menu(c, 0, answers: true);
+        var menu = Menu(c, 0, true);
         // One enabled line per answer, so the menu follows whatever Answers returns.
         menu.Enable(System.Linq.Enumerable.Range(0, answers.Length).ToArray());
         // Set before the menu runs: a handler that sets no card, such as Nothing, leaves the next

@@ -26,7 +26,7 @@ public sealed class DwarfsPoisonMist : Card
         this.Show(c, MistPicture);
         c.Next = this.Number;
 
-        var menu = Menu(c, 0, back: true);
+        var menu = Menu(c, 0, true);
         menu.Set(OptionState.Enabled, 0, 1, 2, 4);
         c.SetCardSaints(114, 80, 18, 63);
         menu[4] = c.SaintsUsable();

@@ -19,6 +19,6 @@ public sealed class EmptyPrisonCell : Card
     internal static MenuLine[] DormantOptions(CardContext c)
     {
         // The shared table is reused with back disabled.
-        return CardMenu.FirstTextAndEndTable(c, CardTexts.SuccessAssured, back: false);
+        return CardMenu.FirstTextAndEndTable(c, CardTexts.SuccessAssured, false);
     }
 }

@@ -124,7 +124,7 @@ public sealed class FactionLeadersRecruitment : Card
 
     private static void TakeTheirSide(CardContext c, bool rebels)
     {
-        c.Events.Update(-2, c.Here, FactKind, 0, rebels ? -1 : 1, PoliticsQuest, EventUpdate.Refresh);
+        c.Events.Update(-2, c.Here, FactKind, 0, rebels ? -1 : 1, PoliticsQuest, EventUpdate.Set);
     }
 
     private static void Briefing(CardContext c, bool rebels)

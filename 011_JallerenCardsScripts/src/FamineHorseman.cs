@@ -27,7 +27,7 @@ public sealed class FamineHorseman : Card
         // Next points back here by default, so the menu returns to this card unless an outcome
         // moves it.
         c.Next = Number;
-        var menu = Menu(c, 0, back: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 5);
         c.SetCardItems();
         c.SetCardSaints(10, 71);
@@ -103,7 +103,7 @@ public sealed class FamineHorseman : Card
         // The loop steps past absent slots, wrapping with % 5, and the stored index is reduced
         // into 0..4. For example, a roll of 4 with slot 4 absent gives 5, which is stored as 0.
         var who = c.Random(c.PartySize);
-        while (c.Status(who % 5) == CharacterStatus.Absent) who++;
+        while (c.Status(who % 5) == CharacterStatus.Empty) who++;
         who %= 5;
         c.Variables.Chosen[0] = who;
         return OptionHint.Say(CardTexts.Unknown, who);
@@ -117,7 +117,7 @@ public sealed class FamineHorseman : Card
         {
             c.Screen.Text(5, TextFrame.OnPicture);
             var victim = c.Variables.Chosen[0];
-            c.SetStatus(victim, CharacterStatus.Absent);
+            c.SetStatus(victim, CharacterStatus.Empty);
             c.DeleteMember(victim);
             // The victim is gone, so the texts fall back to the leader.
             c.Variables.Chosen[0] = c.Leader;

@@ -13,7 +13,7 @@ public sealed class FirstSealBroken : Card
     public override int Run(CardContext c)
     {
         Show(c, Picture);
-        c.AddSkill(-2, Skill.Casting, 3);
+        c.AddSkill(-2, Skill.Virtue, 3);
         // The largest Endurance gain on these cards. It comes after the three waves or the demon
         // on card 330.
         c.AddAttribute(-2, Attribute.Endurance, 99);

@@ -109,7 +109,7 @@ public sealed class WalledMonasteryApproach : Card
             var weak = 0;
             for (var i = 0; i < c.PartySize; i++)
             {
-                if (c.Status(i) == CharacterStatus.None)
+                if (c.Status(i) == CharacterStatus.Empty)
                 {
                     continue;
                 }

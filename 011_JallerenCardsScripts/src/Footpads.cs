@@ -73,7 +73,7 @@ public sealed class Footpads : Card
         // Only asked while still Enabled, so the options hidden on the road stay hidden.
         if (state[5] == OptionState.Enabled) state[5] = c.ItemsUsable();
         if (state[3] == OptionState.Enabled) state[3] = c.SaintsUsable();
-        CardMenu menu = Menu(c, stance, compute: true);
+        CardMenu menu = Menu(c, stance, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6);
         for (int i = 0; i <= 6; i++) menu[i] = state[i];
         c.Next = Number;

@@ -78,7 +78,7 @@ public sealed class ForeignTraders : Card
     /// clamped to 0–99. Example: 10, 100 and 40 give 10 + 4 + 20 = 34.
     /// </summary>
     private static int MeetingChance(CardContext c) =>
-        Math.Clamp(c.ReputationHere + c.PartyGet(PartyChecks.Intelligence) / 25 +
+        Math.Clamp(c.ReputationHere + c.PartyGet(QueryStat.HostileCount) / 25 +
             c.PartyAverageAttribute(Attribute.Charisma) / 2, 0, 99);
 
     private static void AskForTheirLeader(CardContext c, int chance)

@@ -29,7 +29,7 @@ public sealed class FortressAtNight : Card
         c.SetCardItems(95, 96, 101, 97);
         c.SetCardSaints(0, 89, 97, 128);
 
-        var menu = Menu(c, defaultOption: 0, preDefOthers: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(8, 9);
 
         // Preset so that the Idle lines keep the party on this card.

@@ -64,7 +64,7 @@ namespace Jalleren.Cards.Scripts
         /// Any lockpicks double the best Appraisal, so 30 becomes 60.
         /// </summary>
         private static OptionHint LockChance(CardContext c) =>
-            OptionHint.ChanceOf(c.CountItems(-2, Lockpicks) == 0 ? c.PartyMaxSkill((int)Jalleren.Core.Characters.Skill.Appraisal) : c.PartyMaxSkill((int)Jalleren.Core.Characters.Skill.Appraisal) * 2, c.BestMember);
+            OptionHint.ChanceOf(c.CountItems(-2, Lockpicks) == 0 ? c.PartyMaxSkill((int)Jalleren.Core.Characters.Skill.Artifice) : c.PartyMaxSkill((int)Jalleren.Core.Characters.Skill.Artifice) * 2, c.BestMember);
 
         private static void PickTheLock(CardContext c, int chance)
         {
@@ -132,7 +132,7 @@ namespace Jalleren.Cards.Scripts
         }
 
         private static OptionHint PlaqueChance(CardContext c) =>
-            OptionHint.ChanceOf(c.PartyMaxSkill((int)Jalleren.Core.Characters.Skill.Ciphering), c.BestMember);
+            OptionHint.ChanceOf(c.PartyMaxSkill((int)Jalleren.Core.Characters.Skill.ReadWrite), c.BestMember);
 
         private static void ReadThePlaque(CardContext c, CardMenu m, int chance)
         {

@@ -100,8 +100,8 @@ namespace Jalleren.Cards.Scripts
         /// + 20 = 62.
         /// </summary>
         private static OptionHint EfficiencyChance(CardContext c) => OptionHint.ChanceOf(GuardsKnowUs(c)
-            ? (LeaderSkill(c, Skill.Stealth) + LeaderAttribute(c, Attribute.Anatomy) + LeaderAttribute(c, Attribute.Looks)) / 3 + LeaderAttribute(c, Attribute.Empathy) + LeaderSkill(c, Skill.Rhetoric)
-            : LeaderSkill(c, Skill.Rhetoric) / 2 + LeaderSkill(c, Skill.Stealth) + LeaderAttribute(c, Attribute.Empathy), c.Leader);
+            ? (LeaderSkill(c, Skill.Stealth) + LeaderAttribute(c, Attribute.Strength) + LeaderAttribute(c, Attribute.Charisma)) / 3 + LeaderAttribute(c, Attribute.Perception) + LeaderSkill(c, Skill.SpeakCommon)
+            : LeaderSkill(c, Skill.SpeakCommon) / 2 + LeaderSkill(c, Skill.Stealth) + LeaderAttribute(c, Attribute.Perception), c.Leader);
 
         private static void CheckTheirEfficiency(CardContext c, int chance)
         {
@@ -126,8 +126,8 @@ namespace Jalleren.Cards.Scripts
         /// give 30.
         /// </summary>
         private static OptionHint TrickChance(CardContext c) => OptionHint.ChanceOf(GuardsKnowUs(c)
-            ? (LeaderSkill(c, Skill.Stealth) + LeaderAttribute(c, Attribute.Looks)) / 3 + LeaderSkill(c, Skill.Rhetoric) * 3 / 4 + LeaderAttribute(c, Attribute.Empathy)
-            : LeaderSkill(c, Skill.Stealth) / 2 + LeaderAttribute(c, Attribute.Empathy) / 2 + LeaderSkill(c, Skill.Rhetoric) / 2, c.Leader);
+            ? (LeaderSkill(c, Skill.Stealth) + LeaderAttribute(c, Attribute.Charisma)) / 3 + LeaderSkill(c, Skill.SpeakCommon) * 3 / 4 + LeaderAttribute(c, Attribute.Perception)
+            : LeaderSkill(c, Skill.Stealth) / 2 + LeaderAttribute(c, Attribute.Perception) / 2 + LeaderSkill(c, Skill.SpeakCommon) / 2, c.Leader);
 
         private static void TrickThem(CardContext c, CardMenu menu, int chance)
         {
@@ -155,8 +155,8 @@ namespace Jalleren.Cards.Scripts
         /// the unknown chance is 7 + 10 + 5 = 22.
         /// </summary>
         private static OptionHint RelieveChance(CardContext c) => OptionHint.ChanceOf(GuardsKnowUs(c)
-            ? LeaderSkill(c, Skill.Stealth) / 3 + LeaderAttribute(c, Attribute.Empathy) * 3 / 4 + LeaderSkill(c, Skill.Rhetoric) / 2
-            : LeaderSkill(c, Skill.Stealth) / 4 + LeaderAttribute(c, Attribute.Empathy) / 4 + LeaderSkill(c, Skill.Rhetoric) / 4, c.Leader);
+            ? LeaderSkill(c, Skill.Stealth) / 3 + LeaderAttribute(c, Attribute.Perception) * 3 / 4 + LeaderSkill(c, Skill.SpeakCommon) / 2
+            : LeaderSkill(c, Skill.Stealth) / 4 + LeaderAttribute(c, Attribute.Perception) / 4 + LeaderSkill(c, Skill.SpeakCommon) / 4, c.Leader);
 
         /// <summary>
         /// Neither outcome records KnownFact; both leave to -2.

@@ -132,7 +132,7 @@ public sealed class GargoylesAttack : Card
     {
         var member = c.Random(5);
         // Starts at a random slot of five and steps round until it finds a member who is not OK.
-        while (c.Status(member) == CharacterStatus.OK)
+        while (c.Status(member) == CharacterStatus.Able)
         {
             member = (member + 1) % 5;
         }
@@ -151,7 +151,7 @@ public sealed class GargoylesAttack : Card
         c.Screen.Text(8, TextFrame.OnPicture);
         for (var member = 0; member < c.PartySize; member++)
         {
-            if (c.Status(member) != CharacterStatus.OK)
+            if (c.Status(member) != CharacterStatus.Able)
             {
                 var skills = c.State.Party.Members[member].Skills;
                 // Skill 9 drops by Random(6) but never below 0.

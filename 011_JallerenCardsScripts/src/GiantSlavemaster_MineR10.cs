@@ -33,7 +33,7 @@ public sealed class GiantSlavemaster_MineR10 : Card
                 if (c.OptionsBlock is 0) { c.Screen.Text (8, TextFrame.OnPicture); ShowPicture(c, Picture); c.OptionsBlock = 1; c.Next = 238; }
                 else { c.Screen.Text (9, TextFrame.OnPicture); Fight(c); }
             }, null, null),
-            new MenuLine(() => { c.BattleMode = (byte)BattleMode.Ambushed; c.Next = -2; }, null, null));
+            new MenuLine(() => { c.BattleMode = (byte)BattleMode.Retreat; c.Next = -2; }, null, null));
     }
 
     void Fight(CardContext c)
@@ -41,7 +41,7 @@ public sealed class GiantSlavemaster_MineR10 : Card
         // BattleResult is stored along with the switch.
         switch (c.BattleResult = c.RunBattle(108, c.MineDetail(), [3, 1, c.Random(5) + 3, 0, 2, 1, -1, 0, 0]))
         {
-            case (int)BattleOutcome.Won:
+            case (int)Core.Battles.BattleResult.Won:
                 c.Screen.Text (2, TextFrame.OnPicture);
                 ShowPicture(c, KoboldsPicture); c.Screen.Text (3, TextFrame.OnPicture);
                 ShowPicture(c, Picture);        c.Screen.Text (4, TextFrame.OnPicture);
@@ -51,13 +51,13 @@ public sealed class GiantSlavemaster_MineR10 : Card
 
             // These outcomes drop away before the mine is lost. Robbed loses items instead,
             // without DropAway. An outcome with no case leaves Next as it was.
-            case (int)BattleOutcome.Dropped or (int)BattleOutcome.Fled or (int)BattleOutcome.Surrendered:
+            case (int)Core.Battles.BattleResult.Lost or (int)Core.Battles.BattleResult.Fled or (int)Core.Battles.BattleResult.Surrendered:
                 c.DropAway();
                 ShowPicture(c, SlavemasterPicture); c.Screen.Text (6, TextFrame.OnPicture);
                 TheMineIsLost(c);
                 break;
 
-            case (int)BattleOutcome.Robbed:
+            case (int)Core.Battles.BattleResult.AllDown:
                 ShowPicture(c, SlavemasterPicture); c.Screen.Text (7, TextFrame.OnPicture);
                 c.LoseItems(-2);
                 TheMineIsLost(c);

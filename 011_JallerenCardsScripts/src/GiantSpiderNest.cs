@@ -20,7 +20,7 @@ public sealed class GiantSpiderNest : Card
         // Next starts as this card's own number. Options that do not leave for the map keep it
         // there, so the card runs again with the updated menu.
         c.Next = Number;
-        var menu = Menu(c, first: 0, centered: true);
+        var menu = Menu(c, 0, true);
         c.PartyMaxAttributePlusSkill(3, 18);
         c.Variables.Chosen[0] = c.BestMember;
         // Example: attribute 3 of 20, a roll of 5 and skill 18 of 30 give 20 + 5 + 15 = 40. The
@@ -270,7 +270,7 @@ public sealed class GiantSpiderNest : Card
                 // who is first marked Missing.
                 c.PartyMinAttribute(1);
                 int chosen = c.BestMember;
-                c.SetStatus(chosen, Jalleren.Core.Characters.CharacterStatus.Missing);
+                c.SetStatus(chosen, Jalleren.Core.Characters.CharacterStatus.Empty);
                 c.Variables.Chosen[0] = chosen;
                 c.DeleteMember(chosen);
                 ShowPicture(c, SpidersPicture);

@@ -193,7 +193,7 @@ public sealed class GuildMastersAudience : Card
         menu[1] = OptionState.Shown;
         // This writes the guild's code into fact 13, so on later visits the argument line is only
         // shown.
-        c.Events.Update(-2, c.Here, FactKind, 13, guild, 2, EventUpdate.SetType | EventUpdate.SetValue);
+        c.Events.Update(-2, c.Here, FactKind, 13, guild, 2, EventUpdate.Set);
         c.Next = Number;
     }
 
@@ -266,7 +266,7 @@ public sealed class GuildMastersAudience : Card
     /// </summary>
     private static void ForgetTheSecret(CardContext c)
     {
-        c.Events.Update(-2, c.Here, FactKind, 8, -3, 2, EventUpdate.SetValue);
-        c.Events.Update(-2, c.Here, FactKind, 9, -3, 2, EventUpdate.SetValue);
+        c.Events.Update(-2, c.Here, FactKind, 8, -3, 2, EventUpdate.And);
+        c.Events.Update(-2, c.Here, FactKind, 9, -3, 2, EventUpdate.And);
     }
 }

@@ -18,7 +18,7 @@ public sealed class HallOfHorns : Card
         Show(c, Picture);
         c.Next = Number;
 
-        CardMenu menu = Menu(c, returnCard: 0, allowRoom: true);
+        CardMenu menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
         // With an empty item list, no potion popup is offered.
         c.SetCardItems();
@@ -56,7 +56,7 @@ public sealed class HallOfHorns : Card
     {
         // Records fact 27 at this location. TiltingFloorTrap looks for the same fact anywhere and
         // skips its trap when it exists.
-        c.Events.Create(CardEventClear.DoNothing, c.Here, 0, 28, TrapDisarmedFact);
+        c.Events.Create(CardEventClear.DoNothing, c.Here, 0, 28, TrapDisarmedFact, 0, 0, 9999, 0, 1);
         TwistTheHorns(c);
     }
 

@@ -300,7 +300,7 @@ public sealed class HandbillThugs_Polit01 : Card
                 c.KeepItems(StalePopupChance, 50);
                 var fleeingParty = c.State.Party;
                 var remainingPurse = c.State.Party.Purse;
-                remainingPurse.Florins = 0;
+                remainingPurse = remainingPurse with { Florins = 0 };
                 fleeingParty.Purse = remainingPurse;
                 c.LocationSet(c.Here, 0, -(c.Random(5) - c.StandingSeen) - 2);
                 c.Next = StreetForTheHour(c);
@@ -313,7 +313,7 @@ public sealed class HandbillThugs_Polit01 : Card
                 c.KeepItems(StalePopupChance, 70);
                 var capturedParty = c.State.Party;
                 var capturedPurse = c.State.Party.Purse;
-                capturedPurse.Florins = 0;
+                capturedPurse = capturedPurse with { Florins = 0 };
                 capturedParty.Purse = capturedPurse;
                 c.LocationSet(c.Here, 0, -(c.Random(6) - c.StandingSeen) - 4);
                 c.Next = StreetForTheHour(c);

@@ -71,7 +71,7 @@ public sealed class HermitByTheFire : Card
             // Options 4–7 are the saints of members 0–3. A gone member's option stays Shown but
             // not Enabled.
             for (int i = 0; i < 4; i++)
-                menu[4 + i] = c.Status(i) != CharacterStatus.Gone ? OptionState.Enabled : OptionState.Shown;
+                menu[4 + i] = c.Status(i) != CharacterStatus.Empty ? OptionState.Enabled : OptionState.Shown;
 
             menu.Set(OptionState.Enabled, 2, 3, 8);
             // Hides the meet, leave and slot 9 options, so the rerun of card 280 offers only the

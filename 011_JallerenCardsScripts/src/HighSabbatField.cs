@@ -37,7 +37,7 @@ public sealed class HighSabbatField : Card
             return SabbatEnds;
         Show(c, FieldPicture);
         c.Next = Number;
-        var menu = Menu(c, block: 0, additive: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6);
         // Created once, so time spent adds up across visits.
         if (!c.Events.FactAnywhere(FactTag, TimeFact))
@@ -79,7 +79,7 @@ public sealed class HighSabbatField : Card
         => c.Events.FactValueAnywhere(FactTag, AlarmFact);
 
     private static void AddToFact(CardContext c, int fact, int amount)
-        => c.Events.Update(-1, -1, 28, fact, amount, 1, EventUpdate.AddToValue);
+        => c.Events.Update(-1, -1, 28, fact, amount, 1, EventUpdate.Add);
 
     private void WasteSomeTime(CardContext c)
     {

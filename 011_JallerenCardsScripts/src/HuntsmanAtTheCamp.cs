@@ -14,7 +14,7 @@ public sealed class HuntsmanAtTheCamp : Card
     {
         Show(c, Picture);
         c.Next = Number;
-        var menu = Menu(c, 0, back: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5);
         // SavedCard -1 makes every present member pay. Any other value means a single price.
         var linger = c.State.SavedCard;

@@ -48,7 +48,7 @@ public sealed class HussiteBand : Card
 
         return menu.Run(
             new(p => ClaimFriendship(c, p), () => OptionHint.ChanceOf(
-                c.Attribute(-1, 5) + c.LocationQuery(c.Variables.Location) + c.Skill(-1, 10) / 2, c.Leader)),
+                c.Attribute(-1, 5) + c.LocationQuery(c.Variables.Location, 0) + c.Skill(-1, 10) / 2, c.Leader)),
             new(_ => PrayToABohemianSaint(c), () => OptionHint.Say("Select a person and a saint."),
                 c.SaintPopupChanceHint),
             new(_ => FightTheHussites(c), () => OptionHint.Say("Enter Combat")),
@@ -191,18 +191,18 @@ public sealed class HussiteBand : Card
         // With lore 6: opponents = roll + 2 + 1 and powerful = roll + 1 + 1.
         int opponents = c.Random(4) + lore / 3 + 1;
         int powerful = c.Random(2) + lore / 4 + 1;
-        FightResult result = c.RunBattle(47, -1, 5, powerful, opponents, 5, lore % 3 + 1, 1, -1, 0, 0);
+        var result = (Core.Battles.BattleResult)c.RunBattle(47, -1, 5, powerful, opponents, 5, lore % 3 + 1, 1, -1, 0, 0);
 
         switch (result)
         {
-            case FightResult.Won:
+            case Core.Battles.BattleResult.Won:
                 c.PassHours(1);
                 ShowPicture(c, 286);
                 c.Screen.Text(9, TextFrame.OnPicture);
                 c.LeaveForTheMap();
                 break;
-            case FightResult.Fled:
-            case FightResult.Died:
+            case Core.Battles.BattleResult.Fled:
+            case Core.Battles.BattleResult.AllDown:
                 // Fleeing and dying share one outcome: an away member leaves and time passes until
                 // hour 5.
                 c.OneOfTheAwayLeaves();
@@ -211,7 +211,7 @@ public sealed class HussiteBand : Card
                 c.PassHours(c.HoursUntil(5));
                 c.LeaveForTheMap();
                 break;
-            case FightResult.HomeAway:
+            case Core.Battles.BattleResult.LeftBeforeFight:
             default:
                 c.RejoinAway();
                 ShowPicture(c, 177);

@@ -55,7 +55,7 @@ namespace Jalleren.Cards.Scripts
         /// The chance equals the party's highest Theology, credited to BestMember; for example,
         /// Theology 35 gives 35.
         /// </summary>
-        private static OptionHint ConfessionChance(CardContext c) => OptionHint.ChanceOf(c.PartyMaxSkill((int)Jalleren.Core.Characters.Skill.Theology), c.BestMember);
+        private static OptionHint ConfessionChance(CardContext c) => OptionHint.ChanceOf(c.PartyMaxSkill((int)Jalleren.Core.Characters.Skill.Religion), c.BestMember);
 
         private static void Confess(CardContext c, int chance)
         {

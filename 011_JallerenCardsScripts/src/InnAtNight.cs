@@ -75,7 +75,7 @@ public sealed class InnAtNight : Card
         }
         int mGate = (byte)disabled[2] == 0 ? 3 : 0;
 
-        var menu = Menu(c, defaultOption: mGate, preDefOthers: true);
+        var menu = Menu(c, mGate, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
         for (int i = 0; i <= 9; i++)
         {
@@ -155,9 +155,9 @@ public sealed class InnAtNight : Card
         // gives 3.
         for (int i = 0; i < 5; i++)
         {
-            if (c.Status(i) != CharacterStatus.Absent)
+            if (c.Status(i) != CharacterStatus.Empty)
             {
-                c.AddAttribute(i, Attribute.Front, c.AttributeMaximum(i, Attribute.Front) / 12);
+                c.AddAttribute(i, Attribute.Endurance, c.AttributeMaximum(i, Attribute.Endurance) / 12);
             }
         }
 
@@ -189,10 +189,10 @@ public sealed class InnAtNight : Card
 
         for (int i = 0; i < c.PartySize; i++)
         {
-            c.SetAttribute(i, Attribute.Front, c.AttributeMaximum(i, Attribute.Front));
-            if (c.AttributeMaximum(i, Attribute.Back) > c.Attribute(i, Attribute.Back))
+            c.SetAttribute(i, Attribute.Endurance, c.AttributeMaximum(i, Attribute.Endurance));
+            if (c.AttributeMaximum(i, Attribute.Strength) > c.Attribute(i, Attribute.Strength))
             {
-                c.AddAttribute(i, Attribute.Back, 1);
+                c.AddAttribute(i, Attribute.Strength, 1);
             }
         }
         c.State.Party.Purse = c.State.Party.Purse.Subtract(c.Variables.Money[0]);

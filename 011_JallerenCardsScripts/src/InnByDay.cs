@@ -71,7 +71,7 @@ public sealed class InnByDay : Card
 
         int mGate = (byte)disabled[2] == 0 ? 3 : 0;
 
-        var menu = Menu(c, defaultOption: mGate, preDefOthers: true);
+        var menu = Menu(c, mGate, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
         for (int i = 0; i <= 9; i++)
         {
@@ -115,13 +115,13 @@ public sealed class InnByDay : Card
     {
         for (int i = 0; i < 5; i++)
         {
-            if (c.Status(i) != CharacterStatus.Absent)
+            if (c.Status(i) != CharacterStatus.Empty)
             {
-                int max = c.AttributeMaximum(i, Attribute.Front);
+                int max = c.AttributeMaximum(i, Attribute.Endurance);
                 // An eighth of the maximum, capped at the maximum, e.g. max 40 and current 36: 36
                 // + 5 = 41, set to 40.
-                int candidate = c.Attribute(i, Attribute.Front) + max / 8;
-                c.SetAttribute(i, Attribute.Front, Math.Min(candidate, max));
+                int candidate = c.Attribute(i, Attribute.Endurance) + max / 8;
+                c.SetAttribute(i, Attribute.Endurance, Math.Min(candidate, max));
             }
         }
 
@@ -149,12 +149,12 @@ public sealed class InnByDay : Card
         // below its maximum.
         for (int i = 0; i < 5; i++)
         {
-            if (c.Status(i) != CharacterStatus.Absent)
+            if (c.Status(i) != CharacterStatus.Empty)
             {
-                c.SetAttribute(i, Attribute.Front, c.AttributeMaximum(i, Attribute.Front));
-                if (c.Attribute(i, Attribute.Back) < c.AttributeMaximum(i, Attribute.Back))
+                c.SetAttribute(i, Attribute.Endurance, c.AttributeMaximum(i, Attribute.Endurance));
+                if (c.Attribute(i, Attribute.Strength) < c.AttributeMaximum(i, Attribute.Strength))
                 {
-                    c.AddAttribute(i, Attribute.Back, 1);
+                    c.AddAttribute(i, Attribute.Strength, 1);
                 }
             }
         }

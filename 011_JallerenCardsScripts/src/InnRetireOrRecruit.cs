@@ -152,9 +152,9 @@ public sealed class InnRetireOrRecruit : Card
         {
             // A retiring member takes a fifth of the purse and of the bank notes. Integer division
             // truncates: 250 pfennigs leaves 200, and 7 leaves 6.
-            int returnedCoins = party.Purse.TotalPfennigs / 5;
+            int returnedCoins = (int)(party.Purse.TotalPfennigs / 5);
             party.Purse = party.Purse.Subtract(0, 0, returnedCoins);
-            int returnedNotes = party.BankNotes.TotalPfennigs / 5;
+            int returnedNotes = (int)(party.BankNotes.TotalPfennigs / 5);
             party.BankNotes = party.BankNotes.Subtract(0, 0, returnedNotes);
             c.RemoveMember(slot);
         }

@@ -24,7 +24,7 @@ public sealed class InnocentsAtTheWitchesFeast : Card
         Show(c, Picture);
         c.Screen.Text(0);
         c.Next = Number;
-        var menu = Menu(c, 1, showPicture: true);
+        var menu = Menu(c, 1, true);
         menu.ItemBox = () => c.MemberPopupHint("Success is assured.");
         menu.SaintBox = c.SaintPopupChanceHint;
         menu.PopupRatedByItems = true;
@@ -64,7 +64,7 @@ public sealed class InnocentsAtTheWitchesFeast : Card
 
     private static OptionHint PersuasionChance(CardContext c)
     {
-        var best = c.PartyMaxSkill(Skill.Ego);
+        var best = c.PartyMaxSkill(Skill.SpeakCommon);
         // Integer average: Intelligence 20 and Ego 45 give 32. The hint is attributed to
         // BestMember.
         return OptionHint.ChanceOf((c.PartyMaxAttribute(Attribute.Intelligence) + best) / 2, c.BestMember);
@@ -76,8 +76,8 @@ public sealed class InnocentsAtTheWitchesFeast : Card
         {
             Card.ShowPicture(c, InnocentsPicture);
             c.Screen.Text(6);
-            c.PracticeSkill(-2, Skill.Ego, 1, 10);
-            c.AddSkill(-2, Skill.Casting, 2);
+            c.PracticeSkill(-2, Skill.SpeakCommon, 1, 10);
+            c.AddSkill(-2, Skill.Virtue, 2);
             c.AddAttribute(-2, Attribute.Endurance, 20);
         }
         else
@@ -175,9 +175,9 @@ public sealed class InnocentsAtTheWitchesFeast : Card
     {
         Card.ShowPicture(c, SabbatAftermath.VictoryPicture);
         c.Screen.Text(10);
-        c.AddSkill(-2, Skill.Casting, 1);
+        c.AddSkill(-2, Skill.Virtue, 1);
         c.AddAttribute(-2, Attribute.Endurance, 10);
-        c.PracticeSkill(-2, Skill.Swim, 1, 10);
+        c.PracticeSkill(-2, Skill.Virtue, 1, 10);
         c.PracticeSkill(-2, Skill.Religion, 1, 10);
     }
 }

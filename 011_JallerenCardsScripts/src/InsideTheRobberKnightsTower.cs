@@ -101,7 +101,7 @@ public sealed class InsideTheRobberKnightsTower : Card
                 c.PassHours(24);
                 c.Injure(-2, 0, 1, 20);
                 c.LoseItems(-2);
-                c.Events.Update(-2, c.Here, 28, 2, -1, 3, EventUpdate.AddToData);
+                c.Events.Update(-2, c.Here, 28, 2, -1, 3, EventUpdate.Add);
                 c.Next = 12;
                 break;
             }
@@ -193,7 +193,7 @@ public sealed class InsideTheRobberKnightsTower : Card
 
         c.PassHours(1);
         c.PracticeSkill(c.Leader, 14, 1, 10, 0);
-        c.Events.Update(-2, c.Here, 28, 4, 3, 3, EventUpdate.AddToData);
+        c.Events.Update(-2, c.Here, 28, 4, 3, 3, EventUpdate.Add);
         // The fight becomes likelier as FactValue(3,4) grows. A value of 3 fights on rolls 0–3.
         if (c.Random(8) <= c.Events.FactValue(3, 4, c.Here))
         {
@@ -205,7 +205,7 @@ public sealed class InsideTheRobberKnightsTower : Card
         {
             ShowPicture(c, 31);
             c.Screen.Text(2, TextFrame.OnPicture);
-            c.Events.Update(-2, c.Here, 28, 2, 1, 3, EventUpdate.AddToData);
+            c.Events.Update(-2, c.Here, 28, 2, 1, 3, EventUpdate.Add);
         }
 
         c.Next = TheTower;

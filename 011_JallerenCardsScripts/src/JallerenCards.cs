@@ -68,7 +68,7 @@ public sealed class ArtificersGuildAtNight : Card
 
         // Recorded on success and failure alike, so one knock is enough to change the menu on the
         // next visit.
-        c.Events.Update(-2, c.Here, FactKind, 3, Guild, 2);
+        c.Events.Update(-2, c.Here, FactKind, 3, Guild, 2, Jalleren.Core.Events.EventUpdate.Or);
         // Every knock costs one standing point, and the new value is written back to location slot
         // 0.
         standing--;
@@ -92,8 +92,8 @@ public sealed class ArtificersGuildAtNight : Card
         // Fact 0 of -1 or 0 jumps to its own card before the roll. Only the 0 case records the
         // knock.
         if (result == -1) { c.SavedCard = CityStreets; c.GuildCode = 0; c.Next = 121; return; }
-        if (result == 0) { c.Events.Update(-2, c.Here, FactKind, 3, Guild, 2); c.GuildCode = 0; c.SavedCard = CityStreets; c.Next = 116; return; }
-        c.Events.Update(-2, c.Here, FactKind, 3, Guild, 2);
+        if (result == 0) { c.Events.Update(-2, c.Here, FactKind, 3, Guild, 2, Jalleren.Core.Events.EventUpdate.Or); c.GuildCode = 0; c.SavedCard = CityStreets; c.Next = 116; return; }
+        c.Events.Update(-2, c.Here, FactKind, 3, Guild, 2, Jalleren.Core.Events.EventUpdate.Or);
         // The reputation loss comes before the roll, so it applies whether the knock succeeds or
         // fails.
         c.AdjustReputation(c.Here, -1, -3);
@@ -163,7 +163,7 @@ public sealed class ArtificersGuildAtNight : Card
         c.Next = CityStreets;
     }
 
-    private static void NoteWitnessed(CardContext c) => c.Events.Update(-2, c.Here, FactKind, 9, Guild, 2, Jalleren.Core.Events.EventUpdate.SetAdd);
+    private static void NoteWitnessed(CardContext c) => c.Events.Update(-2, c.Here, FactKind, 9, Guild, 2, Jalleren.Core.Events.EventUpdate.Or);
 
     private static OptionHint BreakInChance(CardContext c)
     {
@@ -178,7 +178,7 @@ public sealed class ArtificersGuildAtNight : Card
     private static void BreakIn(CardContext c, CardMenu menu, int chance)
     {
         var roll = c.Random(100);
-        c.Events.Update(-2, c.Here, FactKind, 5, Guild, 2);
+        c.Events.Update(-2, c.Here, FactKind, 5, Guild, 2, Jalleren.Core.Events.EventUpdate.Or);
         menu[3] = OptionState.Shown;
         if (roll <= chance)
         {

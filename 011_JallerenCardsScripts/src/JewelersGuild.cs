@@ -69,7 +69,7 @@ public sealed class JewelersGuild : Card
 
     /// <summary>Notes a fact of this type for the guild here.</summary>
     private static void NoteFact(CardContext c, int type)
-        => c.Events.Update(-2, c.Here, FactKind, type, Guild, PoliticsQuest, EventUpdate.IfOlder);
+        => c.Events.Update(-2, c.Here, FactKind, type, Guild, PoliticsQuest, EventUpdate.Or);
 
     /// <summary>Where the street leads from the guild: back to this card by day, to the guild at night after dark.</summary>
     private static int StreetCard(CardContext c) => c.IsDaylight ? 93 : 94;
@@ -163,10 +163,10 @@ public sealed class JewelersGuild : Card
             c.Screen.Text(12, TextFrame.OnPicture);
             c.PassHours(3);
             c.Next = CityStreets;
-            // A failed accusation overwrites facts 8 and 9. Fact 9 is the gossip fact that enables
+            // A failed accusation clears this guild's bit in facts 8 and 9. Fact 9 is the gossip fact that enables
             // option 3.
-            c.Events.Update(-2, c.Here, FactKind, 8, -129, 2, EventUpdate.Always);
-            c.Events.Update(-2, c.Here, FactKind, 9, -129, 2, EventUpdate.Always);
+            c.Events.Update(-2, c.Here, FactKind, 8, -129, 2, EventUpdate.And);
+            c.Events.Update(-2, c.Here, FactKind, 9, -129, 2, EventUpdate.And);
             NoteFact(c, 4);
         }
     }

@@ -79,7 +79,7 @@ public sealed class JewelersGuildAtNight : Card
             c.Screen.Text(2, TextFrame.BlankPage);
         }
         // On either outcome fact 3 is recorded and standing drops by one.
-        c.Events.Update(-2, c.Here, FactKind, 3, Guild, PoliticsQuest, EventUpdate.IfOlder);
+        c.Events.Update(-2, c.Here, FactKind, 3, Guild, PoliticsQuest, EventUpdate.Or);
         standing -= 1;
         c.LocationSet(c.Here, 0, standing);
     }
@@ -133,7 +133,7 @@ public sealed class JewelersGuildAtNight : Card
     private static void PickTheLock(CardContext c, int chance)
     {
         int roll = c.Random(100);
-        c.Events.Update(-2, c.Here, FactKind, 5, Guild, PoliticsQuest, EventUpdate.IfOlder);
+        c.Events.Update(-2, c.Here, FactKind, 5, Guild, PoliticsQuest, EventUpdate.Or);
         // A roll equal to the chance gets in.
         if (roll <= chance)
         {
@@ -152,7 +152,7 @@ public sealed class JewelersGuildAtNight : Card
 
     private static void BreakInAndLeave(CardContext c, int chance)
     {
-        c.Events.Update(-2, c.Here, FactKind, 5, Guild, PoliticsQuest, EventUpdate.IfOlder);
+        c.Events.Update(-2, c.Here, FactKind, 5, Guild, PoliticsQuest, EventUpdate.Or);
         if (c.Succeeds(chance))
         {
             c.PracticeSkill(-2, 15, 1, 10);
@@ -169,11 +169,11 @@ public sealed class JewelersGuildAtNight : Card
 
     private static void BreakInAndNoteIt(CardContext c, int chance)
     {
-        c.Events.Update(-2, c.Here, FactKind, 5, Guild, PoliticsQuest, EventUpdate.IfOlder);
+        c.Events.Update(-2, c.Here, FactKind, 5, Guild, PoliticsQuest, EventUpdate.Or);
         if (c.Succeeds(chance))
         {
             // Fact 11 makes Run show option 6 on later visits.
-            c.Events.Update(-2, c.Here, FactKind, 11, Guild, PoliticsQuest, EventUpdate.IfOlder);
+            c.Events.Update(-2, c.Here, FactKind, 11, Guild, PoliticsQuest, EventUpdate.Or);
             c.PracticeSkill(-2, 15, 1, 10);
             c.PartyMaxSkill(14);
             c.Variables.Chosen[0] = c.BestMember;

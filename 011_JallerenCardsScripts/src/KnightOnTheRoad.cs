@@ -32,7 +32,7 @@ public sealed class KnightOnTheRoad : Card
         c.Variables.Chosen[0] = (byte)c.BestMember;
         // With no item carrying the Mount flag, the race and joust lines are set back to plain
         // Shown, replacing the Enable above.
-        if (c.CountItemsWithFlags(CheckTarget.Animal, Mount) == 0)
+        if (c.CountItemsWithFlags(PartyStat.Any, Mount) == 0)
         {
             menu[1] = OptionState.Shown;
             menu[2] = OptionState.Shown;
@@ -55,7 +55,7 @@ public sealed class KnightOnTheRoad : Card
     /// Three times party intelligence, clamped to 1–99. Example: 20 gives 60 and 40 gives 99. The
     /// short cast wraps products past 32767 before the clamp.
     /// </summary>
-    internal static int Renown(CardContext c) => Math.Clamp((short)(c.PartyGet(PartyChecks.Intelligence) * 3), 1, 99);
+    internal static int Renown(CardContext c) => Math.Clamp((int)(short)(c.PartyGet(QueryStat.HostileCount) * 3), 1, 99);
 
     private static void RideOn(CardContext c)
     {
@@ -115,7 +115,7 @@ public sealed class KnightOnTheRoad : Card
             int knight = c.Random(30) + 55;
             int mount = c.BestQualityWithFlags(rider, Mount);
             int riding = c.Skill(rider, Skill.Riding);
-            int lance = c.Skill(rider, Skill.CombatMounted);
+            int lance = c.Skill(rider, Skill.Polearms);
             // A roll of 100 or more wins outright and -100 or less loses outright. Anything in
             // between gets a second, fresh draw.
             int roll = mount / 2 - c.Random(50) - knight - rival - horse + lance + riding;

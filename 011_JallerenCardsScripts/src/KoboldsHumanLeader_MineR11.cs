@@ -26,7 +26,7 @@ public sealed class KoboldsHumanLeader_MineR11 : Card
         return m.Run(
             new MenuLine(() => Fight(c), OptionHint.Saying("Enter Combat", -2), null),
             new MenuLine(() => { m[1] = OptionState.Shown; c.Screen.Text(5, TextFrame.OnPicture); c.Next = 239; }, null, null),
-            new MenuLine(() => { c.BattleMode = (byte)BattleMode.Ambushed; c.Next = -2; }, null, null));
+            new MenuLine(() => { c.BattleMode = (byte)BattleMode.Retreat; c.Next = -2; }, null, null));
     }
 
     void Fight(CardContext c)
@@ -34,7 +34,7 @@ public sealed class KoboldsHumanLeader_MineR11 : Card
         // Uses the same parameter list as the slavemaster battle, with battle 109.
         switch (c.BattleResult = c.RunBattle(109, c.MineDetail(), [3, 1, c.Random(5) + 3, 0, 2, 1, -1, 0, 0]))
         {
-            case (int)BattleOutcome.Won:
+            case (int)Core.Battles.BattleResult.Won:
                 ShowPicture(c, 203); c.Screen.Text(1, TextFrame.OnPicture);
                 ShowPicture(c, 201); c.Screen.Text(2, TextFrame.OnPicture);
                 ShowPicture(c, Picture); c.Screen.Text(3, TextFrame.OnPicture);
@@ -43,7 +43,7 @@ public sealed class KoboldsHumanLeader_MineR11 : Card
 
             // All four losing outcomes, Robbed included, drop away and lose items. Any other
             // outcome leaves Next unchanged.
-            case (int)BattleOutcome.Dropped or (int)BattleOutcome.Fled or (int)BattleOutcome.Surrendered or (int)BattleOutcome.Robbed:
+            case (int)Core.Battles.BattleResult.Lost or (int)Core.Battles.BattleResult.Fled or (int)Core.Battles.BattleResult.Surrendered or (int)Core.Battles.BattleResult.AllDown:
                 c.DropAway();
                 ShowPicture(c, 212); c.Screen.Text(4, TextFrame.OnPicture);
                 c.LoseItems(-2);

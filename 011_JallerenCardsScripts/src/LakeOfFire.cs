@@ -25,7 +25,7 @@ public sealed class LakeOfFire : Card
 
         Show(c, 285);
         c.Next = Number;
-        CardMenu menu = Menu(c, 0, animated: true);
+        CardMenu menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4);
         c.SetCardItems(FirewallPotion);
         c.SetCardSaints(18, 20, 90, 110);

@@ -32,7 +32,7 @@ public sealed class LancersOfWar : Card
         // failures redraw that picture.
         var background = Amphitheatre;
         c.Next = Number;
-        var menu = Menu(c, 1, back: true);
+        var menu = Menu(c, 1, true);
         menu.Enable(0, 1, 2, 4);
         c.SetCardItems();
         c.SetCardSaints(12, 54, 61);

@@ -95,7 +95,7 @@ public sealed class LeavingByTheGate : Card
         // members with a third dead gives 100 / 3 = 33, or 8 during unrest.
         for (int member = 0; member < c.PartySize; member++)
         {
-            if (c.Status(member) == CharacterStatus.Alive)
+            if (c.Status(member) == CharacterStatus.Able)
                 chance += c.Attribute(member, Agility) + c.Skill(member, Streetwise);
         }
 

@@ -303,7 +303,7 @@ public sealed class LeavingByTheWall : Card
                 // A member is hurt when three times their effective agility is below the roll.
                 // E.g. on a roll of 70, agility 20 (60) is hurt and agility 24 (72) is not. Since
                 // success needs roll <= chance, a low chance also means milder rolls.
-                if (c.Status(member) == CharacterStatus.Alive && c.EffectiveAgility(member) * 3 < roll)
+                if (c.Status(member) == CharacterStatus.Able && c.EffectiveAgility(member) * 3 < roll)
                 {
                     c.Injure(member, 0, 0, 5);
                     injured++;

@@ -206,7 +206,7 @@ public sealed class LonelyMountainLake : Card
             case 2:
                 for (int i = 0; i < c.PartySize; i++)
                 {
-                    if (c.Status(i) == CharacterStatus.Flee)
+                    if (c.Status(i) == CharacterStatus.Away)
                     {
                         c.SetStatus(i, CharacterStatus.Dead);
                         c.LoseItems(i);
@@ -225,10 +225,10 @@ public sealed class LonelyMountainLake : Card
                 c.Screen.Text(14);
                 for (int i = 0; i < 5; i++)
                 {
-                    if (c.Status(i) != CharacterStatus.Normal)
+                    if (c.Status(i) != CharacterStatus.Able)
                     {
                         c.DeleteMember(c.Variables.Chosen[0]);
-                        c.SetStatus(i, CharacterStatus.Normal);
+                        c.SetStatus(i, CharacterStatus.Able);
                     }
                 }
                 c.PassHours(0);
@@ -255,13 +255,13 @@ public sealed class LonelyMountainLake : Card
                 int killed = 0;
                 for (int i = 0; i < c.PartySize; i++)
                 {
-                    if (c.Status(i) == CharacterStatus.Flee)
+                    if (c.Status(i) == CharacterStatus.Away)
                     {
                         // Only the first fleeing member is removed from the party, and the rest
                         // are marked dead. Status is reset to Normal before that removal.
                         if (killed++ == 0)
                         {
-                            c.SetStatus(i, CharacterStatus.Normal);
+                            c.SetStatus(i, CharacterStatus.Able);
                             c.DeleteMember(i);
                             c.Variables.Chosen[0] = i;
                         }
@@ -295,9 +295,9 @@ public sealed class LonelyMountainLake : Card
                 // Only one randomly picked member is checked, and that member is removed only if
                 // not Normal.
                 int who = c.Random(c.PartySize);
-                if (c.Status(who) != CharacterStatus.Normal)
+                if (c.Status(who) != CharacterStatus.Able)
                 {
-                    c.SetStatus(who, CharacterStatus.Normal);
+                    c.SetStatus(who, CharacterStatus.Able);
                     c.DeleteMember(who);
                     c.Variables.Chosen[0] = who;
                     someoneDied = true;
@@ -329,7 +329,7 @@ public sealed class LonelyMountainLake : Card
             int scattered = 0;
             for (int i = 0; i < c.PartySize; i++)
             {
-                if (c.Status(i) == CharacterStatus.Flee)
+                if (c.Status(i) == CharacterStatus.Away)
                 {
                     c.SetStatus(i, CharacterStatus.Dead);
                     int health = c.Attribute(i, 1);

@@ -52,7 +52,7 @@ public sealed class MadPriestOfTheHoard : Card
         c.Screen.Text(6, TextFrame.OnPicture);
         // Fact 9 must exist before leaving so that later visits skip to TheLair.
         c.Events.Create(-2, c.Here, 0, 28, 9, 0, 0, 26280, 0, DragonQuest);
-        c.Events.Update(-1, -1, 28, 3, 4, DragonQuest, Jalleren.Core.Events.EventUpdate.Boolean);
+        c.Events.Update(-1, -1, 28, 3, 4, DragonQuest, Jalleren.Core.Events.EventUpdate.Set);
         c.Next = TheLair;
     }
 

@@ -47,7 +47,7 @@ public sealed class MaidenAtTheStake : Card
         c.SetCardSaints();
         // Item order matches PotionChances: 95 at 27, 96 at 48, 101 at 54, 97 at 90.
         c.SetCardItems(95, 96, 101, 97);
-        c.State.OptionFlags[6] = c.ItemsUsable();
+        c.State.OptionFlags[6] = (byte)c.ItemsUsable();
         // There is no early return here, so the menu always runs. Option 0 recomputes its chance
         // when chosen.
         return menu.Run(
@@ -79,7 +79,7 @@ public sealed class MaidenAtTheStake : Card
         c.Next = 12;
     }
 
-    static void SheIsSaved(CardContext c) => c.Events.Update(-1, -1, 28, 6, 1, DragonQuest, Jalleren.Core.Events.EventUpdate.Boolean);
+    static void SheIsSaved(CardContext c) => c.Events.Update(-1, -1, 28, 6, 1, DragonQuest, Jalleren.Core.Events.EventUpdate.Set);
 
     static OptionHint OratoryChance(CardContext c)
     {

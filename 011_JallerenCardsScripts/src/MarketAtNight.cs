@@ -121,7 +121,7 @@ public sealed class MarketAtNight : Card
         // A roll at or under the shown chance succeeds.
         if (roll <= chance)
         {
-            c.PracticeSkill(Leader.Unchanged, Skill.Stealth, skillPlus: 10, wisdomPlus: 1);
+            c.PracticeSkill(Leader.Unchanged, Skill.Stealth, 1, 10);
             c.Next = Stalls;
         }
         else
@@ -145,7 +145,7 @@ public sealed class MarketAtNight : Card
                 c.Next = NightEncounter;
             }
             // A failure still trains stealth, but without the wisdom bonus.
-            c.PracticeSkill(Leader.Unchanged, Skill.Stealth, skillPlus: 10);
+            c.PracticeSkill(Leader.Unchanged, Skill.Stealth, 0, 10);
         }
     }
 
@@ -229,7 +229,7 @@ public sealed class MarketAtNight : Card
                     c.EventHere(WatchAlerted, 100);
                     break;
             }
-            c.PracticeSkill(Leader.Unchanged, Skill.Stealth, skillPlus: 10, wisdomPlus: 1);
+            c.PracticeSkill(Leader.Unchanged, Skill.Stealth, 1, 10);
             Card.ShowPicture(c, PatrolPicture);
             c.Screen.Text(7, TextFrame.OnPicture);
             c.EventHere(WatchAlerted, TunnelPicture);
@@ -239,7 +239,7 @@ public sealed class MarketAtNight : Card
         }
         else
         {
-            c.PracticeSkill(Leader.Unchanged, Skill.Stealth, skillPlus: 10);
+            c.PracticeSkill(Leader.Unchanged, Skill.Stealth, 0, 10);
             Card.ShowPicture(c, WatchPicture);
             c.Screen.Text(8, TextFrame.OnPicture);
             c.EventHere(MarketAlert, 0, 72);

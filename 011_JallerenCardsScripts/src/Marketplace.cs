@@ -59,7 +59,7 @@ public sealed class Marketplace : Card
             FairWage: false, PaidSiteIcon: 2,
             Shop: () => c.Barter(-1, 1024L, "herbalist"));
 
-        var menu = Menu(c, c.Hostile() ? 1 : 0, scrolling: true);
+        var menu = Menu(c, c.Hostile() ? 1 : 0, true);
         // Entry 7 is never enabled. Entries 3 to 6 are then hidden wherever their host query is 0.
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 8, 9);
         menu[3] = goods; menu[4] = foreign; menu[5] = herbalist; menu[6] = offices;

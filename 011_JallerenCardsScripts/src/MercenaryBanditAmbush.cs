@@ -270,7 +270,7 @@ public sealed class MercenaryBanditAmbush : Card
                 c.PassHours(1);
                 Card.ShowPicture(c, BanditsPicture);
                 c.Screen.Text(11, TextFrame.OnPicture);
-                c.AdjustReputation(NearestCity(), enemyChange: 0, travelerChange: 5);
+                c.AdjustReputation(NearestCity(), 0, 5);
                 break;
 
             case 1:
@@ -279,7 +279,7 @@ public sealed class MercenaryBanditAmbush : Card
                 // value.
                 for (int m = 0; m < c.PartySize; m++)
                 {
-                    if (c.Status(m) == CharacterStatus.Fled)
+                    if (c.Status(m) == CharacterStatus.Away)
                     {
                         c.Variables.Chosen[0] = m;
                     }
@@ -294,7 +294,7 @@ public sealed class MercenaryBanditAmbush : Card
                 break;
 
             case 3:
-                c.AdjustReputation(NearestCity(), enemyChange: -1, travelerChange: -2);
+                c.AdjustReputation(NearestCity(), -1, -2);
                 c.Variables.Chosen[0] = c.Leader;
                 c.LoseItems(-2);
                 c.PassHours(4);
@@ -303,7 +303,7 @@ public sealed class MercenaryBanditAmbush : Card
                 break;
 
             case 4:
-                c.AdjustReputation(NearestCity(), enemyChange: -1, travelerChange: -2);
+                c.AdjustReputation(NearestCity(), -1, -2);
                 c.LoseItems(-2);
                 c.PassHours(1);
                 Card.ShowPicture(c, BanditsPicture);

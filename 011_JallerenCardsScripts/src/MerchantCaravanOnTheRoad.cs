@@ -21,7 +21,7 @@ public sealed class MerchantCaravanOnTheRoad : Card
         Show(c, CaravanPicture);
         c.Next = Number;
 
-        var menu = Menu(c, cursor: 0, allowCancel: true);
+        var menu = Menu(c, 0, true);
         menu.Set(OptionState.Enabled, 1, 2, 3, 4);
 
         // Below 9 on this roll, the caravan is bandits in disguise. Disguised reads this value as
@@ -236,7 +236,7 @@ public sealed class MerchantCaravanOnTheRoad : Card
         {
             // Only members whose status is not Available gain, by Skill/5 plus the days, e.g. 37
             // and 6 give 13.
-            if (c.Status(i) != CharacterStatus.Available)
+            if (c.Status(i) != CharacterStatus.Able)
             {
                 c.AddAttribute(i, 6, c.Skill(i, 8) / 5 + c.Variables.Numbers[0]);
             }
@@ -314,7 +314,7 @@ public sealed class MerchantCaravanOnTheRoad : Card
         int survivor = c.BestMember;
         // The index is saved before DeleteMember runs.
         c.Variables.Chosen[0] = survivor;
-        c.SetStatus(survivor, CharacterStatus.Available);
+        c.SetStatus(survivor, CharacterStatus.Able);
         c.DeleteMember(survivor);
         c.SetAttribute(-2, 0, 1);
         c.SetAttribute(-2, 1, c.Random(10) + 1);

@@ -153,7 +153,7 @@ public sealed class MerchantsOfTheCity : Card
     /// the purse's florins, clamped to 1–100. Example: 20, 100, 40 and 5 give 10 + 4 + 20 + 5 = 39.
     /// </summary>
     private static int MeetingChance(CardContext c) =>
-        Math.Clamp(c.ReputationHere / 2 + c.PartyGet(PartyChecks.Intelligence) / 25 +
+        Math.Clamp(c.ReputationHere / 2 + c.PartyGet(QueryStat.HostileCount) / 25 +
             c.PartyAverageAttribute(Attribute.Charisma) / 2 + c.State.Party.Purse.Florins, 1, 100);
 
     private static void AskForTheirLeader(CardContext c, int chance)

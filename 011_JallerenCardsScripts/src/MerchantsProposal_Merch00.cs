@@ -17,7 +17,7 @@ public sealed class MerchantsProposal_Merch00 : Card
         Show(c, Picture);
         c.SetCardItems(new[] { 95, 96, 101, 97 });
         c.SetCardSaints(new[] { Picture, 89, 97, 128 });
-        CardMenu menu = Menu(c, stance: 0, compute: true);
+        CardMenu menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
         c.Next = Number;
         return menu.Run(Proposal(c), Proposal(c), Proposal(c), Proposal(c), Proposal(c), Proposal(c), Proposal(c), Proposal(c), Proposal(c), Proposal(c));

@@ -42,7 +42,7 @@ public sealed class MilitaryCraftsQuarter : Card
         if (c.LocationQuery(c.Here, 6) == 0) states[4] = OptionState.Hidden;
         // Entry 6 shows only while the politics quest is on here.
         if (!c.Events.QuestAt(Politics, c.Here)) states[6] = OptionState.Hidden;
-        var menu = Menu(c, 0, scrolling: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 6, 7, 8, SideStreet);
         foreach (int i in new[] { 0, 1, 2, 3, 4, 6, 7, 8, SideStreet }) menu[i] = states[i];
         c.Next = Number;

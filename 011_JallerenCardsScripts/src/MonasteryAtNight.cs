@@ -120,7 +120,7 @@ public sealed class MonasteryAtNight : Card
             ShowPicture(c, Picture);
             for (var member = 0; member < c.PartySize; member++)
             {
-                if (c.Status(member) != CharacterStatus.OK)
+                if (c.Status(member) != CharacterStatus.Able)
                 {
                     c.AddAttribute(member, DivineFavor, c.Skill(member, Religion) / 10 + 1);
                 }
@@ -158,7 +158,7 @@ public sealed class MonasteryAtNight : Card
         var healthy = true;
         for (var member = 0; member < c.PartySize; member++)
         {
-            if (c.Status(member) != CharacterStatus.OK && c.Attribute(member, Strength) <= c.AttributeMaximum(member, Strength) * 8 / 10)
+            if (c.Status(member) != CharacterStatus.Able && c.Attribute(member, Strength) <= c.AttributeMaximum(member, Strength) * 8 / 10)
             {
                 healthy = false;
             }

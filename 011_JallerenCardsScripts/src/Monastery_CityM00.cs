@@ -185,7 +185,7 @@ public sealed class Monastery_CityM00 : Card
         c.State.Party.Purse = c.State.Party.Purse.Subtract(c.Variables.Money[0]);
         // Each present member gains attribute 6 by a ninth of skill 8 plus one: skill 20 gives 3.
         for (int m = 0; m < c.PartySize; m++)
-            if (c.Status(m) != CharacterStatus.Absent)
+            if (c.Status(m) != CharacterStatus.Empty)
                 c.AddAttribute(m, 6, c.Skill(m, 8) / 9 + 1);
         Card.ShowPicture(c, PrayerRoomPicture);
         c.Screen.Text(3, TextFrame.OnPicture);
@@ -224,7 +224,7 @@ public sealed class Monastery_CityM00 : Card
             // 12..180 and divided by 12, so 1 to 15. With 3000 pfennigs and 40, the total is 60,
             // giving 5.
             short tithe = (short)(c.State.Party.Purse.TotalPfennigs / 150);
-            int perHead = Math.Clamp((short)(c.HereQuery(2) + tithe), 12, Healer) / 12;
+            int perHead = Math.Clamp((int)(short)(c.HereQuery(2) + tithe), 12, Healer) / 12;
             c.Variables.Money[0] = Money.From(0, perHead, 0);
             c.Events.Create(-2, c.Here, SeenToday, TeacherOffer, 8, SeenToday, 0, 168, 0, 0);
             c.Events.Create(-2, c.Here, SeenToday, TeacherOffer, 11, 25, 0, 168, 0, 0);
@@ -270,7 +270,7 @@ public sealed class Monastery_CityM00 : Card
         for (int m = 0; m < c.PartySize; m++)
         {
             Character person = c.State.Party.Members[m];
-            if (person.Status != CharacterStatus.Absent && Byte(person, first) + Byte(person, second) > answer.Value)
+            if (person.Status != CharacterStatus.Empty && Byte(person, first) + Byte(person, second) > answer.Value)
             {
                 // Strict greater-than keeps the earlier slot and party order on ties.
                 answer.Value = (byte)(c.State.Behaviour.FixAttributeSums
@@ -326,7 +326,7 @@ public sealed class Monastery_CityM00 : Card
     {
         bool healthy = true;
         for (int m = 0; m < c.PartySize; m++)
-            if (c.Status(m) != CharacterStatus.Absent && c.Attribute(m, 1) * 10 <= c.AttributeMaximum(m, 1) * 9)
+            if (c.Status(m) != CharacterStatus.Empty && c.Attribute(m, 1) * 10 <= c.AttributeMaximum(m, 1) * 9)
                 healthy = false;
         return healthy;
     }

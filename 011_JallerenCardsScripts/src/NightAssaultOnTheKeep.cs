@@ -120,7 +120,7 @@ public sealed class NightAssaultOnTheKeep : Card
         var best = 0;
         for (var i = 0; i < 5; i++)
         {
-            if (c.Status(i) == CharacterStatus.None)
+            if (c.Status(i) == CharacterStatus.Empty)
             {
                 continue;
             }
@@ -156,7 +156,7 @@ public sealed class NightAssaultOnTheKeep : Card
         var worst = 999;
         for (var i = 0; i < 5; i++)
         {
-            if (c.Status(i) == CharacterStatus.None)
+            if (c.Status(i) == CharacterStatus.Empty)
             {
                 continue;
             }

@@ -17,7 +17,7 @@ public sealed class NoblemansRoadToll : Card
     {
         Show(c, 140);
         c.Next = Number;
-        CardMenu menu = Menu(c, 0, animated: true);
+        CardMenu menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5);
         c.State.SavedCard2 = 0;
         c.Variables.Chosen[0] = c.Leader;
@@ -243,9 +243,9 @@ public sealed class NoblemansRoadToll : Card
             case 1 or 2:
                 // Members marked Rescued become Found and lose their items; others keep theirs.
                 for (int member = 0; member < c.PartySize; member++)
-                    if (c.Status(member) == CharacterStatus.Rescued)
+                    if (c.Status(member) == CharacterStatus.Unconscious)
                     {
-                        c.SetStatus(member, CharacterStatus.Found);
+                        c.SetStatus(member, CharacterStatus.Able);
                         c.LoseItems(member);
                     }
                 c.Screen.Text(15, TextFrame.OnPicture);

@@ -28,7 +28,7 @@ public sealed class OldWomansLodging : Card
             : c.CountItemsWithFlags(-2, 8192u) + c.PartySize);
         c.Variables.Money[0] = meal;
 
-        var menu = this.Menu(c, startLine: 0, includeBackToTownWhenNotInTown: false);
+        var menu = this.Menu(c, 0, false);
         menu.Enable(0, 2, 3, 7);
         menu[1] = c.State.Party.Purse < meal ? OptionState.Shown : OptionState.Enabled;
 

@@ -12,7 +12,7 @@ public sealed class OverheardPreceptor : Card
         Show(c, HallPicture);
         // The best perception times 1.5 is compared with the roll, inclusive: perception 31 gives
         // 31 * 3 / 2 = 46, and any roll up to 46 succeeds.
-        if (c.PartyMaxAttribute(AttributeId.Perception) * 3 / 2 >= c.Random(100))
+        if (c.PartyMaxAttribute((int)Core.Characters.Attribute.Perception) * 3 / 2 >= c.Random(100))
         {
             c.Screen.Text(0, TextFrame.OnPicture);
             c.Screen.Text(1, TextFrame.OnPicture);

@@ -24,7 +24,7 @@ public sealed class MediciBank : Card
         var menu = Menu(
             c,
             standing >= 0 && c.State.MediciStanding >= 0 ? 0 : 2,
-            pointAt: true);
+            true);
         menu.Enable(0, 1, 2, 6, 7);
         c.Next = Number;
         c.Variables.Chosen[0] = c.Leader;
@@ -233,7 +233,7 @@ public sealed class BlacksmithsGuild : Card
     {
         Show(c, StreetPicture);
         c.Next = Number;
-        var menu = Menu(c, 0, pointAt: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 4, 5, 6);
         if (!c.Events.QuestAt(PoliticsQuest, c.Here))
             menu[1] = menu[3] = menu[4] = menu[5] = OptionState.Hidden;
@@ -302,7 +302,7 @@ public sealed class BlacksmithsGuild : Card
     private static int Fact(CardContext c, int type) => (sbyte)c.Events.FactValue(PoliticsQuest, type, c.Here);
 
     private static void NoteFact(CardContext c, int type) =>
-        c.Events.Update(-2, c.Here, FactKind, type, PoliticsQuest, PoliticsQuest, EventUpdate.Update);
+        c.Events.Update(-2, c.Here, FactKind, type, PoliticsQuest, PoliticsQuest, EventUpdate.Or);
 
     private static int StreetCard(CardContext c) => c.IsDaylight ? 75 : 76;
 
@@ -519,7 +519,7 @@ public sealed class BlacksmithsGuild : Card
         if (chance < enough)
         {
             for (var i = 0; i < c.PartySize; ++i)
-                if (c.Status(i) == CharacterStatus.Healthy)
+                if (c.Status(i) == CharacterStatus.Able)
                     c.PracticeSkill(-2, SneakingSkill(c, i), 1, 10);
             c.Screen.Text(5, TextFrame.BlankPage);
             c.PassHours(1);
@@ -528,7 +528,7 @@ public sealed class BlacksmithsGuild : Card
         else
         {
             for (var i = 0; i < c.PartySize; ++i)
-                if (c.Status(i) == CharacterStatus.Healthy)
+                if (c.Status(i) == CharacterStatus.Able)
                     c.PracticeSkill(-2, SneakingSkill(c, i), 0, 10);
             // Text 4 when the roll is at most half the chance, e.g. chance 60 with roll 25.
             // Otherwise text 20.
@@ -588,7 +588,7 @@ public sealed class BlacksmithsGuild : Card
     private static void ImproveSneaking(CardContext c, int percent, int most)
     {
         for (var i = 0; i < c.PartySize; ++i)
-            if (c.Status(i) == CharacterStatus.Healthy)
+            if (c.Status(i) == CharacterStatus.Able)
             {
                 var skill = SneakingSkill(c, i);
                 // <= means a roll equal to percent still improves the skill.

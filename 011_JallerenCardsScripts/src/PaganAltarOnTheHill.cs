@@ -21,7 +21,7 @@ public sealed class PaganAltarOnTheHill : Card
         this.Show(c, CirclePicture);
         c.Next = this.Number;
 
-        var menu = Menu(c, 0, back: true);
+        var menu = Menu(c, 0, true);
         menu.Set(OptionState.Enabled, 0, 1, 2, 5);
 
         // While the quest is still at the hill we also name the thing we are seeking.

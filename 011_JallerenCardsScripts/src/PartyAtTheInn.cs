@@ -1,6 +1,7 @@
 namespace Jalleren.Cards.Scripts;
 
 using Jalleren.Core.Economy;
+using Jalleren.Core.Rules;
 using Jalleren.Core.World;
 
 /// <summary>
@@ -51,7 +52,7 @@ public sealed class PartyAtTheInn : Card
             hint = 6;
         }
 
-        var menu = Menu(c, hint, answers: true);
+        var menu = Menu(c, hint, true);
         menu.Enable(0, 1, 2, 3);
         // The default next card is this one, so a line that sets none stays here, as the five that
         // pass no hours do.
@@ -92,18 +93,17 @@ public sealed class PartyAtTheInn : Card
         // GetRandomValue 10 14 0 / 8 12 0: the florins and the groschen.
         var gulden = c.Random(5) + 10;
         var silver = c.Random(5) + 8;
-        // Money.From takes the gulden last.
-        state.Party.Purse = Money.From(0, silver, gulden);
+        state.Party.Purse = Money.From(gulden, silver);
         // GetRandomValue 24 29 0 / 4 7 0: the day and the month within the year.
         var day = c.Random(6) + 24;
         var month = c.Random(4) + 4;
         // Only the hour, day and month change; the year is kept.
-        Game.SetDate(state, state.Date with { Hour = 9, Day = (short)day, Month = (short)month });
+        state.Date = state.Date with { Hour = 9, Day = (short)day, Month = (short)month };
 
         // Both guards keep a second run from making a second event or quest.
         if (!state.Events.Started(CopyProtectionEvent))
             state.Events.CreateHere(CopyProtectionEvent, hours: CopyProtectionHours);
-        if (!state.Events.QuestExists(Quests.SabbatQuestId))
+        if (!state.Events.QuestExists(Quests.Sabbat))
             c.StartSabbatQuest();
     }
 

@@ -87,7 +87,7 @@ public sealed class PeasantsDemandAMaiden : Card
     private static void AMaidenSaved(CardContext c)
     {
         // Called on every path where the woman stays with the party.
-        c.Events.Update(-1, -1, 28, 6, 1, 4, EventUpdate.EventDataDecrement);
+        c.Events.Update(-1, -1, 28, 6, 1, 4, EventUpdate.Set);
     }
 
     private static void GoOn(CardContext c)
@@ -106,7 +106,7 @@ public sealed class PeasantsDemandAMaiden : Card
         // shrunken party.
         if (i < c.PartySize)
         {
-            c.SetStatus(i, CharacterStatus.Normal);
+            c.SetStatus(i, CharacterStatus.Able);
         }
     }
 
@@ -117,15 +117,15 @@ public sealed class PeasantsDemandAMaiden : Card
         int strength = c.Random(3) + (c.PartyLoreLevel() / 4) + 1;
         switch (c.RunBattle(66, -1, 53, strength, victorMessage, -1, 0, 0, -1, ambush, 0))
         {
-            case BattleOutcomes.VICTORY:
+            case (int)Core.Battles.BattleResult.Won:
                 ShowPicture(c, Picture);
                 c.Screen.Text(7, TextFrame.OnPicture);
                 c.PassHours(1);
                 AMaidenSaved(c);
                 GoOn(c);
                 return;
-            case BattleOutcomes.FLEED_BEFORE_COMBAT:
-            case BattleOutcomes.FLEED_AFTER_COMBAT:
+            case (int)Core.Battles.BattleResult.LeftBeforeFight:
+            case (int)Core.Battles.BattleResult.Fled:
                 c.RejoinAway();
                 ShowPicture(c, 224);
                 c.Screen.Text(8, TextFrame.OnPicture);
@@ -135,8 +135,8 @@ public sealed class PeasantsDemandAMaiden : Card
                 c.PassHours(2);
                 GoOn(c);
                 return;
-            case BattleOutcomes.DEFEAT_IN_COMBAT:
-            case BattleOutcomes.DIED_IN_COMBAT:
+            case (int)Core.Battles.BattleResult.Lost:
+            case (int)Core.Battles.BattleResult.AllDown:
                 ShowPicture(c, 224);
                 c.Screen.Text(10, TextFrame.OnPicture);
                 ShowPicture(c, LostPicture);
@@ -227,7 +227,7 @@ public sealed class PeasantsDemandAMaiden : Card
         int i = c.Variables.Chosen[0];
         if (i < c.PartySize)
         {
-            c.SetStatus(i, CharacterStatus.Normal);
+            c.SetStatus(i, CharacterStatus.Able);
         }
         c.DeleteMember(i);
         c.PassHours(0);

@@ -14,7 +14,7 @@ public sealed class PileOfBurnedBooks : Card
         Show(c, BurnedBooksPicture);
 
         c.Next = Number;
-        CardMenu menu = Menu(c, 0, allowRoom: true);
+        CardMenu menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2);
         c.SetCardItems();
         c.SetCardSaints(63, 125, 15, 111);
@@ -64,8 +64,8 @@ public sealed class PileOfBurnedBooks : Card
         c.Screen.Text(2, TextFrame.OnPicture);
         // Searching on costs the current character 2 MaxAlert and 1 Conscience, then gives the
         // same study reward as the prayer.
-        c.AddAttribute(CardMem.CurrentCharacter, AttributeSpecifier.MaxAlert, -2);
-        c.AddAttribute(CardMem.CurrentCharacter, AttributeSpecifier.Conscience, -1);
+        c.AddAttribute(c.Leader, (int)Core.Characters.Attribute.Perception, -2);
+        c.AddAttribute(c.Leader, (int)Core.Characters.Attribute.DivineFavor, -1);
         StudyTheBook(c);
     }
 

@@ -15,7 +15,7 @@ public sealed class PilgrimsOnTheRoad : Card
         Show(c, 155);
         c.Next = Number;
 
-        var menu = Menu(c, cursor: 0, allowCancel: true);
+        var menu = Menu(c, 0, true);
         menu.Set(OptionState.Enabled, 0, 1, 2, 3);
         c.State.CurrentLocation = -1;
 
@@ -57,7 +57,7 @@ public sealed class PilgrimsOnTheRoad : Card
     {
         for (int i = 0; i < 5; i++)
         {
-            if (c.Status(i) == CharacterStatus.Available)
+            if (c.Status(i) == CharacterStatus.Able)
             {
                 continue;
             }
@@ -81,7 +81,7 @@ public sealed class PilgrimsOnTheRoad : Card
         c.PracticeSkill(-2, 9, 1, 15, 0);
         for (int i = 0; i < 5; i++)
         {
-            if (c.Status(i) == CharacterStatus.Available)
+            if (c.Status(i) == CharacterStatus.Able)
             {
                 continue;
             }

@@ -35,7 +35,7 @@ public sealed class PreceptorOfTheTemplars : Card
             return -3;
         }
         c.Next = Number;
-        var menu = Menu(c, block: 1, additive: true);
+        var menu = Menu(c, 1, true);
         menu.Enable(0, 1, 2, 3);
         c.SetCardItems();
         c.SetCardSaints();

@@ -22,7 +22,7 @@ public sealed class ProveYourWorthToTheLord : Card
         Show(c, Picture);
         c.Next = CardNumber;
 
-        var menu = this.Menu(c, startLine: 0, includeBackToTownWhenNotInTown: true);
+        var menu = this.Menu(c, 0, true);
 
         menu.Enable(5);
 
@@ -153,7 +153,7 @@ public sealed class ProveYourWorthToTheLord : Card
         var best = 0;
         for (var i = 0; i < c.PartySize; i++)
         {
-            if (c.Status(i) != Jalleren.Core.Characters.CharacterStatus.Active) continue;
+            if (c.Status(i) != Jalleren.Core.Characters.CharacterStatus.Able) continue;
             // Each term is clamped to 1..99, so even a hopeless skill adds 1. E.g. Latin 60 gives
             // 20, attribute 35 gives 15, skill 12 of 50 gives 1, skills 8+7 of 150 give 30, for a
             // total of 66.

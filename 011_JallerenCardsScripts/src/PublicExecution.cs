@@ -53,7 +53,7 @@ public sealed class PublicExecution : Card
     static int SomeMember(CardContext c)
     {
         int s = c.Random(5);
-        while (c.Status(s) == CharacterStatus.Absent)
+        while (c.Status(s) == CharacterStatus.Empty)
             s = (s + 1) % 5;
         return s;
     }
@@ -68,7 +68,7 @@ public sealed class PublicExecution : Card
         c.Events.Fact(2, 0, c.Here);
         int penitents = 0;
         for (int s = 0; s < c.PartySize; s++)
-            if (c.Status(s) != CharacterStatus.Absent)
+            if (c.Status(s) != CharacterStatus.Empty)
             {
                 int p = c.Skill(s, 9) + c.Skill(s, 8)
                       + c.Attribute(s, 5) + c.Skill(s, 11);
@@ -170,7 +170,7 @@ public sealed class PublicExecution : Card
     {
         for (int s = 0; s < 5; s++)
         {
-            if (c.Status(s) == CharacterStatus.Absent)
+            if (c.Status(s) == CharacterStatus.Empty)
                 continue;
             c.BestWeaponSkill(s);
             switch (c.BestSkillFound)

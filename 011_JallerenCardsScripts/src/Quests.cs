@@ -338,12 +338,12 @@ public sealed class DragonsLair : Card
         else
         {
             victim = c.Random(c.PartySize);
-            while (c.Status(victim) == CharacterStatus.Gone) victim = (victim + 1) % 5;
+            while (c.Status(victim) == CharacterStatus.Empty) victim = (victim + 1) % 5;
             text = 13;
         }
         // The victim is stored before the text is shown and before the member is deleted.
         c.Variables.Chosen[0] = (sbyte)victim;
-        if (victim < c.PartySize) { c.SetStatus(victim, CharacterStatus.Gone); }
+        if (victim < c.PartySize) { c.SetStatus(victim, CharacterStatus.Empty); }
         Card.ShowPicture(c, BeatenPicture);
         c.Screen.Text(text, TextFrame.OnPicture);
         c.DeleteMember(victim);
@@ -492,7 +492,7 @@ public sealed class RivalDragonSlayer : Card
             c.Screen.Text(14, TextFrame.OnPicture);
             for (int i = 0; i < 5; i++)
             {
-                if (c.Status(i) != CharacterStatus.Gone)
+                if (c.Status(i) != CharacterStatus.Empty)
                 {
                     // Each member still present loses the item equipped in slot 0, or the one in
                     // slot 4 when slot 0 is empty.

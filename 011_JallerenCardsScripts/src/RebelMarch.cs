@@ -16,7 +16,7 @@ public sealed class RebelMarch : Card
     {
         Show(c, Picture);
         c.Next = Number;
-        var menu = Menu(c, 0, ring: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 2, 3);
         // The bribe is a twentieth of SidePercent(1), so 300 gives 15.
         c.Variables.Money[0] = Money.From(c.SidePercent(1) / 20);
@@ -117,7 +117,7 @@ public sealed class RebelMarch : Card
     {
         // Example: 40 + 20 + 40 = 100, divided by 4 gives 25. With HereQuery(41) other than 2 this
         // drops to 10.
-        var chance = (c.Attribute(speaker, 5) + c.ReputationHere + c.Skill(speaker, Skill.Conversation)) / 4;
+        var chance = (c.Attribute(speaker, 5) + c.ReputationHere + c.Skill(speaker, Skill.SpeakCommon)) / 4;
         if (c.HereQuery(41) != 2)
         {
             chance -= 15;
@@ -132,7 +132,7 @@ public sealed class RebelMarch : Card
         if (c.Random(100) <= chance)
         {
             c.AdjustReputation(c.Here, 5, 7);
-            c.PracticeSkill(speaker, Skill.Conversation, 1, 10, -1);
+            c.PracticeSkill(speaker, Skill.SpeakCommon, 1, 10, -1);
             c.PassHours(1);
             c.Screen.Text(3, TextFrame.OnPicture);
             return true;
@@ -140,7 +140,7 @@ public sealed class RebelMarch : Card
 
         // A failed parley stays visible but cannot be chosen until Advance enables it again.
         menu[0] = OptionState.Shown;
-        c.PracticeSkill(speaker, Skill.Conversation, 0, 10, -1);
+        c.PracticeSkill(speaker, Skill.SpeakCommon, 0, 10, -1);
         c.PassHours(1);
         c.Screen.Text(c.HereQuery(41) != 2 ? 4 : 5, TextFrame.OnPicture);
         return false;

@@ -18,7 +18,7 @@ public sealed class RebelsBeforeTheCouncilHall : Card
     {
         Show(c, Picture);
         c.Next = Number;
-        var menu = Menu(c, 0, ring: true);
+        var menu = Menu(c, 0, true);
         menu.ItemBox = () => OptionHint.ChanceOf(100, c.MenuMember);
         menu.Enable(0, 1, 2, 4, 7);
         c.RandomName(c.City.Ordinal + 12, c.LocationQuery(c.Here, 33) % 5 == 0 ? 1 : 0);
@@ -124,10 +124,10 @@ public sealed class RebelsBeforeTheCouncilHall : Card
     }
 
     private static int TalkChance(CardContext c)
-        => Math.Clamp((c.Attribute(-1, 5) + c.SidePercent(-1) + c.Skill(-1, Skill.Conversation) - 70) / 3, 0, 99);
+        => Math.Clamp((c.Attribute(-1, 5) + c.SidePercent(-1) + c.Skill(-1, Skill.SpeakCommon) - 70) / 3, 0, 99);
 
     private static int BribeChance(CardContext c)
-        => Math.Clamp(c.Skill(-1, Skill.Conversation) / 2 + (c.Attribute(-1, 5) + 20) * 2, 0, 99);
+        => Math.Clamp(c.Skill(-1, Skill.SpeakCommon) / 2 + (c.Attribute(-1, 5) + 20) * 2, 0, 99);
 
     private static int InspireChance(CardContext c)
     {
@@ -136,7 +136,7 @@ public sealed class RebelsBeforeTheCouncilHall : Card
         var speaker = c.Variables.Chosen[0] = (byte) c.BestMember;
         // Example: 60 + 20 + 30 * 2 + 40 = 180, divided by 4 gives 45. Unlike the march's parley,
         // HereQuery(41) other than 2 adds 10 here.
-        var chance = (c.SideStrength(-1) + c.ReputationHere + c.Attribute(speaker, 5) * 2 + c.Skill(speaker, Skill.Conversation)) / 4;
+        var chance = (c.SideStrength(-1) + c.ReputationHere + c.Attribute(speaker, 5) * 2 + c.Skill(speaker, Skill.SpeakCommon)) / 4;
         if (c.HereQuery(41) != 2)
         {
             chance += 10;
@@ -147,7 +147,7 @@ public sealed class RebelsBeforeTheCouncilHall : Card
 
     private static int BreakInChance(CardContext c)
     {
-        var attack = c.PartyMaxSkill(Skill.Attack);
+        var attack = c.PartyMaxSkill(Skill.EdgedWeapons);
         // The weaker of average stealth and best attack limits the chance.
         return Math.Min(c.PartyAverageSkill(Skill.Stealth), attack);
     }
@@ -200,7 +200,7 @@ public sealed class RebelsBeforeTheCouncilHall : Card
 
     private static void BreakInAtNight(CardContext c, int chance, CardMenu menu)
     {
-        var attack = c.PartyMaxSkill(Skill.Attack);
+        var attack = c.PartyMaxSkill(Skill.EdgedWeapons);
         // Chosen[0] becomes the best attacker, whose Attack is practised below.
         c.Variables.Chosen[0] = (byte) c.BestMember;
         var stealth = c.PartyAverageSkill(Skill.Stealth);
@@ -211,7 +211,7 @@ public sealed class RebelsBeforeTheCouncilHall : Card
             c.PassHours(2);
             c.Screen.Text(8, TextFrame.OnPicture);
             c.PracticeSkill(-2, Skill.Stealth, 1, 6, 0);
-            c.PracticeSkill(c.Variables.Chosen[0], Skill.Attack, 1, 6, 0);
+            c.PracticeSkill(c.Variables.Chosen[0], Skill.EdgedWeapons, 1, 6, 0);
             StormTheHall(c);
         }
         else
@@ -226,7 +226,7 @@ public sealed class RebelsBeforeTheCouncilHall : Card
             }
             else
             {
-                c.PracticeSkill(c.Variables.Chosen[0], Skill.Attack, 0, 10, 0);
+                c.PracticeSkill(c.Variables.Chosen[0], Skill.EdgedWeapons, 0, 10, 0);
                 c.Screen.Text(9, TextFrame.OnPicture);
             }
 

@@ -21,7 +21,7 @@ public sealed class RecoveryCamp : Card
         c.SetCardSaints([0, 89, 97, 128]);
 
         var leader = c.Leader;
-        var menu = Menu(c, firstEntry: 0, rumors: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
         // The party stays on this card unless an entry moves on, and every entry below sends it to
         // the outskirts card.

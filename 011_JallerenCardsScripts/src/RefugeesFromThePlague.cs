@@ -23,7 +23,7 @@ public sealed class RefugeesFromThePlague : Card
         Show(c, RefugeesPicture);
         c.Next = Number;
 
-        var menu = Menu(c, cursor: 0, allowCancel: true);
+        var menu = Menu(c, 0, true);
         menu.Set(OptionState.Enabled, 0, 1, 9);
 
         // The cast binds before the division, so totals above 65,535 wrap first. A total of 2,000
@@ -253,7 +253,7 @@ public sealed class RefugeesFromThePlague : Card
                 // left as it was if nobody is wounded.
                 for (int i = 0; i < c.PartySize; i++)
                 {
-                    if (c.Status(i) == CharacterStatus.Wounded)
+                    if (c.Status(i) == CharacterStatus.Unconscious)
                     {
                         c.SetStatus(i, CharacterStatus.Dead);
                         c.LoseItems(i);

@@ -206,7 +206,7 @@ public sealed class SallyPortInTheCityWall : Card
         int best = 0;
         for (short who = 0; who < c.PartySize; who++)
         {
-            if (c.Status(who) != CharacterStatus.Party) continue;
+            if (c.Status(who) != CharacterStatus.Able) continue;
             int score = ClimbingScore(c, who);
             if (score > best) { c.Variables.Chosen[0] = who; best = score; }
         }
@@ -241,7 +241,7 @@ public sealed class SallyPortInTheCityWall : Card
         int chance = 999;
         for (short who = 0; who < c.PartySize; who++)
         {
-            if (c.Status(who) != CharacterStatus.Party) continue;
+            if (c.Status(who) != CharacterStatus.Able) continue;
             int score = ClimbingScore(c, who);
             if (score < chance) { c.Variables.Chosen[0] = who; chance = score; }
         }

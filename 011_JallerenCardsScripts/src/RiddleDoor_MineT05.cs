@@ -11,5 +11,5 @@ public sealed class RiddleDoor_MineT05 : DwarfRiddleDoor
     /// <summary>
     /// The shortest door: one right answer, one Constitution test, then TurnAway.
     /// </summary>
-    protected override MenuLine[] Answers(CardContext c) => [Right(c, 1, true, false), Wrong(c, 2, Attribute.Constitution), TurnAway(c)];
+    protected override MenuLine[] Answers(CardContext c) => [Right(c, 1, true, false), Wrong(c, 2, Attribute.Endurance), TurnAway(c)];
 }

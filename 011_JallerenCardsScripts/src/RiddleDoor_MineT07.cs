@@ -11,5 +11,5 @@ public sealed class RiddleDoor_MineT07 : DwarfRiddleDoor
     /// <summary>
     /// Only one wrong answer, testing Constitution, sits before the right one.
     /// </summary>
-    protected override MenuLine[] Answers(CardContext c) => [Wrong(c, 1, Attribute.Constitution), Right(c, 2, true, true), TurnAway(c)];
+    protected override MenuLine[] Answers(CardContext c) => [Wrong(c, 1, Attribute.Endurance), Right(c, 2, true, true), TurnAway(c)];
 }

@@ -11,5 +11,5 @@ public sealed class RiddleDoor_MineT12 : DwarfRiddleDoor
     /// The first exit is 229 here, unlike 227 on doors T02 to T11.
     /// </summary>
     protected override (int, int, int) Beyond => (229, 231, 234);
-    protected override MenuLine[] Answers(CardContext c) => [Wrong(c, 2, Attribute.Constitution), Wrong(c, 2, Attribute.Constitution), Wrong(c, 2, Attribute.Constitution), Right(c, 1, true, true), TurnAway(c)];
+    protected override MenuLine[] Answers(CardContext c) => [Wrong(c, 2, Attribute.Endurance), Wrong(c, 2, Attribute.Endurance), Wrong(c, 2, Attribute.Endurance), Right(c, 1, true, true), TurnAway(c)];
 }

@@ -20,15 +20,15 @@ public sealed class RiddleDoor_MineT16 : DwarfRiddleDoor
         // 5.
         return
         [
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
             Right(c, 2, true, true),
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
             TurnAway(c, -2, "Success is assured."),
         ];
     }

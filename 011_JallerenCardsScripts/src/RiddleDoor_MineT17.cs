@@ -23,8 +23,8 @@ public sealed class RiddleDoor_MineT17 : DwarfRiddleDoor
         // The two Shifting entries differ only in the order of their first two numbers.
         return
         [
-            Shifting(c, 3, 4, 2, 1, Attribute.Bravery),
-            Shifting(c, 4, 3, 2, 1, Attribute.Bravery),
+            Shifting(c, 3, 4, 2, 1, Attribute.Charisma),
+            Shifting(c, 4, 3, 2, 1, Attribute.Charisma),
             Right(c, 2, true, true),
             TurnAway(c, -2, "Success is assured."),
         ];

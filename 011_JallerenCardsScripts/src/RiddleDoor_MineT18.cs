@@ -19,12 +19,12 @@ public sealed class RiddleDoor_MineT18 : DwarfRiddleDoor
         // The right answer sits at zero-based index 3, between the wrong ones.
         return
         [
-            Wrong(c, 1, Attribute.Luck),
-            Wrong(c, 1, Attribute.Luck),
-            Wrong(c, 1, Attribute.Luck),
+            Wrong(c, 1, Attribute.DivineFavor),
+            Wrong(c, 1, Attribute.DivineFavor),
+            Wrong(c, 1, Attribute.DivineFavor),
             Right(c, 2, true, true),
-            Wrong(c, 1, Attribute.Luck),
-            Wrong(c, 1, Attribute.Luck),
+            Wrong(c, 1, Attribute.DivineFavor),
+            Wrong(c, 1, Attribute.DivineFavor),
             TurnAway(c, -2, "Success is assured."),
         ];
     }

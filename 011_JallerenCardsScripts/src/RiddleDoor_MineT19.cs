@@ -19,9 +19,9 @@ public sealed class RiddleDoor_MineT19 : DwarfRiddleDoor
         // The right answer is the second entry.
         return
         [
-            Wrong(c, 1, Attribute.Wits),
+            Wrong(c, 1, Attribute.Intelligence),
             Right(c, 2, true, true),
-            Wrong(c, 1, Attribute.Wits),
+            Wrong(c, 1, Attribute.Intelligence),
             TurnAway(c, -2, "Success is assured."),
         ];
     }

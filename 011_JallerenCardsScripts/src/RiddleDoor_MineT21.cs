@@ -19,9 +19,9 @@ public sealed class RiddleDoor_MineT21 : DwarfRiddleDoor
         // The only right answer shown with both flags false.
         return
         [
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
             Right(c, 2, false, false),
             TurnAway(c, -2, "Success is assured."),
         ];

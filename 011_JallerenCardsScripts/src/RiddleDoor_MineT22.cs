@@ -19,9 +19,9 @@ public sealed class RiddleDoor_MineT22 : DwarfRiddleDoor
         // Wrong answers carry 2 and the right one 1, the reverse of most doors.
         return
         [
-            Wrong(c, 2, Attribute.Bravery),
+            Wrong(c, 2, Attribute.Charisma),
             Right(c, 1, true, true),
-            Wrong(c, 2, Attribute.Bravery),
+            Wrong(c, 2, Attribute.Charisma),
             TurnAway(c, -2, "Success is assured."),
         ];
     }

@@ -19,8 +19,8 @@ public sealed class RiddleDoor_MineT23 : DwarfRiddleDoor
         // Two right answers, with no TurnAway; the last one carries the assured-success hint.
         return
         [
-            Wrong(c, 2, Attribute.Luck),
-            Wrong(c, 2, Attribute.Luck),
+            Wrong(c, 2, Attribute.DivineFavor),
+            Wrong(c, 2, Attribute.DivineFavor),
             Right(c, 1, true, true),
             Right(c, 1, true, true, () => OptionHint.Say("Success is assured.", -2)),
         ];

@@ -19,11 +19,11 @@ public sealed class RiddleDoor_MineT24 : DwarfRiddleDoor
         // The right answer sits at zero-based index 3, with one wrong answer after it.
         return
         [
-            Wrong(c, 1, Attribute.Wits),
-            Wrong(c, 1, Attribute.Wits),
-            Wrong(c, 1, Attribute.Wits),
+            Wrong(c, 1, Attribute.Intelligence),
+            Wrong(c, 1, Attribute.Intelligence),
+            Wrong(c, 1, Attribute.Intelligence),
             Right(c, 2, true, true),
-            Wrong(c, 1, Attribute.Wits),
+            Wrong(c, 1, Attribute.Intelligence),
             TurnAway(c, -2, "Success is assured."),
         ];
     }

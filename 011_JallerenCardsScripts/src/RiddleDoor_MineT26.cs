@@ -20,14 +20,14 @@ public sealed class RiddleDoor_MineT26 : DwarfRiddleDoor
         // instead of the usual text.
         return
         [
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
-            Wrong(c, 1, Attribute.SuperPower),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
+            Wrong(c, 1, Attribute.Strength),
             Right(c, 2, true, true, () => OptionHint.Say("screwed up.", -2)),
-            Wrong(c, 1, Attribute.SuperPower, () => OptionHint.Say("screwed up.", -2)),
+            Wrong(c, 1, Attribute.Strength, () => OptionHint.Say("screwed up.", -2)),
             TurnAway(c, -2, "screwed up."),
         ];
     }

@@ -24,10 +24,10 @@ public sealed class RiddleDoor_MineT27 : DwarfRiddleDoor
         return
         [
             Right(c, 2, true, true),
-            Wrong(c, 1, Attribute.Bravery),
-            Wrong(c, 1, Attribute.Bravery),
-            Wrong(c, 1, Attribute.Bravery),
-            Wrong(c, 1, Attribute.Bravery),
+            Wrong(c, 1, Attribute.Charisma),
+            Wrong(c, 1, Attribute.Charisma),
+            Wrong(c, 1, Attribute.Charisma),
+            Wrong(c, 1, Attribute.Charisma),
             TurnAway(c, -2, "Success is assured."),
         ];
     }

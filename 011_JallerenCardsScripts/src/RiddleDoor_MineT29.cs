@@ -20,10 +20,10 @@ public sealed class RiddleDoor_MineT29 : DwarfRiddleDoor
         return
         [
             Right(c, 2, true, true),
-            Wrong(c, 1, Attribute.Wits),
-            Wrong(c, 1, Attribute.Wits),
-            Wrong(c, 1, Attribute.Wits),
-            Wrong(c, 1, Attribute.Wits),
+            Wrong(c, 1, Attribute.Intelligence),
+            Wrong(c, 1, Attribute.Intelligence),
+            Wrong(c, 1, Attribute.Intelligence),
+            Wrong(c, 1, Attribute.Intelligence),
             TurnAway(c, -2, "Success is assured."),
         ];
     }

@@ -20,7 +20,7 @@ public sealed class RiddleDoor_MineT31 : DwarfRiddleDoor
         return
         [
             Right(c, 2, true, true),
-            Wrong(c, 1, Attribute.SuperPower),
+            Wrong(c, 1, Attribute.Strength),
             TurnAway(c, -2, "Success is assured."),
         ];
     }

@@ -108,19 +108,19 @@ public sealed class RiverPiratesAtNight : Card
         int lore = c.PartyLoreLevel();
         int opponents = c.Random(4) + lore / 3 + 1;
         int powerful = c.Random(3) + lore / 4 + 1;
-        FightResult result = c.RunBattle(85, -1, 10, powerful, opponents, 18, lore / 4 + 1, 1, -1, 0, 0);
+        var result = (Core.Battles.BattleResult)c.RunBattle(85, -1, 10, powerful, opponents, 18, lore / 4 + 1, 1, -1, 0, 0);
         switch (result)
         {
-            case FightResult.Won:
+            case Core.Battles.BattleResult.Won:
                 c.State.Party.Purse = c.State.Party.Purse.Add(1, 0, 0);
                 AtDawn(c, 1);
                 break;
-            case FightResult.Fled:
-            case FightResult.Died:
+            case Core.Battles.BattleResult.Fled:
+            case Core.Battles.BattleResult.AllDown:
                 c.RejoinAway();
                 AtDawn(c, 2);
                 break;
-            case FightResult.HomeAway:
+            case Core.Battles.BattleResult.LeftBeforeFight:
             default:
                 c.LoseItems(-2);
                 // On defeat the purse is replaced by a new small amount rather than reduced.

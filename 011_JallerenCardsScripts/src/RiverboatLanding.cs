@@ -11,7 +11,7 @@ public sealed class RiverboatLanding : Card
     {
         Show(c, 0);
         c.Next = Number;
-        var menu = Menu(c, first: 0, centered: true);
+        var menu = Menu(c, 0, true);
         menu.DrawsOptions = false;
         menu[9] = OptionState.Enabled;
         menu.Popup = () => c.MemberPopupHint("Success is assured.");

@@ -98,7 +98,7 @@ public sealed class RobberKnightsMen : Card
     /// </summary>
     static void CountTheRaid(CardContext c)
     {
-        c.Events.Update(-2, c.Here, 28, 2, 1, 3, EventUpdate.Fact1);
+        c.Events.Update(-2, c.Here, 28, 2, 1, 3, EventUpdate.Add);
     }
 
     /// <summary>
@@ -153,7 +153,7 @@ public sealed class RobberKnightsMen : Card
     {
         int total = 0;
         for (int s = 0; s < c.PartySize; s++)
-            if (c.Status(s) == CharacterStatus.Healthy)
+            if (c.Status(s) == CharacterStatus.Able)
                 total += c.BestWeaponSkill(s);
         return OptionHint.ChanceOf(Math.Clamp(total / 4, 0, 99), -2);
     }

@@ -100,7 +100,7 @@ public sealed class RobberKnightsTower : Card
     /// </summary>
     static void CountRaids(CardContext c, int type, int change)
     {
-        c.Events.Update(-2, c.Here, 28, type, change, 3, EventUpdate.Fact1);
+        c.Events.Update(-2, c.Here, 28, type, change, 3, EventUpdate.Add);
     }
 
     /// <summary>

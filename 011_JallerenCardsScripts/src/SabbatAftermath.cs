@@ -56,12 +56,12 @@ internal static class SabbatAftermath
         // Fact 9, looked up anywhere, lightens the penalty to -1 Casting and -10 Endurance.
         if (c.Events.FactAnywhere(1, 9))
         {
-            c.AddSkill(-2, Skill.Casting, -1);
+            c.AddSkill(-2, Skill.Virtue, -1);
             c.AddAttribute(-2, Attribute.Endurance, -10);
         }
         else
         {
-            c.AddSkill(-2, Skill.Casting, -2);
+            c.AddSkill(-2, Skill.Virtue, -2);
             c.AddAttribute(-2, Attribute.Endurance, -25);
         }
     }

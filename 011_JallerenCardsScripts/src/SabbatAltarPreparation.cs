@@ -19,7 +19,7 @@ public sealed class SabbatAltarPreparation : Card
         Show(c, Picture);
 
         c.Next = Number;
-        var menu = Menu(c, 0, narrow: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1);
         c.SetCardItems();
         c.SetCardSaints(15, 43, 63, 111);

@@ -14,7 +14,7 @@ public sealed class SabbatBroomstickRiders : Card
         Show(c, Picture);
 
         c.Next = Number;
-        var menu = Menu(c, 0, narrow: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
         c.SetCardItems();
         c.SetCardSaints();

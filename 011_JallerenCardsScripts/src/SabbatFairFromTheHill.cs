@@ -24,7 +24,7 @@ public sealed class SabbatFairFromTheHill : Card
     {
         Show(c, FairPicture);
         c.Next = Number;
-        var menu = Menu(c, block: 0, additive: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2);
         // Created only when absent, so coming back here never resets the alarm count.
         if (!c.Events.FactAnywhere(FactTag, AlarmFact))
@@ -66,7 +66,7 @@ public sealed class SabbatFairFromTheHill : Card
 
     /// <summary>Raises the alarm by <paramref name="amount"/>.</summary>
     private static void RaiseTheAlarm(CardContext c, int amount)
-        => c.Events.Update(-1, -1, 28, AlarmFact, amount, 1, EventUpdate.AddToValue);
+        => c.Events.Update(-1, -1, 28, AlarmFact, amount, 1, EventUpdate.Add);
 
     private static void GoDownToThePath(CardContext c, CardMenu menu)
     {

@@ -25,7 +25,7 @@ public sealed class SabbatFeastKitchen : Card
     {
         Show(c, CooksPicture);
         c.Next = Number;
-        var menu = Menu(c, block: 0, additive: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1);
         c.SetCardItems();
         c.SetCardSaints(34, 47, 40, 63);
@@ -49,7 +49,7 @@ public sealed class SabbatFeastKitchen : Card
     }
 
     private static void AddToFact(CardContext c, int fact, int amount)
-        => c.Events.Update(-1, -1, 28, fact, amount, 1, EventUpdate.AddToValue);
+        => c.Events.Update(-1, -1, 28, fact, amount, 1, EventUpdate.Add);
 
     /// <summary>
     /// The field card reads this fact and then stops sending the party back here from its feast

@@ -28,7 +28,7 @@ public sealed class SabbatField : Card
         Show(c, Picture);
 
         c.Next = Number;
-        var menu = Menu(c, 0, narrow: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6);
         c.SetCardItems();
         c.SetCardSaints(41, 53, 64, 135);

@@ -34,7 +34,7 @@ internal static class SabbatFieldFacts
         c.Events.Update(-1, -1, 28, fact, amount, Group, EventUpdate.Set);
 
     public static void Clear(CardContext c, int fact) =>
-        c.Events.Update(-1, -1, 28, fact, 0, Group, EventUpdate.Clear);
+        c.Events.Update(-1, -1, 28, fact, 0, Group, EventUpdate.Set);
 
     /// <summary>
     /// Creates an event at the current location carrying the fact and the hours. Callers use 16, 48

@@ -18,7 +18,7 @@ public sealed class SabbatFinishedAltar : Card
     {
         Show(c, Picture);
         c.Next = Number;
-        var menu = Menu(c, 1, showPicture: true);
+        var menu = Menu(c, 1, true);
         menu.Enable(0, 1, 2);
         c.SetCardItems(System.Array.Empty<int>());
         if (SabbatFieldFacts.Known(c, 15))
@@ -47,7 +47,7 @@ public sealed class SabbatFinishedAltar : Card
     }
 
     private static OptionHint SabotageChance(CardContext c) =>
-        OptionHint.ChanceOf(c.PartyAverageSkill(Skill.Disguise), -2);
+        OptionHint.ChanceOf(c.PartyAverageSkill(Skill.Streetwise), -2);
 
     private static void SabotageTheAltar(CardContext c, int chance)
     {
@@ -57,7 +57,7 @@ public sealed class SabbatFinishedAltar : Card
             // Fact 7 is a running total across the sabbat cards: +1 here, +2 after a won guard
             // fight, +3 or +2 after prayer. Card 330 takes 3 away.
             SabbatFieldFacts.Add(c, 7, 1);
-            c.PracticeSkill(-2, Skill.Disguise, 1, 10);
+            c.PracticeSkill(-2, Skill.Streetwise, 1, 10);
             SabbatFieldFacts.Note(c, 15, 72);
             c.Next = 330;
             return;

@@ -14,7 +14,7 @@ public sealed class SabbatMockBaptism : Card
         Show(c, Picture);
 
         c.Next = Number;
-        var menu = Menu(c, 0, narrow: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3);
         c.SetCardItems();
         c.SetCardSaints(29, 43, 63);

@@ -31,7 +31,7 @@ public sealed class SabbatSummoning : Card
         c.Next = Number;
         c.StartQuest7();
         c.Screen.Text(0);
-        var menu = Menu(c, 1, showPicture: true);
+        var menu = Menu(c, 1, true);
         // Fact 14, noted by prayer at the altar on card 329, limits the choices to 0-2. Otherwise
         // the ritual text and options come at once.
         if (SabbatFieldFacts.Known(c, 14))
@@ -59,7 +59,7 @@ public sealed class SabbatSummoning : Card
         return menu.Run(new[]
         {
             new MenuLine(chance => SlipAway(c, chance), () => OptionHint.ChanceOf(c.PartyAverageSkill(Skill.Stealth), -2)),
-            new MenuLine(chance => MeetHisGaze(c, menu, chance), () => OptionHint.ChanceOf(c.PartyAverageSkill(Skill.Casting), -2)),
+            new MenuLine(chance => MeetHisGaze(c, menu, chance), () => OptionHint.ChanceOf(c.PartyAverageSkill(Skill.Virtue), -2)),
             new MenuLine(_ => PrayForStrength(c, menu), OptionHint.Saying("Select a person and a saint.", -2),
                 c.SaintPopupChanceHint),
             new MenuLine(chance => SlipAway(c, chance), () => EscapeChance(c)),
@@ -89,7 +89,7 @@ public sealed class SabbatSummoning : Card
 
     private static OptionHint EscapeChance(CardContext c)
     {
-        int disguise = c.PartyAverageSkill(Skill.Disguise);
+        int disguise = c.PartyAverageSkill(Skill.Streetwise);
         int stealth = c.PartyAverageSkill(Skill.Stealth);
         // Integer average that truncates: Disguise 45 and Stealth 30 give 37.
         return OptionHint.ChanceOf((disguise + stealth) / 2, -2);
@@ -103,7 +103,7 @@ public sealed class SabbatSummoning : Card
             c.Screen.Text(3);
             // A successful escape still costs Casting and Endurance. Maximum Endurance also drops
             // unless fact 9 is known.
-            c.AddSkill(-2, Skill.Casting, -2);
+            c.AddSkill(-2, Skill.Virtue, -2);
             c.AddAttribute(-2, Attribute.Endurance, -15);
             if (!SabbatFieldFacts.Known(c, 9)) c.AddAttributeMaximum(-2, Attribute.Endurance, -2);
             SabbatFieldFacts.AbandonSite(c);
@@ -191,7 +191,7 @@ public sealed class SabbatSummoning : Card
                 Redeemed(c);
             else
             {
-                c.AddSkill(-2, Skill.Casting, -2);
+                c.AddSkill(-2, Skill.Virtue, -2);
                 c.AddAttribute(-2, Attribute.Endurance, -15);
             }
             c.Next = 332;
@@ -222,9 +222,9 @@ public sealed class SabbatSummoning : Card
 
     private static void Redeemed(CardContext c)
     {
-        c.AddSkill(-2, Skill.Casting, 1);
+        c.AddSkill(-2, Skill.Virtue, 1);
         c.AddAttribute(-2, Attribute.Endurance, 10);
-        c.PracticeSkill(-2, Skill.Swim, 1, 10);
+        c.PracticeSkill(-2, Skill.Virtue, 1, 10);
         c.PracticeSkill(-2, Skill.Religion, 1, 10);
     }
 
@@ -274,12 +274,12 @@ public sealed class SabbatSummoning : Card
         // instead of -2/-25.
         if (SabbatFieldFacts.Known(c, 9))
         {
-            c.AddSkill(-2, Skill.Casting, -1);
+            c.AddSkill(-2, Skill.Virtue, -1);
             c.AddAttribute(-2, Attribute.Endurance, -10);
         }
         else
         {
-            c.AddSkill(-2, Skill.Casting, -2);
+            c.AddSkill(-2, Skill.Virtue, -2);
             c.AddAttribute(-2, Attribute.Endurance, -25);
         }
     }
@@ -290,7 +290,7 @@ public sealed class SabbatSummoning : Card
         c.Screen.Text(14);
         // This takes back the 3 that purifying the altar added to fact 7.
         SabbatFieldFacts.Add(c, 7, -3);
-        c.AddSkill(-2, Skill.Casting, -2);
+        c.AddSkill(-2, Skill.Virtue, -2);
         c.AddAttribute(-2, Attribute.Endurance, -20);
         c.Next = 331;
     }

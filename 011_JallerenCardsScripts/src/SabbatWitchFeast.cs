@@ -23,7 +23,7 @@ public sealed class SabbatWitchFeast : Card
     {
         Show(c, Picture);
         c.Next = Number;
-        var menu = Menu(c, 2, showPicture: true);
+        var menu = Menu(c, 2, true);
         menu.ItemBox = () => c.MemberPopupHint("Success is assured.");
         menu.SaintBox = c.SaintPopupChanceHint;
         menu.PopupRatedByItems = true;
@@ -70,7 +70,7 @@ public sealed class SabbatWitchFeast : Card
 
     private static void LeaveInShame(CardContext c)
     {
-        c.AddSkill(-2, Skill.Casting, -2);
+        c.AddSkill(-2, Skill.Virtue, -2);
         c.AddAttribute(-2, Attribute.Endurance, -20);
         LeaveTheSabbat(c);
     }
@@ -97,7 +97,7 @@ public sealed class SabbatWitchFeast : Card
 
     private static void InnocentsSaved(CardContext c)
     {
-        c.AddSkill(-2, Skill.Casting, 1);
+        c.AddSkill(-2, Skill.Virtue, 1);
         c.AddAttribute(-2, Attribute.Endurance, 10);
         // Fact 9 offers slot 0 on the next visit and softens the ointment penalty on cards 330 and
         // 331.
@@ -109,14 +109,14 @@ public sealed class SabbatWitchFeast : Card
     /// Only Ego is halved, by operator precedence: Intelligence 20 and Ego 40 give 40.
     /// </summary>
     private static OptionHint PreachingChance(CardContext c) =>
-        OptionHint.ChanceOf(c.PartyMaxAttribute(Attribute.Intelligence) + c.PartyMaxSkill(Skill.Ego) / 2, -2);
+        OptionHint.ChanceOf(c.PartyMaxAttribute(Attribute.Intelligence) + c.PartyMaxSkill(Skill.SpeakCommon) / 2, -2);
 
     private void Preach(CardContext c, int chance)
     {
         if (c.Random(100) <= chance)
         {
             c.Screen.Text(6);
-            c.PracticeSkill(-2, Skill.Ego, 1, 10);
+            c.PracticeSkill(-2, Skill.SpeakCommon, 1, 10);
             InnocentsSaved(c);
             return;
         }
@@ -131,9 +131,9 @@ public sealed class SabbatWitchFeast : Card
         if (!Over(c))
         {
             c.Screen.Text(7);
-            c.AddSkill(-2, Skill.Casting, 1);
+            c.AddSkill(-2, Skill.Virtue, 1);
             c.AddAttribute(-2, Attribute.Endurance, 10);
-            c.PracticeSkill(-2, Skill.Swim, 1, 10);
+            c.PracticeSkill(-2, Skill.Virtue, 1, 10);
             c.PracticeSkill(-2, Skill.Religion, 1, 10);
             LeaveTheSabbat(c);
         }
@@ -167,7 +167,7 @@ public sealed class SabbatWitchFeast : Card
             default:
                 return;
         }
-        c.AddSkill(-2, Skill.Casting, 1);
+        c.AddSkill(-2, Skill.Virtue, 1);
         c.Next = 333;
     }
 
@@ -214,12 +214,12 @@ public sealed class SabbatWitchFeast : Card
         c.Next = 12;
         if (SabbatFieldFacts.Known(c, 9))
         {
-            c.AddSkill(-2, Skill.Casting, -1);
+            c.AddSkill(-2, Skill.Virtue, -1);
             c.AddAttribute(-2, Attribute.Endurance, -10);
         }
         else
         {
-            c.AddSkill(-2, Skill.Casting, -2);
+            c.AddSkill(-2, Skill.Virtue, -2);
             c.AddAttribute(-2, Attribute.Endurance, -25);
         }
     }

@@ -14,7 +14,7 @@ public sealed class SchratsInTheForest : Card
     {
         c.PlayMusic(32);
         c.Next = Number;
-        var menu = Menu(c, first: 0, centered: true);
+        var menu = Menu(c, 0, true);
         c.PartyMaxAttributePlusSkill(3, 18);
         int chosen = c.BestMember;
         c.Variables.Chosen[0] = chosen;
@@ -313,7 +313,7 @@ public sealed class SchratsInTheForest : Card
                 // Captured members are freed. Text 18 is shown only if someone was captured.
                 int captured = 0;
                 for (int i = 0; i < 5; i++)
-                    if (c.Status(i) == CharacterStatus.Captured) { c.SetStatus(i, CharacterStatus.Healthy); captured++; }
+                    if (c.Status(i) == CharacterStatus.Unconscious) { c.SetStatus(i, CharacterStatus.Able); captured++; }
                 if (captured != 0) { Show(c, CampPicture); c.Screen.Text(18, TextFrame.OnPicture); }
                 else { Show(c, RoadPicture); c.Screen.Text(6, TextFrame.OnPicture); }
                 c.PassHours(c.HoursUntil(5));
@@ -325,7 +325,7 @@ public sealed class SchratsInTheForest : Card
                 // Freed first, so the loop below, which skips only Missing members, treats them
                 // like the rest of the party.
                 for (int i = 0; i < 5; i++)
-                    if (c.Status(i) == CharacterStatus.Captured) c.SetStatus(i, CharacterStatus.Healthy);
+                    if (c.Status(i) == CharacterStatus.Unconscious) c.SetStatus(i, CharacterStatus.Able);
                 if (c.AbleWomen() != 0)
                 {
                     c.PartyMaxAttributeOfWomen(5);
@@ -341,7 +341,7 @@ public sealed class SchratsInTheForest : Card
                 {
                     // Everyone except the chosen woman and missing members keeps items through
                     // KeepItems(i, 20), and attributes 0 and 1 drop to 1.
-                    if (c.Status(i) != CharacterStatus.Missing && kept != i)
+                    if (c.Status(i) != CharacterStatus.Empty && kept != i)
                     {
                         c.KeepItems(i, 20);
                         c.SetAttribute(i, 0, 1);

@@ -18,7 +18,7 @@ public sealed class SentryWolfAtTheWatchfire : Card
     {
         Show(c, WatchfirePicture);
         c.Next = Number;
-        var menu = Menu(c, block: 0, additive: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3);
         c.SetCardItems();
         c.SetCardSaints(3, 61, 107, 121);
@@ -50,7 +50,7 @@ public sealed class SentryWolfAtTheWatchfire : Card
     }
 
     private static void RaiseTheAlarm(CardContext c, int amount)
-        => c.Events.Update(-1, -1, 28, 7, amount, 1, EventUpdate.AddToValue);
+        => c.Events.Update(-1, -1, 28, 7, amount, 1, EventUpdate.Add);
 
     /// <summary>
     /// Can fall below zero: a best skill 9 of 20 gives -5.

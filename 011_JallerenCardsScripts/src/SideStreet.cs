@@ -48,7 +48,7 @@ public sealed class SideStreet : Card
             Show(c, Picture);
         }
 
-        var menu = Menu(c, firstEntry: 0, rumors: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
         menu[1] = lesser;
         menu[2] = greater;
@@ -66,7 +66,7 @@ public sealed class SideStreet : Card
             Walk(c, () => OtherGate, leastChance: 40),
             Walk(c, () => OtherQuarters, Business),
             Walk(c, () => Places, leastChance: 40));
-        return StreetPolitics.AfterTheChoice(c, CardNumber, chosen, finished: false);
+        return StreetPolitics.AfterTheChoice(c, CardNumber, chosen, false);
     }
 
     private static OptionState Site(CardContext c, int building) =>

@@ -45,7 +45,7 @@ public sealed class SideStreetAtNight : Card
         if (c.Events.FactValue(Politics, 0, c.Here) == -1)
             c.Screen.Text(2, TextFrame.BlankPage);
 
-        var menu = Menu(c, firstEntry: 0, rumors: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
         // Entry 1 follows site 15 and entry 2 follows site 16, the other way round from the day
         // street.

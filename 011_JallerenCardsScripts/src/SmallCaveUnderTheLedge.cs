@@ -152,7 +152,7 @@ public sealed class SmallCaveUnderTheLedge : Card
             case 4:
                 for (int i = 0; i < c.PartySize; i++)
                 {
-                    if (c.Status(i) == CharacterStatus.Flee)
+                    if (c.Status(i) == CharacterStatus.Away)
                     {
                         c.SetStatus(i, CharacterStatus.Dead);
                         c.LoseItems(i);

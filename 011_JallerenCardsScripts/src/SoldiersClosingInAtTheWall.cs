@@ -93,7 +93,7 @@ public sealed class SoldiersClosingInAtTheWall : Card
         int reveal = -2;
         for (short who = 0; who < c.PartySize; who++)
         {
-            if (c.Status(who) != CharacterStatus.Party) continue;
+            if (c.Status(who) != CharacterStatus.Able) continue;
             if (!rope)
             {
                 reveal = -2;
@@ -303,7 +303,7 @@ public sealed class SoldiersClosingInAtTheWall : Card
         int asked = 99;
         for (short who = 0; who < c.PartySize; who++)
         {
-            if (c.Status(who) != CharacterStatus.Party) continue;
+            if (c.Status(who) != CharacterStatus.Able) continue;
             int score = (c.Skill(who, Stealth) + c.EffectiveAgility(who)) / 2;
             if (score < asked) asked = score;
         }

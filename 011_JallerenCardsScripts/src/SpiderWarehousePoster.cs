@@ -13,7 +13,7 @@ public sealed class SpiderWarehousePoster : Card
     {
         Show(c, Picture);
         c.Next = Number;
-        var menu = Menu(c, 0, back: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2);
         // The fee is stored once, so the texts and TakeTheFee see the same value.
         c.Variables.Numbers[0] = c.Random(5) + 2;

@@ -41,12 +41,12 @@ public sealed class SwayingAMerchantLeader : Card
         int draw = c.Random(100);
         if (draw <= chance)
         {
-            c.Screen.Text(1); c.PracticeSkill(c.Leader, Skill.Charm, 7, 7, -1);
+            c.Screen.Text(1); c.PracticeSkill(c.Leader, Skill.SpeakCommon, 7, 7, -1);
         }
         else
         {
             c.Screen.Text(chance / 3 >= draw ? 3 : 2);
-            c.PracticeSkill(c.Leader, Skill.Charm, 0, 7, -1);
+            c.PracticeSkill(c.Leader, Skill.SpeakCommon, 0, 7, -1);
         }
         c.Next = Cards.SwayingAMerchantLeader;
     }

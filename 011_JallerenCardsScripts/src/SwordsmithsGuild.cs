@@ -1,6 +1,7 @@
 using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
 using Jalleren.Core.Events;
+using Jalleren.Core.Time;
 using System;
 
 namespace Jalleren.Cards.Scripts;
@@ -145,13 +146,13 @@ public sealed class SwordsmithsGuild : Card
                 if (chance < roll)
                 {
                     // Each free member trains the higher of skills 16 and 15. Ties go to 15.
-                    for (int b = 0; b < c.PartySize; b++) { if (c.Status(b) == CharacterStatus.Free) { c.PracticeSkill(-2, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15, 1, 10, 0); } }
+                    for (int b = 0; b < c.PartySize; b++) { if (c.Status(b) == CharacterStatus.Able) { c.PracticeSkill(-2, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15, 1, 10, 0); } }
                     Card.ShowPicture(c, SneakPicture); c.Screen.Text(5, TextFrame.OnPicture); Show(c, MainPicture); c.PassHours(1);
                     c.SavedCard = CityStreets; c.Next = c.Events.FactValue(PoliticsQuest, CityStreets, c.Here) == 4 ? 95 : 108;
                 }
                 else
                 {
-                    for (int b = 0; b < c.PartySize; b++) { if (c.Status(b) == CharacterStatus.Free) { c.PracticeSkill(-2, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15, 0, 10, 0); } }
+                    for (int b = 0; b < c.PartySize; b++) { if (c.Status(b) == CharacterStatus.Able) { c.PracticeSkill(-2, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15, 0, 10, 0); } }
                     // A roll at most half the chance gives text 4, otherwise text 20.
                     c.Screen.Text(roll * 2 <= chance ? 4 : 20, TextFrame.BlankPage); c.PassHours(2); c.Next = StreetCard(c);
                 }
@@ -166,13 +167,13 @@ public sealed class SwordsmithsGuild : Card
                 {
                     // The free-member improvement threshold is 16 here and 8 in the other branch,
                     // with ImproveRoll ranges of 1..4 and 1..2.
-                    for (int b = 0; b < c.PartySize; b++) { if (c.Status(b) == CharacterStatus.Free) { if (c.Random(100) <= 16) { c.AddSkill(b, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15, c.ImproveRoll(c.Skill(b, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15), 1, 4)); } } }
+                    for (int b = 0; b < c.PartySize; b++) { if (c.Status(b) == CharacterStatus.Able) { if (c.Random(100) <= 16) { c.AddSkill(b, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15, c.ImproveRoll(c.Skill(b, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15), 1, 4)); } } }
                     Card.ShowPicture(c, SneakPicture); c.Screen.Text(6, TextFrame.OnPicture); Show(c, MainPicture); c.PassHours(1);
                     c.SavedCard = CityStreets; c.Next = c.Events.FactValue(PoliticsQuest, CityStreets, c.Here) == 4 ? 95 : 108;
                 }
                 else
                 {
-                    for (int b = 0; b < c.PartySize; b++) { if (c.Status(b) == CharacterStatus.Free) { if (c.Random(100) <= 8) { c.AddSkill(b, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15, c.ImproveRoll(c.Skill(b, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15), 1, 2)); } } }
+                    for (int b = 0; b < c.PartySize; b++) { if (c.Status(b) == CharacterStatus.Able) { if (c.Random(100) <= 8) { c.AddSkill(b, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15, c.ImproveRoll(c.Skill(b, c.Skill(b, 16) > c.Skill(b, 15) ? 16 : 15), 1, 2)); } } }
                     // Slots 0-3 pair pictures 20, 189, 16 and 19 with texts 7-10. Any other slot
                     // shows nothing.
                     if (roll * 2 <= chance) { int which = c.MenuSlot; if (which >= 0 && which <= 3) { var art = which == 0 ? 20 : which == 1 ? 189 : which == 2 ? 16 : 19; var text = which == 0 ? 7 : which == 1 ? 8 : which == 2 ? 9 : 10; Card.ShowPicture(c, art); c.Screen.Text(text, TextFrame.OnPicture); Show(c, MainPicture); } }

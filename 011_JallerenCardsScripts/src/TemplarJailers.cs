@@ -65,7 +65,7 @@ public sealed class TemplarJailers : Card
     /// </summary>
     private static void Escape(CardContext c)
     {
-        c.BattleMode = BattleMode.Escape;
+        c.BattleMode = BattleMode.Retreat;
         c.BattleEnemy = 8;
         c.Next = CardEventClear.DoNothing;
     }

@@ -19,7 +19,7 @@ public sealed class TemplarPassword : Card
         Show(c, Picture);
         c.Next = Number;
 
-        CardMenu menu = Menu(c, 0, allowRoom: true);
+        CardMenu menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 4, 5);
         c.SetCardItems();
         // Both lists are empty, so no potion or saint popup is available here.

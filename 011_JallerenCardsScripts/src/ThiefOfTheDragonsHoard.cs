@@ -58,8 +58,8 @@ public sealed class ThiefOfTheDragonsHoard : Card
 
         // These updates run on every visit, even when the card is about to leave.
         int direction = c.Random(2);
-        c.Events.Update(-1, -1, 28, 1, direction, DragonQuest, Jalleren.Core.Events.EventUpdate.Boolean);
-        c.Events.Update(-1, -1, 28, 7, 1, DragonQuest, Jalleren.Core.Events.EventUpdate.Boolean);
+        c.Events.Update(-1, -1, 28, 1, direction, DragonQuest, Jalleren.Core.Events.EventUpdate.Set);
+        c.Events.Update(-1, -1, 28, 7, 1, DragonQuest, Jalleren.Core.Events.EventUpdate.Set);
 
         c.SetCardItems();
         c.SetCardSaints(37, 66, 67, 93);

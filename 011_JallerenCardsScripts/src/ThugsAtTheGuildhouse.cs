@@ -71,7 +71,7 @@ public sealed class ThugsAtTheGuildhouse : Card
     }
 
     private static void TheGuildIsGrateful(CardContext c) =>
-        c.Events.Update(-2, c.Here, FactKind, 20, c.GuildCode, 2, EventUpdate.SetType | EventUpdate.SetValue);
+        c.Events.Update(-2, c.Here, FactKind, 20, c.GuildCode, 2, EventUpdate.Set);
 
     private static void Intimidate(CardContext c, CardMenu menu, int chance)
     {

@@ -29,7 +29,7 @@ public sealed class TiltingFloorTrap : Card
 
         // Next is set only after the early exit, so that path returns DoNothing instead.
         c.Next = Number;
-        CardMenu menu = Menu(c, 1, allowRoom: true);
+        CardMenu menu = Menu(c, 1, true);
         menu.Enable(0, 1, 2, 3, 4);
         c.SetCardItems(104, 102, 99, 103);
         c.SetCardSaints(89, 97, -1, 21);
@@ -43,7 +43,7 @@ public sealed class TiltingFloorTrap : Card
             new MenuLine(chance => Leap(c, chance),
                 () => OptionHint.ChanceOf(c.PartyMinEffectiveAgility(), c.BestMember)),
             new MenuLine(chance => Disarm(c, chance),
-                () => OptionHint.ChanceOf(c.PartyMaxSkill(SkillId.CraftJewellery) / 2, c.BestMember)),
+                () => OptionHint.ChanceOf(c.PartyMaxSkill((int)Core.Characters.Skill.Artifice) / 2, c.BestMember)),
             new MenuLine(_ => JamItWithAPotion(c),
                 OptionHint.Saying("Select a person and a potion."),
                 () => c.MemberPopupHint("You can always encounter the unknown")),

@@ -25,7 +25,7 @@ public sealed class VillageChapel : Card
         // and a rest of 225.
         short purse = (short)c.State.Party.Purse.TotalPfennigs;
 
-        var menu = this.Menu(c, startLine: 0, includeBackToTownWhenNotInTown: true);
+        var menu = this.Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 5);
 
         // Below 10 pfennigs the tithe would be 0.

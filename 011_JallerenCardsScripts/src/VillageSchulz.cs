@@ -19,7 +19,7 @@ public sealed class VillageSchulz : Card
         Show(c, Picture);
         c.Next = CardNumber;
 
-        var menu = this.Menu(c, startLine: 0, includeBackToTownWhenNotInTown: true);
+        var menu = this.Menu(c, 0, true);
 
         menu.Enable(0, 3, 4);
 

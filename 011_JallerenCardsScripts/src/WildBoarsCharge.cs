@@ -58,7 +58,7 @@ public sealed class WildBoarsCharge : Card
         int hurt = 0;
         for (int i = 0; i < c.PartySize; i++)
         {
-            if (c.Status(i) == CharacterStatus.Normal)
+            if (c.Status(i) == CharacterStatus.Able)
                 continue;
 
             int roll = c.Random(100);
@@ -168,7 +168,7 @@ public sealed class WildBoarsCharge : Card
 
         switch (c.RunBattle(47, -1, 43, 1, victorMessage, -1, 0, 0, -1, 0, 0))
         {
-            case BattleOutcomes.VICTORY:
+            case (int)Core.Battles.BattleResult.Won:
                 ShowPicture(c, 332);
                 c.Screen.Text(6, TextFrame.OnPicture);
                 c.PassHours(1);
@@ -176,13 +176,13 @@ public sealed class WildBoarsCharge : Card
                 c.AddItem(c.Leader, 146);
                 LeaveTheScene(c);
                 break;
-            case BattleOutcomes.FLEED_BEFORE_COMBAT:
-            case BattleOutcomes.FLEED_AFTER_COMBAT:
+            case (int)Core.Battles.BattleResult.LeftBeforeFight:
+            case (int)Core.Battles.BattleResult.Fled:
                 c.DropAway();
                 LeaveTheScene(c);
                 break;
-            case BattleOutcomes.DEFEAT_IN_COMBAT:
-            case BattleOutcomes.DIED_IN_COMBAT:
+            case (int)Core.Battles.BattleResult.Lost:
+            case (int)Core.Battles.BattleResult.AllDown:
                 ShowPicture(c, FightPicture);
                 // Text 7 if anyone still holds an item with flag 8192, otherwise text 8.
                 c.Screen.Text((c.CountItemsWithFlags(-2, 8192u) != 0) ? 7 : 8, TextFrame.OnPicture);

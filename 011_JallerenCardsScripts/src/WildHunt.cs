@@ -251,15 +251,15 @@ public sealed class WildHunt : Card
         // four members starting at 2, if 2 is dead and 3 is living, 3 is chosen.
         var victim = c.Random(c.PartySize);
         var status = c.Status(victim);
-        for (var attempts = 0; status != CharacterStatus.Living && attempts < 25; attempts++)
+        for (var attempts = 0; status != CharacterStatus.Able && attempts < 25; attempts++)
         {
-            if (status == CharacterStatus.Injured)
+            if (status == CharacterStatus.Unconscious)
                 break;
             if (++victim >= c.PartySize)
                 victim = 0;
             status = c.Status(victim);
         }
-        c.SetStatus(victim, CharacterStatus.Butchered);
+        c.SetStatus(victim, CharacterStatus.Dead);
         c.Variables.Chosen[0] = victim;
 
         ShowPicture(c, HunterPicture);

@@ -177,7 +177,7 @@ public sealed class WildHuntQuarry : Card
         // than PartySize steps with none found, nobody is carried, but text 14 still shows.
         int member = c.Random(c.PartySize);
         int count = 0;
-        while (c.Status(member) != CharacterStatus.Good && c.Status(member) != CharacterStatus.Wounded)
+        while (c.Status(member) != CharacterStatus.Able && c.Status(member) != CharacterStatus.Unconscious)
         {
             member = (member + 1) % c.PartySize;
             if (++count > c.PartySize)
@@ -189,7 +189,7 @@ public sealed class WildHuntQuarry : Card
 
         if (member >= 0)
         {
-            c.SetStatus(member, CharacterStatus.Carried);
+            c.SetStatus(member, CharacterStatus.Away);
             c.Variables.Chosen[0] = member;
         }
 

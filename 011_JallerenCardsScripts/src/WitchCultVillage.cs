@@ -30,7 +30,7 @@ public sealed class WitchCultVillage : Card
         c.SetCardSaints(Array.Empty<int>());
         c.SetCardItems(Array.Empty<int>());
 
-        var menu = Menu(c, defaultSlot: 0, hideQuit: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2);
 
         return menu.Run([

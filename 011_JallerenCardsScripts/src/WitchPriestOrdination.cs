@@ -15,7 +15,7 @@ public sealed class WitchPriestOrdination : Card
         Show(c, AltarPicture);
 
         c.Next = Number;
-        CardMenu menu = Menu(c, 0, allowRoom: true);
+        CardMenu menu = Menu(c, 0, true);
         // Only options 0–2 are open at first. Options 3 and 4 come only after a successful wait.
         menu.Enable(0, 1, 2);
         c.SetCardItems();
@@ -46,7 +46,7 @@ public sealed class WitchPriestOrdination : Card
     private static OptionHint StealthChance(CardContext c)
     {
         // The chance is twice the party's lowest stealth; for example, stealth 25 gives 50.
-        int requiredStealth = c.PartyMinSkill(SkillId.Stealth) << 1;
+        int requiredStealth = c.PartyMinSkill((int)Core.Characters.Skill.Stealth) << 1;
         int member = c.BestMember;
         return OptionHint.ChanceOf(requiredStealth, member);
     }
@@ -101,7 +101,7 @@ public sealed class WitchPriestOrdination : Card
         if (saintEffect != 0)
         {
             c.Screen.Text(4, TextFrame.OnPicture);
-            c.AddSkill(CardMem.CurrentCharacter, SkillId.Philosophy, 2);
+            c.AddSkill(c.Leader, (int)Core.Characters.Skill.Religion, 2);
         }
         else
         {

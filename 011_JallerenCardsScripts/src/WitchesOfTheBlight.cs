@@ -57,8 +57,8 @@ public sealed class WitchesOfTheBlight : Card
         }
 
         int direction = c.Random(2);
-        c.Events.Update(-1, -1, 28, 1, direction, DragonQuest, Jalleren.Core.Events.EventUpdate.Boolean);
-        c.Events.Update(-1, -1, 28, 4, 1, DragonQuest, Jalleren.Core.Events.EventUpdate.Boolean);
+        c.Events.Update(-1, -1, 28, 1, direction, DragonQuest, Jalleren.Core.Events.EventUpdate.Set);
+        c.Events.Update(-1, -1, 28, 4, 1, DragonQuest, Jalleren.Core.Events.EventUpdate.Set);
 
         CardMenu menu = Menu(c, block, true);
         menu.Enable(0, 2, 4, 5);

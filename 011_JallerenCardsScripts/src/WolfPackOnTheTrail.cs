@@ -78,43 +78,43 @@ public sealed class WolfPackOnTheTrail : Card
         // Strength is lore/4 + 1, e.g. lore 10 gives 3. victorMessage is Random(5) + 3.
         switch (c.RunBattle(47, -1, 42, (c.PartyLoreLevel() / 4) + 1, victorMessage, -1, 0, 0, -1, 0, 0))
         {
-            case BattleOutcomes.VICTORY:
+            case (int)Core.Battles.BattleResult.Won:
                 ShowPicture(c, 287);
                 c.Screen.Text(10, TextFrame.OnPicture);
                 c.PassHours(1);
                 GoOn(c);
                 return;
-            case BattleOutcomes.FLEED_BEFORE_COMBAT:
+            case (int)Core.Battles.BattleResult.LeftBeforeFight:
                 c.DropAway();
                 GoOn(c);
                 return;
             // Breaking off mid-combat costs two hours and repeats the card.
-            case BattleOutcomes.FLEED_AFTER_COMBAT:
+            case (int)Core.Battles.BattleResult.Fled:
                 c.Screen.Text(11, TextFrame.OnPicture);
                 c.PassHours(2);
                 c.Next = CardNumber;
                 return;
-            case BattleOutcomes.DEFEAT_IN_COMBAT:
-            case BattleOutcomes.DIED_IN_COMBAT:
+            case (int)Core.Battles.BattleResult.Lost:
+            case (int)Core.Battles.BattleResult.AllDown:
                 {
                     int i = c.Random(c.PartySize);
-                    if (c.Status(i) == CharacterStatus.Normal)
+                    if (c.Status(i) == CharacterStatus.Able)
                     {
                         int j = i;
                         do
                         {
                             j = (j + 1) % 5;
-                        } while (c.Status(j) == CharacterStatus.Normal);
+                        } while (c.Status(j) == CharacterStatus.Able);
                         i = j;
                     }
                     c.Variables.Chosen[0] = i;
-                    c.SetStatus(i, CharacterStatus.Fled);
+                    c.SetStatus(i, CharacterStatus.Away);
                     ShowPicture(c, EscapePicture);
                     c.Screen.Text((c.PartyGet(5) != 0) ? 12 : 13, TextFrame.OnPicture);
                     // Flag 8192 items are removed from the whole party (-2).
                     c.RemoveItemsWithFlags(-2, 8192u);
                     GoOn(c);
-                    c.SetStatus(i, CharacterStatus.Normal);
+                    c.SetStatus(i, CharacterStatus.Able);
                     c.DeleteMember(i);
                     c.PassHours(0);
                     break;

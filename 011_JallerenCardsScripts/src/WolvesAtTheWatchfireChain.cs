@@ -24,7 +24,7 @@ public sealed class WolvesAtTheWatchfireChain : Card
         Show(c, WolvesPicture);
 
         c.Next = Number;
-        var menu = Menu(c, 0, narrow: true);
+        var menu = Menu(c, 0, true);
         menu.Enable(0, 1, 2);
         // The fourth option only appears when this fact exists somewhere.
         if (c.Events.FactAnywhere(1, CloaksFact))

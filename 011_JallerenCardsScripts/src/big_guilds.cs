@@ -97,7 +97,7 @@ public sealed class SwordsmithsGuildAtNight : Card
         }
         // The knock is recorded and standing drops even when the shop opened. Location field 0
         // keeps the lowered standing.
-        c.Events.Update(-2, c.Here, FactKind, 3, Guild, PoliticsQuest, EventUpdate.AddToByte);
+        c.Events.Update(-2, c.Here, FactKind, 3, Guild, PoliticsQuest, EventUpdate.Or);
         standing -= 1;
         c.LocationSet(c.Here, 0, standing);
     }
@@ -128,14 +128,14 @@ public sealed class SwordsmithsGuildAtNight : Card
         }
         else if (vip == 0)
         {
-            c.Events.Update(-2, c.Here, FactKind, 3, Guild, PoliticsQuest, EventUpdate.AddToByte);
+            c.Events.Update(-2, c.Here, FactKind, 3, Guild, PoliticsQuest, EventUpdate.Or);
             c.GuildCode = 0;
             c.SavedCard = CityStreets;
             c.Next = 116;
         }
         else
         {
-            c.Events.Update(-2, c.Here, FactKind, 3, Guild, PoliticsQuest, EventUpdate.AddToByte);
+            c.Events.Update(-2, c.Here, FactKind, 3, Guild, PoliticsQuest, EventUpdate.Or);
             // The reputation cost is paid before the roll, so it applies on failure too.
             c.AdjustReputation(c.Here, -1, -3);
             if (c.Succeeds(chance))
@@ -225,7 +225,7 @@ public sealed class SwordsmithsGuildAtNight : Card
     /// This fact uses the 3-bit word update rather than the byte update used for the other facts.
     /// </summary>
     private static void NoteWitnessed(CardContext c)
-        => c.Events.Update(-2, c.Here, FactKind, 9, Guild, PoliticsQuest, EventUpdate.AddTo3BitWord);
+        => c.Events.Update(-2, c.Here, FactKind, 9, Guild, PoliticsQuest, EventUpdate.Or);
 
     private static OptionHint BreakInChance(CardContext c)
     {
@@ -243,7 +243,7 @@ public sealed class SwordsmithsGuildAtNight : Card
     private static void BreakIn(CardContext c, CardMenu menu, int chance)
     {
         int roll = c.Random(100);
-        c.Events.Update(-2, c.Here, FactKind, 5, Guild, PoliticsQuest, EventUpdate.AddToByte);
+        c.Events.Update(-2, c.Here, FactKind, 5, Guild, PoliticsQuest, EventUpdate.Or);
         menu[3] = OptionState.Shown;
         if (roll <= chance)
         {
@@ -341,7 +341,7 @@ public sealed class ArtificersGuild : Card
 
     /// <summary>Marks a guild-page fact for this guild here.</summary>
     private static void NoteFact(CardContext c, int type)
-        => c.Events.Update(-2, c.Here, FactKind, type, Guild, PoliticsQuest, EventUpdate.AddToByte);
+        => c.Events.Update(-2, c.Here, FactKind, type, Guild, PoliticsQuest, EventUpdate.Or);
 
     /// <summary>The way back: this card by day, the night card otherwise.</summary>
     private static int StreetCard(CardContext c) => c.IsDaylight ? 87 : 88;
@@ -484,8 +484,8 @@ public sealed class ArtificersGuild : Card
     {
         // Both facts are updated before the roll, so the accusation is spent on success and
         // failure alike.
-        c.Events.Update(-2, c.Here, FactKind, 8, -33, PoliticsQuest, EventUpdate.AddTo3BitWord);
-        c.Events.Update(-2, c.Here, FactKind, 9, -33, PoliticsQuest, EventUpdate.AddTo3BitWord);
+        c.Events.Update(-2, c.Here, FactKind, 8, -33, PoliticsQuest, EventUpdate.And);
+        c.Events.Update(-2, c.Here, FactKind, 9, -33, PoliticsQuest, EventUpdate.And);
         int secretionType = (c.LocationQuery(c.Here, 33) + Guild) % 7;
         // The matching evidence is taken before the roll and is lost on failure as well.
         if (secretionType is >= 0 and <= 6) c.TakeItem(-2, EvidenceForSecret[secretionType]);
@@ -530,7 +530,7 @@ public sealed class ArtificersGuild : Card
         if (chance < roll)
         {
             for (int i = 0; i < c.PartySize; i++)
-                if (c.Status(i) == CharacterStatus.Normal) c.PracticeSkill(-2, SneakingSkill(c, i), 1, 10, 0);
+                if (c.Status(i) == CharacterStatus.Able) c.PracticeSkill(-2, SneakingSkill(c, i), 1, 10, 0);
             c.Screen.Text(5, TextFrame.BlankPage);
             c.PassHours(1);
             IntoTheGuildHall(c, false);
@@ -538,7 +538,7 @@ public sealed class ArtificersGuild : Card
         else
         {
             for (int i = 0; i < c.PartySize; i++)
-                if (c.Status(i) == CharacterStatus.Normal) c.PracticeSkill(-2, SneakingSkill(c, i), 0, 10, 0);
+                if (c.Status(i) == CharacterStatus.Able) c.PracticeSkill(-2, SneakingSkill(c, i), 0, 10, 0);
             // Text 20 is shown when the roll is above half the chance, otherwise text 4.
             c.Screen.Text(roll * 2 > chance ? 20 : 4, TextFrame.BlankPage);
             c.PassHours(2);
@@ -592,7 +592,7 @@ public sealed class ArtificersGuild : Card
     private static void ImproveSneaking(CardContext c, int percent, int most)
     {
         for (int i = 0; i < c.PartySize; i++)
-            if (c.Status(i) == CharacterStatus.Normal)
+            if (c.Status(i) == CharacterStatus.Able)
             {
                 int skill = SneakingSkill(c, i);
                 if (c.Random(100) <= percent) c.AddSkill(i, skill, c.ImproveRoll(c.Skill(i, skill), 1, most));

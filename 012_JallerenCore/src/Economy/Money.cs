@@ -23,7 +23,7 @@ public readonly record struct Money(short Florins, short Groschen, short Pfennig
     /// <summary>
     /// An amount in denominations, normalised — <c>moneyfill</c>.
     /// </summary>
-    public static Money From(int florins, int groschen, int pfennigs)
+    public static Money From(int florins, int groschen = 0, int pfennigs = 0)
     {
         // A negative count is read as its unsigned 16-bit value, so -1 pfennig becomes 65535.
         var pf = (ushort)pfennigs;
@@ -60,7 +60,7 @@ public readonly record struct Money(short Florins, short Groschen, short Pfennig
     /// <c>moneyadd</c>: carries pfennigs into groschen and groschen into florins, and
     /// lets the florin field overflow freely.
     /// </summary>
-    public Money Add(int florins, int groschen, int pfennigs)
+    public Money Add(int florins, int groschen = 0, int pfennigs = 0)
     {
         // Only a pfennig sum of 12 or more carries. A negative sum is left as it is.
         var pf = (short)(Pfennigs + pfennigs);
@@ -92,7 +92,7 @@ public readonly record struct Money(short Florins, short Groschen, short Pfennig
     /// <c>moneysub</c>: borrows where it must. The florin field never borrows, so an
     /// overdraft leaves it negative.
     /// </summary>
-    public Money Subtract(int florins, int groschen, int pfennigs)
+    public Money Subtract(int florins, int groschen = 0, int pfennigs = 0)
     {
         var pf = (short)(Pfennigs - pfennigs);
         var gr = Groschen;

@@ -151,7 +151,7 @@ public sealed class EventLog(GameState state)
     /// </summary>
     public int Create(
         int owner, int location, int extra, int kind, int type, int value,
-        int handler, int hours, int flags, int tag)
+        int handler, int hours, int flags = 0, int tag = 0)
     {
         // FreeSlot has already shown the failure message. Last keeps its old value.
         var slot = FreeSlot();
@@ -225,7 +225,7 @@ public sealed class EventLog(GameState state)
     /// </summary>
     public int Renew(
         int owner, int location, int extra, int kind, int type, int value,
-        int handler, int hours, int flags, int tag)
+        int handler, int hours, int flags = 0, int tag = 0)
     {
         // Only location takes -1 as a wildcard. Owner and tag must match exactly.
         var slot = Scan(kind, e =>
@@ -440,7 +440,7 @@ public sealed class EventLog(GameState state)
     /// <paramref name="type"/>, <paramref name="location"/>, <paramref name="owner"/>,
     /// <paramref name="tag"/> and <paramref name="data1"/> of -1 are wildcards.
     /// </summary>
-    public int Find(int kind, int type, int location, int owner, int tag, int data1)
+    public int Find(int kind, int type, int location, int owner = -1, int tag = -1, int data1 = -1)
     {
         var slot = Scan(kind, e =>
             (type == -1 || e.Type == type)
@@ -458,7 +458,7 @@ public sealed class EventLog(GameState state)
     /// <paramref name="type"/>, <paramref name="owner"/>,
     /// <paramref name="tag"/> and <paramref name="data1"/> of -1 are wildcards.
     /// </summary>
-    public int FindLocation(int kind, int type, int owner, int tag, int data1)
+    public int FindLocation(int kind, int type, int owner, int tag, int data1 = -1)
     {
         var slot = Scan(kind, e =>
             (type == -1 || e.Type == type)
@@ -474,7 +474,7 @@ public sealed class EventLog(GameState state)
     /// <paramref name="type"/>, <paramref name="location"/>, <paramref name="owner"/>
     /// and <paramref name="tag"/> of -1 are wildcards.
     /// </summary>
-    public int Remove(int kind, int type, int location, int owner, int tag)
+    public int Remove(int kind, int type, int location = -1, int owner = -1, int tag = -1)
     {
         var removed = 0;
 
@@ -583,7 +583,7 @@ public sealed class EventLog(GameState state)
     /// <summary>
     /// The number dropped — <c>EVTdeletefacts</c>.
     /// </summary>
-    public int ClearFacts(int tag, int location) =>
+    public int ClearFacts(int tag, int location = -1) =>
         Remove(28, -1, location, -1, tag);
 
     /// <summary>

@@ -143,8 +143,8 @@ public sealed class CardContext
 
     private OptionState Usable(int[] list, Func<int, int, bool> has)
     {
-        // At Trivial the entries are enabled whether or not anyone holds them.
-        if (State.Difficulty == Difficulty.Trivial)
+        // At Basic the entries are enabled whether or not anyone holds them.
+        if (State.Difficulty == Difficulty.Basic)
             return OptionState.Enabled;
         // Only Able members count, and -1 slots are skipped. Any Has answer other than 0 counts
         // here, unlike PopupStates, which treats 2 apart.
@@ -186,13 +186,13 @@ public sealed class CardContext
         // Row-major with four slots per member: member 2's third slot is index 2 * 4 + 2 = 10.
         var states = new OptionState[20];
         int[] list = saints ? CardSaints : CardItems;
-        bool leaderPreview = State.Difficulty == Difficulty.Trivial;
+        bool leaderPreview = State.Difficulty == Difficulty.Basic;
         var party = State.Party.Members;
         // Five rows of four fill the 20 states, so members past the fifth get no entries.
         for (int row = 0; row < party.Count && row < 5; row++)
         {
             var status = party[row].Status;
-            if (status is CharacterStatus.Spare or CharacterStatus.Away)
+            if (status is CharacterStatus.Empty or CharacterStatus.Away)
                 continue;
             for (int col = 0; col < 4; col++)
             {
@@ -202,13 +202,13 @@ public sealed class CardContext
                 bool leaderOnlyPreview = leaderPreview && State.Party.LeaderIndex == row;
                 if (has == 0 && !leaderOnlyPreview && !PopupListsAll)
                     continue;
-                // At Trivial, the leader sees each entry they lack as Shown. Outside Novice, an
-                // item Has answers 2 for is Shown rather than Enabled; at Novice it falls through
+                // At Basic, the leader sees each entry they lack as Shown. Outside Expert, an
+                // item Has answers 2 for is Shown rather than Enabled; at Expert it falls through
                 // to Hidden. Known saints and items Has answers 1 for are Enabled, and
                 // PopupListsAll enables every listed entry. Skipped rows and empty slots keep the
                 // enum's default value.
                 states[row * 4 + col] = leaderOnlyPreview && has == 0 && !PopupListsAll ? OptionState.Shown
-                    : !saints && State.Difficulty != Difficulty.Novice && has == 2 && !PopupListsAll ? OptionState.Shown
+                    : !saints && State.Difficulty != Difficulty.Expert && has == 2 && !PopupListsAll ? OptionState.Shown
                     : saints || has == 1 || PopupListsAll ? OptionState.Enabled : OptionState.Hidden;
             }
         }
@@ -232,18 +232,18 @@ public sealed class CardContext
     public ISaintEffects SaintEffects { get; set; }
 
     /// <summary>The odds box's middle line: the band low to high as quality words, as percentages
-    /// at Trivial, and nothing at Novice.</summary>
+    /// at Basic, and nothing at Expert.</summary>
     public string ChanceText(int low, int high)
     {
-        if (State.Difficulty == Difficulty.Novice)
+        if (State.Difficulty == Difficulty.Expert)
             return "";
         high = Math.Min(high, 100);
         // Only the high end is capped: low 35 and high 150 read "poor to excellent", or "35% to
-        // 100%" at Trivial.
+        // 100%" at Basic.
         return "Chance of success is " + ChanceWord(low) + " to " + ChanceWord(high);
 
         // The odds read as a quality word per band of twenty.
-        string ChanceWord(int v) => State.Difficulty != Difficulty.Trivial ? Word(v / 20) : $"{v}%";
+        string ChanceWord(int v) => State.Difficulty != Difficulty.Basic ? Word(v / 20) : $"{v}%";
 
         // Bands 0 to 6 take a word, and 7, -1 and -2 give an empty word. Any other band clamps, so
         // 160 and up reads "superb" and -60 and below reads "very poor". Division truncates toward
@@ -326,6 +326,9 @@ public sealed class CardContext
 
     /// <summary>The saved card.</summary>
     public int ReturnCard => State.SavedCard;
+
+    /// <summary>Keeps the card the party went to bed from, as the saved card to come back to.</summary>
+    public void SavePreBed(int card) => State.SavedCard = card;
 
     /// <summary>The card before this one, or the map when there is none.</summary>
     public int CardBefore => State.PreviousCard == 0 ? OverlandMapCard : State.PreviousCard;
@@ -424,7 +427,7 @@ public sealed class CardContext
         // RosterLeave.
         if (held)
         {
-            party.Members[who].Status = CharacterStatus.Spare;
+            party.Members[who].Status = CharacterStatus.Empty;
             State.Roster.Forget(party.Members[who]);
         }
         // The leader is reassigned even for a slot past the list. With no Able member, the index
@@ -575,7 +578,7 @@ public sealed class CardContext
     public void SetStatusAbleStale(int who)
     {
         var member = State.Party.Slot(who);
-        if (member.Status != CharacterStatus.Spare)
+        if (member.Status != CharacterStatus.Empty)
         {
             member.Status = CharacterStatus.Able;
             return;
@@ -737,7 +740,7 @@ public sealed class CardContext
         for (int i = 0; i < 5; i++)
             if (Status(i) == CharacterStatus.Away)
             {
-                SetStatus(i, CharacterStatus.Spare);
+                SetStatus(i, CharacterStatus.Empty);
                 DeleteMember(i);
                 lost++;
             }
@@ -758,7 +761,7 @@ public sealed class CardContext
             // Only the first away member found leaves; the rest come back Able. With away members
             // in slots 1 and 3 and a downward walk, slot 3 leaves, slot 1 returns, and the result
             // is 2.
-            if (left == 0) { SetStatus(slot, CharacterStatus.Spare); DeleteMember(slot); leaver = slot; }
+            if (left == 0) { SetStatus(slot, CharacterStatus.Empty); DeleteMember(slot); leaver = slot; }
             else SetStatus(slot, CharacterStatus.Able);
             left++;
         }

@@ -1,0 +1,112 @@
+using Jalleren.Cards;
+using Jalleren.Cards.Scripts;
+using Jalleren.Core;
+using Jalleren.Core.Characters;
+using Jalleren.Core.Economy;
+using Jalleren.Core.Items;
+using Jalleren.Core.Randomness;
+using Jalleren.Core.World;
+
+namespace Jalleren.Tests.Cards;
+
+/// <summary>The card jobs: the library's cards, a new game's first card, a shop, a menu and a battle set-up.</summary>
+public class CardJobTests
+{
+    [Fact]
+    public void EveryCardInTheLibraryHasItsOwnNumber()
+    {
+        // As the registry finds them: every concrete card with a public parameterless constructor.
+        var numbers = typeof(Card).Assembly.GetTypes()
+            .Where(t => t.IsSubclassOf(typeof(Card)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) is not null)
+            .Select(t => ((Card)Activator.CreateInstance(t)!).Number).ToList();
+        Assert.True(numbers.Count > 300);
+        Assert.Equal(numbers.Count, numbers.Distinct().Count());
+    }
+
+    [Fact]
+    public void TheFirstCardOfANewGameStartsTheClockPurseAndCopyProtectionEvent()
+    {
+        var (c, screen) = Context(picks: 2);
+        Assert.Equal(6, new PartyAtTheInn().Run(c));
+        Assert.True(c.Events.Exists(99));
+        Assert.Equal(9, c.State.Date.Hour);
+        Assert.InRange(c.State.Date.Month, 4, 7);
+        // Ten to fourteen florins and eight to twelve groschen.
+        Assert.InRange(c.State.Party.Purse.Florins, 10, 14);
+        Assert.InRange(c.State.Party.Purse.Groschen, 8, 12);
+        Assert.Contains("Show " + PictureNames.Of(340), screen.Log);
+    }
+
+    [Fact]
+    public void AShopLineOpensTheShopAndTheCardStays()
+    {
+        var (c, _) = Context(3, 0);
+        var screens = new Screens();
+        c.Screens = screens;
+        new MineVillage().Run(c);
+        Assert.Equal(["-1 Mine Giftshop 1024"], screens.Barters);
+    }
+
+    [Fact]
+    public void ChoosingAMenuLineGoesToItsCard()
+    {
+        var (c, screen) = Context(0);
+        Assert.Equal(12, new MineVillage().Run(c));
+        Assert.Equal(12, c.Next);
+        Assert.Equal(1, screen.Chooses);
+    }
+
+    [Fact]
+    public void EnteringTheMineSetsUpTheBattle()
+    {
+        var (c, _) = Context(2);
+        c.State.BattleOrders.Mode = 5;
+        Assert.Equal(-2, new MineVillage().Run(c));
+        Assert.Equal(0, c.State.BattleOrders.Mode);
+        Assert.Contains(c.State.BattleOrders.Enemy, new[] { 11, 13, 14, 15, 16 });
+        Assert.Equal((short)(c.State.Party.Seed + c.Here), c.State.BattleOrders.Seed);
+    }
+
+    internal static (CardContext, Screen) Context(params int[] picks)
+    {
+        var state = new GameState(new MscRandom()) { Data = new World() };
+        state.Party.Members.Add(new Character { Name = "Hans", ShortName = "Hans", Status = CharacterStatus.Able });
+        state.Roster.Reset(state.Party);
+        var screen = new Screen(picks);
+        return (new CardContext(state, null!, screen), screen);
+    }
+
+    /// <summary>A world with no items and blank cities.</summary>
+    internal sealed class World : IGameData
+    {
+        public CityRecord LoadCity(int city) => new(city, new byte[CityRecord.Size]);
+        public IReadOnlyList<ItemDefinition> ItemDefinitions => [];
+    }
+
+    /// <summary>A card screen that logs what it is shown and picks the given lines in turn.</summary>
+    internal sealed class Screen(int[] picks) : ICardScreen
+    {
+        public List<string> Log { get; } = [];
+        public int Chooses { get; private set; }
+        public void Show(string cardName, string picture) => Log.Add("Show " + picture);
+        public void ShowPicture(string picture) => Log.Add("Picture " + picture);
+        public void Text(int block, TextFrame frame = TextFrame.OnPicture) => Log.Add("Text " + block);
+        public int Choose(int block, IReadOnlyList<OptionState> options, Func<int, OptionHint>? hint = null) => picks[Chooses++];
+        public void Tell(string message, int member = -2) => Log.Add(message);
+        public void PassTime(int hours) { }
+    }
+
+    /// <summary>The game's screens, recording the barters asked for.</summary>
+    internal sealed class Screens : IGameScreens
+    {
+        public List<string> Barters { get; } = [];
+        public void Barter(int shop, string name, long categories) => Barters.Add($"{shop} {name} {categories}");
+        public void Camp(int mode) { }
+        public void Alchemy(int member, int place) { }
+        public void ItemStore() { }
+        public void CharacterSheet(int member) { }
+        public void PartyInfo() { }
+        public void Loot(IList<ItemStack> items, Money money) { }
+        public int Battle(BattleRequest request) => 0;
+    }
+}

@@ -165,11 +165,10 @@ if (folder == null && launcher == null)
 }
 
 string caption = "Jalleren Restoration Project " + version;
-var (width, height) = settings.Window ?? DisplayLayout.WindowSize();
-// Every filter other than Sharp scales the picture with linear sampling.
-bool linearFilter = settings.Filter != VideoFilter.Sharp;
-using SdlHost host = launcher == null ? new SdlHost(caption, width, height, settings.Fullscreen, linearUpscale: linearFilter)
-    : LauncherHost.Open(caption, linearUpscale: linearFilter);
+var (width, height) = settings.Window ?? DisplayLayout.WindowSize(null, null);
+// The picture filter (linear sampling for every filter other than Sharp) is set on the host when the game starts.
+using SdlHost host = launcher == null ? new SdlHost(caption, width, height, settings.Fullscreen)
+    : LauncherHost.Open(caption);
 // Shift held once the window is open asks for the launcher too; --no-launcher leaves the keyboard alone.
 if (launcher == null && !noLauncher && StartKeys.ShiftHeldInWindow())
 {
@@ -206,10 +205,10 @@ for (string? launchError = null; ; )
             launchError = null;
             continue;
         }
-        (width, height) = settings.Window ?? DisplayLayout.WindowSize();
+        (width, height) = settings.Window ?? DisplayLayout.WindowSize(null, null);
         // The launcher's window is turned into the game's: its size, full screen and filter come
         // from the new settings.
-        host.Reopen(width, height, settings.Fullscreen, linearUpscale: settings.Filter != VideoFilter.Sharp);
+        host.Reopen(width, height, settings.Fullscreen, frameless: false, gpu: host.Gpu);
         RecordFacts();
     }
 
@@ -366,7 +365,7 @@ static IDisposable? OpenSound(SdlHost host, GameFiles files, string? choice, str
     {
         string? line =
             note.Kind == AudioEventKind.Request ? $"request {note.Tick} {note.Frame} {note.Value:X2}" :
-            note.Kind == AudioEventKind.Midi ? $"midi {note.Tick} {note.Frame} {note.Context} {note.Value:X2}" : null;
+            note.Kind == AudioEventKind.MidiByte ? $"midi {note.Tick} {note.Frame} {note.Context} {note.Value:X2}" : null;
         if (line is not null) trace.WriteLine(line);
     };
     // The pack of music and sound effects; its problems are written to standard error.

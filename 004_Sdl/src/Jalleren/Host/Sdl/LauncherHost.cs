@@ -34,7 +34,7 @@ internal static class LauncherHost
         // A size fits with 10% width and 15% height to spare. On a 1366 × 768 screen, 1280 × 720
         // would need 1408 × 828, so 1080 × 608 is chosen (1188 × 699.2).
         var (width, height) = SizeFor(SdlHost.MainScreen());
-        var host = new SdlHost(title, width, height, resizable: false, centered: true, gpu: gpu);
+        var host = new SdlHost(title, width, height, frameless: true, gpu: gpu);
         host.MinimumSize(Sizes[^1].Width, Sizes[^1].Height);
         host.Clear();
         return host;
@@ -49,7 +49,7 @@ internal static class LauncherHost
     public static void Fit(SdlHost host)
     {
         var (width, height) = SizeFor(host.UsableScreen());
-        host.Reopen(width, height, resizable: false, centered: true, gpu: host.Gpu);
+        host.Reopen(width, height, fullscreen: false, frameless: true, gpu: host.Gpu);
         host.MinimumSize(Sizes[^1].Width, Sizes[^1].Height);
     }
 
@@ -179,7 +179,7 @@ internal static class LauncherHost
         // The same folder written differently, e.g. "C:\Games\DL\" and "c:\games\dl", is listed
         // once, with the source of its first find.
         found.AddRange(GameFolderSearch.Candidates(AppContext.BaseDirectory)
-            .Select(c => (Folder: GameFolderSearch.GameFolderIn(c.Folder, GameFiles.IsGameFolder), c.Source))
+            .Select(c => (Folder: GameFolderSearch.GameFolderIn(c.Folder, GameFiles.IsGameFolder), Source: c.FoundBy))
             .Where(c => c.Folder is not null)
             .Select(c => (c.Folder!, c.Source))
             .DistinctBy(c => Path.GetFullPath(c.Item1).TrimEnd('\\', '/'), StringComparer.OrdinalIgnoreCase));

@@ -82,10 +82,10 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IDisposable
         if (_renderer == nint.Zero) _renderer = SdlNative.SDL_CreateRenderer(_window, "software");
         if (_renderer == nint.Zero) throw new SdlHostException("SDL_CreateRenderer failed: " + SdlNative.GetErrorText());
         _sampling = IsSoftware(_renderer)
-            ? PictureSampling.PerPhysicalPixel // SDL's software renderer has no texture filtering at all
-            : PictureSampling.LetGpu;
+            ? PictureSampling.SdlSoftware // SDL's software renderer has no texture filtering at all
+            : PictureSampling.Centre;
         // VSync is switched on only for hardware renderers.
-        if (_sampling != PictureSampling.PerPhysicalPixel) SdlNative.SDL_SetRenderVSync(_renderer, 1);
+        if (_sampling != PictureSampling.SdlSoftware) SdlNative.SDL_SetRenderVSync(_renderer, 1);
         _texture = SdlNative.SDL_CreateTexture(_renderer, SdlNative.SDL_PIXELFORMAT_ARGB8888,
             SdlNative.SDL_TEXTUREACCESS_STREAMING, Screen.Width, Screen.Height);
         SdlNative.SDL_SetTextureScaleMode(_texture, SdlNative.SDL_SCALEMODE_NEAREST);

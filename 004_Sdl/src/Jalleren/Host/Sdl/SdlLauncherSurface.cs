@@ -88,6 +88,14 @@ internal sealed class SdlLauncherSurface((int width, int height) design, SdlHost
 
     private static SdlLauncherSurface? _current;
 
+    /// <summary>The launcher on the host's window, laid out at the size of its largest window:
+    /// it becomes the surface the hit test asks, and the hit test is hooked into the window.</summary>
+    public unsafe SdlLauncherSurface(SdlHost host) : this(LauncherHost.Sizes[0], host)
+    {
+        _current = this;
+        SdlNative.SDL_SetWindowHitTest(host.Window, (nint)(delegate* unmanaged[Cdecl]<nint, int*, nint, int>)&HitTest, nint.Zero);
+    }
+
     /// <summary>What a press at this point (in the window's logical points) is: a resize edge,
     /// a drag of the window, or nothing.</summary>
     internal static int Region(

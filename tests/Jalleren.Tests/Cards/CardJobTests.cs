@@ -15,12 +15,8 @@ public class CardJobTests
     [Fact]
     public void EveryCardInTheLibraryHasItsOwnNumber()
     {
-        // As the registry finds them: every concrete card with a public parameterless constructor.
-        var numbers = typeof(Card).Assembly.GetTypes()
-            .Where(t => t.IsSubclassOf(typeof(Card)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) is not null)
-            .Select(t => ((Card)Activator.CreateInstance(t)!).Number).ToList();
-        Assert.True(numbers.Count > 300);
-        Assert.Equal(numbers.Count, numbers.Distinct().Count());
+        // The registry keys the library's cards by number and throws where two share one.
+        Assert.True(new Jalleren.Simulation.CardRegistry().Count > 300);
     }
 
     [Fact]

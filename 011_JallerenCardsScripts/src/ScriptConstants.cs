@@ -40,6 +40,8 @@ public static class QueryStat
     public const int InnCost = 2;
     public const int Hostile = 32;
     public const int Seed = 33;
+    // Query 39: whether the party keeps an item cache here (Location.CacheHandle), which the store changes.
+    public const int StablesReputation = 39;
     public const int HostileCount = 4;
     public const int AnyMounted = 5;
 }
@@ -57,4 +59,22 @@ public static class PartyStat
 public static class Leader
 {
     public const int Unchanged = -1;
+}
+
+/// <summary>
+/// The item flag bits the cards test with <see cref="CardContext.CountItemsWithFlags"/>: a relic
+/// is 0x1000, the bit CathedralByDay and CathedralAtNight test for their relic options.
+/// </summary>
+public static class LootItemFlag
+{
+    public const uint DryTaint = 0x1000;
+}
+
+/// <summary>
+/// The civic group bits <see cref="CardContext.SideOf"/> reads: the merchants are 1, the bit
+/// CityPolitics.SetUpCity gives location value 3 (the merchant), as 4 to 9 give the guilds'.
+/// </summary>
+public static class Sides
+{
+    public const int Catholic = 1;
 }

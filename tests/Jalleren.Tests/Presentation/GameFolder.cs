@@ -66,6 +66,22 @@ internal static class GameFolder
             .With("DARKLAND.EXE", Exe(strings, tables));
     }
 
+    /// <summary>
+    /// DARKLAND.LST of 200 items (a stock scan walks codes 0-199, and the quickstart packs hold codes
+    /// up to 115), none in any shop's category but item 1, a rope of type 64 in category 1
+    /// worth 40, which every shop of that category stocks; and one saint.
+    /// </summary>
+    public static ContentFiles Goods(this ContentFiles game)
+    {
+        byte[] Item(int code)
+        {
+            var item = Text(code == 1 ? "Rope" : $"Thing {code}", 46);
+            if (code == 1) { item[30] = 64; item[32] = 1; item[37] = 2; item[38] = 20; Word(40).CopyTo(item, 44); }
+            return item;
+        }
+        return game.With("DARKLAND.LST", Join([[200, 1, 0], .. Enumerable.Range(0, 200).Select(Item), "St. Anne\0Anne\0"u8.ToArray()]));
+    }
+
     /// <summary>BANNER.DAT: twenty zero-ended entries after the offset table.</summary>
     public static byte[] Banner(Func<int, string> entry)
     {

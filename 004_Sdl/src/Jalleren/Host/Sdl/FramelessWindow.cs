@@ -30,6 +30,18 @@ internal static class FramelessWindow
     [DllImport("user32.dll", EntryPoint = "CallWindowProcW")]
     private static extern IntPtr CallWindowProcW(IntPtr procedure, IntPtr window, uint message, IntPtr wParam, IntPtr lParam);
 
+    [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
+    private static extern IntPtr GetWindowLongPtrW(IntPtr window, int index);
+
+    /// <summary>Hooks Procedure in front of the window's SDL procedure; Detach puts SDL's back.</summary>
+    [SupportedOSPlatform("windows")]
+    public static unsafe void Attach(IntPtr window)
+    {
+        _window = window;
+        _sdlProcedure = GetWindowLongPtrW(window, WindowProcedure);
+        SetWindowLongPtrW(window, WindowProcedure, (nint)(delegate* unmanaged[Stdcall]<IntPtr, uint, IntPtr, IntPtr, IntPtr>)&Procedure);
+    }
+
     [SupportedOSPlatform("windows")]
     public static void Detach()
     {

@@ -94,6 +94,8 @@ internal sealed class SdlLauncherSurface((int width, int height) design, SdlHost
     {
         _current = this;
         SdlNative.SDL_SetWindowHitTest(host.Window, (nint)(delegate* unmanaged[Cdecl]<nint, int*, nint, int>)&HitTest, nint.Zero);
+        // Only Windows paints a frame on a borderless window; ToGame takes the hook off again.
+        if (OperatingSystem.IsWindows()) FramelessWindow.Attach(SdlNative.WindowsHandle(host.Window));
     }
 
     /// <summary>What a press at this point (in the window's logical points) is: a resize edge,

@@ -2,6 +2,7 @@ using System.Globalization;
 using Jalleren.Core;
 using Jalleren.Core.Characters;
 using Jalleren.Core.Items;
+using Jalleren.Core.Rules;
 using Jalleren.Platform;
 using Attribute = Jalleren.Core.Characters.Attribute;
 
@@ -11,8 +12,10 @@ namespace Jalleren.Presentation;
 /// A member's character sheet (F1 to F5, a portrait click), in a menu window beside the party
 /// panel: name, age and status, the attributes as now and at most, and the skills; a second page
 /// lists the saints the member knows, one of which can be prayed to, and a third the formulas the
-/// member knows. F1 to F5 or a portrait turn to another member, L makes the member the leader, and
-/// the menu bar's keys pass through. Save and Load are marked busy (2) while the sheet is up.
+/// member knows; a fourth (P) lists the member's pack, where W equips the chosen stack, D drinks it,
+/// G gives one of it and A the whole stack to the next member, and M moves it up one. F1 to F5 or
+/// a portrait turn to another member, L makes the member the leader, and the menu bar's keys pass
+/// through. Save and Load are marked busy (2) while the sheet is up.
 /// </summary>
 public sealed class CharacterSheetScreen(GameUi ui, PartyPanel panel, IReadOnlyList<Formula> formulas,
     IReadOnlyList<string> saintNames, AlchemyScreen alchemy)
@@ -22,8 +25,8 @@ public sealed class CharacterSheetScreen(GameUi ui, PartyPanel panel, IReadOnlyL
     private const int LeftX = 76, RightX = 196, TopY = 32, RowHeight = 9, Rows = 14;
     private const int CommandY = WindowY + WindowHeight - 14;
 
-    /// <summary>The three pages of the sheet.</summary>
-    private enum Page { Skills, Saints, Formulas }
+    /// <summary>The four pages of the sheet.</summary>
+    private enum Page { Skills, Saints, Formulas, Pack }
 
     /// <summary>Marks the Save and Load items busy (2) while the sheet is up and free (1) after.</summary>
     public Action<int>? SaveAndLoad { get; set; }
@@ -80,6 +83,9 @@ public sealed class CharacterSheetScreen(GameUi ui, PartyPanel panel, IReadOnlyL
                 else if (Keys.IsLetter(key, 'l') && state.Party.Slot(member).IsAble) state.Party.LeaderIndex = member;
                 else if (Keys.IsLetter(key, 's')) (page, chosen) = (page == Page.Saints ? Page.Skills : Page.Saints, 0);
                 else if (Keys.IsLetter(key, 'f')) (page, chosen) = (page == Page.Formulas ? Page.Skills : Page.Formulas, 0);
+                else if (Keys.IsLetter(key, 'p')) (page, chosen) = (page == Page.Pack ? Page.Skills : Page.Pack, 0);
+                else if (page == Page.Pack && chosen < entries.Count && "wdgam".Contains(char.ToLowerInvariant(Keys.CharacterOf(key))))
+                    chosen = UsePack(state, member, Keys.CharacterOf(key), chosen);
                 else if (key == Keys.Up) chosen--;
                 else if (key == Keys.Down) chosen++;
                 else if (key == Keys.Enter && page == Page.Saints && chosen < entries.Count)
@@ -96,19 +102,52 @@ public sealed class CharacterSheetScreen(GameUi ui, PartyPanel panel, IReadOnlyL
         }
     }
 
-    /// <summary>The command line's key under a click: Leader, Saints, Formulas, Exit, a quarter of the window each.</summary>
-    private static int CommandAt(int x) => ((x - WindowX) * 4 / WindowWidth) switch
+    /// <summary>The command line's key under a click: Leader, Saints, Formulas, Pack, Exit, a fifth of the window each.</summary>
+    private static int CommandAt(int x) => ((x - WindowX) * 5 / WindowWidth) switch
     {
         0 => Keys.ForCharacter('L'),
         1 => Keys.ForCharacter('S'),
         2 => Keys.ForCharacter('F'),
+        3 => Keys.ForCharacter('P'),
         _ => Keys.ForCharacter('E'),
     };
+
+    /// <summary>
+    /// A pack page key on the chosen stack, through the pack rules: W equips it, D drinks it (the rule
+    /// drinks only a potion that can be drunk), G gives one and A the stack to the next member, M moves
+    /// it up one. Gives the row chosen after, which follows a moved stack.
+    /// </summary>
+    private int UsePack(GameState state, int member, char letter, int chosen)
+    {
+        switch (char.ToLowerInvariant(letter))
+        {
+            case 'w': PackRules.Equip(state, member, chosen); break;
+            case 'd': PotionEffects.DrinkFromPack(state, member, chosen); break;
+            case 'g': PackRules.GiveOne(state, member, Next(state, member), chosen); break;
+            case 'a': PackRules.GiveStack(state, member, Next(state, member), chosen); break;
+            // Move does not check a negative index, so the top stack stays where it is.
+            case 'm' when chosen > 0: PackRules.Move(state, member, chosen, chosen - 1); return chosen - 1;
+        }
+        return chosen;
+    }
+
+    /// <summary>
+    /// Whom the pack page gives to: the next member present after the shown one, among those F1 to F5
+    /// turn to, round to the first; the shown member itself when there is none, and the rules then
+    /// give nothing.
+    /// </summary>
+    private int Next(GameState state, int member)
+    {
+        var size = PartySize?.Invoke() ?? state.Party.Members.Count;
+        return Enumerable.Range(1, Math.Max(0, size - 1)).Select(i => (member + i) % size)
+            .FirstOrDefault(m => state.Party.Slot(m).IsPresent, member);
+    }
 
     /// <summary>The first row shown, so that the chosen row is in the window.</summary>
     private static int First(int chosen) => Math.Max(0, chosen - Rows + 1);
 
-    /// <summary>The page's list: the saints the member knows, or the formulas; the skills page has none.</summary>
+    /// <summary>The page's list: the saints the member knows, the formulas, or the pack's stacks (name, count,
+    /// quality); the skills page has none.</summary>
     private List<(int Index, string Name)> Entries(GameState state, int member, Page page)
     {
         var who = state.Party.Slot(member);
@@ -118,6 +157,9 @@ public sealed class CharacterSheetScreen(GameUi ui, PartyPanel panel, IReadOnlyL
                 .Select(s => (s, saintNames[s])).ToList(),
             Page.Formulas => formulas.Where(f => who.Formulas.Contains(f.Index)).OrderBy(f => f.Index)
                 .Select(f => (f.Index, f.Name)).ToList(),
+            // Only the low 12 bits of a stack's code name the item.
+            Page.Pack => who.Pack.Select((stack, i) => (i, FormattableString.Invariant(
+                $"{state.Item(stack.Code & 4095).Name}  ({stack.Count,3}) {stack.Quality,2}q"))).ToList(),
             _ => [],
         };
     }
@@ -155,16 +197,22 @@ public sealed class CharacterSheetScreen(GameUi ui, PartyPanel panel, IReadOnlyL
         }
         else
         {
-            ui.Text.Draw(canvas, LeftX, TopY - RowHeight, page == Page.Saints ? "SAINTS KNOWN" : "FORMULAS KNOWN", HeadColor);
+            ui.Text.Draw(canvas, LeftX, TopY - RowHeight,
+                page == Page.Saints ? "SAINTS KNOWN" : page == Page.Formulas ? "FORMULAS KNOWN" : "PACK", HeadColor);
             var first = First(chosen);
             for (var row = 0; row < Rows && first + row < entries.Count; row++)
                 ui.Text.Draw(canvas, LeftX, TopY + row * RowHeight, entries[first + row].Name,
-                    page == Page.Saints && first + row == chosen ? ChosenColor : TextColor, WindowX + WindowWidth - 8);
+                    page != Page.Formulas && first + row == chosen ? ChosenColor : TextColor, WindowX + WindowWidth - 8);
+            // The pack page's keys, on the line above the command line.
+            string[] uses = ["ield", "rink", "ive one", "ll", "ove up"];
+            for (var c = 0; page == Page.Pack && c < uses.Length; c++)
+                ui.Text.Draw(canvas, WindowX + 8 + c * WindowWidth / 5, CommandY - RowHeight - 1,
+                    ScreenDrawing.Hotkey("WDGAM"[c]) + uses[c], TextColor);
         }
-        string[] commands = ["eader", "aints", "ormulas", "xit"];
+        string[] commands = ["eader", "aints", "ormulas", "ack", "xit"];
         for (var c = 0; c < commands.Length; c++)
-            ui.Text.Draw(canvas, WindowX + 8 + c * WindowWidth / 4, CommandY,
-                ScreenDrawing.Hotkey("LSFE"[c]) + commands[c], TextColor);
+            ui.Text.Draw(canvas, WindowX + 8 + c * WindowWidth / 5, CommandY,
+                ScreenDrawing.Hotkey("LSFPE"[c]) + commands[c], TextColor);
         ui.Present();
     }
 

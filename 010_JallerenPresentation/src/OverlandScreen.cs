@@ -612,6 +612,6 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
     /// <summary>
     /// Offsets 6, 7 and 8 fill entry 0 at shifts 16, 8 and 0, and offset 9 starts entry 1.
     /// </summary>
-    private static int ShiftOf(int offset) => (offset - ColoursAt) % 3 switch { 0 => 16, 1 => 8, _ => 0 };
+    private static int ShiftOf(int offset) => ((offset - ColoursAt) % 3) switch { 0 => 16, 1 => 8, _ => 0 };
   }
 }

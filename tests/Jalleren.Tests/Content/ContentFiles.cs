@@ -58,22 +58,24 @@ internal sealed class ContentFiles : IDisposable
     }
 
     /// <summary>
-    /// An MZ program whose one data object covers segment 0x290E, with the strings given placed at
-    /// offsets of that segment and the far-pointer tables given pointing at them.
+    /// An MZ program whose data object (entry 0x88 of its object table, the preloaded data section)
+    /// runs from segment 0x20A5 (the generator's palettes, the weapon table) through segment 0x290E
+    /// to the data group 0x321A, with the strings given placed at offsets of 0x290E and the
+    /// far-pointer tables given pointing at them; all else is zero.
     /// </summary>
     public static byte[] Exe(IDictionary<int, string> strings, IDictionary<int, (int Count, int First, int Other)> tables)
     {
-        const int imageBase = 32, body = 0x1000, length = 0x2A00;
-        var exe = new byte[body + length];
+        const int imageBase = 32, start = 0x2000, body = start + (0x290E - 0x20A5) * 16, length = 0x13C00;
+        var exe = new byte[start + length];
         void Put(int at, byte[] bytes) => bytes.CopyTo(exe, at);
         Put(0, [(byte)'M', (byte)'Z']);
         Put(8, Word(2));
         Put(imageBase + 0xB58, Word(0xB60));
         Put(imageBase + 0xB5A, Word(0xB70));
         Put(imageBase + 0xB5C, Word(18));
-        Put(imageBase + 0xB60, Word(1));
-        int h = imageBase + 0xB70;
-        Put(h, Word(0x290E)); Put(h + 4, Word(body >> 4)); Put(h + 8, Word(0x1000));
+        Put(imageBase + 0xB60, Word(0x89));
+        int h = imageBase + 0xB70 + 0x88 * 18;
+        Put(h, Word(0x20A5)); Put(h + 4, Word(start >> 4)); Put(h + 8, Word(0x1800));
         Put(h + 12, Word(0xFFFF)); Put(h + 16, Word(length >> 4));
         foreach (var (offset, text) in strings) Put(body + offset, Encoding.Latin1.GetBytes(text + "\0"));
         foreach (var (offset, (count, first, other)) in tables)

@@ -40,7 +40,11 @@ internal static class GameFolder
         return game.With($"PICS/{name}.PIC", Join(Word(0x304D), Word(palette.Length), palette, Word(0x3058), Word(image.Length), image));
     }
 
-    /// <summary>The world files of 90 cities (the quickstart draws among 90) and the executable with its name tables.</summary>
+    /// <summary>
+    /// The world files of 90 cities (the quickstart draws among 90) and the executable with its name
+    /// tables, the character generator's (every background, career and figure entry zero) and the
+    /// weapons' animation codes.
+    /// </summary>
     public static ContentFiles World(this ContentFiles game)
     {
         byte[] location = new byte[58];
@@ -49,12 +53,17 @@ internal static class GameFolder
         Dictionary<int, string> strings = new()
         {
             [0x2920] = "Adalbert", [0x2930] = "Enitharmon", [0x2940] = "Alveig", [0x2950] = "goods merchant", [0x2960] = "Ulm",
+            [0x2970] = "Nobility", [0x2980] = "Recruit",
+            // The weapons' animation codes (at 20A5:75EB), every one SW.
+            [0x20A50 + 0x75EB - 0x290E0] = string.Concat(Enumerable.Repeat("SW", 63)),
         };
         Dictionary<int, (int, int, int)> tables = new()
         {
             [0x235F] = (108, 0x2920, 0x2960), [0x2517] = (88, 0x2960, 0x2960), [0x267F] = (146, 0x2960, 0x2960),
             [0x28CB] = (16, 0x2960, 0x2960), [PersonalNamesDecoder.DragonTable] = (16, 0x2930, 0x2960),
             [PersonalNamesDecoder.DwarfTable] = (38, 0x2940, 0x2960), [PersonalNamesDecoder.TitleTable] = (31, 0x2950, 0x2960),
+            // The generator's texts, careers and backgrounds.
+            [0x1DDF] = (65, 0x2960, 0x2960), [0x1EE7] = (37, 0x2980, 0x2960), [0x20AB] = (6, 0x2970, 0x2960),
         };
         return game
             .With("DARKLAND.CTY", Join([[90], .. Enumerable.Repeat(Text("Koeln", 622), 90)]))

@@ -7,7 +7,8 @@ namespace Jalleren.Tests.Presentation;
 /// The window the game joins in a test: a clock that moves only when the game sleeps, the last
 /// frame and text page shown, and a script of keys and clicks. Each step is handed over only after
 /// the game has looked for a key, found none, slept and pumped its input again, as a screen
-/// waiting for the player does; so a screen's key flush does not eat the keys meant for it. When the script runs out (or the clock passes ten minutes)
+/// waiting for the player does, and stays due through further sleeps (a map's step delay) until
+/// the game takes it; so a screen's key flush does not eat the keys meant for it. When the script runs out (or the clock passes ten minutes)
 /// the window is closed, which ends any run that went astray.
 /// </summary>
 internal sealed class TestHost : IHost, IVideo, IInput, IAudio, IClock
@@ -43,7 +44,7 @@ internal sealed class TestHost : IHost, IVideo, IInput, IAudio, IClock
     public void Sleep(int milliseconds)
     {
         Milliseconds += Math.Max(1, milliseconds);
-        (_slept, _missed, _waiting) = (_missed, false, false);
+        (_slept, _missed, _waiting) = (_missed || _waiting || _slept, false, false);
     }
 
     public void Present(Screen screen)
@@ -61,7 +62,7 @@ internal sealed class TestHost : IHost, IVideo, IInput, IAudio, IClock
     public void Pump()
     {
         _pumpsSinceTaken++;
-        (_waiting, _slept) = (_slept, false);
+        (_waiting, _slept) = (_slept || _waiting, false);
         if (_clickUp) { Mouse = Mouse with { Buttons = MouseButtons.None }; _clickUp = false; }
         else if (_waiting && _steps.TryPeek(out var step) && step.Key == 0)
         {

@@ -89,6 +89,9 @@ public sealed partial class TacticalBattle : IBattleEndActions
         battle.Clouds = Effects;
         for (int i = 0; i < Slots.Length; i++)
             Slots[i] = new();
+        // Each party member animates in its own slot, 0 to 4, under its figure's code.
+        for (int i = 0; i < 5; i++)
+            (SlotCodes[i], battle[i].AnimationSlot) = (battle[i].Member?.Image ?? "", i);
         for (int i = 0; i < 16; i++)
             Activations[i] = field.Forces.Groups[i] ?? new();
     }

@@ -973,7 +973,9 @@ public sealed class CardScreen : ICardScreen
         {
             if (current == main)
             {
-                // With no popup, a full repaint is enough.
+                // With no popup, a full repaint is enough; it drops the drawn highlight, so the
+                // next pass puts it back on the line under the pointer.
+                main.Highlight = -1;
                 Redraw();
                 warped = null;
                 return;

@@ -106,6 +106,8 @@ public sealed class BattleScreen : ITacticalView
 
         var gameKey = _ui.GameKey;
         _ui.GameKey = key => BattleKey(key) || (gameKey?.Invoke(key) ?? false);
+        // The party lines up in the marching order chosen outside (Alt-O); a resumed battle reads its own.
+        tactics.LoadMarchingOrder(_state.MarchingOrder);
         try
         {
             if (resume)

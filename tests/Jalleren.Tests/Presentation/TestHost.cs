@@ -13,7 +13,7 @@ namespace Jalleren.Tests.Presentation;
 /// </summary>
 internal sealed class TestHost : IHost, IVideo, IInput, IAudio, IClock
 {
-    private readonly Queue<(int Key, int X, int Y)> _steps = new();
+    private readonly Queue<(int Key, int X, int Y, long At)> _steps = new();
     private int _pumpsSinceTaken;
     private bool _missed, _slept, _waiting, _clickUp;
 
@@ -23,10 +23,13 @@ internal sealed class TestHost : IHost, IVideo, IInput, IAudio, IClock
     public IClock Clock => this;
 
     /// <summary>Keys to press in turn.</summary>
-    public TestHost Press(params int[] keys) { foreach (int k in keys) _steps.Enqueue((k, 0, 0)); return this; }
+    public TestHost Press(params int[] keys) { foreach (int k in keys) _steps.Enqueue((k, 0, 0, 0)); return this; }
+
+    /// <summary>A key held back until the clock has passed a time, as a player who watches a while first.</summary>
+    public TestHost PressAt(long milliseconds, int key) { _steps.Enqueue((key, 0, 0, milliseconds)); return this; }
 
     /// <summary>A left click at a point.</summary>
-    public TestHost Click(int x, int y) { _steps.Enqueue((0, x, y)); return this; }
+    public TestHost Click(int x, int y) { _steps.Enqueue((0, x, y, 0)); return this; }
 
     /// <summary>How many steps the game has not taken yet.</summary>
     public int StepsLeft => _steps.Count;
@@ -80,7 +83,7 @@ internal sealed class TestHost : IHost, IVideo, IInput, IAudio, IClock
     public bool TryReadKey(out int key)
     {
         key = 0;
-        if (!_waiting || !_steps.TryPeek(out var step) || step.Key == 0) return !(_missed = true);
+        if (!_waiting || !_steps.TryPeek(out var step) || step.Key == 0 || Milliseconds < step.At) return !(_missed = true);
         key = _steps.Dequeue().Key;
         (_waiting, _pumpsSinceTaken) = (false, 0);
         Taking?.Invoke(key);

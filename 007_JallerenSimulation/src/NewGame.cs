@@ -60,7 +60,7 @@ public static class NewGame
 
     internal static GameState Start(WorldData world, IRandomSource random, int city, Party party, Func<uint>? clockSeed)
     {
-        GameState state = new(random) { ClockSeed = clockSeed };
+        GameState state = new(random) { ClockSeed = clockSeed, Date = StartUpDate };
         state.Locations.AddRange(world.CreateLocations());
         state.CurrentLocation = city;
         state.Party = party;

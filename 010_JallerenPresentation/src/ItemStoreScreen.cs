@@ -56,8 +56,8 @@ public sealed class ItemStoreScreen
             while (true)
             {
                 int key = _page.KeyAfterTheMouse(MouseStep(ref lit), null);
-                // 283 leaves the screen. It is also the last entry in MenuKeys.
-                if (key == 283)
+                // 283 (Esc, the last entry in MenuKeys) or L leaves the screen, as the Leave line shows.
+                if (key == 283 || BuySellPage.Is(key, 'L'))
                 {
                     break;
                 }

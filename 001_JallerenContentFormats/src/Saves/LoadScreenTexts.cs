@@ -1,3 +1,4 @@
+// A stand-in until the captions' place in the game's executable is known: Decode returns none.
 namespace Jalleren.Content.Formats.Saves;
 
 /// <summary>

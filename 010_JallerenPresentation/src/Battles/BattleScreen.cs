@@ -27,7 +27,7 @@ namespace Jalleren.Presentation.Battles;
 /// </remarks>
 public sealed class BattleScreen : ITacticalView
 {
-    /// <summary>The battle clock runs at the game timer's rate (60 ticks a second).</summary>
+    /// <summary>The party panel's rows, one a member.</summary>
     private const int PanelRows = 5;
     private const int MenuX = 240, MenuY = 4, MenuWidth = 76, MenuLine = 8;
     private const byte Background = 255, TextColor = 1, Highlight = 14;
@@ -167,8 +167,8 @@ public sealed class BattleScreen : ITacticalView
     }
 
     /// <summary>
-    /// The host's loop: the clock steps once per game timer tick and the battle iterates once per
-    /// step, as its clock routine expects; the screen is drawn when a tick asks for it, and the
+    /// The host's loop: the battle clock runs at the game timer's rate (60 ticks a second), one step
+    /// a tick, and the battle iterates once per step, as its clock routine expects; the screen is drawn when a tick asks for it, and the
     /// input is read once a frame.
     /// </summary>
     private void Fight(TacticalBattle tactics)

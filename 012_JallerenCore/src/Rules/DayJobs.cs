@@ -1,3 +1,4 @@
+// Written without the original's data: its trades and their pay are not in the tree; these are plain choices.
 using Jalleren.Core.Characters;
 
 namespace Jalleren.Core.Rules;

@@ -1,3 +1,5 @@
+// Written without the original's data: the rules of its castle layouts are not in the tree, so this is a
+// plain generator of rooms, walls and stairs.
 namespace Jalleren.Core.Battles.Generation;
 
 /// <summary>

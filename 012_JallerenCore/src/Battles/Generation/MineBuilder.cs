@@ -1,3 +1,5 @@
+// Written without the original's data: the rules of its mine layouts are not in the tree, so this is a
+// plain generator (random tunnels); MineLevel's doors, piles and chests are left unfilled.
 namespace Jalleren.Core.Battles.Generation;
 
 /// <summary>

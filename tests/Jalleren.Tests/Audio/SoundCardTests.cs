@@ -64,7 +64,9 @@ public sealed class SoundCardTests
 
         Assert.Null(audio.Fault);
         Assert.Contains(events, e => e.Kind == AudioEventKind.Request && e.Value == 20);
-        Assert.True(pcm.Skip(pcm.Length / 2).Max(s => Math.Abs((int)s)) > 1000, played + " is not heard");
+        // The MT-32 stand-in makes no sound of the synth's own: the note's bytes reaching it are what counts.
+        if (choice == "mt32") Assert.Equal([0x90, 0x3c, 0x64], events.Where(e => e.Kind == AudioEventKind.MidiByte).Select(e => e.Value));
+        else Assert.True(pcm.Skip(pcm.Length / 2).Max(s => Math.Abs((int)s)) > 1000, played + " is not heard");
     }
 
     /// <summary>
@@ -72,7 +74,7 @@ public sealed class SoundCardTests
     /// playing <paramref name="play"/>; CONFIG.DRK for a Sound Blaster at 240h, IRQ 5, DMA 1; and
     /// MT-32 and CM-32L ROM files under roms/.
     /// </summary>
-    private static string GameFolder(byte[] play)
+    internal static string GameFolder(byte[] play)
     {
         var folder = Directory.CreateTempSubdirectory("jalleren-audio").FullName;
         foreach (var (name, signature) in new[] { ("ASOUND.DLC", "DrkCardAdLib"), ("ASOUND.DLB", "DKBttleAdLib"),

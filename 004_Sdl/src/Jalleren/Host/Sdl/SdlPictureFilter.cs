@@ -5,7 +5,7 @@ namespace Jalleren.Host.Sdl;
 /// <summary>
 /// The picture filters drawn with SDL's renderer alone, for every renderer: the filters that
 /// need a shader are drawn as their neighbour without one (<see cref="PictureFilters.WithoutShader"/>).
-/// Sharp and CRT sample the nearest pixel, Even linearly; CRT lays scanlines over the picture.
+/// Sharp samples the nearest pixel, Even and CRT linearly; CRT lays scanlines over the picture.
 /// Curvature needs a shader and is only kept.
 /// </summary>
 internal sealed class SdlPictureFilter(nint renderer) : IPictureFilterRenderer
@@ -23,7 +23,7 @@ internal sealed class SdlPictureFilter(nint renderer) : IPictureFilterRenderer
     {
         // An HD item's texture keeps the scale mode it was made with.
         if (!usesAccess)
-            SdlNative.SDL_SetTextureScaleMode(texture, Shown is PictureFilter.Sharp or PictureFilter.Crt
+            SdlNative.SDL_SetTextureScaleMode(texture, Shown is PictureFilter.Sharp
                 ? SdlNative.SDL_SCALEMODE_NEAREST : SdlNative.SDL_SCALEMODE_LINEAR);
         SdlNative.RenderCopy(renderer, texture,
             new SdlNative.SdlRect { X = destination.X, Y = destination.Y, Width = destination.Width, Height = destination.Height });

@@ -17,6 +17,12 @@ internal static class SoundCheck
     /// <summary>0 when a tune was played on the device, 1 otherwise.</summary>
     public static int Run(string? gameFolder, ResolvedSettings settings, TextWriter output)
     {
+        // Sound switched off (--no-audio, --sound none): the game opens no device, so neither does the check.
+        if (settings.NoAudio)
+        {
+            output.WriteLine("Sound test: the sound is off (--no-audio or sound card \"none\"), so nothing is played.");
+            return 1;
+        }
         if (!SdlNative.CanLoad()) return MissingSdl.Tell();
         using SdlAudioOutput? device = SdlAudioOutput.TryOpen(out string problem);
         if (device is null)

@@ -455,8 +455,11 @@ static void RememberGameFolder(string gameFolder, string? settingsPath, bool rep
     Console.WriteLine("Settings: " + message);
 }
 
+/// <summary>The program's start; its console is a member, so the tests reach the commands it registers.</summary>
+internal partial class Program
+{
 // The developer console with the game's commands, a report command and the music switch.
-static ConsoleOverlay OpenConsole(JallerenGame game, ResolvedSettings settings, string version, ReportService reports)
+internal static ConsoleOverlay OpenConsole(JallerenGame game, ResolvedSettings settings, string version, ReportService reports)
 {
     var console = new GameConsole { Echo = (line, kind) => reports.Log?.WriteLine("console: " + line, kind == ConsoleLineKind.Error) };
     console.Add(new ConsoleCommand("report", "report [text]  (make a problem report: a zip with the logs, settings, saves and last frame; opens its folder and the issue form; nothing is sent)",
@@ -474,4 +477,5 @@ static ConsoleOverlay OpenConsole(JallerenGame game, ResolvedSettings settings, 
     }));
     console.Write($"Jalleren Restoration Project {version} developer console. Type help for the commands; F11 or Esc closes it.", ConsoleLineKind.Output);
     return new ConsoleOverlay(console, settings.ConsoleFont, settings.ConsoleFontSize, Console.Error.WriteLine);
+}
 }

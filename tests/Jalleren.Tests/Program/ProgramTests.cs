@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.IO.Compression;
+using System.Text.RegularExpressions;
 
 namespace Jalleren.Tests.Program;
 
@@ -6,17 +8,20 @@ namespace Jalleren.Tests.Program;
 public sealed class ProgramTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("jalleren-program-").FullName;
+    private string _program = Path.Combine(AppContext.BaseDirectory, "JallerenRP.dll");
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    /// <summary>Runs JallerenRP with a home and working folder of its own; gives its exit code and output.</summary>
+    /// <summary>Runs JallerenRP with a home and working folder of its own and SDL's offscreen video (no desktop, so no message box waits); gives its exit code and output.</summary>
     private (int Code, string Output, string Errors) Run(params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = _folder, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "JallerenRP.dll"));
+        start.ArgumentList.Add(_program);
         foreach (string arg in args) start.ArgumentList.Add(arg);
         start.Environment["HOME"] = _folder;
         start.Environment.Remove("JALLEREN_DIR");
+        start.Environment["SDL_VIDEO_DRIVER"] = "offscreen";
+        foreach (string desktop in new[] { "DISPLAY", "WAYLAND_DISPLAY", "XDG_CONFIG_HOME" }) start.Environment.Remove(desktop);
         using var process = Process.Start(start)!;
         Task<string> errors = process.StandardError.ReadToEndAsync();
         string output = process.StandardOutput.ReadToEnd();
@@ -46,5 +51,36 @@ public sealed class ProgramTests : IDisposable
         var run = Run("--settings", settings, "--no-launcher");
         Assert.Equal(1, run.Code);
         Assert.Contains("Jalleren needs the original game files", run.Errors);
+    }
+
+    [Fact]
+    public void WithNoSettingsFileTheFirstRunWritesTheTemplateBesideTheProgram()
+    {
+        // A copy of the program, so the file lands in a folder of the test's own.
+        string program = Directory.CreateDirectory(Path.Combine(_folder, "program")).FullName;
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory)) File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
+        _program = Path.Combine(program, "JallerenRP.dll");
+        string written = Path.Combine(program, "jalleren.settings.json");
+
+        var run = Run("--no-launcher");
+
+        Assert.Contains("no jalleren.settings.json found; wrote the settings template " + written, run.Errors);
+        Assert.Empty(Jalleren.Platform.SettingsFile.Load(written).Problems);
+    }
+
+    [Fact]
+    public void AFailureNobodyCatchesWritesACrashReportAndSaysWhereItIs()
+    {
+        // An executable the version check rejects: with --no-launcher the start's exception goes uncaught.
+        string game = Directory.CreateDirectory(Path.Combine(_folder, "game")).FullName, settings = Path.Combine(_folder, "s.json");
+        File.WriteAllBytes(Path.Combine(game, "DARKLAND.EXE"), "MZ"u8.ToArray());
+        File.WriteAllText(settings, "{}");
+
+        var run = Run(game, "--settings", settings, "--no-launcher");
+
+        string zip = Regex.Match(run.Errors, @"The program failed: DARKLAND.EXE is not .*\. The report: (\S+\.zip)").Groups[1].Value;
+        using var report = ZipFile.OpenRead(Path.Combine(_folder, zip));
+        Assert.Contains("settings/s.json", report.Entries.Select(e => e.FullName));
+        Assert.Contains("DARKLAND.EXE is not", new StreamReader(report.GetEntry("report.txt")!.Open()).ReadToEnd());
     }
 }

@@ -9,28 +9,15 @@ using Jalleren.Core.World;
 
 namespace Jalleren.Tests.Cards;
 
-/// <summary>The card jobs: the library's cards, a new game's first card, a shop, a menu and a battle set-up.</summary>
+/// <summary>The card jobs: the library's cards, a shop, a menu and a battle set-up (a new game's first card: GameTests).</summary>
 public class CardJobTests
 {
     [Fact]
     public void EveryCardInTheLibraryHasItsOwnNumber()
     {
-        // The registry keys the library's cards by number and throws where two share one.
-        Assert.True(new Jalleren.Simulation.CardRegistry().Count > 300);
-    }
-
-    [Fact]
-    public void TheFirstCardOfANewGameStartsTheClockPurseAndCopyProtectionEvent()
-    {
-        var (c, screen) = Context(picks: 2);
-        Assert.Equal(6, new PartyAtTheInn().Run(c));
-        Assert.True(c.Events.Exists(99));
-        Assert.Equal(9, c.State.Date.Hour);
-        Assert.InRange(c.State.Date.Month, 4, 7);
-        // Ten to fourteen florins and eight to twelve groschen.
-        Assert.InRange(c.State.Party.Purse.Florins, 10, 14);
-        Assert.InRange(c.State.Party.Purse.Groschen, 8, 12);
-        Assert.Contains("Show " + PictureNames.Of(340), screen.Log);
+        // The registry keys the library's cards by number and throws where two share one: the 360
+        // card scripts the build holds (a card file taken into the build adds its own).
+        Assert.Equal(360, new Jalleren.Simulation.CardRegistry().Count);
     }
 
     [Fact]

@@ -34,10 +34,18 @@ public class ContentTests
     }
 
     [Fact]
-    public void AnExecutableOfAnotherVersionIsRefusedWithItsMessage()
+    public void AnExecutableOfAnotherVersionIsRefusedWithItsMessageAndTheSupportedOneAccepted()
     {
         // The name tables are where 483.07 has them; the character generator's are not.
         Assert.Equal(ExeVersion.NotSupported, ExeVersion.Problem(Exe(NameStrings, NameTables)));
+        // With the generator's texts, occupations (first "Recruit") and backgrounds (first "Nobility")
+        // in their places too, the generator, the name tables and the combat tables all read.
+        var strings = new Dictionary<int, string>(NameStrings) { [0x2970] = "Nobility", [0x2980] = "Recruit" };
+        var tables = new Dictionary<int, (int, int, int)>(NameTables)
+        {
+            [0x1DDF] = (65, 0x2960, 0x2960), [0x1EE7] = (37, 0x2980, 0x2960), [0x20AB] = (6, 0x2970, 0x2960),
+        };
+        Assert.Null(ExeVersion.Problem(Exe(strings, tables)));
     }
 
     [Fact]

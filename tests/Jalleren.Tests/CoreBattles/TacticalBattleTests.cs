@@ -5,6 +5,7 @@ using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
 using Jalleren.Core.Items;
 using Jalleren.Core.Randomness;
+using Jalleren.Tests.Core;
 
 namespace Jalleren.Tests.CoreBattles;
 
@@ -108,20 +109,26 @@ public class TacticalBattleTests
         Assert.Equal(123, battle.ResultCard);
     }
 
-    /// <summary>Each use gives one growth attempt, and the masks clear its bit (a hit also the plain use's).</summary>
+    /// <summary>
+    /// Each use gives one growth attempt, and the masks clear its bit (a hit also the plain use's); with
+    /// every roll at its lowest, each attempt raises the skill.
+    /// </summary>
     [Theory]
     [InlineData(SkillUse.HandWeapon)]
-    [InlineData(SkillUse.HandWeaponHit)]
+    [InlineData(SkillUse.HandWeapon | SkillUse.HandWeaponHit)]
     [InlineData(SkillUse.Missile)]
-    [InlineData(SkillUse.MissileHit)]
+    [InlineData(SkillUse.Missile | SkillUse.MissileHit)]
     [InlineData(SkillUse.Thrown)]
     [InlineData(SkillUse.ArtificeTried)]
-    [InlineData(SkillUse.ArtificeSucceeded)]
+    [InlineData(SkillUse.ArtificeTried | SkillUse.ArtificeSucceeded)]
     public void SkillsUsedInABattleAreAllCountedOnce(SkillUse used)
     {
-        var (_, battle) = Open(0);
+        var battle = new Battle(new CombatTables(new byte[CombatTables.Length], new byte[16]), new FixedRandom(false));
+        battle[0].Status = CharacterStatus.Able;
         battle[0].SkillsUsed = used;
-        BattleEnd.ImproveSkills(battle);
+        var grown = new List<int>();
+        BattleEnd.ImproveSkills(battle, (member, skill, from, to) => grown.Add(member));
+        Assert.Equal([0], grown);
         Assert.Equal((SkillUse)0, battle[0].SkillsUsed);
     }
 }

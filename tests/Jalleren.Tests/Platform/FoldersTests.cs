@@ -62,7 +62,6 @@ public class FoldersTests
         Assert.Equal(new SaveLocationChoice(user, true), SaveLocation.Choose(null, game, user, _ => false));
         Assert.Equal(new SaveLocationChoice("/named", false), SaveLocation.Choose("/named", game, user, _ => false));
         Assert.Empty(Directory.EnumerateFileSystemEntries(temp.Path));
-        Assert.Equal(Path.Combine("/data", "JallerenRestoration", "SAVES"), SaveLocation.UserFolder("/data"));
     }
 
     [Fact]

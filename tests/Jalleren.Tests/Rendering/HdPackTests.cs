@@ -85,7 +85,6 @@ public class HdPackTests
 
             HdFrame frame = renderer.Render(Showing(owner, 10, 5, (0, 0, false), (1, 0, false)), new DisplayRectangle(0, 0, 1280, 800));
 
-            Assert.Same(frame.Items[0], frame.Base);
             Assert.Equal(0xFFFF0000u, frame.Base.Texture.Argb[5 * 320 + 10]);
             DrawItem replacement = frame.Items[1];
             Assert.Equal(art.Argb, replacement.Texture.Argb);

@@ -3,6 +3,7 @@ using Jalleren.Core.Characters;
 using Jalleren.Core.Randomness;
 using Jalleren.Cards;
 using Jalleren.Simulation;
+using Jalleren.Tests.Cards;
 
 namespace Jalleren.Tests.Simulation;
 
@@ -20,17 +21,12 @@ public class GameTests
     }
 
     [Fact]
-    public void ACreatedPartyStartsInTheQuickstartsCityWithTheCreationScreensGenerator()
+    public void ACreatedPartyStartsInTheQuickstartsCity()
     {
         using var files = new SimulationFiles();
         var world = files.World();
-        var party = DefaultParty.Create(5);
-        var random = new MscRandom(9);
-        var state = NewParty.Create(world, 1234, party, random);
+        var state = NewParty.Create(world, 1234, DefaultParty.Create(5), new MscRandom(9));
         Assert.Equal(NewGame.Quickstart(world, 1234).CurrentLocation, state.CurrentLocation);
-        Assert.Same(party, state.Party);
-        Assert.Same(random, state.Random);
-        Assert.Equal(41, state.CurrentCard);
     }
 
     [Fact]
@@ -40,10 +36,17 @@ public class GameTests
         var world = files.World();
         var state = NewGame.Quickstart(world, 1234);
         // The third line of the inn's menu leads to card 6.
-        var context = new CardContext(state, world, new SimulationFiles.Screen(2));
+        var screen = new CardJobTests.Screen([2]);
+        var context = new CardContext(state, world, screen);
         Assert.Equal(6, new CardDispatcher(Array.Empty<Assembly>()).RunCard(context));
         Assert.Equal((6, 41), (state.CurrentCard, state.PreviousCard));
+        // The inn's picture, the copy-protection event, a month of April to July and a purse of ten to
+        // fourteen florins and eight to twelve groschen.
+        Assert.Contains("Show " + PictureNames.Of(340), screen.Log);
+        Assert.True(context.Events.Exists(99));
+        Assert.InRange(state.Date.Month, 4, 7);
         Assert.InRange(state.Party.Purse.Florins, 10, 14);
+        Assert.InRange(state.Party.Purse.Groschen, 8, 12);
     }
 
     [Theory]

@@ -9,18 +9,20 @@ public sealed class ProgramTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("jalleren-program-").FullName;
     private string _program = Path.Combine(AppContext.BaseDirectory, "JallerenRP.dll");
+    private bool _launcherClosed;
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
     /// <summary>Runs JallerenRP with a home and working folder of its own and SDL's offscreen video (no desktop, so no message box waits); gives its exit code and output.</summary>
     private (int Code, string Output, string Errors) Run(params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = _folder, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(_program);
-        foreach (string arg in args) start.ArgumentList.Add(arg);
+        var start = new ProcessStartInfo(_launcherClosed ? "timeout" : "dotnet") { WorkingDirectory = _folder, RedirectStandardOutput = true, RedirectStandardError = true };
+        // On a virtual display (Debian's xvfb and xdotool), where Esc closes the launcher once its window shows.
+        string[] around = _launcherClosed ? ["60", "xvfb-run", "-a", "sh", "-c", "\"$0\" \"$@\" & xdotool search --sync --name Jalleren key --window %1 Escape; wait $!", "dotnet"] : [];
+        foreach (string arg in (string[])[.. around, _program, .. args]) start.ArgumentList.Add(arg);
         start.Environment["HOME"] = _folder;
         start.Environment.Remove("JALLEREN_DIR");
-        start.Environment["SDL_VIDEO_DRIVER"] = "offscreen";
+        if (!_launcherClosed) start.Environment["SDL_VIDEO_DRIVER"] = "offscreen";
         foreach (string desktop in new[] { "DISPLAY", "WAYLAND_DISPLAY", "XDG_CONFIG_HOME" }) start.Environment.Remove(desktop);
         using var process = Process.Start(start)!;
         Task<string> errors = process.StandardError.ReadToEndAsync();
@@ -54,11 +56,12 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void WithNoSettingsFileTheFirstRunWritesTheTemplateBesideTheProgram()
+    public void WithNoSettingsFileTheFirstRunWritesTheTemplateBesideTheProgramAndTheLauncherClosedWithoutPlayRemovesIt()
     {
         // A copy of the program, so the file lands in a folder of the test's own.
         string program = Directory.CreateDirectory(Path.Combine(_folder, "program")).FullName;
         foreach (string file in Directory.GetFiles(AppContext.BaseDirectory)) File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
+        Directory.CreateSymbolicLink(Path.Combine(program, "runtimes"), Path.Combine(AppContext.BaseDirectory, "runtimes"));
         _program = Path.Combine(program, "JallerenRP.dll");
         string written = Path.Combine(program, "jalleren.settings.json");
 
@@ -66,6 +69,15 @@ public sealed class ProgramTests : IDisposable
 
         Assert.Contains("no jalleren.settings.json found; wrote the settings template " + written, run.Errors);
         Assert.Empty(Jalleren.Platform.SettingsFile.Load(written).Problems);
+
+        // Made anew at this start, and the launcher left with Esc: the file the game never used goes again.
+        File.Delete(written);
+        _launcherClosed = true;
+        run = Run();
+        Assert.Equal(0, run.Code);
+        Assert.Contains("wrote the settings template " + written, run.Errors);
+        Assert.Contains("the launcher was closed without Play", run.Output);
+        Assert.False(File.Exists(written));
     }
 
     [Fact]

@@ -33,11 +33,10 @@ public sealed class AmbushOnThePilgrimPath : Card
     private static OptionHint ConcealmentChance(CardContext c)
     {
         int maxConcealment = c.PartyMaxSkill((int)Core.Characters.Skill.Woodwise);
-        // The concealment member is kept before PartyMinSkill runs, so it is used when concealment
-        // wins.
+        // The Woodwise member is kept before PartyMinSkill runs, so it is used when Woodwise wins.
         int maxConcealmentMember = c.BestMember;
         int minStealth = c.PartyMinSkill((int)Core.Characters.Skill.Stealth);
-        // The hint uses the higher value: concealment 30 and stealth 35 gives 35.
+        // The hint uses the higher value: Woodwise 30 and stealth 35 gives 35.
         if (minStealth >= maxConcealment)
             return OptionHint.ChanceOf(minStealth, c.BestMember);
 

@@ -267,7 +267,7 @@ public sealed class BishopsRoadTithe : Card
                 c.LeaveForTheMap();
                 break;
             case 1 or 2:
-                // Only mounted members are dismounted and lose their items. Everyone else keeps
+                // Only unconscious members are set able and lose their items. Everyone else keeps
                 // theirs.
                 for (int i = 0; i < c.PartySize; i++)
                     if (c.Status(i) == CharacterStatus.Unconscious)

@@ -66,7 +66,7 @@ namespace Jalleren.Cards.Scripts
                 c.Screen.Text(2);
             // Once this fact exists, Drink shows only text 5 and changes nobody.
             c.Events.Create(-2, c.Here, 0, 28, DrainedFact, 0, 0, 9999, 0, 1);
-            c.PracticeSkill(-2, (int)Core.Characters.Skill.Religion, 1, 10);
+            c.PracticeSkill(-2, (int)Core.Characters.Skill.Virtue, 1, 10);
         }
 
         private static void Drink(CardContext c, int who)
@@ -77,7 +77,7 @@ namespace Jalleren.Cards.Scripts
                 c.AddAttribute(who, (int)Core.Characters.Attribute.Strength, 50);
                 c.AddAttribute(who, (int)Core.Characters.Attribute.Endurance, 50);
                 // The loss is one more than the roll, so a roll of 0 still costs one point.
-                c.AddSkill(who, (int)Core.Characters.Skill.Religion, -(c.Random(4) + 1));
+                c.AddSkill(who, (int)Core.Characters.Skill.Virtue, -(c.Random(4) + 1));
                 c.Screen.Text(4);
             }
             else

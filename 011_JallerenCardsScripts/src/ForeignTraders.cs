@@ -74,7 +74,7 @@ public sealed class ForeignTraders : Card
     }
 
     /// <summary>
-    /// Reputation, plus a twenty-fifth of party intelligence, plus half the average charisma,
+    /// Reputation, plus a twenty-fifth of the party's fame, plus half the average charisma,
     /// clamped to 0–99. Example: 10, 100 and 40 give 10 + 4 + 20 = 34.
     /// </summary>
     private static int MeetingChance(CardContext c) =>

@@ -95,9 +95,9 @@ namespace Jalleren.Cards.Scripts
         private static int LeaderAttribute(CardContext c, Attribute attribute) => c.Attribute(-1, (int)attribute);
 
         /// <summary>
-        /// Integer division applies. For example, with Stealth 30, Anatomy 30, Looks 30, Empathy 20
-        /// and Rhetoric 25, the known chance is 30 + 20 + 25 = 75 and the unknown chance is 12 + 30
-        /// + 20 = 62.
+        /// Integer division applies. For example, with Stealth 30, Strength 30, Charisma 30,
+        /// Perception 20 and Speak Common 25, the known chance is 30 + 20 + 25 = 75 and the unknown
+        /// chance is 12 + 30 + 20 = 62.
         /// </summary>
         private static OptionHint EfficiencyChance(CardContext c) => OptionHint.ChanceOf(GuardsKnowUs(c)
             ? (LeaderSkill(c, Skill.Stealth) + LeaderAttribute(c, Attribute.Strength) + LeaderAttribute(c, Attribute.Charisma)) / 3 + LeaderAttribute(c, Attribute.Perception) + LeaderSkill(c, Skill.SpeakCommon)
@@ -122,8 +122,8 @@ namespace Jalleren.Cards.Scripts
         }
 
         /// <summary>
-        /// Rhetoric is multiplied before it is divided: 42 * 3 / 4 gives 31, where 42 / 4 * 3 would
-        /// give 30.
+        /// Speak Common is multiplied before it is divided: 42 * 3 / 4 gives 31, where 42 / 4 * 3
+        /// would give 30.
         /// </summary>
         private static OptionHint TrickChance(CardContext c) => OptionHint.ChanceOf(GuardsKnowUs(c)
             ? (LeaderSkill(c, Skill.Stealth) + LeaderAttribute(c, Attribute.Charisma)) / 3 + LeaderSkill(c, Skill.SpeakCommon) * 3 / 4 + LeaderAttribute(c, Attribute.Perception)
@@ -151,8 +151,8 @@ namespace Jalleren.Cards.Scripts
         }
 
         /// <summary>
-        /// With Stealth 30, Empathy 40 and Rhetoric 20, the known chance is 10 + 30 + 10 = 50 and
-        /// the unknown chance is 7 + 10 + 5 = 22.
+        /// With Stealth 30, Perception 40 and Speak Common 20, the known chance is 10 + 30 + 10 =
+        /// 50 and the unknown chance is 7 + 10 + 5 = 22.
         /// </summary>
         private static OptionHint RelieveChance(CardContext c) => OptionHint.ChanceOf(GuardsKnowUs(c)
             ? LeaderSkill(c, Skill.Stealth) / 3 + LeaderAttribute(c, Attribute.Perception) * 3 / 4 + LeaderSkill(c, Skill.SpeakCommon) / 2

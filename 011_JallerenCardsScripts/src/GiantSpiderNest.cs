@@ -267,10 +267,10 @@ public sealed class GiantSpiderNest : Card
             case 3: case 4:
                 c.LoseItems(-2);
                 // Chosen[0] is set before DeleteMember so the text can still name the lost member,
-                // who is first marked Missing.
+                // who is first marked Unconscious.
                 c.PartyMinAttribute(1);
                 int chosen = c.BestMember;
-                c.SetStatus(chosen, Jalleren.Core.Characters.CharacterStatus.Empty);
+                c.SetStatus(chosen, Jalleren.Core.Characters.CharacterStatus.Unconscious);
                 c.Variables.Chosen[0] = chosen;
                 c.DeleteMember(chosen);
                 ShowPicture(c, SpidersPicture);

@@ -52,7 +52,7 @@ public sealed class KnightOnTheRoad : Card
     }
 
     /// <summary>
-    /// Three times party intelligence, clamped to 1–99. Example: 20 gives 60 and 40 gives 99. The
+    /// Three times the party's fame, clamped to 1–99. Example: 20 gives 60 and 40 gives 99. The
     /// short cast wraps products past 32767 before the clamp.
     /// </summary>
     internal static int Renown(CardContext c) => Math.Clamp((int)(short)(c.PartyGet(QueryStat.HostileCount) * 3), 1, 99);

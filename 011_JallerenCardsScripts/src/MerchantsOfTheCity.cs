@@ -149,8 +149,9 @@ public sealed class MerchantsOfTheCity : Card
     }
 
     /// <summary>
-    /// Half reputation, plus a twenty-fifth of intelligence, plus half the average charisma, plus
-    /// the purse's florins, clamped to 1–100. Example: 20, 100, 40 and 5 give 10 + 4 + 20 + 5 = 39.
+    /// Half reputation, plus a twenty-fifth of the party's fame, plus half the average charisma,
+    /// plus the purse's florins, clamped to 1–100. Example: 20, 100, 40 and 5 give 10 + 4 + 20 + 5
+    /// = 39.
     /// </summary>
     private static int MeetingChance(CardContext c) =>
         Math.Clamp(c.ReputationHere / 2 + c.PartyGet(QueryStat.HostileCount) / 25 +

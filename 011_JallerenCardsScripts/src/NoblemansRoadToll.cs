@@ -241,7 +241,7 @@ public sealed class NoblemansRoadToll : Card
                 OnToTheRoad(c);
                 break;
             case 1 or 2:
-                // Members marked Rescued become Found and lose their items; others keep theirs.
+                // Unconscious members are set able and lose their items; others keep theirs.
                 for (int member = 0; member < c.PartySize; member++)
                     if (c.Status(member) == CharacterStatus.Unconscious)
                     {

@@ -62,8 +62,8 @@ public sealed class PileOfBurnedBooks : Card
     private static void KeepSearching(CardContext c)
     {
         c.Screen.Text(2, TextFrame.OnPicture);
-        // Searching on costs the current character 2 MaxAlert and 1 Conscience, then gives the
-        // same study reward as the prayer.
+        // Searching on costs the leader 2 Perception and 1 Divine Favor, then gives the same study
+        // reward as the prayer.
         c.AddAttribute(c.Leader, (int)Core.Characters.Attribute.Perception, -2);
         c.AddAttribute(c.Leader, (int)Core.Characters.Attribute.DivineFavor, -1);
         StudyTheBook(c);

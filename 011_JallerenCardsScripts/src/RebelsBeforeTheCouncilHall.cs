@@ -148,7 +148,7 @@ public sealed class RebelsBeforeTheCouncilHall : Card
     private static int BreakInChance(CardContext c)
     {
         var attack = c.PartyMaxSkill(Skill.EdgedWeapons);
-        // The weaker of average stealth and best attack limits the chance.
+        // The weaker of average stealth and best edged weapons skill limits the chance.
         return Math.Min(c.PartyAverageSkill(Skill.Stealth), attack);
     }
 
@@ -201,7 +201,7 @@ public sealed class RebelsBeforeTheCouncilHall : Card
     private static void BreakInAtNight(CardContext c, int chance, CardMenu menu)
     {
         var attack = c.PartyMaxSkill(Skill.EdgedWeapons);
-        // Chosen[0] becomes the best attacker, whose Attack is practised below.
+        // Chosen[0] becomes the best at edged weapons, whose skill is practised below.
         c.Variables.Chosen[0] = (byte) c.BestMember;
         var stealth = c.PartyAverageSkill(Skill.Stealth);
         // By day the party waits 22 hours for dark. By night it waits one hour.

@@ -322,8 +322,8 @@ public sealed class SchratsInTheForest : Card
             }
             case 3: case 4:
             {
-                // Freed first, so the loop below, which skips only Missing members, treats them
-                // like the rest of the party.
+                // Freed first, so the loop below, which skips only Unconscious members, treats
+                // them like the rest of the party.
                 for (int i = 0; i < 5; i++)
                     if (c.Status(i) == CharacterStatus.Unconscious) c.SetStatus(i, CharacterStatus.Able);
                 if (c.AbleWomen() != 0)
@@ -339,9 +339,9 @@ public sealed class SchratsInTheForest : Card
                 int kept = c.Variables.Chosen[0];
                 for (int i = 0; i < 5; i++)
                 {
-                    // Everyone except the chosen woman and missing members keeps items through
-                    // KeepItems(i, 20), and attributes 0 and 1 drop to 1.
-                    if (c.Status(i) != CharacterStatus.Empty && kept != i)
+                    // Everyone except the chosen woman and unconscious members keeps items
+                    // through KeepItems(i, 20), and attributes 0 and 1 drop to 1.
+                    if (c.Status(i) != CharacterStatus.Unconscious && kept != i)
                     {
                         c.KeepItems(i, 20);
                         c.SetAttribute(i, 0, 1);

@@ -96,8 +96,7 @@ public sealed class WitchPriestOrdination : Card
             return;
 
         Show(c, PurifiedAltarPicture);
-        // Both outcomes show the purified altar. Only success gives the current character 2
-        // Philosophy.
+        // Both outcomes show the purified altar. Only success gives the leader 2 Religion.
         if (saintEffect != 0)
         {
             c.Screen.Text(4, TextFrame.OnPicture);

@@ -34,6 +34,9 @@ public static class EventExpiry
                 case ExpiryHandler.DailyPolitics:
                     CityPolitics.DailyPolitics(state, e);
                     break;
+                case ExpiryHandler.QuestsRunOut:
+                    Quests.ResolveAt(state, e);
+                    break;
                 case ExpiryHandler.SabbatBegins:
                     Quests.SabbatBegins(state, e);
                     break;

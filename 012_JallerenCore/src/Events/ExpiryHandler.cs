@@ -1,8 +1,8 @@
 namespace Jalleren.Core.Events;
 
 /// <summary>
-/// What runs when a timed event expires (<c>DEhnd</c>), numbered as the rules create them.
-/// Numbers not named here (the cards' 4) only free the event.
+/// What runs when a timed event expires (<c>DEhnd</c>), numbered as the rules and cards create
+/// them. Numbers not named here only free the event.
 /// </summary>
 public enum ExpiryHandler
 {
@@ -10,6 +10,9 @@ public enum ExpiryHandler
     None = 0,
     /// <summary>A city's daily politics round (<see cref="Rules.CityPolitics.DailyPolitics"/>).</summary>
     DailyPolitics = 2,
+    /// <summary>The quests at the event's place run out (<see cref="Rules.Quests.ResolveAt"/>); the
+    /// cards give it to the Shut events (kind 58) of the council hall and the fortress.</summary>
+    QuestsRunOut = 4,
     /// <summary>A hireling's term (event 67) is over: an event 71 tells that the member left.</summary>
     HirelingTerm = 5,
     /// <summary>A temporary boost (events 72, 73, 74) is taken back.</summary>

@@ -42,7 +42,7 @@ public static class MemberRules
         }
         if (s.Party.PresentMember(who) is not null) { ChangeSkill(s, who, skill, change); return; }
         // Indices outside the party are adjusted through the overrun records unless that man is
-        // missing.
+        // unconscious.
         if (RecordOverrun.Outside(who) && (CharacterStatus)RecordOverrun.Status(s, who) != CharacterStatus.Unconscious)
         {
             int value = RecordOverrun.Skill(s, who, skill), raised = Math.Clamp(value + change, 0, 99);

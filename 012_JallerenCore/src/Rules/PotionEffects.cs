@@ -125,7 +125,7 @@ public static class PotionEffects
                 quality2 = Band(14, 22, 30, 5);
                 // The same amount goes to all three skills, and all three expire together after 24
                 // hours.
-                MemberRules.RaiseSkillTemporarily(state, member, (int)Skill.ThrownWeapons, quality2, 24);
+                MemberRules.RaiseSkillTemporarily(state, member, (int)Skill.Virtue, quality2, 24);
                 MemberRules.RaiseSkillTemporarily(state, member, (int)Skill.Bows, quality2, 24);
                 MemberRules.RaiseSkillTemporarily(state, member, (int)Skill.MissileDevices, quality2, 24);
                 return;

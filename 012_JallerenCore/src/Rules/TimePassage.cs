@@ -188,9 +188,13 @@ public static class TimePassage
         member[Attribute.DivineFavor] +=
             int.Clamp(member[Skill.Religion] / (20 + random.Below(5)), 1, 5);
 
-        // The gate is the party's best battle prowess, not this member's. The draws run in fixed
-        // order so a seed gives the same results.
-        if (random.Scaled(150) <= PartyQueries.MaxSkill(state, (int)Skill.Healing))
+        // The gate is the party's best battle prowess, not this member's: the best weapon skill of
+        // any able member. The draws run in fixed order so a seed gives the same results.
+        int prowess = 0;
+        for (int i = 0; i < state.Party.Members.Count; i++)
+            if (state.Party.Members[i].IsAble)
+                prowess = Math.Max(prowess, MemberRules.BestWeaponSkill(state, i));
+        if (random.Scaled(150) <= prowess)
         {
             member[Attribute.Strength]++;
         }

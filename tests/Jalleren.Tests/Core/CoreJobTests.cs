@@ -138,6 +138,22 @@ public sealed class CoreJobTests
     }
 
     [Fact]
+    public void WhenTheShutAtAQuestsTargetRunsOutTheQuestIsOverAtTheGiversPlace()
+    {
+        var s = CoreWorld.State(new FixedRandom(false));
+        s.Locations.AddRange([new Location { Index = 0 }, new Location { Index = 1 }]);
+        s.CurrentLocation = 0;
+        Quests.StartQuest3(s, 10, 1, 0, 5, 2, 0, 1);
+        // The council hall's Shut (kind 58) at the target, with the cards' expiry handler 4.
+        s.Events.Create(-2, 1, 90, 58, 0, 99, 4, 2);
+
+        TimePassage.Advance(s, 3);
+
+        Assert.True(s.Events.ResolvedQuestAt(3, 10, 0));
+        Assert.Equal(5, s.Locations[0].Reputation);
+    }
+
+    [Fact]
     public void AnExpiredBoostIsTakenBack()
     {
         var s = CoreWorld.State(new FixedRandom(false));

@@ -1,9 +1,12 @@
 using Jalleren.Core;
+using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
 using Jalleren.Core.Events;
 using Jalleren.Core.Items;
+using Jalleren.Core.Randomness;
 using Jalleren.Core.Rules;
 using Jalleren.Core.World;
+using Attribute = Jalleren.Core.Characters.Attribute;
 
 namespace Jalleren.Tests.Core;
 
@@ -120,6 +123,23 @@ public sealed class CoreRuleTests
         Assert.False(Storing.CanPut(s, new Location(), table, 0, 0));
         Storing.AddOne(table, 1, 25);
         Assert.True(Storing.CanPut(s, new Location(), table, 0, 0));
+    }
+
+    [Theory]
+    [InlineData(90, 11)]
+    [InlineData(0, 10)]
+    public void OvernightStrengthIsGatedByThePartysBestWeaponSkill(int weaponSkill, int strength)
+    {
+        // Seed 1 draws 84 out of 150 for the gate.
+        var s = CoreWorld.State(new MscRandom());
+        var member = s.Party.Members[0];
+        member.Skills[(int)Skill.Bows] = weaponSkill;
+        member.Skills[(int)Skill.Healing] = 99;
+        member[Attribute.Strength] = 10;
+
+        TimePassage.Advance(s, 12);
+
+        Assert.Equal(strength, member[Attribute.Strength]);
     }
 
     [Theory]

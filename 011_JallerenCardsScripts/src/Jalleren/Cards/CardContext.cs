@@ -661,9 +661,9 @@ public sealed class CardContext
     public void Injure(int who, int minStrength, int minEndurance, int multiplier)
         => MemberRules.Injure(State, who, minStrength, minEndurance, multiplier);
 
-    public void PracticeSkill(int who, int skill, int mode, int percent = 10, int level = 0)
+    public void PracticeSkill(int who, int skill, int mode, int percent = 10, int level = -1)
         => Practice.PracticeSkill(State, who, skill, mode, percent, level);
-    public void PracticeSkill(int who, Skill skill, int mode, int percent = 10, int level = 0)
+    public void PracticeSkill(int who, Skill skill, int mode, int percent = 10, int level = -1)
         => PracticeSkill(who, (int)skill, mode, percent, level);
     public int ImproveRoll(int value, int low, int high) => Practice.ImproveRoll(State, value, low, high);
 

@@ -151,7 +151,7 @@ public sealed class InnAtNight : Card
 
     private static void SitInTheCommonRoom(CardContext c, int chance)
     {
-        // Each present member in the five slots gains a twelfth of their Front maximum, e.g. 36
+        // Each present member in the five slots gains a twelfth of their Endurance maximum, e.g. 36
         // gives 3.
         for (int i = 0; i < 5; i++)
         {
@@ -161,7 +161,7 @@ public sealed class InnAtNight : Card
             }
         }
 
-        // Only a despised party rolls. The Front gain above applies even when it ends in a
+        // Only a despised party rolls. The Endurance gain above applies even when it ends in a
         // challenge, and no hours pass then.
         if (c.StandingSeen <= -40 && c.Random(100) > chance)
         {
@@ -178,7 +178,7 @@ public sealed class InnAtNight : Card
     }
 
     /// <summary>
-    /// Front goes to full and Back rises by at most 1 for each of the first PartySize members. The
+    /// Endurance goes to full and Strength rises by at most 1 for each of the first PartySize members. The
     /// price set in Run is then debited.
     /// </summary>
     private void TakeRooms(CardContext c, int picture)

@@ -125,7 +125,7 @@ public sealed class InnByDay : Card
             }
         }
 
-        // Only a party at -40 or below rolls. Front has already been raised by then.
+        // Only a party at -40 or below rolls. Endurance has already been raised by then.
         if (c.StandingSeen <= -40 && c.Random(100) > chance)
         {
             ShowPicture(c, Picture);
@@ -145,7 +145,7 @@ public sealed class InnByDay : Card
         c.Screen.Text(2, TextFrame.OnPicture);
         Show(c, picture);
 
-        // Absent slots are skipped. Each member present gets Front to full and Back up by 1 if
+        // Absent slots are skipped. Each member present gets Endurance to full and Strength up by 1 if
         // below its maximum.
         for (int i = 0; i < 5; i++)
         {

@@ -53,7 +53,7 @@ internal static class SabbatAftermath
         // Sets Next to the world map, so Over becomes true and the caller's remaining waves are
         // skipped.
         LeaveTheSite(c);
-        // Fact 9, looked up anywhere, lightens the penalty to -1 Casting and -10 Endurance.
+        // Fact 9, looked up anywhere, lightens the penalty to -1 Virtue and -10 Endurance.
         if (c.Events.FactAnywhere(1, 9))
         {
             c.AddSkill(-2, Skill.Virtue, -1);

@@ -77,19 +77,29 @@ internal static class GameFolder
 
     /// <summary>
     /// DARKLAND.LST of 200 items (a stock scan walks codes 0-199, and the quickstart packs hold codes
-    /// up to 115), none in any shop's category but item 1, a rope of type 64 in category 1
-    /// worth 40, which every shop of that category stocks; and one saint.
+    /// up to 115), none in any shop's category but item 1, a rope of type 64 in category 1 and the
+    /// stables' 8192, worth 40, which every shop of those categories stocks; and one saint.
     /// </summary>
     public static ContentFiles Goods(this ContentFiles game)
     {
         byte[] Item(int code)
         {
             var item = Text(code == 1 ? "Rope" : $"Thing {code}", 46);
-            if (code == 1) { item[30] = 64; item[32] = 1; item[37] = 2; item[38] = 20; Word(40).CopyTo(item, 44); }
+            if (code == 1) { item[30] = 64; item[32] = 1; item[33] = 0x20; item[37] = 2; item[38] = 20; Word(40).CopyTo(item, 44); }
             return item;
         }
         return game.With("DARKLAND.LST", Join([[200, 1, 0], .. Enumerable.Range(0, 200).Select(Item), "St. Anne\0Anne\0"u8.ToArray()]));
     }
+
+    /// <summary>Ten option lines, as a card's menu block holds them.</summary>
+    public static readonly string Menu = string.Concat(Enumerable.Range(0, 10).Select(i => $"\x15Line {i}\n"));
+
+    /// <summary>
+    /// A card's message file (MSGFILES/name.MSG): each block's text in the card window from (20, 10)
+    /// to x 200.
+    /// </summary>
+    public static ContentFiles Card(this ContentFiles game, string name, params string[] blocks)
+        => game.With($"MSGFILES/{name}.MSG", Join([[(byte)blocks.Length], .. blocks.Select(b => Join([10], Word(20), Word(200), Encoding.Latin1.GetBytes(b + "\0")))]));
 
     /// <summary>BANNER.DAT: twenty zero-ended entries after the offset table.</summary>
     public static byte[] Banner(Func<int, string> entry)

@@ -1,58 +1,30 @@
-using Jalleren.Cards;
-using Jalleren.Core.Rules;
+using Jalleren.Core.Battles;
 using Jalleren.Platform;
-using Jalleren.Presentation;
-using Jalleren.Tests.Content;
-using static Jalleren.Tests.Content.ContentFiles;
 
 namespace Jalleren.Tests.Presentation;
 
 public class MarchingOrderTests
 {
-    /// <summary>A card number the card table does not know: the game tells so and waits for a key.</summary>
-    private const int NoSuchCard = 999;
-
-    /// <summary>
-    /// What the battle screens read at once (the prompts' ordinals come from their executable): no
-    /// enemies, prepared maps, castle rooms or battle images, empty tables, and the open field's one
-    /// floor tile.
-    /// </summary>
-    private static ContentFiles BattleAssets(ContentFiles game) => game
-        .With("DARKLAND.ENM", new byte[71 * 204 + 82 * 24]).With("IMAPS.CAT", Cat()).With("LCASTLE", Cat())
-        .With("BC", Cat(("out.flc", Member([0, 0, 4, 0, 0, 1, 1, 0, 5])))).With("TACANIM.DB", [])
-        .With("BATTLEGR.IMG", new byte[2 + 2 * 201]).With("HITSEQ.DTA", []).With("ENEMYPAL.DAT", [])
-        .With("COMNCLRS.DAT", new byte[216]).With("BKGNDPAL.DAT", new byte[213]);
-
     [Fact]
-    public void AltOLetsThePlayerClickTheMenIntoLineOnThePanelAndTheRestFollow()
+    public void TheOrderClickedOnThePanelWithAltOLinesThePartyUpInTheNextBattle()
     {
-        // The quickstart's four men: the fourth is clicked first, then the second; a click past
-        // the panel, and one on the man already taken, choose nothing; the third prompt takes the
-        // first, and the third man follows.
-        using var files = BattleAssets(TitleMenuTests.Title(new ContentFiles()).World());
+        // At the ambush's first menu, Alt-O: the fourth man is clicked first, then the second; a
+        // click past the panel, and one on the man already taken, choose nothing; the third
+        // prompt takes the first, and the third man follows. Then into the card's fight.
+        using var files = BattleScreenTests.Ambush();
         var host = new TestHost().Press(Keys.ForCharacter('q'), Keys.AltO).Click(10, 125).Click(100, 45).Click(10, 130).Click(10, 45)
-            .Click(10, 5).Press(Keys.AltQ, Keys.ForCharacter('y'));
-        var game = new JallerenGame(host, files.Files()) { ShowStartUp = false, PlayOpening = false, QuickstartCard = NoSuchCard, Seed = () => 7 };
-        IReadOnlyList<int>? order = null;
-        host.Taking = key => { if (key == Keys.AltQ) order = MarchingOrderChoice.Entries(game.Playing.MarchingOrder); };
+            .Click(10, 5).Press([.. BattleScreenTests.IntoTheFight, Keys.AltQ, Keys.ForCharacter('y')]);
+        var game = BattleScreenTests.AtTheAmbush(files, host);
+        MapPoint[] placed = [];
+        host.Taking = key =>
+        {
+            if (key == Keys.AltQ) placed = [.. game.Battles.Current.Tactics.Battle.Combatants.Take(4).Select(m => m.Position)];
+        };
         game.Run();
 
         Assert.Equal((0, false), (host.StepsLeft, host.Closed));
-        Assert.Equal([3, 1, 0, 2], order);
-    }
-
-    [Fact]
-    public void TheNextBattleLinesThePartyUpInTheChosenMarchingOrder()
-    {
-        using var files = BattleAssets(new ContentFiles().Screens().World().Goods());
-        var host = new TestHost();
-        var (_, state, _, ui, _) = ShopTests.Town(files, host);
-        MarchingOrderChoice.Store([3, 1, 0, 2], state.MarchingOrder);
-        var battles = new BattleScreens(ui, () => state);
-
-        // On the open field, with no enemies, until the window is closed.
-        Assert.Throws<QuitGameException>(() => battles.Battle(new BattleRequest(9, 3, [(-1, 0, 0), (-1, 0, 0), (-1, 0, 0)])));
-
-        Assert.Equal([3, 1, 0, 2], battles.Current.Tactics.MarchingOrder);
+        // The party starts at (224, 160) facing east: the first two in the order abreast, 5 pixels
+        // below and above it, the next two 16 pixels behind them.
+        Assert.Equal([new(208, 170), new(224, 155), new(208, 150), new(224, 165)], placed);
     }
 }

@@ -26,39 +26,54 @@ public class ShopTests
         return (screens, state, new CardContext(state, world, null!) { Screens = screens }, ui, panel);
     }
 
-    [Fact]
-    public void AtTheBarterTheLeaderBuysTheShopsFirstItemForItsPrice()
+    /// <summary>
+    /// A quickstart through its first card (41, the party at the inn: four texts of the pact, then
+    /// the menu in block 6, whose first line goes in) to the inn by day (29, its menu in block 0),
+    /// where the line given is taken and the keys given pressed; then Alt-Q and yes. A line is
+    /// taken by its number, as the program's card menu keys let the player. Returns the leader's
+    /// pack, the purse and the game as they were at Alt-Q.
+    /// </summary>
+    private static (List<int> Pack, Money Purse, GameState State) AtTheInn(char line, params int[] keys)
     {
-        using var files = new ContentFiles().Screens().World().Goods().Picture("buysell", 4, 4, 6);
-        var host = new TestHost().Press(Keys.ForCharacter('p'), Keys.Escape);
-        var (screens, state, _, _, _) = Town(files, host);
-        state.Party.Purse = Money.From(1);
-        var pack = state.Party.Slot(0).Pack;
-        int before = pack.Count;
+        using var files = TitleMenuTests.Title(new ContentFiles()).World().Goods().Picture("buysell", 4, 4, 6)
+            .Card("$Party02", [.. Enumerable.Repeat("Text", 6), GameFolder.Menu]).Card("$Urban00", [GameFolder.Menu, .. Enumerable.Repeat("Text", 7)]);
+        int enter = Keys.Enter;
+        var host = new TestHost().Press([Keys.ForCharacter('q'), enter, enter, enter, enter, enter, Keys.ForCharacter('1'),
+            enter, Keys.ForCharacter(line), enter, .. keys, enter, Keys.AltQ, Keys.ForCharacter('y')]);
+        var game = new JallerenGame(host, files.Files()) { ShowStartUp = false, PlayOpening = false, Seed = () => 7, PartyTicks = () => 7 };
+        game.Ui.KeyboardCardMenus = true;
+        (List<int>, Money, GameState) seen = default;
+        host.Taking = key =>
+        {
+            if (key == Keys.AltQ) seen = ([.. game.Playing.Party.Leader.Pack.Select(s => s.Code & 0xFFF)], game.Playing.Party.Purse, game.Playing);
+        };
+        game.Run();
 
-        screens.Barter(0, null!, 1);
-
-        Assert.Equal(0, host.StepsLeft);
-        // The rope (code 1) went into the leader's pack, and the purse paid its price.
-        Assert.Equal(before + 1, pack.Count);
-        Assert.Contains(pack, stack => (stack.Code & 0xFFF) == 1);
-        Assert.True(state.Party.Purse < Money.From(1));
+        Assert.Equal((0, false), (host.StepsLeft, host.Closed));
+        return seen;
     }
 
     [Fact]
-    public void AtTheInnsCacheAnItemPutFromThePackIsKeptForThePlace()
+    public void AtTheInnsStablesTheLeaderBuysTheFirstItemForItsPrice()
     {
-        using var files = new ContentFiles().Screens().World().Goods().Picture("buysell", 4, 4, 6);
-        var host = new TestHost().Press(Keys.ForCharacter('p'), Keys.Escape);
-        var (screens, state, _, _, _) = Town(files, host);
-        var pack = state.Party.Slot(0).Pack;
-        var (count, first) = (pack.Count, pack[0].Code & 0xFFF);
+        // Line 3, the stables: their text, then the barter, where P buys the rope (code 1, of the
+        // stables' category) into the leader's pack, and Escape leaves.
+        var (pack, purse, _) = AtTheInn('4', Keys.Enter, Keys.ForCharacter('p'), Keys.Escape);
 
-        screens.ItemStore();
+        // The quickstart's leader carries three stacks; of the 12 florins and 8 groschen the inn's
+        // first card gave, the rope took 6 groschen and 3 pfennigs.
+        Assert.Equal([5, 43, 51, 1], pack);
+        Assert.Equal(Money.From(12, 1, 9), purse);
+    }
 
-        Assert.Equal(0, host.StepsLeft);
-        Assert.Equal(count - 1, pack.Count);
-        var cache = state.ItemStores.Open(state.Here.CacheHandle, new StoreTable());
-        Assert.Equal([first], cache.Select(line => line.Code));
+    [Fact]
+    public void AtTheInnsBackRoomAnItemPutFromThePackIsKeptForThePlace()
+    {
+        // Line 4, the back room's store: its text, then the store, where P puts the pack's first
+        // item into the place's cache, and L leaves.
+        var (pack, _, state) = AtTheInn('5', Keys.Enter, Keys.ForCharacter('p'), Keys.ForCharacter('l'));
+
+        Assert.Equal([43, 51], pack);
+        Assert.Equal([5], state.ItemStores.Open(state.Here.CacheHandle, new StoreTable()).Select(line => line.Code));
     }
 }

@@ -44,16 +44,26 @@ public class CharacterCreationTests
     [Fact]
     public void AtTheInnsRosterACharacterMadeThereIsListedAndTakenIntoTheParty()
     {
-        using var files = Creation(new ContentFiles().Screens().World());
-        // The quickstart's four are rows 0 to 3; the new record, staying in this town, is row 4.
-        var host = new TestHost().Press([Keys.ForCharacter('c'), .. MakeARecruit]).Click(250, 20 + 4 * 8 + 4)
-            .Press(Keys.ForCharacter('a'), Keys.Escape);
-        var (screens, state, _, _, _) = ShopTests.Town(files, host);
-
-        screens.PartyRoster(2);
+        // Card 170, the inn's companions: its block 0 lists finding somebody (shown but not open
+        // while four are in the party), retiring each of the four, and leaving.
+        using var files = CardScriptTests.Texts(Creation(TitleMenuTests.Title(new ContentFiles()).World()), "$Party00",
+            "\u0015Find\n\u0015Retire\n\u0015Retire\n\u0015Retire\n\u0015Retire\n\u0015\n\u0015\n\u0015\n\u0015\n\u0015Leave",
+            "", "", "", "", "", "Found", "Retired");
+        var (retire, find) = (CardScriptTests.Line(1), CardScriptTests.Line(0));
+        // Gretchen retires, then somebody is looked for: the roster, where the new record is row 4.
+        var host = new TestHost().Press(Keys.ForCharacter('q'), Keys.Enter).Click(retire.X, retire.Y).Press(Keys.Enter, Keys.Enter)
+            .Click(find.X, find.Y).Press([Keys.Enter, Keys.ForCharacter('c'), .. MakeARecruit]).Click(250, 20 + 4 * 8 + 4)
+            .Press(Keys.ForCharacter('a'), Keys.Escape, Keys.AltQ, Keys.ForCharacter('y'));
+        var game = new JallerenGame(host, files.Files()) { ShowStartUp = false, PlayOpening = false, QuickstartCard = 170, Seed = () => 7 };
+        (int Listed, string Ages) joined = default;
+        host.Taking = key =>
+        {
+            if (key == Keys.AltQ) joined = (game.Playing.Roster.Characters.Count, string.Join(",", game.Playing.Party.Members.Select(m => m.Age)));
+        };
+        game.Run();
 
         Assert.Equal((0, false), (host.StepsLeft, host.Closed));
-        Assert.Equal(5, state.Roster.Characters.Count);
-        Assert.Equal((5, 20), (state.Party.Members.Count, state.Party.Members[4].Age));
+        // The recruit is listed with the four, and takes the retired Gretchen's place.
+        Assert.Equal((5, "20,40,40,45"), joined);
     }
 }

@@ -40,13 +40,9 @@ public class GameTests
         var context = new CardContext(state, world, screen);
         Assert.Equal(6, new CardDispatcher(Array.Empty<Assembly>()).RunCard(context));
         Assert.Equal((6, 41), (state.CurrentCard, state.PreviousCard));
-        // The inn's picture, the copy-protection event, a month of April to July and a purse of ten to
-        // fourteen florins and eight to twelve groschen.
+        // The inn's picture and the copy-protection event (its purse and date: CardScriptTests, through the game).
         Assert.Contains("Show " + PictureNames.Of(340), screen.Log);
         Assert.True(context.Events.Exists(99));
-        Assert.InRange(state.Date.Month, 4, 7);
-        Assert.InRange(state.Party.Purse.Florins, 10, 14);
-        Assert.InRange(state.Party.Purse.Groschen, 8, 12);
     }
 
     [Theory]

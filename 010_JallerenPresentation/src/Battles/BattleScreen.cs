@@ -616,8 +616,17 @@ public sealed class BattleScreen : ITacticalView
             ? new FurnitureShape(varied.Footprint, varied.Height, varied.BoxX, varied.BoxY)
             : null!;
 
-    /// <summary>The loot goes to the game's loot screen.</summary>
-    public void OpenLoot(int member, List<ItemStack> list, Money money) => _screens.TakeLoot(list, money);
+    /// <summary>
+    /// The loot goes to the game's loot screen, which shares it out into the members' packs: the
+    /// fighters hand their packs over first and take them back after, so the end of the battle
+    /// does not write the old packs over what was taken.
+    /// </summary>
+    public void OpenLoot(int member, List<ItemStack> list, Money money)
+    {
+        Tactics!.MembersFromCombat();
+        _screens.TakeLoot(list, money);
+        Tactics.MembersBackToCombat();
+    }
 
     /// <summary>Centres the field on a combatant.</summary>
     public void Recentre(int who)

@@ -1,31 +1,84 @@
-using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
 using Jalleren.Platform;
 using Jalleren.Tests.Content;
+using static Jalleren.Tests.Content.ContentFiles;
 
 namespace Jalleren.Tests.Presentation;
 
 public class LootTests
 {
-    [Fact]
-    public void AfterABattleTheCoinGoesToThePurseAndGTakesAPieceOfThePileIntoTheLeadersPack()
+    /// <summary>
+    /// An IMC animation of one-pixel frames whose headings each step a few pixels; its header's
+    /// byte 7 marks a dying animation that leaves the body's things on a pile (shown, byte 8).
+    /// </summary>
+    private static byte[] Animation(int frames, bool leavesLoot = false)
     {
-        // The battle's end hands its pile and coin to the screens, as the game's loop joins them.
-        using var files = new ContentFiles().Screens().World().Goods().Picture("buysell", 4, 4, 6);
-        var host = new TestHost().Press(Keys.ForCharacter('g'), Keys.ForCharacter('l'));
-        var (screens, state, _, _, _) = ShopTests.Town(files, host);
-        var pack = state.Party.Slot(state.Party.LeaderIndex).Pack;
-        var (count, purse) = (pack.Count, state.Party.Purse);
-        // Two ropes (type 64) of quality 50, and 3 florins, 15 groschen and 4 pfennigs.
-        List<ItemStack> pile = [new(1, 64, 50, 2, 20)];
+        short[] header = [5, 2, 1, 1, 0, 0, 1, (short)(leavesLoot ? 1 : 0), (short)(leavesLoot ? 1 : 0), 0, 0, 0, 0];
+        sbyte[] stepX = [0, 1, 4, 3, 1, -1, -4, -3, 3, -3], stepY = [-2, -2, 0, 2, 2, 2, 0, -2, -2, 2];
+        return Join([.. header.SelectMany(h => Word(h))], [.. stepX.Select(b => (byte)b)], [.. stepY.Select(b => (byte)b)],
+            new byte[34], [(byte)frames, 0], Word(5), new byte[frames * 8 * 2], [0, 1, 1, 0, 5]);
+    }
 
-        screens.Loot(pile, Money.From(3, 15, 4));
+    /// <summary>
+    /// An enemy template (204 bytes of DARKLAND.ENM): figure E00, endurance and strength 1, no
+    /// armour, shield or weapons, as its weapon's drop a rope (item 1, type 64) of quality 50, and
+    /// 3 groschen and 1 pfennig a head.
+    /// </summary>
+    private static byte[] Enemy()
+    {
+        var template = Text("E00", 204);
+        (template[14], template[15], template[16]) = (1, 1, 1);
+        Array.Fill(template, (byte)5, 20, 7);
+        (template[20], template[21]) = (1, 1);
+        Array.Fill(template, (byte)0xFF, 146, 37);
+        (template[166], template[179], template[180], template[200], template[202]) = (1, 64, 50, 3, 1);
+        return template;
+    }
 
-        Assert.Equal(0, host.StepsLeft);
-        // Florins are left and groschen capped at ten; a rope is found at quality 25.
-        Assert.Equal(purse.Add(0, 10, 4), state.Party.Purse);
-        Assert.Equal([(1, 25, 1)], pile.Select(s => (s.Code, s.Quality, s.Count)));
-        Assert.Equal(count + 1, pack.Count);
-        Assert.Contains(pack, s => (s.Code & 0xFFF, s.Quality) == (1, 25));
+    /// <summary>
+    /// The ambush with what its fight needs to be won: the enemies' walk and their dying that
+    /// leaves a pile, the four figures' walk and blow (CB) with the sword, the sword's hit
+    /// sequence (HITSEQ.DTA's first record, named SW at 321A:1836, four frames); and the loot
+    /// screen's picture.
+    /// </summary>
+    private static ContentFiles Fight()
+    {
+        var game = BattleScreenTests.Ambush().Picture("buysell", 4, 4, 6)
+            .With("E00C.CAT", Cat(("E00WKSW.IMC", Member(Animation(8))), ("E00DY.IMC", Member(Animation(2, leavesLoot: true)))))
+            .With("DARKLAND.ENM", Join([.. Enumerable.Repeat(Enemy(), 71), new byte[82 * 24]]))
+            .With("HITSEQ.DTA", [0, 1, 2, 3, 0, 0, 0, 0, 0, 0, 1, 1, 1, 4, 2]);
+        foreach (var figure in new[] { "F60", "F01", "A00", "C00" })
+            game.With($"{figure}C.CAT", Cat(($"{figure}WKSW.IMC", Member(Animation(8))), ($"{figure}CBSW.IMC", Member(Animation(8)))));
+        var exe = File.ReadAllBytes(Path.Combine(game.Folder, "DARKLAND.EXE"));
+        // The data group's place in the file: segment 0x20A5 starts at 0x2000.
+        int data = 0x2000 + (0x321A - 0x20A5) * 16;
+        "SW"u8.ToArray().CopyTo(exe, data + 0x1836);
+        return game.With("DARKLAND.EXE", exe);
+    }
+
+    [Fact]
+    public void AWonFightsPileAndCoinGoToTheLootScreenWhereGTakesARopeIntoTheLeadersPack()
+    {
+        // Into the ambush's fight: the four enemies come on and fall to the party's blows, and
+        // their ropes lie on one pile. After the fight (20 s on), on the loot screen, G and L.
+        using var files = Fight();
+        var host = new TestHost().Press([Keys.ForCharacter('q'), .. BattleScreenTests.IntoTheFight])
+            .PressAt(20_000, Keys.ForCharacter('g')).Press(Keys.ForCharacter('l'), Keys.AltQ, Keys.ForCharacter('y'));
+        var game = BattleScreenTests.AtTheAmbush(files, host);
+        var (pack, purse) = (new List<(int, int)>(), Money.Zero);
+        host.Taking = key =>
+        {
+            if (key != Keys.AltQ) return;
+            var party = game.Playing.Party;
+            (pack, purse) = ([.. party.Slot(party.LeaderIndex).Pack.Select(s => (s.Code & 0xFFF, s.Quality))], party.Purse);
+        };
+        game.Run();
+
+        Assert.Equal((0, false), (host.StepsLeft, host.Closed));
+        // The four heads' 12 groschen and 4 pfennigs go to the empty purse, the groschen capped at
+        // ten; the ropes are found at quality 25, and the leader took one, which the fight's end
+        // leaves him.
+        Assert.Equal(Money.From(0, 10, 4), purse);
+        Assert.Contains((1, 25), pack);
     }
 }

@@ -1,31 +1,14 @@
-using Jalleren.Cards;
-using Jalleren.Content;
 using Jalleren.Core;
 using Jalleren.Core.Economy;
 using Jalleren.Core.Items;
 using Jalleren.Platform;
 using Jalleren.Presentation;
-using Jalleren.Simulation;
 using Jalleren.Tests.Content;
 
 namespace Jalleren.Tests.Presentation;
 
 public class ShopTests
 {
-    /// <summary>
-    /// A quickstart party in a town with the game's screens and a card context, joined as the game
-    /// joins them for its cards (the context hands the state its world).
-    /// </summary>
-    internal static (GameScreens2 Screens, GameState State, CardContext Cards, GameUi Ui, PartyPanel Panel) Town(ContentFiles files, TestHost host)
-    {
-        var ui = new JallerenGame(host, files.Files()).Ui;
-        var world = WorldData.Load(files.Files());
-        var state = NewGame.Quickstart(world, 7);
-        var panel = new PartyPanel(ui);
-        var screens = new GameScreens2(ui, panel, state, world, new GameScreens(ui, panel, state, null!));
-        return (screens, state, new CardContext(state, world, null!) { Screens = screens }, ui, panel);
-    }
-
     /// <summary>
     /// A quickstart through its first card (41, the party at the inn: four texts of the pact, then
     /// the menu in block 6, whose first line goes in) to the inn by day (29, its menu in block 0),

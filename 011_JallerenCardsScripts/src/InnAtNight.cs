@@ -178,8 +178,8 @@ public sealed class InnAtNight : Card
     }
 
     /// <summary>
-    /// Endurance goes to full and Strength rises by at most 1 for each of the first PartySize members. The
-    /// price set in Run is then debited.
+    /// Endurance goes to full and Strength rises by at most 1 for each of the first PartySize
+    /// members. The price set in Run is then debited.
     /// </summary>
     private void TakeRooms(CardContext c, int picture)
     {

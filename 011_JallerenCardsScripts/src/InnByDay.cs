@@ -145,8 +145,8 @@ public sealed class InnByDay : Card
         c.Screen.Text(2, TextFrame.OnPicture);
         Show(c, picture);
 
-        // Absent slots are skipped. Each member present gets Endurance to full and Strength up by 1 if
-        // below its maximum.
+        // Absent slots are skipped. Each member present gets Endurance to full and Strength up by 1
+        // if below its maximum.
         for (int i = 0; i < 5; i++)
         {
             if (c.Status(i) != CharacterStatus.Empty)

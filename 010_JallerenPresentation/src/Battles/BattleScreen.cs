@@ -168,8 +168,8 @@ public sealed class BattleScreen : ITacticalView
 
     /// <summary>
     /// The host's loop: the battle clock runs at the game timer's rate (60 ticks a second), one step
-    /// a tick, and the battle iterates once per step, as its clock routine expects; the screen is drawn when a tick asks for it, and the
-    /// input is read once a frame.
+    /// a tick, and the battle iterates once per step, as its clock routine expects; the screen is
+    /// drawn when a tick asks for it, and the input is read once a frame.
     /// </summary>
     private void Fight(TacticalBattle tactics)
     {

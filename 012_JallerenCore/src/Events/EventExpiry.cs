@@ -24,6 +24,9 @@ public static class EventExpiry
             events.Free(slot);
             switch (e.ExpiryHandler)
             {
+                case ExpiryHandler.Brew:
+                    Brewing.Finish(state, e);
+                    break;
                 case ExpiryHandler.HirelingTerm:
                     events.Create(-2, state.CurrentLocation, 0, 71, e.Type, e.Type, 0, EventLog.Forever, 0, 0);
                     state.HirelingCount = events.Count(67);

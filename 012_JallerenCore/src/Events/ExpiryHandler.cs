@@ -8,6 +8,9 @@ public enum ExpiryHandler
 {
     /// <summary>Nothing beyond freeing the event.</summary>
     None = 0,
+    /// <summary>A brew's night is over (<see cref="Rules.Brewing.Finish"/>); the alchemy bench gives
+    /// it to its brews (kind 29).</summary>
+    Brew = 1,
     /// <summary>A city's daily politics round (<see cref="Rules.CityPolitics.DailyPolitics"/>).</summary>
     DailyPolitics = 2,
     /// <summary>The quests at the event's place run out (<see cref="Rules.Quests.ResolveAt"/>); the

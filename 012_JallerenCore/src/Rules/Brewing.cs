@@ -130,6 +130,26 @@ public static class Brewing
     }
 
     /// <summary>
+    /// A brew's night is over: each of the event's batches is rolled against the event's chance,
+    /// and each success gives the event's owner one potion, code 95 + the formula's index. The
+    /// tree shows neither a potion's quality nor what a failed batch does with the formula's risk:
+    /// a potion takes the quality 25 that returned ingredients take, and a failed batch gives
+    /// nothing.
+    /// </summary>
+    public static void Finish(GameState s, TimedEvent e)
+    {
+        int code = 95 + e.Type;
+        ItemDefinition id = s.Item(code);
+        for (int batch = 0; batch < e.Extra; batch++)
+        {
+            if (s.Random.Below(100) < e.Value)
+            {
+                _ = Inventory.AddStack(s, e.Owner, new ItemStack(code, (int)id.Type, 25, 1, (int)id.Weight));
+            }
+        }
+    }
+
+    /// <summary>
     /// CALL OFF ALL ALCHEMY
     /// </summary>
     public static void AbandonAll(GameState s)

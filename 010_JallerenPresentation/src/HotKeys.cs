@@ -158,7 +158,7 @@ public sealed class HotKeys(GameUi ui, Jalleren.Core.GameState state, GameOption
             {
                 return null;
             }
-            int? member = MemberOf(key);
+            int? member = MemberOf(_state, key);
             if (!member.HasValue)
             {
                 return null;
@@ -218,12 +218,12 @@ public sealed class HotKeys(GameUi ui, Jalleren.Core.GameState state, GameOption
     {
         _state.ShowSaintlyChanges = Toggle("Show saintly changes ", _state.ShowSaintlyChanges);
     }
-    private int? MemberOf(int key)
+    internal static int? MemberOf(Jalleren.Core.GameState state, int key)
     {
         // Shifting by 8 divides by the 256 stride, for example 15360 gives 1. Absent members and
         // indexes past the party size return null.
         int index = key - 15104 >> 8;
-        if (index >= _state.Party.Members.Count || !_state.Party.Members[index].IsPresent)
+        if (index >= state.Party.Members.Count || !state.Party.Members[index].IsPresent)
         {
             return null;
         }

@@ -280,7 +280,16 @@ public sealed class BattleScreen : ITacticalView
                 tactics.CancelOrder();
         }
         else if (key is >= Keys.F1 and <= Keys.F5)
-            _screens.CharacterSheet?.Invoke((key - Keys.F1) >> 8);
+        {
+            // The sheet shows and changes the members, so the fighters hand them over around it,
+            // as around the loot screen; a key with no present member opens none.
+            if (HotKeys.MemberOf(_state, key) is { } member)
+            {
+                tactics.MembersFromCombat();
+                _screens.CharacterSheet?.Invoke(member);
+                tactics.MembersBackToCombat();
+            }
+        }
         else if (letter is >= '1' and <= '5')
             tactics.SelectMember(letter - '1');
         else if (tactics.InOrderMode && _menu.FindIndex(m => char.ToUpperInvariant(m.Text[0]) == letter) is var line and >= 0)

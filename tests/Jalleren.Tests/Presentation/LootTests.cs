@@ -81,4 +81,25 @@ public class LootTests
         Assert.Equal(Money.From(0, 10, 4), purse);
         Assert.Contains((1, 25), pack);
     }
+
+    [Fact]
+    public void APackChangeOnTheSheetOpenedInTheFightIsStillInThePackAfterTheBattle()
+    {
+        // In the fight F1 opens the first member's sheet, P its pack page, where Down and M move the
+        // second stack to the top, and E leaves; L leaves the loot screen after the won fight.
+        using var files = Fight();
+        var host = new TestHost().Press([Keys.ForCharacter('q'), .. BattleScreenTests.IntoTheFight, Keys.F1, Keys.ForCharacter('p'),
+            Keys.Down, Keys.ForCharacter('m'), Keys.ForCharacter('e')]).PressAt(20_000, Keys.ForCharacter('l')).Press(Keys.AltQ, Keys.ForCharacter('y'));
+        var game = BattleScreenTests.AtTheAmbush(files, host);
+        var (before, after) = (new List<int>(), new List<int>());
+        host.Taking = key =>
+        {
+            if (key == Keys.F1) before = [.. game.Playing.Party.Slot(0).Pack.Select(s => s.Code)];
+            if (key == Keys.AltQ) after = [.. game.Playing.Party.Slot(0).Pack.Select(s => s.Code)];
+        };
+        game.Run();
+
+        Assert.Equal((0, false), (host.StepsLeft, host.Closed));
+        Assert.Equal([before[1], before[0], .. before.Skip(2)], after);
+    }
 }

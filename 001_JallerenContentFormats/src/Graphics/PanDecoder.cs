@@ -598,8 +598,13 @@ public sealed class PanDecoder
             _memory[_si] = source;
 
             var raw = _raw.Span;
-            // At end of input count is zero and the window keeps its previous bytes.
+            // At end of input count is zero and the compressed data is reported as truncated.
             var count = Math.Min(0x1000, raw.Length - _rawOffset);
+            if (count <= 0)
+            {
+                throw new InvalidDataException("PAN compressed data ended before an end marker.");
+            }
+
             for (var index = 0; index < count; index++)
             {
                 _memory[BufferBase + index] = raw[_rawOffset + index];

@@ -501,7 +501,7 @@ internal sealed class Cpu8086
                     short divisor = (short)value;
                     // C# division truncates toward zero and the remainder takes the dividend's
                     // sign. So -7 / 2 gives quotient -3 and remainder -1.
-                    int quotient = dividend / divisor;
+                    long quotient = (long)dividend / divisor;
                     if (quotient != (short)quotient) { Interrupt(0); break; }
                     _reg[DX] = (ushort)(dividend % divisor);
                     _reg[AX] = (ushort)quotient;

@@ -177,6 +177,7 @@ public sealed class PackMixer(AudioPack pack, int sampleRate) : IPcmSource
                 this.StopMusic(PackMixer.StopSeconds);
                 this.StopCard(PackMixer.StopSeconds);
                 this.lastPiece = 0;
+                this.musicOwned = false;
                 break;
 
             case 0:
@@ -185,6 +186,7 @@ public sealed class PackMixer(AudioPack pack, int sampleRate) : IPcmSource
                     this.StopMusic(PackMixer.SwitchSeconds);
                     this.StopCard(PackMixer.SwitchSeconds);
                     this.lastPiece = 0;
+                    this.musicOwned = false;
                 }
                 break;
 

@@ -16,7 +16,7 @@ public static class DosClock
         (ushort)BiosTicks((long)timeOfDay.TotalMilliseconds);
 
     public static long Milliseconds(long milliseconds) =>
-        BiosTicks(milliseconds) * 6553600L / 1193180L * 10L;
+        BiosTicks(milliseconds) * CyclesPerGameTick / 1193182L;
 
     /// <summary>
     /// Rounds up to the first millisecond at which BiosTicks reaches the next tick.

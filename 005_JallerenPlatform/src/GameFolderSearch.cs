@@ -157,8 +157,8 @@ public static partial class GameFolderSearch
         // Steam's own folder is a library too and comes first.
         var libraries = new List<string> { steam };
         string vdf = Path.Combine(steam, "steamapps", "libraryfolders.vdf");
-        if (File.Exists(vdf))
-            libraries.AddRange(SteamLibraries(File.ReadAllText(vdf)));
+        if (TryRead(vdf) is { } text)
+            libraries.AddRange(SteamLibraries(text));
 
         // The libraryfolders file may list Steam's own folder again.
         foreach (string library in libraries.Distinct(StringComparer.OrdinalIgnoreCase))

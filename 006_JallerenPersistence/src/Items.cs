@@ -28,7 +28,7 @@ public static class CharacterRecords
     /// </summary>
     const int RosterLocationAt = 0, AgeAt = 18, StatusAt = 20, ShieldAt = 21, SexAt = 23,
         MissileTypeAt = 34, FirewallAt = 36, NameAt = 37, NameLength = 25, ShortNameAt = 62,
-        ShortNameLength = 11, WeaponPotionsAt = 72, EncumbranceAt = 73, VitalTypeAt = 75,
+        ShortNameLength = 10, WeaponPotionsAt = 72, EncumbranceAt = 73, VitalTypeAt = 75,
         LimbTypeAt = 76, VitalQualityAt = 79, LimbQualityAt = 80, WeaponTypeAt = 81,
         ArmourPotionsAt = 85, WeaponQualityAt = 88, MissileQualityAt = 90, ShieldQualityAt = 91,
         ShieldTypeAt = 92, AttributesAt = 93, MaximumsAt = 100, SkillsAt = 107, ItemCountAt = 126,

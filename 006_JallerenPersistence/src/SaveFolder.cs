@@ -250,7 +250,7 @@ public sealed class SaveFolder
     /// <returns>False when that saved game is the one being played.</returns>
     public bool Delete(string fileName, string? playing)
     {
-        if (string.Equals(fileName, playing, StringComparison.Ordinal))
+        if (string.Equals(fileName, playing, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }

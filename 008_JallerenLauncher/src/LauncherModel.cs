@@ -68,7 +68,7 @@ internal sealed class LauncherModel
         SetGameFolder(given ?? saved, given is null ? null : "given at the start");
         // The first folder found is the fallback when neither a given nor a saved folder checks
         // out.
-        if (GameFolder is null && Found.Count > 0)
+        if (GameFolderChecked is null && Found.Count > 0)
             SetGameFolder(Found[0].Key, Found[0].Label);
 
         // This records the saved folder, not the chosen one. A folder given at the start or picked

@@ -227,7 +227,7 @@ public sealed class BarterScreen
     {
         int index = _packRow[_member] + _packTop[_member];
         if (_buying[_member]) return;
-        _packCount[_member] = Inventory.TakeAt(_state, Leader, index);
+        _packCount[_member] = Inventory.TakeAt(_state, _member, index);
         DrawPackItems();
         _page.Light(BuySellPage.UpperX - 5, _packRow[_member] * 8 + 27, 95);
     }
@@ -298,8 +298,9 @@ public sealed class BarterScreen
             _page.Light(BuySellPage.LowerX - 3, _packRow[_member] * 8 + 147, 185);
             return;
         }
-        // On a shop list shorter than four lines the cursor is kept on the last item shown.
+        // On a list shorter than four lines the cursor is kept on the last item shown.
         if (_shopRow >= _stock.Codes.Count) _shopRow--;
+        if (_packRow[_member] >= _packCount[_member] && _packRow[_member] > 0) _packRow[_member]--;
         // Otherwise the row is held at the last visible row, 3.
         _shopRow = Math.Min(_shopRow, 3);
         _packRow[_member] = Math.Min(_packRow[_member], 3);
@@ -378,10 +379,10 @@ public sealed class BarterScreen
         _stock = Trading.Stock(_state, _shop);
         for (int i = 0; i < _stock.Codes.Count && i < _page.BarterListing.Length; i++)
             _page.BarterListing[i] = _stock.Codes[i];
-        for (int i = 0; i < _stock.ListedPrices.Count; i++)
+        for (int i = _shopTop; i < _shopTop + 4 && i < _stock.ListedPrices.Count; i++)
         {
             int code = _stock.Codes[i];
-            _page.Text(85, (i - _packTop[_member]) * 8 + 85,
+            _page.Text(85, (i - _shopTop) * 8 + 85,
                 ShopLine(code, _stock.ListedPrices[i], wide: true), BuySellPage.Ink);
         }
         _page.Light(83, 85, 184);

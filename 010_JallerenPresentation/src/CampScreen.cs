@@ -435,7 +435,7 @@ public sealed class CampScreen {
     {
         if (key is 0x4800 or 0x4B00 or 0x4D00)
         {
-            do { _chosen--; if (_chosen < 0) _chosen = 5; } while (!_s.Party.Slot(_chosen).IsPresent);
+            do { _chosen--; if (_chosen < 0) _chosen = 4; } while (!_s.Party.Slot(_chosen).IsPresent);
         }
         else if (key == 0x5000)
         {

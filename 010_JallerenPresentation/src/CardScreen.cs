@@ -791,6 +791,7 @@ public sealed class CardScreen : ICardScreen
                         return option1;
                     context.MenuMember = option1 / 4;
                     context.MenuSlot = option1 % 4;
+                    context.MenuPopup = true;
                     KeepTheBoxsLayout(box!);
                     return main.Lines[main.Highlight].Option;
 

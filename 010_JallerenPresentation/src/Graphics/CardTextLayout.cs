@@ -338,7 +338,7 @@ public sealed class CardTextLayout
 			if (At(i) == 10) { centerLine = true; }
 			if (left <= drawn) { i--; count--; }
 
-			while (At(i) is not (0x20 or 0x00 or 0x0A or 0x2D) && i > 0) { i--; count--; }
+			while (At(i) is not (0x20 or 0x00 or 0x0A or 0x2D) && i > conditionsFrom) { i--; count--; }
 
 			if (At(i) == 45) { count++; }
 			if (At(i) == 0) { carry = false; }

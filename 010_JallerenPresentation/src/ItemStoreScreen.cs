@@ -213,9 +213,9 @@ public sealed class ItemStoreScreen
         int index = _packRow[Member] + _packTop[Member];
         if (!_usingStore[Member])
         {
-            // Uses the leader's pack with the shown member's cursor index. TakeAt returns the new
-            // count.
-            _packCount[Member] = Jalleren.Core.Rules.Inventory.TakeAt(_state, Party.LeaderIndex, index);
+            // Uses the shown member's pack with the shown member's cursor index. TakeAt returns the
+            // new count.
+            _packCount[Member] = Jalleren.Core.Rules.Inventory.TakeAt(_state, Member, index);
             DrawPackItems();
             _page.Light(80, _packRow[Member] * 8 + 27, 95, 8);
         }
@@ -410,12 +410,12 @@ public sealed class ItemStoreScreen
         _page.Text(87, 69, "The cache contains...", 8);
         _page.Text(119, 131, Party.Slot(Member).ShortName + " has...", 8);
         Jalleren.Core.Characters.Pack pack = PackOf(Member);
-        for (int i = 0; i < 4 && i < pack.Count; i++)
+        for (int i = _packTop[Member]; i < _packTop[Member] + 4 && i < pack.Count; i++)
         {
-            _page.Text(117, 147 + i * 8, ItemLine(pack[i].Code & 0xFFF, pack[i].Count, pack[i].Quality, "-Qual"), 8);
+            _page.Text(117, (i - _packTop[Member]) * 8 + 147, ItemLine(pack[i].Code & 0xFFF, pack[i].Count, pack[i].Quality, "-Qual"), 8);
         }
         // Reuses the already opened cache rather than reopening it.
-        for (int j = 0; j < _store.Count && j < 4; j++)
+        for (int j = _storeTop[Member]; j < _store.Count && j < _storeTop[Member] + 4; j++)
         {
             _page.Text(85, (j - _storeTop[Member]) * 8 + 85, StoreLine(_store[j]), 8);
         }

@@ -42,6 +42,7 @@ public sealed class PartyRosterScreen
     private static PartyMenuState Menu => CharacterCreationScreen.Shared;
     private CanvasType Screen => _ui.Canvas;
     private readonly CanvasType _back = new(new Screen());
+    private readonly CanvasType _clean = new(new Screen());
 
     /// <summary>The creation images (CREATn.FIG and REST*.FIG) in picture order.</summary>
     private IReadOnlyList<string> _images = [];
@@ -337,6 +338,7 @@ public sealed class PartyRosterScreen
     {
         var cretscr3 = _ui.Assets.Picture("cretscr3");
         _back.DrawPicture(cretscr3);
+        _clean.DrawPicture(cretscr3);
         Screen.UsePalette(cretscr3);
     }
     private void Redraw(int callerWord)
@@ -374,9 +376,9 @@ public sealed class PartyRosterScreen
         foreach (var row in InnRoster.List(_state, Menu, callerWord))
         {
             var y = 24 + row.Row * 8;
-            // Each row strip is restored from the back buffer before its text is drawn, so
+            // Each row strip is restored from the bare picture before its text is drawn, so
             // redrawing a list never piles text on text.
-            Screen.Restore(_back.Save(197, y, 115, 8));
+            on.Restore(_clean.Save(197, y, 115, 8));
             if (row.Marked)
             {
                 _ui.Text.Draw(on, 200, y, "+", NameShadow);

@@ -16,8 +16,8 @@ public sealed class AbbotsClerk : Card
 
     Money Donation(CardContext c)
     {
-        int gulden = (ushort)c.State.Party.Purse.TotalPfennigs / 100;
-        int bankGulden = (ushort)c.State.Party.BankNotes.TotalPfennigs / 100;
+        int gulden = (int)(c.State.Party.Purse.TotalPfennigs / 100);
+        int bankGulden = (int)(c.State.Party.BankNotes.TotalPfennigs / 100);
         // For example, 1250 pfennigs in the purse and 500 in notes give 12 + 5. Two presents add
         // 40, so 57 is passed as the third Money.From part.
         return Money.From(0, 0, gulden + bankGulden + c.PresentCount() * 20);

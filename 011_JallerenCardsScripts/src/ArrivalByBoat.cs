@@ -43,7 +43,7 @@ public sealed class ArrivalByBoat : Card
         menu.Block = LookAtThePort(c, menu);
 
         c.SetCardSaints(50, 51, 103, 112);
-        menu[4] = c.SaintsUsable();
+        if (menu.Block != 2) menu[4] = c.SaintsUsable();
 
         return menu.Run(
             new(_ => JumpAshore(c), OptionHint.Saying("Success is assured.", -2)),
@@ -247,7 +247,9 @@ public sealed class ArrivalByBoat : Card
         c.State.CurrentLocation = to;
         c.LoadCity(to);
         // This refreshes port names, the toll and the sail options for the new city.
-        LookAtThePort(c, menu);
+        menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
+        menu.Block = LookAtThePort(c, menu);
+        if (menu.Block != 2) menu[4] = c.SaintsUsable();
         c.Next = Number;
     }
 }

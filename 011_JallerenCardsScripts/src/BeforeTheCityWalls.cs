@@ -14,7 +14,7 @@ public sealed class BeforeTheCityWalls : Card
         c.PlaySound(6);
         // Field 33 mod 3 picks the backdrop, so 5 gives 7. A negative field leaves a negative
         // remainder and no picture.
-        int backdrop = c.HereQuery(33) % 3 switch
+        int backdrop = (c.HereQuery(33) % 3) switch
         {
             0 => 4,
             1 => 6,

@@ -756,8 +756,8 @@ namespace Jalleren.Cards.Scripts
         {
             Show(c, CavernPicture);
             c.Screen.Text(6, TextFrame.OnPicture);
-            c.AddAttribute(-2, Endurance, c.Random(10) + 8);
-            c.AddAttribute(-2, Strength, c.Random(6) + 6);
+            c.AddAttribute(-2, Endurance, -(c.Random(10) + 8));
+            c.AddAttribute(-2, Strength, -(c.Random(6) + 6));
             BreakTheSecondSeal(c);
             LastCastle.Fight(c, CavernEnemy);
         }

@@ -56,10 +56,9 @@ public sealed class CathedralByDay : Card
 
         // The donation is a third of the purse and the rest is kept. For example, 7200 gives 2400
         // donated and 4800 kept.
-        short donation = (short)(purse / 3);
-        short kept = (short)(purse - donation);
-        c.Variables.Money[0] = Money.FromPfennigs(donation);
-        c.Variables.Money[1] = Money.FromPfennigs(kept);
+        long donation = purse / 3;
+        c.Variables.Money[0] = Pfennigs(donation);
+        c.Variables.Money[1] = Pfennigs(purse - donation);
 
         // The patron option needs HereQuery(0x26), and the relic request needs HereQuery(0x25), to
         // be nonzero.
@@ -208,10 +207,13 @@ public sealed class CathedralByDay : Card
         c.Next = CathedralForTheHour(c);
     }
 
+    /// <summary>A pfennig count as florins, groschen and pfennigs, so no field passes 16 bits.</summary>
+    private static Money Pfennigs(long total) => Money.From((int)(total / 240), (int)(total % 240 / 12), (int)(total % 12));
+
     private static void Donate(CardContext c)
     {
-        short given = (short)(c.State.Party.Purse.TotalPfennigs / 3);
-        c.State.Party.Purse = c.State.Party.Purse.Subtract(0, 0, given);
+        int given = (int)(c.State.Party.Purse.TotalPfennigs / 3);
+        c.State.Party.Purse = c.State.Party.Purse.Subtract(Pfennigs(given));
         // Attribute 6 gains a two-hundredth of the gift, capped at 30. A gift of 2400 gives 12,
         // and 6000 or more gives 30.
         c.AddAttribute(-1, 6, Math.Clamp(given / 200, 0, 30));

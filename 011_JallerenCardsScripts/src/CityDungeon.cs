@@ -398,7 +398,8 @@ public sealed class CityDungeon : Card
                 ShowPicture(c, StreetPicture);
                 c.Screen.Text(7, TextFrame.OnPicture);
                 // This halves the purse and drops an odd pfennig, so 301 becomes 150.
-                c.State.Party.Purse = Money.FromPfennigs((ushort)c.State.Party.Purse.TotalPfennigs >> 1);
+                long half = c.State.Party.Purse.TotalPfennigs >> 1;
+                c.State.Party.Purse = Money.From((int)(half / 240), (int)(half % 240 / 12), (int)(half % 12));
                 c.Next = c.IsDaylight ? CitySquare : CitySquareAtNight;
                 break;
             case 1:

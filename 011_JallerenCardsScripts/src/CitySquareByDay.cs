@@ -92,8 +92,8 @@ public sealed class CitySquareByDay : Card
     }
 
     var menu = Menu(c, 0, true);
-    menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8);
-    for (var i = 0; i <= 8; i++)
+    menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
+    for (var i = 0; i <= 9; i++)
     {
       menu[i] = options[i];
     }

@@ -34,10 +34,10 @@ public sealed class ClimbingTheWallPastTheGuards : Card
         CardMenu menu = Menu(c, 0);
         menu.Enable(0, 1, 2, 3, 4, 5, 6, 7, 8, 9);
 
-        bool hasRope = true;
+        bool hasRope = false;
         for (int i = 0; i < c.PartySize; i++)
         {
-            hasRope = c.CountItems(i, RopeItem) >= 1;
+            hasRope |= c.CountItems(i, RopeItem) >= 1;
         }
 
         // Without a rope, option 0 (climb with a rope) is shown but cannot be chosen.

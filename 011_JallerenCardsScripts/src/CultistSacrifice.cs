@@ -176,7 +176,7 @@ public sealed class CultistSacrifice : Card
         // The whole purse is recorded as the offer.
         c.Variables.Money[0] = c.State.Party.Purse;
         // 1,200 pfennigs give 1,200 / 120 = 10. The result is clamped to 1–99.
-        var chance = System.Math.Clamp((ushort)c.State.Party.Purse.TotalPfennigs / 120, 1, 99);
+        var chance = (int)System.Math.Clamp(c.State.Party.Purse.TotalPfennigs / 120, 1, 99);
         return OptionHint.ChanceOf(chance, -2);
     }
 

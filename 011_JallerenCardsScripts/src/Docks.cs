@@ -181,7 +181,7 @@ public sealed class Docks : Card
         return new MenuLine(_ =>
         {
             // The challenge roll comes before any payment, so a challenged party keeps its money.
-            if (c.Hostile() && c.Random(100) <= QuaySafety(c))
+            if (c.Hostile() && c.Random(100) > QuaySafety(c))
             {
                 c.Next = Challenged;
                 return;
@@ -253,8 +253,8 @@ public sealed class Docks : Card
 
     private static void SeekAPrivatePassage(CardContext c, int chance)
     {
-        // A roll at or under the offered chance sends the party to the challenge.
-        if (c.Hostile() && c.Random(100) <= chance)
+        // A roll above the offered chance sends the party to the challenge.
+        if (c.Hostile() && c.Random(100) > chance)
         {
             c.Next = Challenged;
             return;

@@ -110,8 +110,8 @@ public sealed class DocksAtNight_Docks01 : Card
                 {
                     int swim = c.Attribute(i, Attribute.Strength);
                     // Back of 10 or more always passes; otherwise the roll must be at or under
-                    // Back. A survivor who is not Healthy is removed all the same.
-                    if (swim >= 10 || c.Random(100) <= swim)
+                    // ten times Back. A survivor who is not Healthy is removed all the same.
+                    if (swim >= 10 || c.Random(100) <= swim * 10)
                     {
                         if (status == CharacterStatus.Able)
                         {

@@ -89,7 +89,6 @@ public sealed class DragonBlightedLand : Card
                 {
                     ShowPicture(c, 332);
                     c.Screen.Text(5, TextFrame.OnPicture);
-                    SpoilThePotions(c);
                 }
                 c.Next = 12;
                 break;

@@ -89,7 +89,7 @@ public sealed class DwarfKingsRedCap_MineB03 : Card
     {
         // Mounted agility 90 gives 45, and 65 when cowed; the result is kept within 1 to 99.
         int chance = c.PartyMaxMountedAgility() / 2;
-        c.Variables.Chosen[0] = (byte)c.BestMember;
+        c.Variables.Chosen[1] = (byte)c.BestMember;
 
         if (c.OptionsBlock == Cowed)
             chance += 20;

@@ -121,7 +121,7 @@ public sealed class DwarfStoneBox_MineB01 : Card
 
     void PickTheLock(CardContext c, int chance, CardMenu m)
     {
-        if (c.Random(100) <= chance)
+        if (chance < 0 || c.Random(100) <= chance)
         {
             ShowPicture(c, PickingPicture); c.Screen.Text(5, TextFrame.OnPicture);
             Opened(c);

@@ -80,7 +80,7 @@ public sealed class DwarfsPoisonMist : Card
         // 55, so a roll above 55 fails.
         for (int p = 0; p < 5; p++)
             if (c.Status(p) is var status and not 0 && c.Random(100) > c.EffectiveAgility(p) + c.Attribute(p, 1) / 2)
-                c.AddAttribute(-2, 1, -(c.Random(4) + 5));
+                c.AddAttribute(p, 1, -(c.Random(4) + 5));
         ShowPicture(c, CliffPicture);
         c.Screen.Text(3, TextFrame.OnPicture);
         c.PassHours(c.HoursUntil(18));
@@ -121,7 +121,7 @@ public sealed class DwarfsPoisonMist : Card
         }
         ShowPicture(c, GassedPicture);
         c.Screen.Text(5, TextFrame.OnPicture);
-        c.AddAttribute(-2, 0, c.Random(5) + 10);
+        c.AddAttribute(-2, 0, -(c.Random(5) + 10));
         menu.Block = 12;
         c.Next = 253;
     }

@@ -77,7 +77,7 @@ public sealed class ChallengedByTheWatch : Card
         OptionHint.Saying("You can always encounter the unknown", -2)),
       new MenuLine(chance => TalkYourWayOut(c, chance),
         () => TalkChance(c)),
-      new MenuLine(chance => OfferABribe(c, chance),
+      new MenuLine(chance => OfferABribe(c, chance, bribe),
         () => BribeChance(c, bribe)),
       new MenuLine(chance => ThrowABomb(c, chance),
         OptionHint.Saying("Select a person and a potion.", -2),
@@ -164,9 +164,9 @@ public sealed class ChallengedByTheWatch : Card
       Math.Clamp(c.Reputation(c.Here) + c.Attribute(c.Leader, 5) + groschen, 0, 100), -2);
   }
 
-  private static void OfferABribe(CardContext c, int chance)
+  private static void OfferABribe(CardContext c, int chance, Money bribe)
   {
-    if (c.Random(100) < chance)
+    if (c.Random(100) >= chance)
     {
       ShowPicture(c, Picture);
       c.Screen.Text(10, TextFrame.OnPicture);
@@ -174,6 +174,7 @@ public sealed class ChallengedByTheWatch : Card
       return;
     }
 
+    c.State.Party.Purse = c.State.Party.Purse.Subtract(bribe);
     c.PassHours(1);
     ShowPicture(c, ArrestPicture);
     c.Screen.Text(9, TextFrame.OnPicture);
@@ -209,7 +210,7 @@ public sealed class ChallengedByTheWatch : Card
   {
     // The potion is consumed before the roll, so it is spent whether or not the throw works.
     c.TakeItem(c.MenuMember, c.CardItems[c.MenuSlot]);
-    if (c.Random(100) < chance)
+    if (c.Random(100) >= chance)
     {
       int[] bomb = [96, 101, 97, 104];
       int slot = c.MenuSlot;

@@ -132,7 +132,7 @@ public sealed class Footpads : Card
         c.Variables.Chosen[0] = c.Leader;
         if (c.Random(100) <= chance)
         {
-            c.PracticeSkill(c.Leader, onTheRoad ? 18 : 16, 1, 10, -1);
+            c.PracticeSkill(c.Leader, onTheRoad ? 16 : 18, 1, 10, -1);
             c.PracticeSkill(c.Leader, 10, 1, 10, -1);
             ShowPicture(c, StreetPictureFor(onTheRoad));
             c.Screen.Text(4, TextFrame.OnPicture);

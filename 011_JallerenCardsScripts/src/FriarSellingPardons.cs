@@ -38,7 +38,8 @@ public sealed class FriarSellingPardons : Card
         }
         else
         {
-            c.Variables.Money[0] = Money.FromPfennigs((ushort)purse / 60 + c.PartySize * 3);
+            int price = (int)(purse / 60) + c.PartySize * 3;
+            c.Variables.Money[0] = Money.From(price / 240, price % 240 / 12, price % 12);
         }
 
         c.SetCardSaints(61, 78, 36);

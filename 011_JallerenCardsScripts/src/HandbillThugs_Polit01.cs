@@ -141,8 +141,9 @@ public sealed class HandbillThugs_Polit01 : Card
     {
         // The purse is replaced by nine tenths of its pfennig total, rounded down: 125 becomes
         // 112.
-        var purse = (ushort)c.State.Party.Purse.TotalPfennigs;
-        c.State.Party.Purse = Jalleren.Core.Economy.Money.From(0, 0, (ushort)(purse * 9) / SideStreetAtNight);
+        var purse = c.State.Party.Purse.TotalPfennigs;
+        var kept = (int)(purse * 9 / SideStreetAtNight);
+        c.State.Party.Purse = Jalleren.Core.Economy.Money.From(kept / 240, kept % 240 / 12, kept % 12);
     }
 
     /// <summary>

@@ -114,8 +114,8 @@ public sealed class CardContext
     {
         if (before is null)
         {
-            Array.Clear(CardItems);
-            Array.Clear(CardSaints);
+            Array.Fill(CardItems, -1);
+            Array.Fill(CardSaints, -1);
             return;
         }
         before.CardItems.CopyTo(CardItems, 0);

@@ -67,7 +67,7 @@ public sealed class LeavingByTheWall : Card
 
         Money bribeCost = Money.From(0, 0, bribe);
         c.Variables.Money[0] = bribeCost;
-        if (c.State.Party.Purse < bribeCost) items[1] = OptionState.Shown;   // can't afford it
+        if (c.State.Party.Purse < bribeCost) items[2] = OptionState.Shown;   // can't afford it
 
         if (c.CountItems(-2, Rope) == 0)
         {

@@ -105,8 +105,8 @@ public sealed class NightAssaultOnTheKeep : Card
     {
         // Clamped to 1..20000 and divided by 100, this gives 0..200, so the bribe is 12..212 Sh.
         // For example, 5000 pfennigs gives 50, so 62 Sh.
-        var rand = Math.Clamp((int)(short)c.State.Party.Purse.TotalPfennigs,
-                              1, 20000) / 100;
+        var rand = (int)Math.Clamp(c.State.Party.Purse.TotalPfennigs,
+                                   1, 20000) / 100;
         return Money.From(0, rand + 12, 0);
     }
 

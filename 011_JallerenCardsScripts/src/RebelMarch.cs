@@ -17,7 +17,7 @@ public sealed class RebelMarch : Card
         Show(c, Picture);
         c.Next = Number;
         var menu = Menu(c, 0, true);
-        menu.Enable(0, 2, 3);
+        menu.Enable(0, 1, 2, 3);
         // The bribe is a twentieth of SidePercent(1), so 300 gives 15.
         c.Variables.Money[0] = Money.From(c.SidePercent(1) / 20);
         // This is called for its effect on BestMember, which the next line reads. Keep the order.
@@ -46,7 +46,7 @@ public sealed class RebelMarch : Card
         // map straight to the two destinations.
         menu.Block = c.SidePercent(-1) >= 50 ? 0 : c.HereQuery(24) != 0 ? 2 : 1;
         c.SetCardSaints(12, 61, 54);
-        menu[1] = c.SaintsUsable();
+        menu[2] = c.SaintsUsable();
         var speaker = c.Variables.Chosen[0];
         // Praying can change Chosen[0], so the speaker is refreshed each round for the parley
         // hint.
@@ -59,7 +59,7 @@ public sealed class RebelMarch : Card
             {
                 menu.Block = c.HereQuery(24) != 0 ? 2 : 1;
                 c.Next = Number;
-                menu[1] = OptionState.Hidden;
+                menu[2] = OptionState.Hidden;
                 menu[0] = OptionState.Enabled;
                 return;
             }

@@ -43,7 +43,6 @@ public sealed class RebelsBeforeTheCouncilHall : Card
         }
 
         c.State.PreviousCard = 188;
-        menu[4] = OptionState.Shown;
         menu[6] = OptionState.Shown;
         c.SetCardItems(FirePotion, AcidPotion);
         c.SetCardSaints(12, 54, 61);

@@ -155,6 +155,7 @@ public sealed class RobberKnightsTower : Card
                     ShowPicture(c, Recognised);
                     c.Screen.Text(20, TextFrame.OnPicture);
                     c.PassHours(1);
+                    TheKnightIsDead(c);
                 }
                 else
                 {

@@ -28,10 +28,10 @@ internal static class SabbatFieldFacts
         c.Events.FactValueAnywhere(Group, fact);
 
     /// <summary>
-    /// Every amount goes through EventUpdate.Set. Callers pass negative amounts to lower a fact.
+    /// Every amount goes through EventUpdate.Add. Callers pass negative amounts to lower a fact.
     /// </summary>
     public static void Add(CardContext c, int fact, int amount) =>
-        c.Events.Update(-1, -1, 28, fact, amount, Group, EventUpdate.Set);
+        c.Events.Update(-1, -1, 28, fact, amount, Group, EventUpdate.Add);
 
     public static void Clear(CardContext c, int fact) =>
         c.Events.Update(-1, -1, 28, fact, 0, Group, EventUpdate.Set);

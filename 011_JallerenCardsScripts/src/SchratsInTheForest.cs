@@ -298,7 +298,7 @@ public sealed class SchratsInTheForest : Card
         // Example: lore 9 gives 9/4 = 2, so the roll plus 3 schrats.
         int schrats = c.Random(3) + lore / 4 + 1;
         int[] info = [62, schrats, time, -1, 0, 0, -1, 0, 0];
-        int result = c.RunBattle(kind != 0 ? 46 : 47, -1, info);
+        int result = c.RunBattle(kind == 1 ? 46 : 47, -1, info);
         switch (result)
         {
             case 0:

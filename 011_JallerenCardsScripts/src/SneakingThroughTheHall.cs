@@ -17,7 +17,7 @@ public sealed class SneakingThroughTheHall : Card
         c.Next = Number;
 
         var hall = Menu(c, 13);
-        hall.Enable(0, 1, 3, 9);
+        hall.Enable(0, 2, 3, 9);
         // Text 6 is shown at the start of every round, not only the first.
         hall.EachRound = () => c.Screen.Text(6, TextFrame.BlankPage);
 

@@ -106,7 +106,7 @@ public sealed class SourceOfTheHorrors_MineH01 : Card
 
         if (horror is 0)
         {
-            if (c.Random(100) <= 80)
+            if (c.Random(100) <= (c.Events.Fact(MineQuestTag, 10, c.Here) ? 40 : 20))
             {
                 c.Screen.Text(9, TextFrame.BlankPage);
                 Sealed(c);

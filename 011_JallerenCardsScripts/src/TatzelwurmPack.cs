@@ -159,7 +159,6 @@ public sealed class TatzelwurmPack : Card
     private void PrayForDeliverance(CardContext c, CardMenu menu)
     {
         c.Variables.Chosen[0] = c.MenuMember;
-        c.TakeItem(c.MenuMember, c.CardItems[c.MenuSlot]);
         int answer = c.InvokeSaint(c.MenuMember, c.CardSaints[c.MenuEntrySlot]);
         if (answer == -1)
             return;

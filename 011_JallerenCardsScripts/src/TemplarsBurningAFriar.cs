@@ -172,7 +172,6 @@ namespace Jalleren.Cards.Scripts {
                 case 1:
                 case 2: // retreat or rout
                     c.Screen.Text(c.DropAway() != 0 ? 11 : 7, TextFrame.OnPicture);
-                    c.Screen.Text(7, TextFrame.OnPicture);
                     c.AddAttribute(-2, 6, -2); // mind
                     c.PassHours(1);
                     c.LeaveForTheMap();

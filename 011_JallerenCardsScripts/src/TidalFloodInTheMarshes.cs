@@ -15,7 +15,7 @@ public sealed class TidalFloodInTheMarshes : Card
         Show(c, 0);
         c.Next = Number;
         CardMenu menu = Menu(c);
-        menu.Set(OptionState.Enabled, 0, 1, 2);
+        menu.Set(OptionState.Enabled, 0, 1, 2, 3, 4);
         // The return value is discarded. BestMember is read right after, so keep this call before
         // that line.
         c.PartyMaxSkill(18);

@@ -135,7 +135,7 @@ public static class Attacks
         // How many able combatants of the attacker's side the target can reach.
         int first, last;
         if (a >= 5) { first = 5; last = 13; }
-        else { first = 0; last = 5; }
+        else { first = 0; last = 4; }
 
         int firendsAvail = 0;
         for (int i = first; i <= last && i < 13; i++)

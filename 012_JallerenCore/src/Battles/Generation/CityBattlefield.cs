@@ -692,8 +692,8 @@ public static class CityBattlefield
                 g.MarkPersistent();
                 if ((g.Context.Memory.ClearedLevels & 1) == 0)
                 {
-                    // hero is set only while level 0 is uncleared. Once level 0 is cleared, hero
-                    // stays -1 and the level 1 groups lose that entry.
+                    // hero holds the level 0 kind here. The level 1 block below registers its own
+                    // level 1 kind for its groups.
                     hero = g.Forces.AddKind(0, sideKind, sideCount);
                     int monsterA = g.Forces.AddKind(0, monsterKind, monsterCount);
                     int first = PickMarker(g, levels[0], 2, out _);
@@ -706,7 +706,7 @@ public static class CityBattlefield
                 if ((g.Context.Memory.ClearedLevels & 2) == 0)
                 {
                     escort = g.Forces.AddKind(1, sideBKind, sideBCount);
-                    g.Forces.AddKind(1, sideKind, sideCount);
+                    hero = g.Forces.AddKind(1, sideKind, sideCount);
                     int first;
                     do { first = g.Roll(6) + 1; } while (first == spawn);
                     int second;
@@ -846,7 +846,7 @@ public static class CityBattlefield
                 int horhiold = g.Forces.AddKind(1, 75, 1);
                 MarkLord(g, horhiold);
                 int ratmen = g.Forces.AddKind(1, g3, 5);
-                int mistmen = g.Forces.AddKind(1, g3, g3k);
+                int mistmen = g.Forces.AddKind(1, g4, g4k);
                 int lordSpot = PickMarker(g, levels[1], 3, out _);
                 AddGroup(g, levels[1], 1, 0, lordSpot, -1, 0, 0, true, 1,
                     horhiold, 1, ratmen, g3n, mistmen, g4n);

@@ -319,7 +319,7 @@ public static class MapTurn
         // A zero first byte marks an unused cell.
         if (image[xAt] == 0) return;
         TurnCellPair(image, xAt, yAt, q, false);
-        if (mirror) image[xAt] = (byte)(39 - (image[xAt] >> 2)); // 0C0F
+        if (mirror) image[xAt] = (byte)(39 - image[xAt]); // 0C0F
     }
 
     private static short Word(byte[] image, int at)

@@ -442,7 +442,7 @@ public sealed class EffectField : IEffectClouds
             // 16 high each side of the centre.
             if (!Inside(marker.X, marker.Y, marker.Frame, i)) continue;
             int distance = Distance((marker.X - combatant.Position.X) / 2,
-                                    marker.X - combatant.Position.X, 0);
+                                    marker.Y - combatant.Position.Y, 0);
 
             combatant.FlashUntil = (ushort)(Unsigned(0x21E6 + flashQ) * 60 + Clock);
             combatant.Flash[1] = FlashSprite1;
@@ -509,7 +509,7 @@ public sealed class EffectField : IEffectClouds
     private void RemoveArea(int n)
     {
         if (AreaCount == 0) return;
-        for (int i = n; i < AreaCount - 1; i++) _areas[i] = _areas[i + 1];
+        for (int i = n; i < AreaCount - 1; i++) { _areas[i] = _areas[i + 1]; _areas[i].Size |= 8; }
         AreaCount--;
     }
     private void RemoveMarker(int n)

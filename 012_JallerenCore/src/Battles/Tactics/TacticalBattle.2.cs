@@ -566,7 +566,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         {
             var f = Battle[MarchingOrder[i]];
             f.ClearOrders(); f.Action = CombatAction.None;
-            f.Target = (sbyte)(i - 1);
+            f.Target = (sbyte)MarchingOrder[i - 1];
             // Each follower walks to where the member ahead of it stands.
             f.Destination = Battle[MarchingOrder[i - 1]].Position;
             if (FindPath(f.Index))

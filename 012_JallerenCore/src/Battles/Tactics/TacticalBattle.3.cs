@@ -492,9 +492,10 @@ public sealed partial class TacticalBattle : IBattleEndActions
     void Rebase()
     {
         // Adding 16536 to a 16-bit time wraps round and takes 49000 off it, so a clock of 50001
-        // becomes 1001. Every timer is shifted by the same amount, which keeps the gaps between
-        // the clock and its timers as they were.
-        static ushort R(ushort t) => (ushort)(t + 16536);
+        // becomes 1001. Every timer still ahead of 49000 is shifted by the same amount, which keeps
+        // the gaps between the clock and its timers as they were; earlier times have already
+        // passed and become 0.
+        static ushort R(ushort t) => t < 49000 ? (ushort)0 : (ushort)(t + 16536);
         Battle.Clock = R(Battle.Clock);
         NextTickAt = R(NextTickAt);
         _partyRethinkAt = R(_partyRethinkAt); _enemyRethinkAt = R(_enemyRethinkAt);

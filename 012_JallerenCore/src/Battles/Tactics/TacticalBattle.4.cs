@@ -642,6 +642,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
 		_view.Message(OopsText, 60);
 		ToggleTrigger(h);
 		int t_ = t;
+		bool secondPass = false;
 		short t3 = Level.GetWord(MissileTrapsAt + 10 * t_);
 		// The linked trigger is toggled only while enabled (x word not negative), so this can
 		// disable it but never re-enable it.
@@ -710,11 +711,12 @@ public sealed partial class TacticalBattle : IBattleEndActions
 					}
 				}
 			}
-			// Record t fires first, then t2 once unless it is 0xFF. On that second pass t_ differs
-			// from t, which ends the loop.
-			if (t != t_ || t2 == 0xFF)
+			// Record t fires first, then t2 once unless it is 0xFF. The loop ends after that
+			// second pass.
+			if (secondPass || t2 == 0xFF)
 				break;
 			t_ = t2;
+			secondPass = true;
 		}
 		for (int j = 0; j < 5; j++)
 		{

@@ -517,7 +517,6 @@ public sealed partial class TacticalBattle : IBattleEndActions
                             continue;
                         }
 
-                        from = subject.Position;
                         if (Effects.InArea(subject.Position, type, y))
                         {
                             inside++;

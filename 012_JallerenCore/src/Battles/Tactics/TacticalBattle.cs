@@ -261,7 +261,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         {
             o.Exchange = Exchange.PushedBack;
             o.Pusher = i;
-            c.QueuedEndurance >>= 1;
+            o.QueuedEndurance >>= 1;
             // The push-back starts at frame -1, and PushBackStep ends it when the frame reaches 1.
             // So a push lasts exactly two ticks: -1 becomes 0, then 0 becomes 1.
             o.Frame = -1;

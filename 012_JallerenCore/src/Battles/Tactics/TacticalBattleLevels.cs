@@ -330,6 +330,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         }
         if (who.Place == PlaceAction.PickDoorLock)
         {
+            _picker = i;
             if (PickLock(DoorsAt + TriggerSize * who.Door + 7))
             {
                 ToggleDoor(who.Door, i);
@@ -339,6 +340,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         }
         if (who.Place == PlaceAction.PickChestLock)
         {
+            _picker = i;
             if (PickLock(RegionsAt + RegionSize * who.Chest + 8))
             {
                 OpenChest(i);
@@ -660,7 +662,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         else SwitchLevel(shown);
         Battle[who].Action = CombatAction.None;
         ForgetTarget(who);
-        Battle[who].StairsBack = (sbyte)Level.GetByte(StairsAt + TriggerSize * n + 13);
+        Battle[who].StairsBack = (sbyte)record[13];
     }
     // The party crossed a floor. Enemies that follow it are gathered to
     // start again after a delay; otherwise those still standing, less

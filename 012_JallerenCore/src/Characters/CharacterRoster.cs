@@ -138,5 +138,17 @@ public sealed class CharacterRoster
                 PartySlots[slot]--;
             }
         }
+
+        foreach (var copy in new List<Character>(_secondSlots.Keys))
+        {
+            if (_secondSlots[copy] == entry)
+            {
+                _secondSlots.Remove(copy);
+            }
+            else if (_secondSlots[copy] > entry)
+            {
+                _secondSlots[copy]--;
+            }
+        }
     }
 }

@@ -219,7 +219,7 @@ public sealed class CharacterCreation
 
     public CreationOutcome Back() => Stage switch
     {
-        CreationStage.ChildhoodAttributes => Enter(CreationStage.FamilyBackground),
+        CreationStage.ChildhoodAttributes => UndoBackground(),
         CreationStage.OccupationSkills => EnterOccupationList(),
         _ => CreationOutcome.Left,
     };
@@ -243,6 +243,17 @@ public sealed class CharacterCreation
 
         ServeTerm(_choices[row]);
         return CreationOutcome.NewStage;
+    }
+
+    private CreationOutcome UndoBackground()
+    {
+        // Returns to the state before the background term was served.
+        Age = 0;
+        Background = -1;
+        (IsFemale ? WomanAttributes : ManAttributes).CopyTo(Attributes.AsSpan());
+        Array.Clear(Skills);
+        Array.Clear(AttributePointsSpent);
+        return Enter(CreationStage.FamilyBackground);
     }
 
     private CreationOutcome EnterOccupationList()

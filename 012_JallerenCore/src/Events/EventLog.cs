@@ -213,7 +213,7 @@ public sealed class EventLog(GameState state)
         }
         else
         {
-            CreateHere(kind, hours);
+            slot = CreateHere(kind, hours);
         }
 
         Last = slot;

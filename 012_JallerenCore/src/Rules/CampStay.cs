@@ -67,10 +67,9 @@ public sealed class CampStay
         var rows = new List<int>();
         int present = _s.Events.CountAt(40, _s.CurrentLocation);
         int row = 0;
-        // The loop runs once per teacher counted here. Slot i is written only for a teacher that
-        // has started and is here; any other slot keeps its earlier value while rows stays
-        // compact.
-        for (int i = 0; i < present; i++)
+        // The loop runs until as many teachers as counted here are listed. A teacher that has
+        // started and is here takes the next compact slot, so the slots stay in step with rows.
+        while (rows.Count < present)
         {
             row = _s.Events.Next(40, row);
             if (row == -1)
@@ -79,7 +78,7 @@ public sealed class CampStay
             }
             if (_s.Events.HasStarted(row) && _s.Events[row].Location == _s.CurrentLocation)
             {
-                _teacherSkills[i] = _s.Events[row].Type; /* the skill it teaches */
+                _teacherSkills[rows.Count] = _s.Events[row].Type; /* the skill it teaches */
                 rows.Add(_s.Events[row].Type);
             }
             // Stepping past the row found keeps the next Next from returning it again.
@@ -313,7 +312,7 @@ public sealed class CampStay
             // wins. With no guard the value stays -1.
             for (int i = 4; i >= 0; i--)
             {
-                if (Member(i).IsPresent && Activity[i] == CampActivity.GuardCamp)
+                if (Member(i).IsAble && Activity[i] == CampActivity.GuardCamp)
                 {
                     _s.SavedCard = i;
                 }
@@ -465,8 +464,8 @@ public sealed class CampStay
                 }
                 break;
         }
-        // Risk grows only after a night at an inn or other lodging.
-        if (Place == CampPlace.Inn || Place == CampPlace.OtherLodging)
+        // Risk grows only after a night in the wilderness.
+        if (Place == CampPlace.Wilderness)
         {
             GrowRisk();
         }

@@ -408,6 +408,6 @@ public static class Inventory
             if (code != -1)
                 sum += item(code).Weight;
         }
-        return m.Encumbrance = (sbyte)Math.Clamp(sum, 0, 500);
+        return m.Encumbrance = (short)Math.Clamp(sum, 0, 500);
     }
 }

@@ -210,7 +210,7 @@ public static class Quests
     }
 
     /// <summary>
-    /// Start the Sabbat quest, unless it is already running: the quest, the festival day planned this year,
+    /// Start the Sabbat quest, unless it is already running: the quest, the festival day planned at its next coming,
     /// and the fact that it has been called.
     /// </summary>
     public static void StartSabbat(GameState state) {
@@ -228,10 +228,11 @@ public static class Quests
             e.Data3 = 0;
         }
 
-        // When: the festival day near this month, in this year.
+        // When: the festival day near this month, this year if it is still ahead, else next year.
         int fireDay = FeastDayNearThisMonth(state);
-        // This always uses the current year; only SabbatBegins moves to the next year.
-        var fireDate = GameDate.Create(state.Date.Year, 0, fireDay, 0);
+        // The test matches SabbatBegins, so on the festival day itself next year's is planned.
+        int fireYear = state.Date.DayOfYear < fireDay ? state.Date.Year : state.Date.Year + 1;
+        var fireDate = GameDate.Create(fireYear, 0, fireDay, 0);
         PlanSabbat(state, fireDay, state.Date.DaysUntil(fireDate));
 
         // The fact that the Sabbat has been called.

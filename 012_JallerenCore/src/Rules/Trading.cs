@@ -325,7 +325,8 @@ public static class Trading
     public static int Buy(GameState s, Shop shop, int member, int code)
     {
         // The price is in the third money unit, with the first two zero.
-        if (s.Party.Purse < Money.From(0, 0, BuyPrice(s, shop, code)))
+        int price = BuyPrice(s, shop, code);
+        if (s.Party.Purse < Money.From(0, 0, price))
         {
             return -1;
         }
@@ -333,7 +334,7 @@ public static class Trading
         var def = s.Item(code);
         var stack = new ItemStack(code, (byte)def.Type, (byte)OfferedQuality(s, shop, code),
                                   1, (byte)def.Weight);
-        s.Party.Purse = s.Party.Purse.Subtract(0, 0, BuyPrice(s, shop, code));
+        s.Party.Purse = s.Party.Purse.Subtract(0, 0, price);
         return Inventory.AddStack(s, member, stack);
     }
 

@@ -51,18 +51,22 @@ public static class Calendar
     {
         short day = date.Day;
         short month = date.Month;
+        short year = date.Year;
         // Each pass crosses one month, so the callback fires once per month, with the day already
         // reduced. Day 40 of a 31-day month becomes day 9 of the next.
         while (GameDate.DaysInMonth(month) < day)
         {
             day = (short)(day - GameDate.DaysInMonth(month));
             month++;
-            monthStarted?.Invoke(new GameDate(date.Hour, day, month, date.Year), month);
+            if (month > GameDate.MonthsPerYear - 1)
+            {
+                month = (short)(month - GameDate.MonthsPerYear);
+                year++;
+            }
+            monthStarted?.Invoke(new GameDate(date.Hour, day, month, year), month);
         }
 
-        short year = date.Year;
-        // Years are carried only after all months are done. Until then the month can reach 12 or
-        // more, and DaysInMonth wraps it, so the callback can see such months.
+        // Any month that still runs to 12 or more is carried into the year here.
         while (month > GameDate.MonthsPerYear - 1)
         {
             month = (short)(month - GameDate.MonthsPerYear);

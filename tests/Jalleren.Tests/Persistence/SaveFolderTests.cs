@@ -127,6 +127,18 @@ public sealed class SaveFolderTests : IDisposable
     }
 
     [Fact]
+    public void TheGameBeingPlayedIsNotDeletedUnderItsListedName()
+    {
+        var folder = Folder();
+        var game = Game();
+        folder.Save(game, "", true, true);
+
+        // The list gives the name the file is kept under, in upper case.
+        Assert.False(folder.Delete(Assert.Single(folder.Names()), OriginalSaves.FileNameOf(game)));
+        Assert.Single(folder.Names());
+    }
+
+    [Fact]
     public void ADamagedSaveIsRefusedWithItsMessage()
     {
         var folder = Folder();

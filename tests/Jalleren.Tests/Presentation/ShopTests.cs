@@ -50,6 +50,17 @@ public class ShopTests
     }
 
     [Fact]
+    public void AtTheInnsStablesTheCursorRunningPastThePackStaysOnItsLastItemWhichIsSold()
+    {
+        // Right turns to the leader's pack of three, four Downs run past its end, and S sells the
+        // last stack.
+        var (pack, _, _) = AtTheInn('4', Keys.Enter, Keys.Right, Keys.Down, Keys.Down, Keys.Down, Keys.Down,
+            Keys.ForCharacter('s'), Keys.Escape);
+
+        Assert.Equal([5, 43], pack);
+    }
+
+    [Fact]
     public void AtTheInnsBackRoomAnItemPutFromThePackIsKeptForThePlace()
     {
         // Line 4, the back room's store: its text, then the store, where P puts the pack's first

@@ -70,4 +70,14 @@ public class ShopTests
         Assert.Equal([43, 51], pack);
         Assert.Equal([5], state.ItemStores.Open(state.Here.CacheHandle, new StoreTable()).Select(line => line.Code));
     }
+
+    [Fact]
+    public void AtTheInnsBackRoomDDropsFromThePackOfThePersonShown()
+    {
+        // C shows the next person's pack, D drops its first stack (code 15), and L leaves.
+        var (pack, _, state) = AtTheInn('5', Keys.Enter, Keys.ForCharacter('c'), Keys.ForCharacter('d'), Keys.ForCharacter('l'));
+
+        Assert.Equal([5, 43, 51], pack);
+        Assert.Equal([43, 49], state.Party.Members[1].Pack.Select(stack => stack.Code & 0xFFF));
+    }
 }

@@ -110,6 +110,38 @@ public class TacticalBattleTests
     }
 
     /// <summary>
+    /// A missile trap around the party's start whose second dart record (offset 12) is its first
+    /// (offset 10): record 0 fires twice, then the battle goes on.
+    /// </summary>
+    [Fact]
+    public void AMissileTrapNamingItsOwnRecordTwiceLetsTheBattleGoOn()
+    {
+        BattlefieldLevel? trapped = null;
+        var (tactics, battle) = Open(0, level =>
+        {
+            trapped = level;
+            var start = level.PartyStart;
+            level.SetByte(8580, 1);
+            level.SetWord(8582, start.X - 32);
+            level.SetWord(8584, start.Y - 16);
+            level.SetByte(8586, 64);
+            level.SetByte(8587, 32);
+            level.SetWord(8588, (int)TriggerHandler.MissileTrap);
+            level.SetWord(8592, 0);
+            level.SetWord(8594, 0);
+            level.SetWord(12654, -1);
+            level.SetByte(12660, 0);
+        });
+        var run = Task.Run(() =>
+        {
+            for (int ticks = 0; ticks < 300 && !tactics.Iterate(); ticks++) battle.Clock++;
+        });
+
+        Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+        Assert.True(trapped!.GetWord(8582) < 0);
+    }
+
+    /// <summary>
     /// Each use gives one growth attempt, and the masks clear its bit (a hit also the plain use's); with
     /// every roll at its lowest, each attempt raises the skill.
     /// </summary>

@@ -142,6 +142,23 @@ public class TacticalBattleTests
     }
 
     /// <summary>
+    /// Past 50000 the clock is rebased to about 1000: a swing time that ran out long before stays
+    /// run out rather than wrapping far ahead of the new clock.
+    /// </summary>
+    [Fact]
+    public void ATimeRunOutBeforeTheClockIsRebasedStaysRunOut()
+    {
+        var (tactics, battle) = Open(1);
+        battle.Clock = 50001;
+        battle[0].EngageAt = 10000;
+
+        tactics.Iterate();
+
+        Assert.True(battle.Clock < 2000);
+        Assert.True(battle[0].EngageAt <= battle.Clock);
+    }
+
+    /// <summary>
     /// Each use gives one growth attempt, and the masks clear its bit (a hit also the plain use's); with
     /// every roll at its lowest, each attempt raises the skill.
     /// </summary>

@@ -36,6 +36,22 @@ public sealed class CoreJobTests
     }
 
     [Fact]
+    public void SteppingBackFromTheChildhoodTakesABackgroundAgain()
+    {
+        static Occupation Row(int i) => new(i, $"o{i}", 10, new int[6], new int[19], new int[19], 0);
+        var tables = new CreationTables(Enumerable.Range(37, 6).Select(Row).ToList(), Enumerable.Range(0, 37).Select(Row).ToList(),
+            Enumerable.Repeat<IReadOnlyList<int>>(new int[6], 40).ToList(), new NameTables(["Hans"], ["Anna"], ["Weber"], ["von Berg"]));
+        var creation = new CharacterCreation(tables, [], new FixedRandom(false), 0, () => 0u);
+        creation.Choose(1);
+        creation.Choose(1);
+
+        Assert.Equal(CreationOutcome.NewStage, creation.Back());
+        creation.Choose(1);
+
+        Assert.Equal((CreationStage.ChildhoodAttributes, 15), (creation.Stage, creation.Age));
+    }
+
+    [Fact]
     public void TimeIntoANewMonthAgesThatMonthsMemberAndCallsTheSabbat()
     {
         var s = CoreWorld.State(new FixedRandom(true));

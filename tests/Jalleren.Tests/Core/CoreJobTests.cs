@@ -110,6 +110,21 @@ public sealed class CoreJobTests
     }
 
     [Fact]
+    public void ATeacherHereIsListedAfterOneElsewhereAndTrainingTakesItsSkill()
+    {
+        var s = CoreWorld.State(new FixedRandom(false));
+        s.Locations.Add(new Location { Index = 0, Name = "Town" });
+        s.CurrentLocation = 0;
+        s.Events.Create(Owners.Any, 1, 60, 40, (int)Skill.Bows, 5, 0, 100);
+        s.Events.Create(Owners.Any, 0, 60, 40, (int)Skill.Stealth, 5, 0, 100);
+        var stay = new CampStay(s, CampPlace.Inn);
+
+        Assert.Equal([(int)Skill.Stealth], stay.TeacherList());
+        stay.Train(0, []);
+        Assert.Equal((int)Skill.Stealth, stay.Gain[0]);
+    }
+
+    [Fact]
     public void CallingOffABrewGivesItsIngredientsBack()
     {
         var s = CoreWorld.State(new FixedRandom(false), 1, CoreWorld.Item(0), CoreWorld.Item(1), CoreWorld.Item(2));

@@ -40,7 +40,7 @@ public sealed class CityWallsByNight : Card
         Show(c, Picture);
 
         OptionState[] visible = new OptionState[5];
-        Array.Fill(visible, OptionState.Shown);
+        Array.Fill(visible, OptionState.Enabled);
 
         if (c.CountItems(-2, Grapple) == 0)
         {

@@ -50,7 +50,7 @@ public sealed class BishopsRoadTithe : Card
         }
 
         // a fiftieth of the purse plus a hundredth of the bank notes, 1 to 9999 pfennigs, at most half the purse
-        var tithe = Money.From(0, 0, System.Math.Clamp((ushort)purse / 50 + (ushort)c.State.Party.BankNotes.TotalPfennigs / 100, 1, 9999));
+        var tithe = Money.From(0, 0, (int)System.Math.Clamp(purse / 50 + c.State.Party.BankNotes.TotalPfennigs / 100, 1, 9999));
         // The purse is at least 11 here, so the cap is at least 5. For example, a purse of 20 with
         // 10000 in notes gives 100, which is cut to 10.
         if (purse / 2 <= tithe.TotalPfennigs)

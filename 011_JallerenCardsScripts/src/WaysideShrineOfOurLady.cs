@@ -28,9 +28,8 @@ public sealed class WaysideShrineOfOurLady : Card
         }
 
         c.Variables.Chosen[0] = c.Leader;
-        // The ushort cast applies to TotalPfennigs before the division. For example, with 3
-        // present and 200 pfennigs, generous is 18 + 8 = 26, clamped to 24, and modest is 12 + 4 =
-        // 16.
+        // For example, with 3 present and 200 pfennigs, generous is 18 + 8 = 26, clamped to 24,
+        // and modest is 12 + 4 = 16.
         Money generous = Offering(c, perHead: 6, share: 25);
         Money modest = Offering(c, perHead: 4, share: 50);
         c.Variables.Money[0] = generous;
@@ -62,7 +61,7 @@ public sealed class WaysideShrineOfOurLady : Card
     private static void LeaderSpeaks(CardContext c) => c.Variables.Chosen[0] = c.Leader;
 
     private static Money Offering(CardContext c, int perHead, int share) =>
-        Money.From(0, System.Math.Clamp(c.PresentCount() * perHead + (ushort)c.State.Party.Purse.TotalPfennigs / share, 1, 24));
+        Money.From(0, (int)System.Math.Clamp(c.PresentCount() * perHead + c.State.Party.Purse.TotalPfennigs / share, 1, 24));
 
     private static void DemandTheItem(CardContext c)
     {

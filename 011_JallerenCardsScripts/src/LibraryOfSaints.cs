@@ -21,7 +21,7 @@ public sealed class LibraryOfSaints : Card
         c.SetCardSaints(Array.Empty<int>());
 
         // The fee grows with the purse, up to a cap.
-        Money cost = Money.From(0, Math.Clamp((ushort)c.State.Party.Purse.TotalPfennigs / 30 + 12, 0, 240) / 12, 0);
+        Money cost = Money.From(0, (int)Math.Clamp(c.State.Party.Purse.TotalPfennigs / 30 + 12, 0, 240) / 12, 0);
         c.Variables.Money[0] = cost;
         OptionState option = c.State.Party.Purse < cost ? OptionState.Shown : OptionState.Enabled;
 

@@ -26,9 +26,8 @@ public sealed class RefugeesFromThePlague : Card
         var menu = Menu(c, 0, true);
         menu.Set(OptionState.Enabled, 0, 1, 9);
 
-        // The cast binds before the division, so totals above 65,535 wrap first. A total of 2,000
-        // gives 101; the result lies in 1-480.
-        var gift = Money.From(0, 0, Math.Clamp((ushort)c.State.Party.Purse.TotalPfennigs / 20 + 1, 1, 480));
+        // A total of 2,000 gives 101; the result lies in 1-480.
+        var gift = Money.From(0, 0, (int)Math.Clamp(c.State.Party.Purse.TotalPfennigs / 20 + 1, 1, 480));
         c.Variables.Money[0] = gift;
         // The gift is at least 1, so an empty purse always greys out option 0.
         if (c.State.Party.Purse < gift)

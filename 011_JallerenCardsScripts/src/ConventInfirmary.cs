@@ -17,9 +17,8 @@ public sealed class ConventInfirmary : Card
     {
         Show(c, CellPicture);
         c.Next = Number;
-        // The cast binds before the division. A 2500-pfennig purse asks 2500 / 1000 + 1 = 3
-        // pfennigs, and an empty purse still asks 1.
-        var contribution = Money.FromPfennigs((ushort) c.State.Party.Purse.TotalPfennigs / 1000 + 1);
+        // A 2500-pfennig purse asks 2500 / 1000 + 1 = 3 pfennigs, and an empty purse still asks 1.
+        var contribution = Money.FromPfennigs((int)(c.State.Party.Purse.TotalPfennigs / 1000) + 1);
         c.Variables.Money[0] = contribution;
         // Free nursing happens only on the first visit. The event marks this place, so later runs
         // skip straight to the clerk.

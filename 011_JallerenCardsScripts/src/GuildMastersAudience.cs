@@ -61,7 +61,7 @@ public sealed class GuildMastersAudience : Card
 
         // Each ushort cast wraps modulo 65536, so very large purses or town values wrap before
         // dividing. With 2000 pfennigs and a town value of 3: (2000 / 20 + 120) * 3 / 6 = 110.
-        c.Variables.Money[0] = Money.From(0, 0, Contribution(c));
+        c.Variables.Money[0] = Contribution(c);
         // A purse below the price leaves buying shown but not enabled.
         if (c.State.Party.Purse < c.Variables.Money[0])
             menu[2] = OptionState.Shown;
@@ -88,8 +88,11 @@ public sealed class GuildMastersAudience : Card
     private static int Fact(CardContext c, int type) =>
         c.Events.FactValue(PoliticsQuest, type, c.Here);
 
-    private static int Contribution(CardContext c) =>
-        (ushort)((ushort)((ushort)((ushort)c.State.Party.Purse.TotalPfennigs / 20 + 120) * (ushort)c.LocationQuery(c.Here, 2)) / 6);
+    private static Money Contribution(CardContext c)
+    {
+        long pfennigs = (c.State.Party.Purse.TotalPfennigs / 20 + 120) * (ushort)c.LocationQuery(c.Here, 2) / 6;
+        return Money.From((int)(pfennigs / 240), (int)(pfennigs % 240 / 12), (int)(pfennigs % 12));
+    }
 
     /// <summary>
     /// The 100 for this guild under a rebel town is still clamped to 99.

@@ -209,8 +209,8 @@ public sealed class RobberKnightsMen : Card
     static void GiveUp(CardContext c)
     {
         // Half the purse's total pfennigs is taken, and Money[0] then holds what remains.
-        c.State.Party.Purse = c.State.Party.Purse.Subtract(
-            0, 0, (short)(c.State.Party.Purse.TotalPfennigs / 2));
+        long half = c.State.Party.Purse.TotalPfennigs / 2;
+        c.State.Party.Purse = c.State.Party.Purse.Subtract((int)(half / 240), (int)(half % 240 / 12), (int)(half % 12));
         c.Variables.Money[0] = c.State.Party.Purse;
         c.KeepItems(-2, 80);
         ShowPicture(c, 177);

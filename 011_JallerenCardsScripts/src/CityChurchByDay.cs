@@ -48,7 +48,7 @@ public sealed class CityChurchByDay : Card
         var total = copper.TotalPfennigs;
 
         // Tithing is closed below 10 pfennigs, where a tenth would come to nothing.
-        if ((ushort)total < 10)
+        if (total < 10)
             state[3] = OptionState.Shown;
 
         // This is the tenth shown in the text: 250 pfennigs gives 25.

@@ -23,19 +23,18 @@ public sealed class VillageChapel : Card
 
         // The tithe is a tenth and the rest is the remainder; e.g. 250 pfennigs give a tithe of 25
         // and a rest of 225.
-        short purse = (short)c.State.Party.Purse.TotalPfennigs;
+        long purse = c.State.Party.Purse.TotalPfennigs;
 
         var menu = this.Menu(c, 0, true);
         menu.Enable(0, 1, 2, 3, 5);
 
         // Below 10 pfennigs the tithe would be 0.
-        if ((ushort)purse < 10)
+        if (purse < 10)
             menu[3] = OptionState.Shown; // can't afford tithe
 
-        int tithe = (ushort)purse / 10;
-        short rest = (short)(purse - tithe);
-        c.Variables.Money[0] = Jalleren.Core.Economy.Money.FromPfennigs(tithe);
-        c.Variables.Money[1] = Jalleren.Core.Economy.Money.FromPfennigs(rest);
+        long tithe = purse / 10, rest = purse - tithe;
+        c.Variables.Money[0] = Jalleren.Core.Economy.Money.From((int)(tithe / 240), (int)(tithe % 240 / 12), (int)(tithe % 12));
+        c.Variables.Money[1] = Jalleren.Core.Economy.Money.From((int)(rest / 240), (int)(rest % 240 / 12), (int)(rest % 12));
 
         if (c.Events.QuestAt(10, c.Here))
             menu[4] = OptionState.Enabled; // Adjust Sinful Life
@@ -154,11 +153,11 @@ public sealed class VillageChapel : Card
     private static void GiveATithe(CardContext c)
     {
         // This is the tithe, a tenth of the purse, recomputed from the current purse.
-        short purse = (short)(c.State.Party.Purse.TotalPfennigs / 10);
+        long purse = c.State.Party.Purse.TotalPfennigs / 10;
 
         // One point per 240 of tithe, kept in 1..10; e.g. a tithe of 600 gives 2. The same 240 and
         // the 1440 below choose the text.
-        c.AddAttribute(c.Leader, 6, System.Math.Clamp(purse / 240, 1, 10));
+        c.AddAttribute(c.Leader, 6, (int)System.Math.Clamp(purse / 240, 1, 10));
 
         if (purse < 240)
         {

@@ -50,6 +50,30 @@ public class CardJobTests
         Assert.Equal((short)(c.State.Party.Seed + c.Here), c.State.BattleOrders.Seed);
     }
 
+    [Fact]
+    public void ADonationTakesAThirdOfALargePurse()
+    {
+        // 500 florins are 120,000 pfennigs: the cathedral takes 40,000 of them, then the party goes to the church.
+        var (c, _) = Context(2, 7);
+        c.State.Locations.Add(new Location { Index = 0 });
+        c.State.CurrentLocation = 0;
+        c.State.Party.Purse = Money.From(500);
+        new CathedralByDay().Run(c);
+        Assert.Equal(80_000, c.State.Party.Purse.TotalPfennigs);
+    }
+
+    [Fact]
+    public void TheSentryAtTheWallsCanBeBribed()
+    {
+        var (c, screen) = Context(0);
+        c.State.Locations.Add(new Location { Index = 0 });
+        c.State.CurrentLocation = 0;
+        c.State.Party.Purse = Money.From(10);
+        new CityWallsByDay().Run(c);
+        Assert.Equal(OptionState.Enabled, screen.Offered[0]);
+        Assert.True(c.State.Party.Purse < Money.From(10));
+    }
+
     internal static (CardContext, Screen) Context(params int[] picks)
     {
         var state = new GameState(new MscRandom()) { Data = new World() };
@@ -74,7 +98,12 @@ public class CardJobTests
         public void Show(string cardName, string picture) => Log.Add("Show " + picture);
         public void ShowPicture(string picture) => Log.Add("Picture " + picture);
         public void Text(int block, TextFrame frame = TextFrame.OnPicture) => Log.Add("Text " + block);
-        public int Choose(int block, IReadOnlyList<OptionState> options, Func<int, OptionHint>? hint = null) => picks[Chooses++];
+        public IReadOnlyList<OptionState> Offered { get; private set; } = [];
+        public int Choose(int block, IReadOnlyList<OptionState> options, Func<int, OptionHint>? hint = null)
+        {
+            Offered = [.. options];
+            return picks[Chooses++];
+        }
         public void Tell(string message, int member = -2) => Log.Add(message);
         public void PassTime(int hours) { }
     }

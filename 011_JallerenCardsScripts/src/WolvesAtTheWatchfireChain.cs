@@ -125,7 +125,7 @@ public sealed class WolvesAtTheWatchfireChain : Card
                 // +3 on a win.
                 c.Events.Update(
                     -1, -1, 28, 7,
-                    3, 1, EventUpdate.Set);
+                    3, 1, EventUpdate.Add);
                 c.Next = 322;
                 break;
             case 2 or 3 or 4:

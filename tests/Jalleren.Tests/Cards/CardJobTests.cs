@@ -74,6 +74,16 @@ public class CardJobTests
         Assert.True(c.State.Party.Purse < Money.From(10));
     }
 
+    [Fact]
+    public void APrayerToTheWurmsTakesNoPotion()
+    {
+        var (c, _) = Context(3);
+        c.AddItem(0, 101);
+        c.SaintPrayer = (_, _) => 1;
+        new TatzelwurmPack().Run(c);
+        Assert.Equal(1, c.CountItems(0, 101));
+    }
+
     internal static (CardContext, Screen) Context(params int[] picks)
     {
         var state = new GameState(new MscRandom()) { Data = new World() };
@@ -83,11 +93,12 @@ public class CardJobTests
         return (new CardContext(state, null!, screen), screen);
     }
 
-    /// <summary>A world with no items and blank cities.</summary>
+    /// <summary>A world with blank items and blank cities.</summary>
     internal sealed class World : IGameData
     {
         public CityRecord LoadCity(int city) => new(city, new byte[CityRecord.Size]);
-        public IReadOnlyList<ItemDefinition> ItemDefinitions => [];
+        public IReadOnlyList<ItemDefinition> ItemDefinitions { get; } =
+            [.. Enumerable.Range(0, 256).Select(i => new ItemDefinition(i, "", "", 0, 0, 0, 0, 0))];
     }
 
     /// <summary>A card screen that logs what it is shown and picks the given lines in turn.</summary>

@@ -84,6 +84,16 @@ public class CardJobTests
         Assert.Equal(1, c.CountItems(0, 101));
     }
 
+    [Fact]
+    public void ABribeThePurseCannotCoverIsGreyed()
+    {
+        var (c, screen) = Context(9);
+        c.State.Locations.Add(new Location());
+        c.State.CurrentLocation = 0;
+        new LeavingByTheWall().Run(c);
+        Assert.Equal(OptionState.Shown, screen.Offered[2]);
+    }
+
     internal static (CardContext, Screen) Context(params int[] picks)
     {
         var state = new GameState(new MscRandom()) { Data = new World() };
@@ -106,10 +116,10 @@ public class CardJobTests
     {
         public List<string> Log { get; } = [];
         public int Chooses { get; private set; }
+        public IReadOnlyList<OptionState> Offered { get; private set; } = [];
         public void Show(string cardName, string picture) => Log.Add("Show " + picture);
         public void ShowPicture(string picture) => Log.Add("Picture " + picture);
         public void Text(int block, TextFrame frame = TextFrame.OnPicture) => Log.Add("Text " + block);
-        public IReadOnlyList<OptionState> Offered { get; private set; } = [];
         public int Choose(int block, IReadOnlyList<OptionState> options, Func<int, OptionHint>? hint = null)
         {
             Offered = [.. options];

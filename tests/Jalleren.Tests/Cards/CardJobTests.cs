@@ -94,6 +94,15 @@ public class CardJobTests
         Assert.Equal(OptionState.Shown, screen.Offered[2]);
     }
 
+    [Fact]
+    public void ARichPartyIsAskedTheCappedBribe()
+    {
+        var (c, _) = Context(7);
+        c.State.Party.Purse = Money.From(200);
+        new NightAssaultOnTheKeep().Run(c);
+        Assert.Equal(Money.From(0, 212), c.Variables.Money[0]);
+    }
+
     internal static (CardContext, Screen) Context(params int[] picks)
     {
         var state = new GameState(new MscRandom()) { Data = new World() };

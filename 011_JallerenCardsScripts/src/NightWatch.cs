@@ -110,7 +110,7 @@ public sealed class NightWatch : Card
     {
         // The potion is taken before the roll, so it is spent even on failure.
         c.TakeItem(c.MenuMember, c.CardItems[c.MenuSlot]);
-        if (c.Succeeds(chance))
+        if (chance < 0 || c.Succeeds(chance))
         {
             c.AdjustReputation(c.Here, 1, 3);
             ShowPicture(c, ChasePicture);

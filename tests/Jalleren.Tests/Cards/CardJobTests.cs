@@ -103,6 +103,13 @@ public class CardJobTests
         Assert.Equal(Money.From(0, 212), c.Variables.Money[0]);
     }
 
+    [Fact]
+    public void PickingTheDwarfsBoxLockOpensIt()
+    {
+        var (c, _) = Context(2);
+        Assert.Equal(-3, new DwarfStoneBox_MineB01().Run(c));
+    }
+
     internal static (CardContext, Screen) Context(params int[] picks)
     {
         var state = new GameState(new MscRandom()) { Data = new World() };

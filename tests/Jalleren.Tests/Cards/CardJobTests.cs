@@ -110,6 +110,19 @@ public class CardJobTests
         Assert.Equal(-3, new DwarfStoneBox_MineB01().Run(c));
     }
 
+    [Fact]
+    public void ATakenBribeIsPaidAndTheWatchLetsThePartyGo()
+    {
+        var (c, _) = Context(3);
+        c.State.Locations.Add(new Location { Index = 0 });
+        c.State.CurrentLocation = 0;
+        c.State.PreviousCard = 9;
+        c.State.Party.Members[0].Attributes[5] = c.State.Party.Members[0].AttributeMaximums[5] = 99;
+        c.State.Party.Purse = Money.From(10);
+        Assert.Equal(9, new ChallengedByTheWatch().Run(c));
+        Assert.Equal(Money.From(9), c.State.Party.Purse);
+    }
+
     internal static (CardContext, Screen) Context(params int[] picks)
     {
         var state = new GameState(new MscRandom()) { Data = new World() };

@@ -123,6 +123,17 @@ public class CardJobTests
         Assert.Equal(Money.From(9), c.State.Party.Purse);
     }
 
+    [Fact]
+    public void PayingTheHandbillThugsKeepsNineTenthsOfALargePurse()
+    {
+        var (c, _) = Context(2);
+        c.State.Locations.Add(new Location { Index = 0 });
+        c.State.CurrentLocation = 0;
+        c.State.Party.Purse = Money.From(400);
+        new HandbillThugs_Polit01().Run(c);
+        Assert.Equal(Money.From(360), c.State.Party.Purse);
+    }
+
     internal static (CardContext, Screen) Context(params int[] picks)
     {
         var state = new GameState(new MscRandom()) { Data = new World() };

@@ -54,9 +54,9 @@ public static class SaintBook
                 anyone = true;
             }
             // A quarter of the purse, rounded down, is taken once, however many members were
-            // raised: 1,000 pfennigs costs 250. The cast binds before the shift, so the total is
-            // cut to 16 bits first.
-            if (anyone) s.Party.Purse = s.Party.Purse.Subtract(0, 0, (ushort)s.Party.Purse.TotalPfennigs >> 2);
+            // raised: 1,000 pfennigs costs 250.
+            long quarter = s.Party.Purse.TotalPfennigs >> 2;
+            if (anyone) s.Party.Purse = s.Party.Purse.Subtract((int)(quarter / 240), (int)(quarter % 240 / 12), (int)(quarter % 12));
         },
 
         Penance                 = (s, who, _) => { MemberRules.AddAttribute(s, who, (int)Attribute.Agility, -1); MemberRules.AddSkill(s, who, (int)Skill.Virtue, -1); },

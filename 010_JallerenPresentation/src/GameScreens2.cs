@@ -36,7 +36,7 @@ public sealed class GameScreens2 : IGameScreens
         _partyInfo = new PartyInfoScreen(ui, panel);
         _alchemy = new AlchemyScreen(ui, panel, formulas);
         _sheet = new CharacterSheetScreen(ui, panel, formulas,
-            world.Items.Saints.Select((JalleRenaintName s) => s.FullName).ToList(), _alchemy);
+            world.Items.Saints.Select((JallerenSaintName s) => s.FullName).ToList(), _alchemy);
         _camp = new CampScreen(ui, panel, formulas, _alchemy, _sheet);
         // Sheet and camp flip the Save and Load items through this; it does nothing while HotKeys
         // is null.

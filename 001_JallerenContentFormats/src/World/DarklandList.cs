@@ -9,7 +9,7 @@ namespace Jalleren.Content.Formats.World;
 public sealed record DarklandList(
     string AssetName,
     IReadOnlyList<DarklandItemDefinition> Items,
-    IReadOnlyList<JalleRenaintName> Saints,
+    IReadOnlyList<JallerenSaintName> Saints,
     IReadOnlyList<DarklandFormulaName> Formulae);
 
 public sealed record DarklandItemDefinition(
@@ -25,6 +25,6 @@ public sealed record DarklandItemDefinition(
     int Unknown2,
     int Value);
 
-public sealed record JalleRenaintName(int Index, string FullName, string ShortName);
+public sealed record JallerenSaintName(int Index, string FullName, string ShortName);
 
 public sealed record DarklandFormulaName(int Index, string FullName, string ShortName);

@@ -83,11 +83,11 @@ public sealed class DarklandListDecoder
         var formulaNames = ReadNullTerminatedStrings(data, ref offset, formulaCount, "formula full names");
         var formulaShortNames = ReadNullTerminatedStrings(data, ref offset, formulaCount, "formula short names");
 
-        var saints = new JalleRenaintName[saintCount];
+        var saints = new JallerenSaintName[saintCount];
 
         for (var index = 0; index < saints.Length; index++)
         {
-            saints[index] = new JalleRenaintName(index, saintNames[index], saintShortNames[index]);
+            saints[index] = new JallerenSaintName(index, saintNames[index], saintShortNames[index]);
         }
 
         var formulas = new DarklandFormulaName[formulaCount];

@@ -242,10 +242,10 @@ public static class CityBattlefield
         int g1 = s[0].Item3;
         int g2 = s[1].Item2, g2n = s[1].Item3;
         int g3 = s[2].Item1, g3k = s[2].Item2, g3n = s[2].Item3;
-        int omegoid = 0;
+        int reinforcementPool = 0;
         // On battlefield 32 the third spec's kind becomes the main group's reinforcement pool. The
         // third kind is then registered with the second spec's kind minus one.
-        if (bf == 32) { omegoid = g3k; g3k = g2 - 1; }
+        if (bf == 32) { reinforcementPool = g3k; g3k = g2 - 1; }
 
         (int k1, int k2, int k3) = MapKinds(g, 0, s[0], s[1],
             (g3, g3k, g3n));
@@ -328,7 +328,7 @@ public static class CityBattlefield
                 // rest, so a count of 5 splits into 2 and 3.
                 AddGroup(g, level, 0, 0, sideMarker, -1, 0, 0, false, 1,
                     k1, g1 / 2, k2, g2n / 2, k3, g3n / 2);
-                AddGroup(g, level, 0, 0, mainMarker, reinforcement, 4, omegoid,
+                AddGroup(g, level, 0, 0, mainMarker, reinforcement, 4, reinforcementPool,
                     true, 1, k1, g1 - g1 / 2, k2, g2n - g2n / 2,
                     k3, g3n - g3n / 2);
                 break;

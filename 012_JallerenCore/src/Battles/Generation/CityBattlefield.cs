@@ -834,22 +834,22 @@ public static class CityBattlefield
                 g.MarkPersistent();
                 if ((g.Context.Memory.ClearedLevels & 1) == 0)
                 {
-                    int itneb = g.Forces.AddKind(0, 24, 1);
+                    int leaderKind = g.Forces.AddKind(0, 24, 1);
                     int sideKind = g.Forces.AddKind(0, g3, g3k);
                     int monsterKind = g.Forces.AddKind(0, g4, g4k);
                     int spot = PickMarker(g, levels[0], 6, out _);
                     AddGroup(g, levels[0], 0, 0, spot, -1, 0, 0, true, 2,
-                        itneb, 1, sideKind, g3n, monsterKind, g4n);
+                        leaderKind, 1, sideKind, g3n, monsterKind, g4n);
                 }
                 // A cleared upper level skips the lord, whose kind ends the battle when killed.
                 if ((g.Context.Memory.ClearedLevels & 2) != 0) break;
-                int horhiold = g.Forces.AddKind(1, 75, 1);
-                MarkLord(g, horhiold);
+                int lordKind = g.Forces.AddKind(1, 75, 1);
+                MarkLord(g, lordKind);
                 int ratmen = g.Forces.AddKind(1, g3, 5);
                 int mistmen = g.Forces.AddKind(1, g4, g4k);
                 int lordSpot = PickMarker(g, levels[1], 3, out _);
                 AddGroup(g, levels[1], 1, 0, lordSpot, -1, 0, 0, true, 1,
-                    horhiold, 1, ratmen, g3n, mistmen, g4n);
+                    lordKind, 1, ratmen, g3n, mistmen, g4n);
                 break;
             }
             default:

@@ -221,8 +221,8 @@ public static class DragonCaveBattlefield
 
         // Bits 28-29 take this tiling, 24-27 south, 16-19 north, 8-11 west, 4-7 furniture, 0-3
         // east. Example: tiling 2, south 1, furniture 9 gives 0x21000090.
-        int somt = g.Roll(4) - 1;
-        uint pattern = (uint)(((somt & 3) << 4 | south & 0xF) << 24
+        int tiling = g.Roll(4) - 1;
+        uint pattern = (uint)(((tiling & 3) << 4 | south & 0xF) << 24
             | (west & 0xF) << 8 | (furniture & 0xF) << 4
             | (north & 0xF) << 16 | (east & 0xF));
         level[row, col] = new BattlefieldCell(pattern);

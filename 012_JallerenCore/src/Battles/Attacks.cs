@@ -137,14 +137,14 @@ public static class Attacks
         if (a >= 5) { first = 5; last = 13; }
         else { first = 0; last = 4; }
 
-        int firendsAvail = 0;
+        int friendsInReach = 0;
         for (int i = first; i <= last && i < 13; i++)
             if (battle.Reaches[t, i] && battle[i].IsAble)
-                firendsAvail++;
+                friendsInReach++;
 
         // No reachable able friend gives 10. One to four friends give 8, 6, 4 or 2, and five or
         // more give 1.
-        int friendlyFire = firendsAvail == 0 ? 10 : Math.Max(1, (5 - firendsAvail) * 2);
+        int friendlyFire = friendsInReach == 0 ? 10 : Math.Max(1, (5 - friendsInReach) * 2);
 
         // How many able melee combatants target the attacker.
         int attackersOf = AttackersOf(battle, a);

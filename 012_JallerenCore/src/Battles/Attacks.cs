@@ -258,8 +258,8 @@ public static class Attacks
         Combatant def = battle[t];
         int armour = def.ArmourValue[location] + (def.Protection & 127);
         int level = (att.WeaponBonus >> 4) + att.WeaponDamage;
-        int fhs = att.FullStrength & 127;
-        int nhs = att.MinimumStrength;
+        int fullStrength = att.FullStrength & 127;
+        int minimumStrength = att.MinimumStrength;
         // + binds tighter than &, so the sum is masked to 0 to 15.
         int penetration = att.WeaponBonus + att.WeaponClass & 15;
 
@@ -274,13 +274,13 @@ public static class Attacks
         if (penetration <= armour)
             level = armour == penetration ? level / 2 : Math.Sign(level) * (Math.Abs(level) >> 3);
 
-        int burd = att.MaximumStrength;
+        int strength = att.MaximumStrength;
         // Strength 30 over a full strength of 20 adds 3. Strength 10 under a minimum of 15 adds
         // -2.
-        if (burd > fhs)
-            level += (burd - fhs) / 5 + 1;
-        else if (nhs > burd)
-            level += (burd - nhs) / 5 - 1;
+        if (strength > fullStrength)
+            level += (strength - fullStrength) / 5 + 1;
+        else if (minimumStrength > strength)
+            level += (strength - minimumStrength) / 5 - 1;
 
         // Half the target's piercing resistance counts only when bit 7 of the attacker's
         // Protection is set.

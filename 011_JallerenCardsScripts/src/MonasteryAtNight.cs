@@ -25,7 +25,7 @@ public sealed class MonasteryAtNight : Card
     private const int NoGo = 98;
 
     private const int PrayersBought = 48;
-    private const int Event31 = 49;
+    private const int HealingAsked = 49;
     private const int Rebuffed = 53;
     private const int Strength = 1;
     private const int Charisma = 5;
@@ -51,7 +51,7 @@ public sealed class MonasteryAtNight : Card
             prayersState = OptionState.Shown;
         }
 
-        if (c.EventAtHere(Event31))
+        if (c.EventAtHere(HealingAsked))
         {
             confessionState = OptionState.Shown;
         }

@@ -33,7 +33,7 @@ public sealed class MinePitTrap_MineP00 : Card
 
         // With fewer than three present members, the pyramid is only shown, the same state
         // CloseOption sets after a failure.
-        var hasHelper = c.PresentCount() < 3 ? OptionState.Shown : OptionState.Enabled;
+        var pyramidState = c.PresentCount() < 3 ? OptionState.Shown : OptionState.Enabled;
 
         // The result is discarded. The call has to come before BestMember is read, as in
         // ClimberChance.
@@ -52,7 +52,7 @@ public sealed class MinePitTrap_MineP00 : Card
         _menu.Enable([0, 1, 2, 3, 4, 5]);
         _menu[2] = hasSaint;
         _menu[3] = hasItem;
-        _menu[4] = hasHelper;
+        _menu[4] = pyramidState;
 
         // The card repeats until an option sets Next to something else.
         c.Next = Number;

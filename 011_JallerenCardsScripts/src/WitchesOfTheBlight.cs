@@ -119,9 +119,9 @@ public sealed class WitchesOfTheBlight : Card
         else
         {
             int broomsticks = c.Random(3) + 1;
-            int sabbayGoats = c.Random(3) + 2;
+            int sabbatGoats = c.Random(3) + 2;
             int witch = c.Random(3) + c.PartyLoreLevel() / 4 + 1;
-            count = c.RunBattle(111, -1, 39, witch, sabbayGoats, 45, broomsticks, 1, -1, 0, 0);
+            count = c.RunBattle(111, -1, 39, witch, sabbatGoats, 45, broomsticks, 1, -1, 0, 0);
         }
 
         // Results outside 0 to 4 leave Next as it was.

@@ -109,8 +109,7 @@ public sealed class EscortingTheRebelLeaders : Card
 
     private static OptionHint SaintHint(CardContext c)
     {
-        var h = c.SaintPopupHint() with { Member = c.MenuMember };
-        return h;
+        return c.SaintPopupHint() with { Member = c.MenuMember };
     }
 
     private static void Pray(CardContext c, Action dispersed)

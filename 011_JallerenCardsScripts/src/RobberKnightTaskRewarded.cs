@@ -81,7 +81,6 @@ public sealed class RobberKnightTaskRewarded : Card
 
         var menu = Menu(c, 0);
         menu.Enable(System.Linq.Enumerable.Range(0, 20).ToArray());
-        var result = menu.Run(menuLines);
-        return result;
+        return menu.Run(menuLines);
     }
 }

@@ -253,7 +253,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
     public void CancelOrder()
     {
         OrderAction = -1;
-        MapPoint spot = OrderSpot with { X = 0 }; OrderSpot = spot;
+        OrderSpot = OrderSpot with { X = 0 };
         if (Selected != -1)
         {
             Combatant s = Battle[Selected];

@@ -307,8 +307,7 @@ internal sealed class SdlHost : IHost, IVideo, IInput, IDisposable
         if ((mod & SdlNative.SDL_KMOD_SHIFT) == 0) return 0;
         // Always asks with left Shift, for the layout's shifted key of that scan code, whichever
         // Shift is down.
-        int fromTable = SdlNative.SDL_GetKeyFromScancode(scancode, SdlNative.SDL_KMOD_LSHIFT, false);
-        return fromTable;
+        return SdlNative.SDL_GetKeyFromScancode(scancode, SdlNative.SDL_KMOD_LSHIFT, false);
     }
 
     /// <summary>The PC XT scan code of a navigation, keypad or punctuation key — the numpad

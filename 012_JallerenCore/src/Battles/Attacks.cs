@@ -402,12 +402,12 @@ public static class Attacks
         // Reports the animation code of the weapon in hand.
         animationCode?.Invoke(battle.AnimationCode(weapon));
 
-        int burd = c.MaximumStrength;
+        int strength = c.MaximumStrength;
         int fatigue = 0, fatigue2 = 0;
         int penalty = 0, penalty2 = 0;
 
         // Each point of missing strength costs 3 fighting and 1 aiming.
-        int b = c.MinimumStrength - burd;
+        int b = c.MinimumStrength - strength;
         if (b > 0)
         {
             fatigue = b * 3;
@@ -422,7 +422,7 @@ public static class Attacks
             penalty2 = b * 2;
         }
 
-        b = burd - tables.FullStrength(weapon);
+        b = strength - tables.FullStrength(weapon);
         // Each point of strength above full strength adds 2, to fighting only.
         int fightEase = b < 1 ? 0 : b * 2;
 

@@ -452,7 +452,7 @@ public static class Attacks
         Combatant c = battle[i];
         c.AttackRate = 0xFF;
         sbyte weapon = c.ReadiedWeapon;
-        sbyte type = (sbyte)battle.Tables.AmmunitionType(weapon);
+        sbyte type = battle.Tables.AmmunitionType(weapon);
         int remaining = type == 0
             ? ConsumeItem(battle, i, (byte)weapon, (byte)c.MissileQuality)
             : ConsumeItem(battle, i, (byte)type, 25);

@@ -205,7 +205,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         variables[5848] = unchecked((byte)AlarmTrigger.Item3);
         variables[5849] = unchecked((byte)AlarmTrigger.Item4);
         variables[5850] = Flag(_stopped);
-        PutWord(variables, 5851, (int)TimerRate);
+        PutWord(variables, 5851, TimerRate);
 
         variables[5855] = Flag(LockIsDoor);
         PutWord(variables, 5856, (int)Battle.Result);

@@ -297,7 +297,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         {
             // The weapon code is read as a signed byte, so codes above 127 fall to the default
             // sprite.
-            art = (sbyte)shooter.ReadiedWeapon switch
+            art = shooter.ReadiedWeapon switch
             {
                 24 or 25 => 4,
                 26 => 3,
@@ -305,7 +305,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
                 32 or 33 => 1,
                 _ => 5,
             };
-            speed = (sbyte)shooter.ReadiedWeapon switch
+            speed = shooter.ReadiedWeapon switch
             {
                 >= 27 and <= 31 => 30,
                 32 or 33 => 120,
@@ -741,7 +741,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         {
             if (flee) Battle[Selected].Flags |= TacticalFlags.Following;
             _view.OrderLetterDrawn();
-            if (!flee) Battle[Selected].Flags &= (TacticalFlags)~TacticalFlags.IndicatedTarget;
+            if (!flee) Battle[Selected].Flags &= ~TacticalFlags.IndicatedTarget;
         }
         else
         {
@@ -752,7 +752,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
             }
 
             _view.OrderLetterDrawn();
-            Battle[Selected].Flags &= (TacticalFlags)~TacticalFlags.IndicatedTarget;
+            Battle[Selected].Flags &= ~TacticalFlags.IndicatedTarget;
         }
     }
 
@@ -769,7 +769,7 @@ public sealed partial class TacticalBattle : IBattleEndActions
         }
 
         _view.OrderLetterDrawn();
-        if (Selected != -1) Battle[Selected].Flags &= (TacticalFlags)~TacticalFlags.IndicatedTarget;
+        if (Selected != -1) Battle[Selected].Flags &= ~TacticalFlags.IndicatedTarget;
         else if (!Battle.Behaviour.FixEscapeWithoutSelectionPauseByte)
             PauseByte &= 0xEF;
         _picker = Selected;
@@ -780,14 +780,14 @@ public sealed partial class TacticalBattle : IBattleEndActions
     public void ChooseThrow(int potion, int quality)
     {
         if (Selected == -1) return;
-        Battle[Selected].Flags &= (TacticalFlags)~TacticalFlags.IndicatedTarget;
+        Battle[Selected].Flags &= ~TacticalFlags.IndicatedTarget;
         OrderAction = (int)CombatAction.UseItem;
         _throwPotion = potion;
         _throwQuality = quality;
         // Potion 4 is thrown only at a target, never at a ground cell.
         _throwAtTargetOnly = potion == 4;
         _view.OrderLetterDrawn();
-        Battle[Selected].Flags &= (TacticalFlags)~TacticalFlags.IndicatedTarget;
+        Battle[Selected].Flags &= ~TacticalFlags.IndicatedTarget;
     }
 
     /// <summary>Updates the cursor for the pointer over the field: an enemy

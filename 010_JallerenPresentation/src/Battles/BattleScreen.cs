@@ -493,7 +493,7 @@ public sealed class BattleScreen : ITacticalView
         _boxes[c.Index] = (x, y, frame.Width, frame.Height);
         if (c.DamageNumber != 0)
             SpriteDrawing.Draw(canvas,
-                _assets.Images[(c.IsPartyMember ? BattleImages.PartyDamage : BattleImages.EnemyDamage) + Math.Min((int)c.DamageNumber, 42)],
+                _assets.Images[(c.IsPartyMember ? BattleImages.PartyDamage : BattleImages.EnemyDamage) + Math.Min(c.DamageNumber, 42)],
                 x, y - 8, BattlefieldView.Area);
     }
 

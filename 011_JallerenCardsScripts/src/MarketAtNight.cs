@@ -30,7 +30,7 @@ public sealed class MarketAtNight : Card
                                     OptionState.Hidden, OptionState.Hidden, OptionState.Hidden };
         // Standing is read before it is refreshed below, so the price uses the previously seen
         // value.
-        int penalty = c.HereQuery(2) - (int)(c.StandingSeen / 10);
+        int penalty = c.HereQuery(2) - c.StandingSeen / 10;
         if (penalty < 4)
             penalty = 4;
         // Party size times penalty times 24 pfennigs; 4 members at penalty 5 cost 480. The short

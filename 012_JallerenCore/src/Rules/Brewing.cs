@@ -122,7 +122,7 @@ public static class Brewing
                     foreach (Ingredient slot in set)
                     {
                         ItemDefinition id = s.Item(slot.Item);
-                        _ = Inventory.AddStack(s, member, new ItemStack(slot.Item, (int)id.Type, 25, (int)slot.Count, (int)id.Weight));
+                        _ = Inventory.AddStack(s, member, new ItemStack(slot.Item, id.Type, 25, slot.Count, id.Weight));
                     }
                 }
             }
@@ -144,7 +144,7 @@ public static class Brewing
         {
             if (s.Random.Below(100) < e.Value)
             {
-                _ = Inventory.AddStack(s, e.Owner, new ItemStack(code, (int)id.Type, 25, 1, (int)id.Weight));
+                _ = Inventory.AddStack(s, e.Owner, new ItemStack(code, id.Type, 25, 1, id.Weight));
             }
         }
     }

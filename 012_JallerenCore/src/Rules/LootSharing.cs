@@ -92,7 +92,7 @@ public static class LootSharing
         if (pile.Count < MaxPileEntries)
         {
             ItemDefinition def = s.Item(code);
-            pile.Add(new ItemStack(code, (int)def.Type, quality, 1, (int)def.Weight));
+            pile.Add(new ItemStack(code, def.Type, quality, 1, def.Weight));
         }
     }
 
@@ -105,7 +105,7 @@ public static class LootSharing
         if (index < 0 || index >= pile.Count) return -1;
         ItemStack entry = pile[index];
         ItemDefinition def = s.Item(entry.Code);
-        int to = Inventory.AddStack(s, member, new ItemStack(entry.Code, (int)def.Type, entry.Quality, 1, (int)def.Weight));
+        int to = Inventory.AddStack(s, member, new ItemStack(entry.Code, def.Type, entry.Quality, 1, def.Weight));
         // Removing the last piece shifts later entries down one index.
         if (entry.Count - 1 == 0) pile.RemoveAt(index); else pile[index] = entry with { Count = (byte)(entry.Count - 1) };
         return to;

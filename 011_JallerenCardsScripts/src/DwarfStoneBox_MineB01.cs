@@ -46,13 +46,13 @@ public sealed class DwarfStoneBox_MineB01 : Card
             new MenuLine(chance => BlowItOpen(c, chance), OptionHint.Saying ("Select a person and a potion.", -2), () => PotionHint(c)),
             new MenuLine(() => PickTheLock(c, -1, m), OptionHint.Saying ("Success is assured.", -2), null),
             new MenuLine(chance => ForceIt(c, chance, m), () => OptionHint.ChanceOf(ForceChance(c)), null),
-            new MenuLine(() => { c.BattleMode = (byte)BattleMode.Retreat; c.BattleEnemy = 11; c.BattleSeed = c.Random(1000); c.Next = -2; }, OptionHint.Saying("No risk.", -2), null));
+            new MenuLine(() => { c.BattleMode = BattleMode.Retreat; c.BattleEnemy = 11; c.BattleSeed = c.Random(1000); c.Next = -2; }, OptionHint.Saying("No risk.", -2), null));
     }
 
     static void Opened(CardContext c)
     {
         c.Events.Create(-2, c.Here, 0, 28, 11, 0, 0, 99, 0, MineQuestTag);
-        c.BattleMode = (byte)BattleMode.Retreat; c.BattleEnemy = 11; c.BattleSeed = c.Random(1000); c.Next = -3;
+        c.BattleMode = BattleMode.Retreat; c.BattleEnemy = 11; c.BattleSeed = c.Random(1000); c.Next = -3;
     }
 
     /// <summary>

@@ -85,7 +85,7 @@ public sealed class FriendlyDwarf_MineH00 : Card
 
     static void Attack(CardContext c)
     {
-        c.BattleMode = (byte)BattleMode.Retreat; c.Next = -3;
+        c.BattleMode = BattleMode.Retreat; c.Next = -3;
     }
 
     /// <summary>

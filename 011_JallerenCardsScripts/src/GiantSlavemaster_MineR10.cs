@@ -33,7 +33,7 @@ public sealed class GiantSlavemaster_MineR10 : Card
                 if (c.OptionsBlock is 0) { c.Screen.Text (8, TextFrame.OnPicture); ShowPicture(c, Picture); c.OptionsBlock = 1; c.Next = 238; }
                 else { c.Screen.Text (9, TextFrame.OnPicture); Fight(c); }
             }, null, null),
-            new MenuLine(() => { c.BattleMode = (byte)BattleMode.Retreat; c.Next = -2; }, null, null));
+            new MenuLine(() => { c.BattleMode = BattleMode.Retreat; c.Next = -2; }, null, null));
     }
 
     void Fight(CardContext c)

@@ -29,7 +29,7 @@ public sealed class KoboldEnvoy_MineR07 : Card
             new MenuLine(() => Answer(c, 1, 2, 6, -3), OptionHint.Saying("You can always encounter the unknown", -2), null),
             new MenuLine(() => Answer(c, 3, 4, 5, -3), OptionHint.Saying("You can always encounter the unknown", -2), null),
             new MenuLine(() => Answer(c, 5, 2, null, -4), OptionHint.Saying("You can always encounter the unknown", -2), null),
-            new MenuLine(() => { c.BattleMode = (byte)BattleMode.Retreat; c.Next = -2; }, OptionHint.Saying("No risk.", -2), null));
+            new MenuLine(() => { c.BattleMode = BattleMode.Retreat; c.Next = -2; }, OptionHint.Saying("No risk.", -2), null));
     }
 
     /// <summary>
@@ -43,6 +43,6 @@ public sealed class KoboldEnvoy_MineR07 : Card
         c.Screen.Text(more, TextFrame.OnPicture);
         if (fact is int f) c.Events.Create(-2, c.Here, 0, 28, f, 0, 0, 720, 0, MineQuestTag);
 
-        c.BattleMode = (byte)BattleMode.Retreat; c.Next = fight;
+        c.BattleMode = BattleMode.Retreat; c.Next = fight;
     }
 }

@@ -26,7 +26,7 @@ public sealed class KoboldsHumanLeader_MineR11 : Card
         return m.Run(
             new MenuLine(() => Fight(c), OptionHint.Saying("Enter Combat", -2), null),
             new MenuLine(() => { m[1] = OptionState.Shown; c.Screen.Text(5, TextFrame.OnPicture); c.Next = 239; }, null, null),
-            new MenuLine(() => { c.BattleMode = (byte)BattleMode.Retreat; c.Next = -2; }, null, null));
+            new MenuLine(() => { c.BattleMode = BattleMode.Retreat; c.Next = -2; }, null, null));
     }
 
     void Fight(CardContext c)

@@ -34,7 +34,7 @@ public abstract class MineRealmDoor : Card
         // Next is restored here because OnChoice sets it to 0.
         c.Next = Number;
 
-        if (choice != 0) { c.BattleMode = (byte)BattleMode.Retreat; return c.Next = -2; }
+        if (choice != 0) { c.BattleMode = BattleMode.Retreat; return c.Next = -2; }
 
         // The Welcome fact is removed once used, so the welcome happens only once. The Enmity fact
         // is kept.
@@ -44,14 +44,14 @@ public abstract class MineRealmDoor : Card
             ShowPicture(c, FolkPicture);
             c.Screen.Text(4, TextFrame.OnPicture);
             c.CombatFlags |= 0x08;
-            c.BattleMode = (byte)BattleMode.Retreat; c.Next = -4;
+            c.BattleMode = BattleMode.Retreat; c.Next = -4;
         }
         else if (c.Events.Fact(MineQuestTag, Enmity, c.Here))
         {
             ShowPicture(c, FolkPicture);
             c.Screen.Text(3, TextFrame.OnPicture);
             c.CombatFlags |= 0x08;
-            c.BattleMode = (byte)BattleMode.Retreat; c.Next = -4;
+            c.BattleMode = BattleMode.Retreat; c.Next = -4;
         }
         else
         {
@@ -61,7 +61,7 @@ public abstract class MineRealmDoor : Card
             // The two doors swap kinds. At GoldenDoor, 6 is recorded here, which is
             // RustyIronDoor's Welcome.
             c.Events.Create(-2, c.Here, 0, 28, Enmity, 0, 0, 720, 0, MineQuestTag);
-            c.BattleMode = (byte)BattleMode.Retreat; c.Next = -3;
+            c.BattleMode = BattleMode.Retreat; c.Next = -3;
         }
         return c.Next;
     }

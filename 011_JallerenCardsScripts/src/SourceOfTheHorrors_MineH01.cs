@@ -53,14 +53,14 @@ public sealed class SourceOfTheHorrors_MineH01 : Card
             new MenuLine(chance => BuildABarricade(c, chance), () => OptionHint.ChanceOf(BarricadeChance(c), c.Variables.Chosen[0]), null),
             new MenuLine(() => Pray(c), OptionHint.Saying ("Select a person and a saint.", -2), c.SaintPopupHint),
             new MenuLine(() => PourThePotion(c, horror), OptionHint.Saying ("Select a person and a potion.", -2), () => PotionHint(c)),
-            new MenuLine(() => { c.BattleMode = (byte)BattleMode.Retreat; c.Next = -2; }, null, null));
+            new MenuLine(() => { c.BattleMode = BattleMode.Retreat; c.Next = -2; }, null, null));
     }
 
     static void Sealed(CardContext c)        { c.Screen.Text (4, TextFrame.BlankPage); c.BattleResult = 0; c.Next = 46; }
     /// <summary>
     /// Records fact f so the failed option is only Shown next time, then ambushes with Next -6.
     /// </summary>
-    static void Failed(CardContext c, int f) { c.Screen.Text (5, TextFrame.BlankPage); c.Events.Create(-2, c.Here, 90, 28, f, 99, 0, 168, 0, MineQuestTag); c.BattleMode = (byte)BattleMode.Retreat; c.Next = -6; }
+    static void Failed(CardContext c, int f) { c.Screen.Text (5, TextFrame.BlankPage); c.Events.Create(-2, c.Here, 90, 28, f, 99, 0, 168, 0, MineQuestTag); c.BattleMode = BattleMode.Retreat; c.Next = -6; }
 
     static void Bury(CardContext c, int chance)
     {

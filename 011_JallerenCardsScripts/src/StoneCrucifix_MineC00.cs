@@ -17,7 +17,7 @@ public sealed class StoneCrucifix_MineC00 : Card
 
         c.AddAttribute(-2, 6, 30);
         c.Screen.Text(0, TextFrame.BlankPage);
-        c.BattleMode = (byte)BattleMode.Retreat;
+        c.BattleMode = BattleMode.Retreat;
         return c.Next = -3;
     }
 }

@@ -35,6 +35,6 @@ public sealed class SurlyDwarf_MineR06 : Card
     {
         ShowPicture(c, DwarfPicture);
         c.Screen.Text(text, TextFrame.OnPicture);
-        c.BattleMode = (byte)BattleMode.Retreat; c.Next = fight;
+        c.BattleMode = BattleMode.Retreat; c.Next = fight;
     }
 }

@@ -154,7 +154,7 @@ if (!SdlNative.CanLoad()) return MissingSdl.Tell();
 LauncherReason? launcher = noLauncher ? null
     : setupRequested || StartKeys.ShiftHeldBeforeWindow() ? LauncherReason.Setup
     : folder == null ? LauncherReason.GameNotFound
-    : settingsFilePending ? LauncherReason.FirstRun : (LauncherReason?)null;
+    : settingsFilePending ? LauncherReason.FirstRun : null;
 // With the launcher allowed, a missing folder always gives GameNotFound, so this is reached only with
 // --no-launcher.
 if (folder == null && launcher == null)

@@ -446,7 +446,7 @@ internal sealed class Cpu8086
                 }
                 else
                 {
-                    _reg[AX] = (ushort)(Reg8(0) * value);
+                    _reg[AX] = (ushort)(Reg8(AL) * value);
                     SetFlag(Carry, (_reg[AX] & 0xFF00) != 0);
                     SetFlag(Overflow, (_reg[AX] & 0xFF00) != 0);
                 }
@@ -464,7 +464,7 @@ internal sealed class Cpu8086
                 }
                 else
                 {
-                    int product = (sbyte)Reg8(0) * (sbyte)value;
+                    int product = (sbyte)Reg8(AL) * (sbyte)value;
                     _reg[AX] = (ushort)product;
                     bool fits = product == (sbyte)product;
                     SetFlag(Carry, !fits);
@@ -758,7 +758,7 @@ internal sealed class Cpu8086
                 (_reg[AX], _reg[opcode & 7]) = (_reg[opcode & 7], _reg[AX]);
                 break;
             case 0x98: // CBW
-                _reg[AX] = (ushort)(sbyte)Reg8(0);
+                _reg[AX] = (ushort)(sbyte)Reg8(AL);
                 break;
             case 0x99: // CWD
                 _reg[DX] = (ushort)((_reg[AX] & 0x8000) != 0 ? 0xFFFF : 0);
@@ -781,17 +781,17 @@ internal sealed class Cpu8086
             case 0x9C: Push((ushort)(_flags | 0xF000)); break;
             case 0x9D: Flags = Pop(); break;
             // SAHF takes only SF, ZF, AF, PF and CF from AH.
-            case 0x9E: _flags = (_flags & 0xFF00) | (Reg8(4) & 0xD5) | 0x0002; break;
-            case 0x9F: SetReg8(4, (byte)_flags); break;
-            case 0xA0: SetReg8(0, Read8(DataSegment, Fetch16())); break;
+            case 0x9E: _flags = (_flags & 0xFF00) | (Reg8(AH) & 0xD5) | 0x0002; break;
+            case 0x9F: SetReg8(AH, (byte)_flags); break;
+            case 0xA0: SetReg8(AL, Read8(DataSegment, Fetch16())); break;
             case 0xA1: _reg[AX] = Read16(DataSegment, Fetch16()); break;
-            case 0xA2: Write8(DataSegment, Fetch16(), Reg8(0)); break;
+            case 0xA2: Write8(DataSegment, Fetch16(), Reg8(AL)); break;
             case 0xA3: Write16(DataSegment, Fetch16(), _reg[AX]); break;
             case >= 0xA4 and <= 0xA7:
             case >= 0xAA and <= 0xAF:
                 StringOp(opcode, repeat);
                 break;
-            case 0xA8: Alu(4, Reg8(0), Fetch8(), false); break;
+            case 0xA8: Alu(4, Reg8(AL), Fetch8(), false); break;
             case 0xA9: Alu(4, _reg[AX], Fetch16(), true); break;
             case >= 0xB0 and <= 0xB7:
                 SetReg8(opcode & 7, Fetch8());
@@ -891,7 +891,7 @@ internal sealed class Cpu8086
             {
                 int radix = Fetch8();
                 if (radix == 0) { Interrupt(0); break; }
-                int value = Reg8(0);
+                int value = Reg8(AL);
                 // AH becomes AL / radix and AL becomes AL % radix. For example, AL = 47 with radix
                 // 10 gives AX = 0x0407. A zero radix raises vector 0.
                 _reg[AX] = (ushort)(((value / radix) << 8) | (value % radix));
@@ -903,15 +903,15 @@ internal sealed class Cpu8086
                 int radix = Fetch8();
                 // AL = AH * radix + AL, and AH is cleared. For example, AX = 0x0407 with radix 10
                 // gives AX = 0x002F.
-                _reg[AX] = (ushort)((Reg8(4) * radix + Reg8(0)) & 0xFF);
+                _reg[AX] = (ushort)((Reg8(AH) * radix + Reg8(AL)) & 0xFF);
                 SetSignZeroParity(_reg[AX], false);
                 break;
             }
             case 0xD6: // SALC
-                SetReg8(0, (byte)(GetFlag(Carry) ? 0xFF : 0));
+                SetReg8(AL, (byte)(GetFlag(Carry) ? 0xFF : 0));
                 break;
             case 0xD7: // XLAT
-                SetReg8(0, Read8(DataSegment, _reg[BX] + Reg8(0)));
+                SetReg8(AL, Read8(DataSegment, _reg[BX] + Reg8(AL)));
                 break;
             case >= 0xD8 and <= 0xDF:
                 // Escape to a coprocessor: decode the operand and carry on.
@@ -935,7 +935,7 @@ internal sealed class Cpu8086
                     IP = (ushort)(IP + displacement);
                 break;
             }
-            case 0xE4: SetReg8(0, _ports.In(Fetch8())); break;
+            case 0xE4: SetReg8(AL, _ports.In(Fetch8())); break;
             case 0xE5:
             {
                 byte port = Fetch8();
@@ -944,7 +944,7 @@ internal sealed class Cpu8086
                 _reg[AX] = (ushort)(_ports.In(port) | (_ports.In((ushort)(port + 1)) << 8));
                 break;
             }
-            case 0xE6: _ports.Out(Fetch8(), Reg8(0)); break;
+            case 0xE6: _ports.Out(Fetch8(), Reg8(AL)); break;
             case 0xE7:
             {
                 byte port = Fetch8();
@@ -982,9 +982,9 @@ internal sealed class Cpu8086
                 IP = (ushort)(IP + displacement);
                 break;
             }
-            case 0xEC: SetReg8(0, _ports.In(_reg[DX])); break;
+            case 0xEC: SetReg8(AL, _ports.In(_reg[DX])); break;
             case 0xED: _reg[AX] = (ushort)(_ports.In(_reg[DX]) | (_ports.In((ushort)(_reg[DX] + 1)) << 8)); break;
-            case 0xEE: _ports.Out(_reg[DX], Reg8(0)); break;
+            case 0xEE: _ports.Out(_reg[DX], Reg8(AL)); break;
             case 0xEF:
                 _ports.Out(_reg[DX], (byte)_reg[AX]);
                 _ports.Out((ushort)(_reg[DX] + 1), (byte)(_reg[AX] >> 8));
@@ -1050,8 +1050,8 @@ internal sealed class Cpu8086
             }
             case 4:
             {
-                int result = Alu(operation, Reg8(0), Fetch8(), false);
-                if (operation != 7) SetReg8(0, (byte)result);
+                int result = Alu(operation, Reg8(AL), Fetch8(), false);
+                if (operation != 7) SetReg8(AL, (byte)result);
                 break;
             }
             default:
@@ -1115,7 +1115,7 @@ internal sealed class Cpu8086
 
     private void DecimalAdjust(int direction)
     {
-        byte al = Reg8(0);
+        byte al = Reg8(AL);
         bool carry = GetFlag(Carry);
         int value = al;
         bool newCarry = false;
@@ -1139,14 +1139,14 @@ internal sealed class Cpu8086
             newCarry = true;
         }
 
-        SetReg8(0, (byte)value);
+        SetReg8(AL, (byte)value);
         SetFlag(Carry, newCarry);
         SetSignZeroParity(value, word: false);
     }
 
     private void AsciiAdjust(bool add)
     {
-        if ((Reg8(0) & 0x0F) > 9 || GetFlag(AuxCarry))
+        if ((Reg8(AL) & 0x0F) > 9 || GetFlag(AuxCarry))
         {
             // Adding or subtracting 0x106 changes AH by 1 and AL by 6 together. For example, AAA
             // on AX = 0x000B gives 0x0111, and the mask below leaves 0x0101.
@@ -1159,7 +1159,7 @@ internal sealed class Cpu8086
             SetFlag(AuxCarry, false);
             SetFlag(Carry, false);
         }
-        SetReg8(0, (byte)(Reg8(0) & 0x0F));
+        SetReg8(AL, (byte)(Reg8(AL) & 0x0F));
     }
 
     private InvalidOperationException Unsupported(ushort start, int opcode) =>

@@ -26,12 +26,12 @@ public static class Terrain
     /// </summary>
     public static int MinutesPerStep(int terrain) => terrain switch
     {
-          1 => 40, //ocean
-        2 or 16 => 40, //major river
-        3 or 19 => 30, //minor river
-        4 or 5 => 50, //tidal marsh/marsh
-          6 => 17, //geest
-          7 => 13, //light geest
+        Ocean => 40, //ocean
+        MajorRiver or 16 => 40, //major river
+        MinorRiver or 19 => 30, //minor river
+        TidalMarsh or Marsh => 50, //tidal marsh/marsh
+        Geest => 17, //geest
+        LightGeest => 13, //light geest
           9 => 11,
          10 => 10,
          11 => 12,
@@ -45,14 +45,14 @@ public static class Terrain
          21 => 67,
          22 => 98,
          23 => 197,
-         24 => 6, // road
+        Road => 6, // road
           _ => 9,
     };
 
     /// <summary>
     /// Only ocean and major river count as deep water; minor rivers do not.
     /// </summary>
-    public static bool IsDeepWater(int terrain) => terrain is 1 or 2;
+    public static bool IsDeepWater(int terrain) => terrain is Ocean or MajorRiver;
     /// <summary>
     /// Codes from 26 up can be entered, bridges excepted; castle and city fall in this range.
     /// </summary>

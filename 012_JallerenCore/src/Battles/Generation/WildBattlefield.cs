@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Jalleren.Core.Characters;
+using Jalleren.Core.World;
 
 namespace Jalleren.Core.Battles.Generation;
 
@@ -77,7 +78,7 @@ public static class WildBattlefield
         break;
 
       case 56:
-        if (plan.Terrain == 24)
+        if (plan.Terrain == Terrain.Road)
           plan.Terrain = 17;
         break;
 

@@ -78,7 +78,7 @@ public sealed class ArmorersGuild : Card
         c.Support[0] = c.SideOf(Guild);
         // The accusation takes this by ref and lowers it. The gossip hint captures the same
         // variable, so it sees the lowered value.
-        var standing = c.LocationQuery(c.Here, 0);
+        var standing = c.LocationQuery(c.Here, StandingQuery);
 
         c.SetCardItems(95, 101, 97, 102);
         // Only an enabled potion option is rechecked, so Hidden or Shown from above is kept.

@@ -58,7 +58,7 @@ public sealed class ArmorersGuildAtNight : Card
             menu[2] = menu[3] = OptionState.Hidden;
 
         // The knock takes this by ref, so both knock hints see the drop within this visit.
-        var standing = c.HereQuery(0);
+        var standing = c.HereQuery(StandingQuery);
         return menu.Run(
             new MenuLine(chance => KnockToBuy(c, ref standing, chance), () => KnockChance(c, standing)),
             new MenuLine(chance => KnockForTheMaster(c, chance), () => MasterChance(c, standing)),

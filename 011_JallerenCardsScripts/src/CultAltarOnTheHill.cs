@@ -277,9 +277,9 @@ public sealed class CultAltarOnTheHill : Card
             return;
         }
 
-        ShowPicture(c, 16);
+        ShowPicture(c, FailurePicture);
         c.Screen.Text(10, TextFrame.OnPicture);
-        ShowPicture(c, 176);
+        ShowPicture(c, Picture);
         c.PassHours(1);
         c.Next = CardNumber;
     }
@@ -336,7 +336,7 @@ public sealed class CultAltarOnTheHill : Card
             return true;
         }
 
-        ShowPicture(c, 16);
+        ShowPicture(c, FailurePicture);
         c.Screen.Text(15, TextFrame.OnPicture);
         ShowPicture(c, Picture);
         c.Next = CardNumber;

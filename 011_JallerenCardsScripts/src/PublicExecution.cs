@@ -124,7 +124,7 @@ public sealed class PublicExecution : Card
                 c.Next = c.IsDaylight ? 52 : 53;
                 break;
             case 2:
-                ShowPicture(c, 350);
+                ShowPicture(c, Picture);
                 c.Screen.Text(9, TextFrame.OnPicture);
                 c.PassHours(5);
                 c.Next = TownSquare(c);

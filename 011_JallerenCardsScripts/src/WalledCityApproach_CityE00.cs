@@ -71,7 +71,7 @@ public sealed class WalledCityApproach_CityE00 : Card
     {
         if (!c.IsDaylight)
         {
-            ShowPicture(c, 6);
+            ShowPicture(c, NightPicture);
             c.Screen.Text(1, TextFrame.OnPicture);
             c.WaitUntilHour(5);
         }

@@ -279,7 +279,7 @@ public static class MemberRules
 
     /// <summary>Records a boost to be taken back: owner, place, kind, subject and points, lasting about the given hours.</summary>
     static void RecordBoost(GameState s, int owner, int kind, int type, int points, int hours) =>
-        s.Events.Create(owner, s.CurrentLocation, 99, kind, type, points, (byte)6, s.Random.Below(3) + hours - 5, 1, 0);
+        s.Events.Create(owner, s.CurrentLocation, 99, kind, type, points, 6, s.Random.Below(3) + hours - 5, 1, 0);
 
     /// <summary>
     /// Boosts the skills named by the equipped weapon's and missile weapon's flags, each for a day.

@@ -41,13 +41,13 @@ public static class PartyRules
         new[] { 59, 21, 0, 57, 23, 0, 46, 11, 15, 36, 51, 0, 0, 16, 59, 52, 48, 40, 31 }.CopyTo(member.Skills, 0);
         member.ShieldLetter = (char)('A' + s.Random.Below(15));
         member.Encumbrance = 10;
-        member.VitalArmor = new EquippedItem(-1, (byte)25);
-        member.LimbArmor = new EquippedItem(-1, (byte)25);
-        member.Shield = new EquippedItem(-1, (byte)25);
+        member.VitalArmor = new EquippedItem(-1, 25);
+        member.LimbArmor = new EquippedItem(-1, 25);
+        member.Shield = new EquippedItem(-1, 25);
         // Only the two weapon slots inherit the previous occupant's quality. Armour and shield
         // always start at quality 25.
-        member.Weapon = new EquippedItem(-1, (byte)(vacatedSlot?.Weapon.Quality ?? (byte)0));
-        member.MissileWeapon = new EquippedItem(-1, (byte)(vacatedSlot?.MissileWeapon.Quality ?? (byte)0));
+        member.Weapon = new EquippedItem(-1, (byte)(vacatedSlot?.Weapon.Quality ?? 0));
+        member.MissileWeapon = new EquippedItem(-1, (byte)(vacatedSlot?.MissileWeapon.Quality ?? 0));
         var donor = vacatedSlot?.OriginalRecord;
         // Bytes 24..78 are written below, so a donor record is reused only if it is longer than 78
         // bytes. Otherwise a zeroed 128-byte record is used.

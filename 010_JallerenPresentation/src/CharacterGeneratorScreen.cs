@@ -226,9 +226,7 @@ public sealed class CharacterGeneratorScreen
                 DrawNameLine();
                 break;
             case CreationOutcome.NewStage:
-                DrawNameLine();
-                DrawList();
-                DrawPanel();
+                DrawAll();
                 break;
             case CreationOutcome.Changed:
                 DrawAll();

@@ -66,4 +66,22 @@ public class CharacterCreationTests
         // The recruit is listed with the four, and takes the retired Gretchen's place.
         Assert.Equal((5, "20,40,40,45"), joined);
     }
+
+    [Fact]
+    public void TakingABackgroundClearsTheBackgroundButtonsTheAttributeStageDoesNotHave()
+    {
+        using var files = Creation(TitleMenuTests.Title(new ContentFiles()).World().Goods());
+        // B starts the childhood, B takes the first background; x is a key the stage ignores.
+        var host = new TestHost().Press(Keys.ForCharacter('c'), Keys.ForCharacter('c'), B, B, Keys.ForCharacter('x'));
+        var game = new JallerenGame(host, files.Files()) { ShowStartUp = false, PlayOpening = false, Seed = () => 7 };
+        int second = -1;
+        host.Taking = key =>
+        {
+            if (key == Keys.ForCharacter('x')) second = host.Shown.Pixels[57 * 320 + 65];
+        };
+        game.Run();
+
+        // The attribute stage has one button, at 45; the background list's second one, at 56, is gone.
+        Assert.Equal(0, second);
+    }
 }

@@ -368,7 +368,7 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
     }
     else if (west <= 0)
     {
-      chX = 130 - west;
+      chX = 130 + west * 16;
       west = 0;
     }
     _viewColumn = west;

@@ -48,4 +48,25 @@ public class OverlandTests
         Assert.Equal((0, false), (host.StepsLeft, host.Closed));
         Assert.Equal((NoSuchCard, 92), arrived);
     }
+
+    [Fact]
+    public void LeavingACityInTheMapsFirstColumnsPutsThePartyOnTheCitysColumn()
+    {
+        // The 90 cities leave by cell (3, 30), left of the eighth column, where the view cannot move
+        // further west.
+        var city = Text("Koeln", 622);
+        Join(Word(3), Word(30)).CopyTo(city, 70);
+        using var files = Overland(TitleMenuTests.Title(new ContentFiles()).World()).With("DARKLAND.CTY", Join([[90], .. Enumerable.Repeat(city, 90)]));
+        var host = new TestHost().Press(Keys.ForCharacter('q'), Keys.AltQ, Keys.ForCharacter('y'));
+        var game = new JallerenGame(host, files.Files()) { ShowStartUp = false, PlayOpening = false, QuickstartCard = 12, Seed = () => 7 };
+        int column = -1;
+        host.Taking = key =>
+        {
+            if (key == Keys.AltQ) column = game.Playing.MapPosition.X;
+        };
+        game.Run();
+
+        Assert.Equal((0, false), (host.StepsLeft, host.Closed));
+        Assert.Equal(3, column);
+    }
 }

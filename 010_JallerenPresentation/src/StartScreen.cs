@@ -100,11 +100,11 @@ public sealed class StartScreen
 public sealed record StartUpResult(bool NoAnimations, string SoundDriver)
 {
     /// <summary>
-    /// True when the sound driver's file name begins with 'a' or 'p': only then are the
-    /// opening samples loaded.
+    /// True when the sound driver's file name begins with 'a' or 'p', in either case: only then
+    /// are the opening samples loaded.
     /// </summary>
     public bool LoadsOpeningSamples
-        => SoundDriver.Length > 0 && (SoundDriver[0] == 'a' || SoundDriver[0] == 'p');
+        => SoundDriver.Length > 0 && char.ToLowerInvariant(SoundDriver[0]) is 'a' or 'p';
 }
 
 /// <summary>

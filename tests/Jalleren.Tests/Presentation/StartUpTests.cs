@@ -49,4 +49,17 @@ public class StartUpTests
         Assert.Equal(("Need 668512 (652 KB)", false), (host.TextRow(14), host.Closed));
         Assert.DoesNotContain((byte)7, host.Shown.Pixels);
     }
+
+    [Fact]
+    public void ASamplingDriverChosenWithTheASwitchStillNeedsTheOpeningSamples()
+    {
+        // -aa picks asound.dlc, whose opening needs opendark.dgt, and there is none.
+        using var game = new ContentFiles().StartUpFiles().With("asound.dlc", [0]);
+        var host = new TestHost().Press(Keys.Enter);
+        new JallerenGame(host, game.Files()) { CommandLine = ["-aa"] }.Run();
+
+        Assert.Equal((0, false), (host.StepsLeft, host.Closed));
+        // The game ends on the missing samples, before the opening plays any tune.
+        Assert.Empty(host.Music);
+    }
 }

@@ -77,4 +77,11 @@ public class KeyboardTests
     [InlineData('+', 0x0d2b)]
     [InlineData('é', 0xe9)]
     public void CharactersCarryTheirBiosScanCode(char c, int key) => Assert.Equal(key, Keys.ForCharacter(c));
+
+    [Fact]
+    public void ShiftOnADigitKeyTypesTheLayoutsShiftedSymbol()
+    {
+        // SDL scancode 30 is the main row's 1 key; left Shift is held, and the layout shifts it to '!'.
+        Assert.Equal('!', Keys.CharacterOf(Jalleren.Host.Sdl.SdlKeyMap.ToGameKey(30, '1', 0x1, '!')));
+    }
 }

@@ -66,9 +66,9 @@ internal static class SdlKeyMap
 
         if ((mod & ModShift) != 0)
         {
-            // Letters and digits ignore shifted, and a digit is left unchanged. For other keys,
-            // shifted is used only when it is printable; otherwise the unshifted glyph stands.
-            ch = char.IsAsciiLetterOrDigit(ch) || shifted is < 32 or > 126
+            // Letters ignore shifted. For other keys, digits included, shifted is used only when
+            // it is printable; otherwise the unshifted glyph stands.
+            ch = char.IsAsciiLetter(ch) || shifted is < 32 or > 126
                 ? char.ToUpperInvariant(ch)
                 : (char)shifted;
         }

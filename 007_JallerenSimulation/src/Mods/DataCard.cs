@@ -42,6 +42,8 @@ public sealed class DataCard : Card
         bool showed = false;
         // The first page is the entry, so an empty list throws.
         DataPage page = this.pages[0];
+        // The page whose text is on screen, where a Previous target leads back to.
+        DataPage? shown = null;
         // Bounds page-to-page cycles that never reach a card or an end.
         for (int steps = 0; steps < MaxSteps; steps++)
         {
@@ -62,6 +64,11 @@ public sealed class DataCard : Card
                 {
                     c.Screen.Show(this.name, this.picture);
                     showed = true;
+                }
+
+                if (page.Block >= 0)
+                {
+                    shown = page;
                 }
 
                 if (page.Options.Count > 0)
@@ -104,8 +111,11 @@ public sealed class DataCard : Card
                     // The replaced card runs in the same context, and its result becomes this
                     // card's result.
                     return this.original?.Run(c) ?? c.State.PreviousCard;
+                case CardTarget.Previous when shown != null:
+                    page = shown;
+                    continue;
                 default:
-                    // End: fall back to the machine's last card.
+                    // Previous before any text was shown: fall back to the machine's last card.
                     return c.State.PreviousCard;
             }
         }

@@ -70,4 +70,20 @@ public class ModTests
         Assert.Empty(mods.Played);
         Assert.Contains(mods.Log, l => l.Contains("(sequel): card 401 leads to card 400"));
     }
+
+    [Fact]
+    public void APageLeadingToPreviousGoesBackToThePageWhoseTextIsShown()
+    {
+        // The first try fails (chance 0) and goes back to the menu; the second choice leaves.
+        using var files = new SimulationFiles().With("mods/dice/mod.json", """
+            { "cards": [ { "number": 400, "savesAs": 41, "pages": [
+              { "id": "menu", "text": "Dice.", "options": [ { "text": "Throw", "next": "throw" }, { "text": "Leave", "next": 41 } ] },
+              { "id": "throw", "chance": 0, "next": 41, "otherwise": "previous" } ] } ] }
+            """);
+        var world = files.World();
+        var state = NewGame.Quickstart(world, 1);
+        state.CurrentCard = 400;
+        var screen = new SimulationFiles.Screen(0, 1);
+        Assert.Equal(41, new CardDispatcher(Load(files, null, "dice").Cards).RunCard(new CardContext(state, world, screen)));
+    }
 }

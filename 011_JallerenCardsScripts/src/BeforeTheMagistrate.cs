@@ -176,6 +176,7 @@ public sealed class BeforeTheMagistrate : Card
         // Only the purse's florins are compared with the amount.
         if (amount <= c.State.Party.Purse.Florins)
         {
+            c.State.Party.Purse = c.State.Party.Purse.Subtract(c.Variables.Money[0]);
             c.PassHours(24);
             c.Screen.Text(7, TextFrame.OnPicture);
         }

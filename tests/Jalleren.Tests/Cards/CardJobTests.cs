@@ -63,6 +63,18 @@ public class CardJobTests
     }
 
     [Fact]
+    public void AConfessionFineIsTakenFromThePurse()
+    {
+        // Standing 200 puts the confession between 3 and 5, always a fine, which 100 florins cover.
+        var (c, _) = Context(3);
+        c.State.Locations.Add(new Location { Index = 0, Reputation = 200 });
+        c.State.CurrentLocation = 0;
+        c.State.Party.Purse = Money.From(100);
+        new BeforeTheMagistrate().Run(c);
+        Assert.Equal(Money.From(100).Subtract(c.Variables.Money[0]), c.State.Party.Purse);
+    }
+
+    [Fact]
     public void TheSentryAtTheWallsCanBeBribed()
     {
         var (c, screen) = Context(0);

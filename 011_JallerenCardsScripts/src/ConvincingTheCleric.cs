@@ -130,6 +130,7 @@ public sealed class ConvincingTheCleric : Card
         if (blessing == 1)
         {
             standing += 5;
+            c.LocationSet(c.Here, 0, standing);
             // Menu slots 0–1 give text 7 and slots 2–3 give text 8. Any other slot shows no text.
             switch (c.MenuSlot)
             {

@@ -75,6 +75,17 @@ public class CardJobTests
     }
 
     [Fact]
+    public void AHeardPrayerRaisesTheStandingWithTheCleric()
+    {
+        var (c, _) = Context(4);
+        c.State.Locations.Add(new Location { Index = 0, Reputation = 10 });
+        c.State.CurrentLocation = 0;
+        c.SaintPrayer = (_, _) => 1;
+        new ConvincingTheCleric().Run(c);
+        Assert.Equal(15, c.State.Locations[0].Reputation);
+    }
+
+    [Fact]
     public void TheSentryAtTheWallsCanBeBribed()
     {
         var (c, screen) = Context(0);

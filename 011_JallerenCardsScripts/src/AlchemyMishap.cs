@@ -64,6 +64,7 @@ public sealed class AlchemyMishap : Card
             case SlumLodging:
                 if (hurt) EverybodyHurt(c);
                 c.AdjustReputation(c.Here, -6 - c.Random(0x09), -16);
+                c.OptionsBlock = hurt ? 0 : 2;
                 c.Screen.Text(hurt ? 7 : 3, TextFrame.BlankPage);
                 return SettleWithTheInnkeeper(c);
 
@@ -113,7 +114,7 @@ public sealed class AlchemyMishap : Card
     private int SettleWithTheInnkeeper(CardContext c)
     {
         Jalleren.Core.Economy.Money damages = c.Variables.Money[0];
-        CardMenu menu = Menu(c);
+        CardMenu menu = Menu(c, null);
         menu.Enable(0, 1);
         // When the purse is short of the bill, paying is shown but cannot be chosen; refusing is
         // always open.

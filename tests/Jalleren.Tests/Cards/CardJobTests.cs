@@ -86,6 +86,17 @@ public class CardJobTests
     }
 
     [Fact]
+    public void AnUnhurtPartyAtTheInnGetsTheUnhurtSettlement()
+    {
+        var (c, _) = Context(1);
+        c.State.Locations.Add(new Location { Index = 0 });
+        c.State.CurrentLocation = 0;
+        c.State.PreviousCard = 0x1D;
+        new AlchemyMishap().Run(c);
+        Assert.Equal(2, c.OptionsBlock);
+    }
+
+    [Fact]
     public void TheSentryAtTheWallsCanBeBribed()
     {
         var (c, screen) = Context(0);

@@ -109,7 +109,7 @@ public sealed class DragonOnTheCliff : Card
         int rolled = 0;
         for (int i = 0; i < c.PartySize; i++)
         {
-            if (c.Status(i) == CharacterStatus.Able)
+            if (c.Status(i) != CharacterStatus.Able)
                 continue;
 
             int agility = c.EffectiveAgility(i);

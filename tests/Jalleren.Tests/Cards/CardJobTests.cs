@@ -109,6 +109,18 @@ public class CardJobTests
     }
 
     [Fact]
+    public void AnAbleMemberClimbsDownTheDragonsCliff()
+    {
+        var (c, screen) = Context(2);
+        var hans = c.State.Party.Members[0];
+        hans.Attributes[0] = hans.AttributeMaximums[0] = hans.Attributes[1] = hans.AttributeMaximums[1] = 40;
+        hans.Attributes[2] = hans.AttributeMaximums[2] = 99;
+        new DragonOnTheCliff().Run(c);
+        Assert.Contains("Text 6", screen.Log);
+        Assert.True(hans.Attributes[0] < 40);
+    }
+
+    [Fact]
     public void APrayerToTheWurmsTakesNoPotion()
     {
         var (c, _) = Context(3);

@@ -58,7 +58,7 @@ public sealed class WildBoarsCharge : Card
         int hurt = 0;
         for (int i = 0; i < c.PartySize; i++)
         {
-            if (c.Status(i) == CharacterStatus.Able)
+            if (c.Status(i) != CharacterStatus.Able)
                 continue;
 
             int roll = c.Random(100);

@@ -121,6 +121,16 @@ public class CardJobTests
     }
 
     [Fact]
+    public void AnAbleMemberDodgingTheBoarsCanBeHurt()
+    {
+        var (c, _) = Context(0);
+        var hans = c.State.Party.Members[0];
+        hans.Attributes[0] = hans.AttributeMaximums[0] = hans.Attributes[1] = hans.AttributeMaximums[1] = 40;
+        new WildBoarsCharge().Run(c);
+        Assert.True(hans.Attributes[0] < 40);
+    }
+
+    [Fact]
     public void APrayerToTheWurmsTakesNoPotion()
     {
         var (c, _) = Context(3);

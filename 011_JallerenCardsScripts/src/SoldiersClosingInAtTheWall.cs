@@ -103,9 +103,9 @@ public sealed class SoldiersClosingInAtTheWall : Card
             }
             else
             {
-                reveal = c.Variables.Chosen[0];
                 score = (c.EffectiveAgility(who) * 2 + c.Skill(who, Stealth)) / 2;
                 if (score > best) { c.Variables.Chosen[0] = who; best = score; }
+                reveal = c.Variables.Chosen[0];
                 score = best;
             }
         }

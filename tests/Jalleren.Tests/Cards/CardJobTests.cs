@@ -131,6 +131,25 @@ public class CardJobTests
     }
 
     [Fact]
+    public void ThePrayedClimbWithARopeTrainsTheBestClimber()
+    {
+        var state = new GameState(new Jalleren.Tests.Core.FixedRandom(false)) { Data = new World() };
+        state.Party.Members.Add(new Character { Name = "Hans", ShortName = "Hans", Status = CharacterStatus.Able });
+        state.Party.Members.Add(new Character { Name = "Grete", ShortName = "Grete", Status = CharacterStatus.Able });
+        state.Roster.Reset(state.Party);
+        state.Party.Members[0].Attributes[2] = 10;
+        state.Party.Members[1].Attributes[2] = 30;
+        state.Locations.Add(new Location { Index = 0 });
+        state.CurrentLocation = 0;
+        using var files = new Jalleren.Tests.Simulation.SimulationFiles();
+        var c = new CardContext(state, files.World(), new Screen([2])) { SaintPrayer = (_, _) => 1 };
+        c.AddItem(0, 59);
+        new SoldiersClosingInAtTheWall().Run(c);
+        Assert.Equal(0, c.Skill(0, 15));
+        Assert.True(c.Skill(1, 15) > 0);
+    }
+
+    [Fact]
     public void APrayerToTheWurmsTakesNoPotion()
     {
         var (c, _) = Context(3);

@@ -50,14 +50,14 @@ public sealed class PilgrimsOnTheRoad : Card
     private static OptionHint NoRiskForAll() => OptionHint.Say("No risk.", -2);
 
     /// <summary>
-    /// Members whose status is Available are skipped. The others gain Skill/share + bonus, e.g. a
+    /// Empty slots are skipped. Every other member gains Skill/share + bonus, e.g. a
     /// skill of 40 with 4 and 4 gives 14.
     /// </summary>
     private static void BlessEverybody(CardContext c, int religionShare, int bonus)
     {
         for (int i = 0; i < 5; i++)
         {
-            if (c.Status(i) == CharacterStatus.Able)
+            if (c.Status(i) == CharacterStatus.Empty)
             {
                 continue;
             }
@@ -81,7 +81,7 @@ public sealed class PilgrimsOnTheRoad : Card
         c.PracticeSkill(-2, 9, 1, 15, 0);
         for (int i = 0; i < 5; i++)
         {
-            if (c.Status(i) == CharacterStatus.Able)
+            if (c.Status(i) == CharacterStatus.Empty)
             {
                 continue;
             }

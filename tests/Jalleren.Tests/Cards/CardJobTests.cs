@@ -150,6 +150,16 @@ public class CardJobTests
     }
 
     [Fact]
+    public void AlmsToThePilgrimsBlessAHealthyParty()
+    {
+        var (c, _) = Context(1);
+        c.State.Party.Purse = Money.From(10);
+        c.State.Party.Members[0].AttributeMaximums[6] = 99;
+        new PilgrimsOnTheRoad().Run(c);
+        Assert.Equal(4, c.Attribute(0, 6));
+    }
+
+    [Fact]
     public void APrayerToTheWurmsTakesNoPotion()
     {
         var (c, _) = Context(3);

@@ -234,9 +234,9 @@ public sealed class MerchantCaravanOnTheRoad : Card
         c.PracticeSkill(-2, 9, 7, 10, 0);
         for (int i = 0; i < 5; i++)
         {
-            // Only members whose status is not Available gain, by Skill/5 plus the days, e.g. 37
+            // Each present member gains, by Skill/5 plus the days, e.g. 37
             // and 6 give 13.
-            if (c.Status(i) != CharacterStatus.Able)
+            if (c.Status(i) != CharacterStatus.Empty)
             {
                 c.AddAttribute(i, 6, c.Skill(i, 8) / 5 + c.Variables.Numbers[0]);
             }

@@ -160,6 +160,15 @@ public class CardJobTests
     }
 
     [Fact]
+    public void TravellingWithTheCaravanBlessesAHealthyParty()
+    {
+        var (c, _) = Context(5);
+        c.State.Party.Members[0].AttributeMaximums[6] = 99;
+        new MerchantCaravanOnTheRoad().Run(c);
+        Assert.True(c.Attribute(0, 6) >= c.Variables.Numbers[0]);
+    }
+
+    [Fact]
     public void APrayerToTheWurmsTakesNoPotion()
     {
         var (c, _) = Context(3);

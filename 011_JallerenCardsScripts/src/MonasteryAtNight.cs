@@ -120,7 +120,7 @@ public sealed class MonasteryAtNight : Card
             ShowPicture(c, Picture);
             for (var member = 0; member < c.PartySize; member++)
             {
-                if (c.Status(member) != CharacterStatus.Able)
+                if (c.Status(member) != CharacterStatus.Empty)
                 {
                     c.AddAttribute(member, DivineFavor, c.Skill(member, Religion) / 10 + 1);
                 }

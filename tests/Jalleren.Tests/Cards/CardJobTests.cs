@@ -169,6 +169,19 @@ public class CardJobTests
     }
 
     [Fact]
+    public void PrayersBoughtAtTheMonasteryBlessAHealthyParty()
+    {
+        var (c, _) = Context(0);
+        c.State.Locations.Add(new Location { Index = 0 });
+        c.State.CurrentLocation = 0;
+        c.State.Party.Purse = Money.From(10);
+        c.State.Party.Members[0].Attributes[5] = c.State.Party.Members[0].AttributeMaximums[5] = 99;
+        c.State.Party.Members[0].AttributeMaximums[6] = 99;
+        new MonasteryAtNight().Run(c);
+        Assert.Equal(1, c.Attribute(0, 6));
+    }
+
+    [Fact]
     public void APrayerToTheWurmsTakesNoPotion()
     {
         var (c, _) = Context(3);

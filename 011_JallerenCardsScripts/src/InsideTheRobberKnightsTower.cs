@@ -200,6 +200,7 @@ public sealed class InsideTheRobberKnightsTower : Card
             ShowPicture(c, 31);
             c.Screen.Text(1, TextFrame.OnPicture);
             Fight(c, 117);
+            return;
         }
         else
         {

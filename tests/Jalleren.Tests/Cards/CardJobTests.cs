@@ -192,6 +192,19 @@ public class CardJobTests
     }
 
     [Fact]
+    public void AFightAfterTheTowerIsFiredLeavesTheTower()
+    {
+        // The fire always catches, the fight follows and is won, so the tower falls and the party
+        // goes on to card 12.
+        var (c, _) = Context(1);
+        c.State.Locations.Add(new Location { Index = 0 });
+        c.State.CurrentLocation = 0;
+        c.State.Party.Members[0].Skills[14] = 99;
+        c.Events.Update(-2, 0, 28, 4, 7, 3, Jalleren.Core.Events.EventUpdate.Add);
+        Assert.Equal(12, new InsideTheRobberKnightsTower().Run(c));
+    }
+
+    [Fact]
     public void ABribeThePurseCannotCoverIsGreyed()
     {
         var (c, screen) = Context(9);

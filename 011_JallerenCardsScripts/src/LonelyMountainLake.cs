@@ -223,12 +223,12 @@ public sealed class LonelyMountainLake : Card
             case 4:
                 ShowPicture(c, BeastPicture);
                 c.Screen.Text(14);
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < c.PartySize; i++)
                 {
                     if (c.Status(i) != CharacterStatus.Able)
                     {
-                        c.DeleteMember(c.Variables.Chosen[0]);
                         c.SetStatus(i, CharacterStatus.Able);
+                        c.DeleteMember(i);
                     }
                 }
                 c.PassHours(0);

@@ -205,6 +205,23 @@ public class CardJobTests
     }
 
     [Fact]
+    public void LosingToTheVulcansTakesOnlyTheMemberWhoFled()
+    {
+        // Here 40 meets the Vulcans; Grete flees and the battle is lost, so only she is gone.
+        using var files = new Jalleren.Tests.Simulation.SimulationFiles();
+        var (bare, screen) = Context(1);
+        var c = new CardContext(bare.State, files.World(), screen);
+        for (int i = 0; i <= 40; i++)
+            c.State.Locations.Add(new Location { Index = i });
+        c.State.CurrentLocation = 40;
+        c.State.Party.Members.Add(new Character { Name = "Grete", ShortName = "Grete", Status = CharacterStatus.Able });
+        c.Events.Create(-2, 40, 95, 8, 0, 0, 0, 9999, 0, 10);
+        c.Battle = (_, _, _) => { c.State.Party.Members[1].Status = CharacterStatus.Away; return 3; };
+        new LonelyMountainLake().Run(c);
+        Assert.Equal(["Hans"], c.State.Party.Members.Where(m => m.IsPresent).Select(m => m.Name));
+    }
+
+    [Fact]
     public void ABribeThePurseCannotCoverIsGreyed()
     {
         var (c, screen) = Context(9);

@@ -85,8 +85,8 @@ public sealed class MarketAtNight : Card
         {
             int value = c.Skill(member, Skill.Stealth);
             if (value < worst) { worst = value; c.Variables.Chosen[0] = member; }
-            worst += step;
         }
+        worst += step;
         // An alert costs 20 points; the result is clamped to 0..99.
         if (Alert(c)) worst -= 20;
         return OptionHint.ChanceOf(Math.Clamp(worst, 0, 99), Leader.Unchanged);
@@ -190,15 +190,16 @@ public sealed class MarketAtNight : Card
             return OptionHint.ChanceOf(99);
         if (slot < 0 || slot > 3)
             return OptionHint.Say("screwed up.");
-        // Slot 2 adds 75 per member, other slots 70. Under alert only 10 is lost here, not 20.
+        // Slot 2 adds 75 to the lowest stealth, other slots 70. Under alert only 10 is lost here,
+        // not 20.
         int bonus = slot == 2 ? 75 : 70;
         int worst = 100;
         for (int member = 0; member < c.PartySize; member++)
         {
             int value = c.Skill(member, Skill.Stealth);
             if (value < worst) worst = value;
-            worst += bonus;
         }
+        worst += bonus;
         if (Alert(c)) worst -= 10;
         return OptionHint.ChanceOf(Math.Clamp(worst, 0, 99), Leader.Unchanged);
     }

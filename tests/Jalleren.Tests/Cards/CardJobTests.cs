@@ -232,6 +232,21 @@ public class CardJobTests
     }
 
     [Fact]
+    public void TheMarketSneakNamesTheLeastStealthyMember()
+    {
+        // Stealth 40 and 60: the chance is 40 + 30, and the member with 40 is the one named.
+        var (c, _) = Context(0);
+        c.State.Locations.Add(new Location { Index = 0 });
+        c.State.CurrentLocation = 0;
+        c.State.Party.Members.Add(new Character { Name = "Grete", ShortName = "Grete", Status = CharacterStatus.Able });
+        c.State.Roster.Reset(c.State.Party);
+        c.State.Party.Members[0][Skill.Stealth] = 40;
+        c.State.Party.Members[1][Skill.Stealth] = 60;
+        new MarketAtNight().Run(c);
+        Assert.Equal(0, c.Variables.Chosen[0]);
+    }
+
+    [Fact]
     public void ARichPartyIsAskedTheCappedBribe()
     {
         var (c, _) = Context(7);

@@ -52,8 +52,8 @@ public sealed class CitySquareAtNight : Card
     }
 
     /// <summary>
-    /// Each member caps the chance at their stealth, then step is added. With stealth 40 and 60 and
-    /// step 20: 100 becomes 40 + 20 = 60, then 60 + 20 = 80. The result is clamped to 0 to 99, so
+    /// Each member caps the chance at their stealth, then step is added once. With stealth 40 and 60
+    /// and step 20: 100 becomes 40, then 40 + 20 = 60. The result is clamped to 0 to 99, so
     /// success is never shown as certain.
     /// </summary>
     private static OptionHint StealthChance(CardContext c, int step, int alertPenalty)
@@ -63,8 +63,8 @@ public sealed class CitySquareAtNight : Card
         {
             int stealth = c.Skill(i, 15); // stealth
             if (stealth < chance) chance = stealth;
-            chance += step;
         }
+        chance += step;
         if (c.PriceEvents() == 1 || c.EventAtHere(SquareAlert)) chance -= alertPenalty;
         return OptionHint.ChanceOf(Math.Clamp(chance, 0, 99), -2);
     }

@@ -247,6 +247,22 @@ public class CardJobTests
     }
 
     [Fact]
+    public void TheSquareSneakAddsItsStepOnceToTheLowestStealth()
+    {
+        // Stealth 10 and 90, side street step 65, alert 20: 10 + 65 - 20 = 55.
+        var (c, _) = Context(6);
+        c.State.Locations.Add(new Location { Index = 0 });
+        c.State.CurrentLocation = 0;
+        c.State.Party.Members.Add(new Character { Name = "Grete", ShortName = "Grete", Status = CharacterStatus.Able });
+        c.State.Roster.Reset(c.State.Party);
+        c.State.Party.Members[0][Skill.Stealth] = 10;
+        c.State.Party.Members[1][Skill.Stealth] = 90;
+        c.Events.Create(-2, 0, 0, 20, 1, 99, 0, 32, 0, 0);
+        new CitySquareAtNight().Run(c);
+        Assert.Equal(55, c.OptionHandlers[6]().Chance);
+    }
+
+    [Fact]
     public void ARichPartyIsAskedTheCappedBribe()
     {
         var (c, _) = Context(7);

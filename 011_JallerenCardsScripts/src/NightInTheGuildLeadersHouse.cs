@@ -188,8 +188,8 @@ public sealed class NightInTheGuildLeadersHouse : Card
             case 4:
                 c.Screen.Text(8, TextFrame.OnPicture);
                 // Text 8 is shown first. All three checks must pass, and the first needs the roll
-                // to exceed the best skill 12, the reverse of cases 0–2.
-                if (c.Random(50) > c.PartyMaxSkill(12) && (c.PartyMaxAttribute(3) << 1) >= c.Random(100)
+                // to be no more than the best skill 12, as in cases 0–2.
+                if (c.Random(50) <= c.PartyMaxSkill(12) && (c.PartyMaxAttribute(3) << 1) >= c.Random(100)
                     && c.Random(100) <= c.PartyMaxSkill(14))
                 {
                     FoundTheEvidence(c);

@@ -263,6 +263,23 @@ public class CardJobTests
     }
 
     [Fact]
+    public void ASkilledSearchInTheFourthSceneFindsTheEvidence()
+    {
+        // City 0 and guild fact 4 pick scene 4; with every skill and attribute at 99 each check passes.
+        var (c, _) = Context(0);
+        c.State.Locations.Add(new Location { Index = 0 });
+        c.State.CurrentLocation = 0;
+        c.GuildCode = 1;
+        c.GuildFact = 4;
+        c.Events.Update(-2, 0, 28, 8, 1, 2, Jalleren.Core.Events.EventUpdate.Or);
+        var hans = c.State.Party.Members[0];
+        hans.Skills[12] = hans.Skills[14] = hans.Skills[15] = 99;
+        hans.Attributes[3] = hans.AttributeMaximums[3] = 99;
+        new NightInTheGuildLeadersHouse().Run(c);
+        Assert.Equal(4, c.Events.FactValue(2, 10, 0));
+    }
+
+    [Fact]
     public void ARichPartyIsAskedTheCappedBribe()
     {
         var (c, _) = Context(7);

@@ -102,7 +102,7 @@ public sealed class SmallCaveUnderTheLedge : Card
     private static void WatchTheCave(CardContext c)
     {
         c.PassHours(3);
-        c.Screen.Text(c.State.SavedCard == BanditsSeen ? 13 : 12);
+        c.Screen.Text(c.State.SavedCard == Bandits ? 13 : 12);
         c.Next = 250;
     }
 

@@ -280,6 +280,23 @@ public class CardJobTests
     }
 
     [Fact]
+    public void WatchingACaveTheBanditsGuardShowsTheBandits()
+    {
+        // Location 60 with the quest gives challenge 60: bandits, whose watch text is 13.
+        var state = new GameState(new MscRandom()) { Data = new World() };
+        state.Party.Members.Add(new Character { Name = "Hans", ShortName = "Hans", Status = CharacterStatus.Able });
+        state.Roster.Reset(state.Party);
+        var screen = new Screen([1, 9]);
+        using var files = new Simulation.SimulationFiles();
+        var c = new CardContext(state, files.World(), screen);
+        for (int i = 0; i <= 60; i++) c.State.Locations.Add(new Location { Index = i });
+        c.State.CurrentLocation = 60;
+        c.Events.Create(0, 60, 0, 8, 0, 0, 0, 999, 0, 10);
+        new SmallCaveUnderTheLedge().Run(c);
+        Assert.Contains("Text 13", screen.Log);
+    }
+
+    [Fact]
     public void ARichPartyIsAskedTheCappedBribe()
     {
         var (c, _) = Context(7);

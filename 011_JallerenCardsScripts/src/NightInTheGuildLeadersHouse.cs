@@ -105,8 +105,8 @@ public sealed class NightInTheGuildLeadersHouse : Card
     /// <summary>Files both pieces of evidence against the guild under quest [2].</summary>
     private static void FoundTheEvidence(CardContext c)
     {
-        c.Events.Update(-2, c.Here, FactKind, 9, c.GuildFact, PoliticsQuest, EventUpdate.Or);
-        c.Events.Update(-2, c.Here, FactKind, 10, c.GuildFact, PoliticsQuest, EventUpdate.Or);
+        c.Events.Update(-2, c.Here, FactKind, 9, c.GuildCode, PoliticsQuest, EventUpdate.Or);
+        c.Events.Update(-2, c.Here, FactKind, 10, c.GuildCode, PoliticsQuest, EventUpdate.Or);
     }
 
     private static void SearchForEvidence(CardContext c, ref int standing, int chance)

@@ -276,7 +276,23 @@ public class CardJobTests
         hans.Skills[12] = hans.Skills[14] = hans.Skills[15] = 99;
         hans.Attributes[3] = hans.AttributeMaximums[3] = 99;
         new NightInTheGuildLeadersHouse().Run(c);
-        Assert.Equal(4, c.Events.FactValue(2, 10, 0));
+        Assert.Equal(1, c.Events.FactValue(2, 10, 0));
+    }
+
+    [Fact]
+    public void EvidenceFoundInTheGuildLeadersHouseIsFiledUnderTheGuild()
+    {
+        // City 0 picks scene 0; attribute 3 at 99 finds the evidence, filed with the guild's bit.
+        var (c, _) = Context(0);
+        c.State.Locations.Add(new Location { Index = 0 });
+        c.State.CurrentLocation = 0;
+        c.GuildCode = 8;
+        c.Events.Update(-2, 0, 28, 8, 8, 2, Jalleren.Core.Events.EventUpdate.Or);
+        var hans = c.State.Party.Members[0];
+        hans.Skills[12] = hans.Skills[15] = 99;
+        hans.Attributes[3] = hans.AttributeMaximums[3] = 99;
+        new NightInTheGuildLeadersHouse().Run(c);
+        Assert.Equal(8, c.Events.FactValue(2, 9, 0));
     }
 
     [Fact]

@@ -356,6 +356,8 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
       top = _map.Height - 131;
       column0 = 83;
     }
+    // Above the 16th row the view stays at row 0, and the party stands 4 pixels higher a row.
+    chRow += Math.Min(column0, 0) * 4;
     column0 = Math.Max(column0, 0);
     int chX = 130;
     int west = tolerance - 8;

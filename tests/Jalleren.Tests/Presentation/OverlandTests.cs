@@ -49,24 +49,25 @@ public class OverlandTests
         Assert.Equal((NoSuchCard, 92), arrived);
     }
 
-    [Fact]
-    public void LeavingACityInTheMapsFirstColumnsPutsThePartyOnTheCitysColumn()
+    [Theory]
+    [InlineData(3, 30)]
+    [InlineData(10, 5)]
+    public void LeavingACityAtTheMapsWestOrTopEdgePutsThePartyBelowTheCity(int x, int y)
     {
-        // The 90 cities leave by cell (3, 30), left of the eighth column, where the view cannot move
-        // further west.
+        // Left of the eighth column, or above the 16th row, the view cannot move further west or up.
         var city = Text("Koeln", 622);
-        Join(Word(3), Word(30)).CopyTo(city, 70);
+        Join(Word(x), Word(y)).CopyTo(city, 70);
         using var files = Overland(TitleMenuTests.Title(new ContentFiles()).World()).With("DARKLAND.CTY", Join([[90], .. Enumerable.Repeat(city, 90)]));
         var host = new TestHost().Press(Keys.ForCharacter('q'), Keys.AltQ, Keys.ForCharacter('y'));
         var game = new JallerenGame(host, files.Files()) { ShowStartUp = false, PlayOpening = false, QuickstartCard = 12, Seed = () => 7 };
-        int column = -1;
+        (int, int) cell = default;
         host.Taking = key =>
         {
-            if (key == Keys.AltQ) column = game.Playing.MapPosition.X;
+            if (key == Keys.AltQ) cell = (game.Playing.MapPosition.X, game.Playing.MapPosition.Y);
         };
         game.Run();
 
         Assert.Equal((0, false), (host.StepsLeft, host.Closed));
-        Assert.Equal(3, column);
+        Assert.Equal((x, y + 1), cell);
     }
 }

@@ -16,8 +16,8 @@ public sealed class DwarfWantsPotions_MineB00 : Card
     /// </summary>
     private const int MineQuestTag = 12;
     /// <summary>
-    /// Recorded here once a threat succeeds; after that ThreatChance returns 0, and a repeated
-    /// threat goes straight to TheDwarfAttacks.
+    /// Recorded here once a threat is made, whether it succeeds or fails; after that ThreatChance
+    /// returns 0, and a repeated threat goes straight to TheDwarfAttacks.
     /// </summary>
     private const int ThreatenedInVain = 80;
 
@@ -133,6 +133,7 @@ public sealed class DwarfWantsPotions_MineB00 : Card
             Card.ShowPicture(c, DwarfSneersPicture);
             // Text 5 is for parties under four, text 6 otherwise.
             c.Screen.Text(c.PartySize < 4 ? 5 : 6, TextFrame.OnPicture);
+            c.EventHere(ThreatenedInVain, 6);
         }
 
         c.Next = Number;

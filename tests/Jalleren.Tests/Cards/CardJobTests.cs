@@ -352,6 +352,22 @@ public class CardJobTests
         Assert.Equal(Money.From(360), c.State.Party.Purse);
     }
 
+    [Fact]
+    public void ThreateningTheDwarfAgainAfterAFailedThreatMakesHimAttack()
+    {
+        // A high roll fails the first threat; the second goes to the dwarf's attack, so the party
+        // never picks line 3, the fight.
+        var state = new GameState(new Jalleren.Tests.Core.FixedRandom(true)) { Data = new World() };
+        state.Party.Members.Add(new Character { Name = "Hans", ShortName = "Hans", Status = CharacterStatus.Able });
+        state.Roster.Reset(state.Party);
+        state.Locations.Add(new Location { Index = 0 });
+        state.CurrentLocation = 0;
+        var c = new CardContext(state, null!, new Screen([1, 1, 3]));
+        Assert.Equal(-4, new DwarfWantsPotions_MineB00().Run(c));
+        Assert.Equal(1, c.BattleMode);
+        Assert.Equal(11, c.BattleEnemy);
+    }
+
     internal static (CardContext, Screen) Context(params int[] picks)
     {
         var state = new GameState(new MscRandom()) { Data = new World() };

@@ -71,29 +71,37 @@ public static class LootSharing
         return take;
     }
 
-    /// <summary>Lays one of a man's carried items down in the pile, and takes it from his pack; returns what the take returns.</summary>
+    /// <summary>
+    /// Lays one of a man's carried items down in the pile, and takes it from his pack; returns what
+    /// the take returns, or <c>-1</c> when the pile has no room for it and it stays in the pack.
+    /// </summary>
     public static int Put(GameState s, IList<ItemStack> pile, int member, int index)
     {
         Pack pack = s.Party.Slot(member).Pack;
         // The piece is laid down before the take, while pack[index] still names it. Only the low
         // twelve bits of its code are kept.
-        AddToPile(s, pile, pack[index].Code & 0x0FFF, pack[index].Quality);
+        if (!AddToPile(s, pile, pack[index].Code & 0x0FFF, pack[index].Quality)) return -1;
         return Inventory.TakeAt(s, member, index);
     }
 
-    /// <summary>Adds a piece to the pile, stacking it with a like piece when it is the same kind and quality.</summary>
-    static void AddToPile(GameState s, IList<ItemStack> pile, int code, int quality)
+    /// <summary>
+    /// Adds a piece to the pile, stacking it with a like piece when it is the same kind and quality;
+    /// returns whether it was laid down.
+    /// </summary>
+    static bool AddToPile(GameState s, IList<ItemStack> pile, int code, int quality)
     {
         // The count is a byte, so a stack of 255 stops growing and a like piece starts a new
         // entry.
         for (int i = 0; i < pile.Count; i++)
             if (pile[i].Code == code && pile[i].Quality == quality && pile[i].Count < 255)
-            { pile[i] = pile[i] with { Count = (byte)(pile[i].Count + 1) }; return; }
+            { pile[i] = pile[i] with { Count = (byte)(pile[i].Count + 1) }; return true; }
         if (pile.Count < MaxPileEntries)
         {
             ItemDefinition def = s.Item(code);
             pile.Add(new ItemStack(code, def.Type, quality, 1, def.Weight));
+            return true;
         }
+        return false;
     }
 
     /// <summary>

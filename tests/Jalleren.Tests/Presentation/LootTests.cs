@@ -1,6 +1,9 @@
+using Jalleren.Core.Characters;
 using Jalleren.Core.Economy;
+using Jalleren.Core.Rules;
 using Jalleren.Platform;
 using Jalleren.Tests.Content;
+using Jalleren.Tests.Core;
 using static Jalleren.Tests.Content.ContentFiles;
 
 namespace Jalleren.Tests.Presentation;
@@ -101,5 +104,17 @@ public class LootTests
 
         Assert.Equal((0, false), (host.StepsLeft, host.Closed));
         Assert.Equal([before[1], before[0], .. before.Skip(2)], after);
+    }
+
+    [Fact]
+    public void APieceOfANewKindPutOnAFullPileStaysInThePack()
+    {
+        // The pile holds 45 entries of items 0–44; the member puts item 45, which it has no room for.
+        var s = CoreWorld.State(new FixedRandom(false), 1, [.. Enumerable.Range(0, 46).Select(c => CoreWorld.Item(c))]);
+        var pile = new List<ItemStack>(Enumerable.Range(0, LootSharing.MaxPileEntries).Select(c => new ItemStack(c, 1, 25, 1, 1)));
+        Inventory.Add(s, 0, 45);
+
+        Assert.Equal(-1, LootSharing.Put(s, pile, 0, 0));
+        Assert.Equal((1, LootSharing.MaxPileEntries), (Inventory.Count(s, 0, 45), pile.Count));
     }
 }

@@ -152,13 +152,14 @@ public sealed class SaintPrayerScreen(GameUi ui, PartyPanel panel)
             {
                 _ui.WaitForButtonRelease();
                 mouse = _ui.Mouse;
-                // The row is clamped to 0..4 and is only accepted for a member present at that
-                // index.
+                // The row is clamped to 0..4 and, as the list shows only the present members, is
+                // accepted only when a present member is listed there and picks that member.
                 var row = System.Math.Clamp((mouse.Y - BoxY) / BoxRow, 0, 4);
-                if (row < party.Members.Count && party.Members[row].IsPresent)
+                var present = party.Members.Select((m, i) => m.IsPresent ? i : -1).Where(i => i >= 0).ToList();
+                if (row < present.Count)
                 {
                     CloseMemberList();
-                    return row;
+                    return present[row];
                 }
             }
             else if (overMenu && !mouse.Left)
@@ -224,8 +225,8 @@ public sealed class SaintPrayerScreen(GameUi ui, PartyPanel panel)
                 if (clicked ? prayer.PraysByMouse : prayer.CanPray)
                 {
                     CloseMemberList();
-                    // -1 is the whole-party choice; a member picked from the list returns its row
-                    // instead.
+                    // -1 is the whole-party choice; a member picked from the list returns its
+                    // member index instead.
                     return -1;
                 }
                 continue;

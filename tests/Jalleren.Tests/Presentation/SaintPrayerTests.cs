@@ -1,3 +1,4 @@
+using Jalleren.Core.Characters;
 using Jalleren.Core.Rules;
 using Jalleren.Platform;
 using Jalleren.Presentation;
@@ -67,5 +68,31 @@ public class SaintPrayerTests
 
         Assert.Equal((0, false), (host.StepsLeft, host.Closed));
         Assert.True(favor.After <= favor.Before - favor.Stake, $"{favor}");
+    }
+
+    [Fact]
+    public void AClickOnTheFirstListedMemberPraysForThatMemberWhenAnEmptySlotComesBeforeHim()
+    {
+        using var files = Watchfire();
+        // In the prayer to saint 3 (a boost of Woodwise for the member chosen) M offers one favor
+        // more, and slot 0 is then left empty. A click on the pray row followed by M again (the key
+        // taken instead of the click's P) leaves the pointer on the row, which opens the member
+        // list: its first row shows member 1, and a click there prays for him. The card's text
+        // after the prayer flushes Return; Alt-Q then quits.
+        var line = CardScriptTests.Line(3);
+        var host = new TestHost().Press(Keys.ForCharacter('q'), Keys.Enter).Click(line.X, line.Y).Click(250, 61).Click(250, 61)
+            .Press(Keys.ForCharacter('m')).Click(200, 176).Press(Keys.ForCharacter('m')).Click(270, 146).Press(Keys.Enter, Keys.AltQ, Keys.ForCharacter('y'));
+        var game = new JallerenGame(host, files.Files()) { ShowStartUp = false, PlayOpening = false, QuickstartCard = 320, Seed = () => 7 };
+        (int Before, int After) woodwise = default;
+        host.Taking = key =>
+        {
+            if (key == Keys.ForCharacter('m'))
+                (game.Playing.Party.Members[0].Status, woodwise.Before) = (CharacterStatus.Empty, game.Playing.Party.Members[1][Skill.Woodwise]);
+            if (key == Keys.AltQ) woodwise.After = game.Playing.Party.Members[1][Skill.Woodwise];
+        };
+        game.Run();
+
+        Assert.Equal((0, false), (host.StepsLeft, host.Closed));
+        Assert.True(woodwise.After >= woodwise.Before + 25, $"{woodwise}");
     }
 }

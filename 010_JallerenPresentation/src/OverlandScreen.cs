@@ -403,7 +403,8 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
       {
         _viewTop = _map.Height - 131;
         _viewRows = _map.Height - _viewTop - 48;
-        column += (oldRows - _viewRows) * 5;
+        // Four pixels for each row top + rows moved, so the party stays on the same map spot.
+        column += (top + oldRows - _viewTop - _viewRows) * 4;
       }
       else if (_viewRows > 83)
       {

@@ -70,4 +70,30 @@ public class OverlandTests
         Assert.Equal((0, false), (host.StepsLeft, host.Closed));
         Assert.Equal((x, y + 1), cell);
     }
+
+    [Fact]
+    public void WalkingDownUntilTheViewPinsAtTheMapsBottomKeepsThePartyOnTheCellItWalkedTo()
+    {
+        // A sea of 21 × 140 cells (code 1), where a party that starts at sea sails on without an
+        // encounter. Leaving the city at (10, 90) puts the party at pixel y 360, cell (10, 91), under
+        // a view of top 0 and 74 rows. Every second step moves a pixel; the 214th reaches view pixel
+        // 171, where the view pins at the bottom (top 9, 83 rows), and all 219 move the party 109
+        // pixels, to pixel y 469, row 119.
+        var city = Text("Koeln", 622);
+        Join(Word(10), Word(90)).CopyTo(city, 70);
+        byte[] sea = [0xE1, 0xE1, 0xE1];
+        var map = Join([Word(21), Word(140), .. Enumerable.Range(0, 140).Select(r => Dword(4 + 4 * 140 + 3 * r)), .. Enumerable.Repeat(sea, 140)]);
+        using var files = Overland(TitleMenuTests.Title(new ContentFiles()).World()).With("DARKLAND.MAP", map).With("DARKLAND.CTY", Join([[90], .. Enumerable.Repeat(city, 90)]));
+        var host = new TestHost().Press([Keys.ForCharacter('q'), .. Enumerable.Repeat(Keys.Down, 219), Keys.AltQ, Keys.ForCharacter('y')]);
+        var game = new JallerenGame(host, files.Files()) { ShowStartUp = false, PlayOpening = false, QuickstartCard = 12, Seed = () => 7 };
+        (int, int) cell = default;
+        host.Taking = key =>
+        {
+            if (key == Keys.AltQ) cell = (game.Playing.MapPosition.X, game.Playing.MapPosition.Y);
+        };
+        game.Run();
+
+        Assert.Equal((0, false), (host.StepsLeft, host.Closed));
+        Assert.Equal((10, 119), cell);
+    }
 }

@@ -61,7 +61,8 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
   /// <summary>
   /// Rows are four pixels high, so with top 100 and 20 rows the origin is pixel 480. PlaceParty and
   /// Scroll keep top + rows fixed when they move the rows in memory, so the party stays put on
-  /// screen.
+  /// screen; only the scroll that pins the view at the map's bottom moves top + rows, and moves the
+  /// party on screen with it.
   /// </summary>
   private int _originY => (_viewTop + _viewRows) * 4;
 
@@ -402,6 +403,7 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
       if (_map.Height - _viewTop - 48 <= _viewRows)
       {
         _viewTop = _map.Height - 131;
+        if (_viewTop != top) _map.Rows.Load(_viewTop, top);
         _viewRows = _map.Height - _viewTop - 48;
         // Four pixels for each row top + rows moved, so the party stays on the same map spot.
         column += (top + oldRows - _viewTop - _viewRows) * 4;
@@ -454,7 +456,7 @@ public sealed class OverlandScreen(GameUi ui, PartyPanel panel, WorldMap map)
     }
     _x = _originX + tolerance;
     _y = _originY + column;
-    _mapDirty |= _viewColumn != west || _viewRows != oldRows;
+    _mapDirty |= _viewColumn != west || _viewRows != oldRows || _viewTop != top;
   }
 
   private void Draw(GameState state)

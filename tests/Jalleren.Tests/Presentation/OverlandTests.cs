@@ -96,4 +96,30 @@ public class OverlandTests
         Assert.Equal((0, false), (host.StepsLeft, host.Closed));
         Assert.Equal((10, 119), cell);
     }
+
+    [Fact]
+    public void AfterTheViewPinsAtTheMapsBottomThePartyReadsTheRowsItWalksOn()
+    {
+        // A sea of 21 × 140 cells (code 1) with a ford across row 130 (code 25). Leaving the city at
+        // (10, 99) puts the party at pixel y 396, cell (10, 100), under a view of top 0 and 83 rows.
+        // At row 127 the view pins at the bottom (top 9, 83 rows); from there the party sails into
+        // the ford, and a party on the ford cannot go back into deep water, so it stops on row 130.
+        var city = Text("Koeln", 622);
+        Join(Word(10), Word(99)).CopyTo(city, 70);
+        byte[] sea = [0xE1, 0xE1, 0xE1], ford = [0xF9, 0xF9, 0xF9];
+        var map = Join([Word(21), Word(140), .. Enumerable.Range(0, 140).Select(r => Dword(4 + 4 * 140 + 3 * r)),
+            .. Enumerable.Range(0, 140).Select(r => r == 130 ? ford : sea)]);
+        using var files = Overland(TitleMenuTests.Title(new ContentFiles()).World()).With("DARKLAND.MAP", map).With("DARKLAND.CTY", Join([[90], .. Enumerable.Repeat(city, 90)]));
+        var host = new TestHost().Press([Keys.ForCharacter('q'), .. Enumerable.Repeat(Keys.Down, 259), Keys.AltQ, Keys.ForCharacter('y')]);
+        var game = new JallerenGame(host, files.Files()) { ShowStartUp = false, PlayOpening = false, QuickstartCard = 12, Seed = () => 7 };
+        (int, int) cell = default;
+        host.Taking = key =>
+        {
+            if (key == Keys.AltQ) cell = (game.Playing.MapPosition.X, game.Playing.MapPosition.Y);
+        };
+        game.Run();
+
+        Assert.Equal((0, false), (host.StepsLeft, host.Closed));
+        Assert.Equal((10, 130), cell);
+    }
 }

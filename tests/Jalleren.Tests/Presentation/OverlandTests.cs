@@ -71,46 +71,23 @@ public class OverlandTests
         Assert.Equal((x, y + 1), cell);
     }
 
-    [Fact]
-    public void WalkingDownUntilTheViewPinsAtTheMapsBottomKeepsThePartyOnTheCellItWalkedTo()
+    [Theory]
+    [InlineData(90, 219, 119)]
+    [InlineData(99, 259, 130)]
+    public void WalkingDownUntilTheViewPinsAtTheMapsBottomKeepsThePartyOnTheRowsItWalksOn(int y, int steps, int end)
     {
-        // A sea of 21 × 140 cells (code 1), where a party that starts at sea sails on without an
-        // encounter. Leaving the city at (10, 90) puts the party at pixel y 360, cell (10, 91), under
-        // a view of top 0 and 74 rows. Every second step moves a pixel; the 214th reaches view pixel
-        // 171, where the view pins at the bottom (top 9, 83 rows), and all 219 move the party 109
-        // pixels, to pixel y 469, row 119.
+        // A sea of 21 × 140 cells (code 1) with a ford across row 130 (code 25); a party at sea sails
+        // on without an encounter, and one on the ford cannot go back into deep water. Every second
+        // step moves a pixel, and the view pins at the bottom (top 9, 83 rows) at view pixel 171.
+        // From (10, 90), under a view of top 0 and 74 rows, the 219 steps end on row 119 before the
+        // ford; from (10, 99), under top 0 and 83 rows, the 259 steps stop on the ford at row 130.
         var city = Text("Koeln", 622);
-        Join(Word(10), Word(90)).CopyTo(city, 70);
-        byte[] sea = [0xE1, 0xE1, 0xE1];
-        var map = Join([Word(21), Word(140), .. Enumerable.Range(0, 140).Select(r => Dword(4 + 4 * 140 + 3 * r)), .. Enumerable.Repeat(sea, 140)]);
-        using var files = Overland(TitleMenuTests.Title(new ContentFiles()).World()).With("DARKLAND.MAP", map).With("DARKLAND.CTY", Join([[90], .. Enumerable.Repeat(city, 90)]));
-        var host = new TestHost().Press([Keys.ForCharacter('q'), .. Enumerable.Repeat(Keys.Down, 219), Keys.AltQ, Keys.ForCharacter('y')]);
-        var game = new JallerenGame(host, files.Files()) { ShowStartUp = false, PlayOpening = false, QuickstartCard = 12, Seed = () => 7 };
-        (int, int) cell = default;
-        host.Taking = key =>
-        {
-            if (key == Keys.AltQ) cell = (game.Playing.MapPosition.X, game.Playing.MapPosition.Y);
-        };
-        game.Run();
-
-        Assert.Equal((0, false), (host.StepsLeft, host.Closed));
-        Assert.Equal((10, 119), cell);
-    }
-
-    [Fact]
-    public void AfterTheViewPinsAtTheMapsBottomThePartyReadsTheRowsItWalksOn()
-    {
-        // A sea of 21 × 140 cells (code 1) with a ford across row 130 (code 25). Leaving the city at
-        // (10, 99) puts the party at pixel y 396, cell (10, 100), under a view of top 0 and 83 rows.
-        // At row 127 the view pins at the bottom (top 9, 83 rows); from there the party sails into
-        // the ford, and a party on the ford cannot go back into deep water, so it stops on row 130.
-        var city = Text("Koeln", 622);
-        Join(Word(10), Word(99)).CopyTo(city, 70);
+        Join(Word(10), Word(y)).CopyTo(city, 70);
         byte[] sea = [0xE1, 0xE1, 0xE1], ford = [0xF9, 0xF9, 0xF9];
         var map = Join([Word(21), Word(140), .. Enumerable.Range(0, 140).Select(r => Dword(4 + 4 * 140 + 3 * r)),
             .. Enumerable.Range(0, 140).Select(r => r == 130 ? ford : sea)]);
         using var files = Overland(TitleMenuTests.Title(new ContentFiles()).World()).With("DARKLAND.MAP", map).With("DARKLAND.CTY", Join([[90], .. Enumerable.Repeat(city, 90)]));
-        var host = new TestHost().Press([Keys.ForCharacter('q'), .. Enumerable.Repeat(Keys.Down, 259), Keys.AltQ, Keys.ForCharacter('y')]);
+        var host = new TestHost().Press([Keys.ForCharacter('q'), .. Enumerable.Repeat(Keys.Down, steps), Keys.AltQ, Keys.ForCharacter('y')]);
         var game = new JallerenGame(host, files.Files()) { ShowStartUp = false, PlayOpening = false, QuickstartCard = 12, Seed = () => 7 };
         (int, int) cell = default;
         host.Taking = key =>
@@ -120,6 +97,6 @@ public class OverlandTests
         game.Run();
 
         Assert.Equal((0, false), (host.StepsLeft, host.Closed));
-        Assert.Equal((10, 130), cell);
+        Assert.Equal((10, end), cell);
     }
 }
